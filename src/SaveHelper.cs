@@ -13,6 +13,7 @@ public class SaveHelper
     public void StartSave(int version)
 	{
 		m_saver = new SaveStrategySteam();
+		m_version = version;
 		m_saving = true;
 		m_loading = false;
 		

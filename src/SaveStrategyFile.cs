@@ -266,6 +266,7 @@ public sealed class VersionDeserializationBinder : SerializationBinder
 		typeof(KeyValuePair<string, object>),
 		typeof(KeyValuePair<string, object>[]),
 		EqualityComparer<string>.Default.GetType(),
+		Type.GetType("System.Collections.Generic.GenericEqualityComparer`1[System.String]"), // the string comparer as .NET writes it
 		typeof(int),
 		typeof(float),
 		typeof(string),

@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.Debug: logging goes to the console; the draw calls draw nothing.
+using System;
+
+namespace UnityEngine
+{
+	public static class Debug
+	{
+		// False, as in a release build, unless a test or example sets it.
+		public static bool isDebugBuild { get; set; }
+
+		public static void Log(object message) { Console.WriteLine(message); }
+		public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
+		public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
+	}
+}
