@@ -1,0 +1,42 @@
+// Stand-in for InControl's InputControlType: the controls a device can have (the ones the game names).
+namespace InControl
+{
+	public enum InputControlType
+	{
+		None = 0,
+		Action1,
+		Action2,
+		Action3,
+		Action4,
+		LeftTrigger,
+		RightTrigger,
+		LeftBumper,
+		RightBumper,
+		Back,
+		Start,
+		Select,
+		System,
+		Pause,
+		Menu,
+		Button0,
+		Button1,
+		Button2,
+		Button3,
+		Button4,
+		Button5,
+		Button6,
+		Button7,
+		Button8,
+		Button9,
+		Button10,
+		Button11,
+		Button12,
+		Button13,
+		Button14,
+		Button15,
+		Button16,
+		Button17,
+		Button18,
+		Button19,
+	}
+}
