@@ -244,7 +244,7 @@ public class BotHero : Bot
         {
             for (int i = 0; i < 2 && inRange; ++i)
             {
-                RaycastHit[] hits = Physics.RaycastAll((Vector3)GetAttackPos() + GetTargetDir().GetTangent() * (i == 0 ? 2 : -2),
+                RaycastHit[] hits = Physics.RaycastAll((Vector3)GetAttackPos() + (Vector3)(GetTargetDir().GetTangent() * (i == 0 ? 2 : -2)),
                     (Vector3)GetTargetDir(), GetTargetDist(), LAYER_WALL | LAYER_DAMAGABLE);
                 for (int j = 0; j < hits.Length; ++j)
                 {

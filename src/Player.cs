@@ -69,7 +69,7 @@ public class Player : MonoBehaviour, IAttacksOwner, IPickupCollector
     private GameObject m_spawnOnHit = null;
 
     [SerializeField]
-    private Attacks.eAttackOrderType m_attackOrderType = Attacks.eAttackOrderType.RANDOM;
+    private Attacks.eAttackOrderType m_attackOrderType = Attacks.eAttackOrderType.Randomised;
     [SerializeField]
     private float m_comboResetTime = 1.0f;
     [SerializeField]
@@ -437,7 +437,7 @@ public class Player : MonoBehaviour, IAttacksOwner, IPickupCollector
         }
         if (m_playerData != null)
         {
-            PlayerModifier.eType ratioType = (m_isHero) ? PlayerModifier.eType.HeroBleedingHealthRatio : PlayerModifier.eType.MonsterBleedingHealthRatio;
+            PlayerModifier.eType ratioType = (m_isHero) ? PlayerModifier.eType.HeroBleedRatio : PlayerModifier.eType.MonsterBleedRatio;
             return m_health.GetHealthRatio() <= m_playerData.GameData.Modify(ratioType, Constants.Get.m_bleedingHealthRatio);
         }
         return m_health.GetHealthRatio() <= Constants.Get.m_bleedingHealthRatio;
@@ -2352,7 +2352,7 @@ public class Player : MonoBehaviour, IAttacksOwner, IPickupCollector
                         {
                             // Do not need to add to dynamic object folder as
                             // they are added to this object and so go with the parent.
-                            m_playerAttackBase.AttachEffect(effect);
+                            m_playerAttackBase.AttachEffect(effect, Vector2.zero);
                         }
                     }
                 }

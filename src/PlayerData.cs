@@ -605,7 +605,7 @@ public class PlayerData
             m_gameData.ClearCurrentMonster();
         }
 
-        PlayerStats.eStat stat = m_isHero ? PlayerStats.eStat.DeathHero : PlayerStats.eStat.DeathMonster;
+        PlayerStats.eStat stat = m_isHero ? PlayerStats.eStat.DeathsHero : PlayerStats.eStat.DeathsMonster;
         IncrementLifeStat(stat, 1.0f);
 
         // add max for last life

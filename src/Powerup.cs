@@ -160,7 +160,7 @@ public class Powerup : MonoBehaviour, IAttacksOwner, IPurchasable
 		return m_guiIcon;
 	}
 	
-	public Powerup Collect(PlayerData player, bool debug)
+	public Powerup Collect(PlayerData player, bool debug = false)
 	{
 		Powerup returnPrefab = null;
 		

@@ -249,7 +249,7 @@ public class PropPurchasable : Prop
     {
         // Only artifacts of stack type Single count as owned. Non-artifacts short-circuit before
         // m_powerup is touched, so weapon props with no powerup are fine here.
-        return (this.m_purchasableType == eType.Artifact && this.m_powerup.GetStackType() == Powerup.eType.Single && SystemLevel.GetHeroPlayerData().GameData.HasPowerup(this.m_powerup));
+        return (this.m_purchasableType == eType.Artifact && this.m_powerup.GetStackType() == Powerup.eStackType.NoStack && SystemLevel.GetHeroPlayerData().GameData.HasPowerup(this.m_powerup));
     }
 
     private void Start() 

@@ -16,7 +16,7 @@ public class PropTrap : Prop, IAttacksOwner
     [Range(0.0f, 180.0f)]
     [SerializeField] float m_attackAngleSnap = 0.0f;
 
-    [SerializeField] Attacks.eAttackOrderType m_attackOrderType = Attacks.eAttackOrderType.Sequential;
+    [SerializeField] Attacks.eAttackOrderType m_attackOrderType = Attacks.eAttackOrderType.InOrder;
     [SerializeField] float m_comboResetTime = 0.0f;
 
     [SerializeField] Vector2 m_attackSpawnNode = Vector2.right;

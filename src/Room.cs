@@ -1001,7 +1001,7 @@ public class Room : MonoBehaviour
     /// graph having no loops. It returns the first door whose branch reaches stairs, not the
     /// shortest one.
     /// </summary>
-    public DoorData GetDoorToStairs(Room prevRoom)
+    public DoorData GetDoorToStairs(Room prevRoom = null)
     {
         foreach (var module in m_doors)
         {
@@ -1021,7 +1021,7 @@ public class Room : MonoBehaviour
         return null;
     }
 
-    public Room FindPowerupRoom(Room fromRoom)
+    public Room FindPowerupRoom(Room fromRoom = null)
     {
         foreach (var door in m_doors)
         {
@@ -1043,7 +1043,7 @@ public class Room : MonoBehaviour
         return null;
     }
 
-    public bool HasDoorToPowerupRoom(Room fromRoom)
+    public bool HasDoorToPowerupRoom(Room fromRoom = null)
     {
         foreach (var module in m_doors)
         {
@@ -1081,7 +1081,7 @@ public class Room : MonoBehaviour
         return null;
     }
 
-    public DoorData GetDoorToPowerupRoom(Room prevRoom)
+    public DoorData GetDoorToPowerupRoom(Room prevRoom = null)
     {
         foreach( var module in m_doors )
         {
@@ -1141,7 +1141,7 @@ public class Room : MonoBehaviour
         return null;
     }
 
-    public Room FindPortalRoom(Room fromRoom)
+    public Room FindPortalRoom(Room fromRoom = null)
     {
         foreach (var door in m_doors)
         {
@@ -1163,7 +1163,7 @@ public class Room : MonoBehaviour
         return null;
     }
 
-    public DoorData GetDoorToPortalRoom(Room prevRoom)
+    public DoorData GetDoorToPortalRoom(Room prevRoom = null)
     {
         foreach (var module in m_doors)
         {

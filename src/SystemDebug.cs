@@ -2,13 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 
-class DebugMenuItem
-{
-	public string m_type;
-	public string m_name;
-	public Action m_action;
-}
-
 public class SystemDebug : Singleton<SystemDebug>
 {
 	[SerializeField]private MenuDebug	m_prefabDebugMenu;

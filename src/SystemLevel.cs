@@ -1498,7 +1498,7 @@ public class SystemLevel : Singleton<SystemLevel>
 						if ( arrow == null )
 						{
 							int index = 0;
-							arrow = CreateArrow( m_currentRoom.GetDoorToStoreTeleporter( ref index ), m_arrowData.m_prefabGoArrowHelpingHand );
+							arrow = CreateArrow( m_currentRoom.GetDoorToStoreTeleporter( null, ref index ), m_arrowData.m_prefabGoArrowHelpingHand );
 							if ( arrow != null )
 							{
 								m_goArrows.Add( arrow );

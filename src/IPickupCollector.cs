@@ -1,0 +1,7 @@
+/// <summary>
+/// Something that can collect pickups.
+/// </summary>
+public interface IPickupCollector
+{
+	PlayerData GetPlayerData();
+}
