@@ -72,7 +72,7 @@ namespace UnityEngine
 		}
 
 		// Runs build as Unity loads a scene: Awake and OnEnable of the scripts it adds wait until it
-		// returns, so the fields it sets are there when they run.
+		// returns, so the fields it sets are there (with Unity's defaults filled in) when they run.
 		public static void Build(Action build)
 		{
 			BeginBuild();
@@ -109,6 +109,27 @@ namespace UnityEngine
 			Application.ResetLevels();
 		}
 
+		// Makes go and its children a prefab, as the editor keeps one: out of the scene (no callbacks,
+		// not found, kept across loads), ready to Instantiate. Make it inside Build so no Awake runs.
+		public static GameObject Prefab(GameObject go)
+		{
+			List<GameObject> objects = new List<GameObject>();
+			List<Component> components = new List<Component>();
+			Collect(go, objects, components);
+			foreach(GameObject o in objects)
+			{
+				o.m_asset = true;
+				s_objects.Remove(o);
+			}
+			foreach(Component c in components)
+			{
+				Serialized.ApplyDefaults(c);
+				s_scripts.Remove(c as MonoBehaviour);
+				s_deferred.Remove(c as MonoBehaviour);
+			}
+			return go;
+		}
+
 		internal static void BeginBuild() { s_building++; }
 
 		internal static void EndBuild()
@@ -121,6 +142,7 @@ namespace UnityEngine
 				foreach(MonoBehaviour b in batch)
 				{
 					b.m_deferred = false;
+					Serialized.ApplyDefaults(b);	// the data set during the build is loaded now
 					Refresh(b);
 				}
 			}
@@ -137,6 +159,7 @@ namespace UnityEngine
 			if(b is not null)
 			{
 				b.m_callbacks = Callbacks.Of(type);
+				if(go.m_asset) return c;
 				if(b.m_callbacks.Start != null || b.m_callbacks.FixedUpdate != null || b.m_callbacks.Update != null || b.m_callbacks.LateUpdate != null) s_scripts.Add(b);
 				Refresh(b);
 			}
@@ -149,7 +172,7 @@ namespace UnityEngine
 		internal static void Refresh(Component c)
 		{
 			MonoBehaviour b = c as MonoBehaviour;
-			if(b is null || b.m_dead || b.m_gameObject is null) return;
+			if(b is null || b.m_dead || b.m_gameObject is null || b.m_gameObject.m_asset) return;
 			if(s_building > 0)
 			{
 				if(!b.m_deferred)

@@ -16,6 +16,7 @@ namespace UnityEngine
 		internal readonly Transform m_transform;
 		internal bool m_activeSelf = true;
 		internal bool m_keepOnLoad;
+		internal bool m_asset;
 
 		public string tag { get; set; } = "Untagged";
 		public int layer { get; set; }

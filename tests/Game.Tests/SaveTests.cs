@@ -1,26 +1,10 @@
-using System;
 using System.IO;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class SaveTests : IDisposable
+public class SaveTests : GameTest
 {
-	readonly string m_previous = Environment.CurrentDirectory;
-	readonly string m_folder = Path.Combine(Path.GetTempPath(), "game-save-" + Guid.NewGuid().ToString("N"));
-
-	public SaveTests()
-	{
-		Directory.CreateDirectory(m_folder);
-		Environment.CurrentDirectory = m_folder;
-	}
-
-	public void Dispose()
-	{
-		Environment.CurrentDirectory = m_previous;
-		Directory.Delete(m_folder, true);
-	}
-
 	[Fact]
 	public void EveryKindOfValueComesBackFromANewHelper()
 	{
