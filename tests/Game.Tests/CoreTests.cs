@@ -1,0 +1,173 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+public class CoreTests : GameTest
+{
+	[Fact]
+	public void KeyedSlowMotionTakesTheSlowestSpeedAndEachKeyEndsOnlyItsOwn()
+	{
+		Boot();
+		SystemTime.SlowMoBegin("ascend", 0.5f);
+		SystemTime.SlowMoBegin("Effect", 0.25f);
+		Assert.Equal(0.25f, Time.timeScale);
+		SystemTime.SlowMoEnd("Effect");
+		Assert.Equal(0.5f, Time.timeScale);
+		SystemTime.SlowMoEnd("ascend");
+		Assert.Equal(1f, Time.timeScale);
+
+		// A timed pause stops game time for that much real time, then runs out by itself.
+		SystemTime.SlowMoPause("Player", 0.5f);
+		Engine.Run(20);
+		Assert.Equal(0f, Time.timeScale);
+		Engine.Run(20);
+		Assert.Equal(1f, Time.timeScale);
+
+		// A popup's pause holds while slow motion starts and ends under it, until the popup goes.
+		GameObject popup = SystemMenu.Get.ShowModalPopup(new GameObject("Popup"));
+		SystemTime.SlowMoBegin("ascend", 0.5f);
+		SystemTime.SlowMoEnd("ascend");
+		Engine.Step();
+		Assert.True(SystemTime.Paused);
+		Assert.Equal(0f, Time.timeScale);
+		Object.Destroy(popup);
+		Engine.Run(2);
+		Assert.False(SystemTime.Paused);
+		Assert.Equal(1f, Time.timeScale);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void OnlyListedPrefabsAndSubItemsAreLockedAndEachCompletedGameUnlocksTheNext()
+	{
+		Boot();
+		GameObject weapon = null, monster = null, other = null;
+		Engine.Build(() =>
+		{
+			weapon = Engine.Prefab(new GameObject("Weapon"));
+			monster = Engine.Prefab(new GameObject("Monster"));
+			other = Engine.Prefab(new GameObject("Other"));
+		});
+		Program.SetField(SystemUnlocks.Get, "m_unlocks", new List<SystemUnlocks.Unlock>
+		{
+			new SystemUnlocks.Unlock { m_prefab = monster },
+			new SystemUnlocks.Unlock { m_prefab = weapon, m_type = "Combo" },
+		});
+
+		Assert.True(SystemUnlocks.GetLocked(monster));
+		Assert.True(SystemUnlocks.GetLocked(weapon, "Combo"));
+		Assert.False(SystemUnlocks.GetLocked(weapon));
+		Assert.True(SystemUnlocks.GetUnlocked(weapon, "Other combo"));
+		Assert.True(SystemUnlocks.GetUnlocked(other));
+		Assert.False(SystemUnlocks.GetUnlocksPending());
+
+		SystemMain.OnGameCompleted(true);
+		Assert.Equal(1, SystemUnlocks.GetNumGamesPlayed());
+		Assert.True(SystemUnlocks.GetUnlocked(monster));
+		Assert.True(SystemUnlocks.GetLocked(weapon, "Combo"));
+		Assert.True(SystemUnlocks.GetUnlocksPending());
+		Assert.Same(monster, SystemUnlocks.Get.GetLastUnlocks()[0].m_prefab);
+
+		SystemMain.OnGameCompleted(false);
+		Assert.True(SystemUnlocks.GetUnlocked(weapon, "Combo"));
+		Assert.Equal(2, SystemUnlocks.GetNumGamesPlayed());
+		AssertNoScriptErrors();
+	}
+
+	// A room 100 square with a box in the middle, added as Room.InitPathfinder adds them.
+	static Pathfinder Room(float obstacleMinY, float obstacleMaxY)
+	{
+		Pathfinder pathfinder = new Pathfinder();
+		pathfinder.AddPolygon(new[] { new Vector2(0, 0), new Vector2(100, 0), new Vector2(100, 100), new Vector2(0, 100) }, false);
+		pathfinder.AddPolygon(new[] { new Vector2(40, obstacleMinY), new Vector2(40, obstacleMaxY), new Vector2(60, obstacleMaxY), new Vector2(60, obstacleMinY) }, true);
+		pathfinder.CalculateLinks(0);
+		return pathfinder;
+	}
+
+	[Fact]
+	public void PathfinderWalksRoundAnObstacleTheShortWayAndNeverThroughIt()
+	{
+		Pathfinder pathfinder = Room(20, 80);
+		Vector2 goal = new Vector2(80, 30);
+		// A goal in sight is walked to straight.
+		Assert.Equal(goal, pathfinder.FindNextPoint(new Vector2(80, 90), goal));
+
+		// The goal is nearer round the bottom of the box: first to its near bottom corner, off the wall.
+		Vector2 at = new Vector2(20, 30);
+		Assert.InRange((pathfinder.FindNextPoint(at, goal) - new Vector2(40, 20)).magnitude, 1f, 3f);
+		int steps = 0;
+		while (at != goal && steps++ < 5)
+		{
+			Vector2 next = pathfinder.FindNextPoint(at, goal);
+			for (float t = 0; t <= 1; t += 0.01f)
+			{
+				Vector2 p = Vector2.Lerp(at, next, t);
+				Assert.False(p.x > 40 && p.x < 60 && p.y > 20 && p.y < 80, "through the obstacle at " + p);
+			}
+			at = next;
+		}
+		Assert.Equal(goal, at);
+		Assert.InRange(steps, 2, 3);
+
+		// A wall across the whole room leaves no way round: the goal itself is given, by design.
+		Assert.Equal(goal, Room(-10, 110).FindNextPoint(new Vector2(20, 30), goal));
+	}
+
+	[Fact]
+	public void AnimStatesMoveOnTimeOnClipFinishAndByQueueOnlyWhereAllowed()
+	{
+		exSpriteAnimClip clip = new exSpriteAnimClip { name = "Spin" };
+		clip.frameInfos.Add(new exSpriteAnimClip.FrameInfo { length = 0.25f });
+		AnimStateMachine states = null;
+		Engine.Build(() =>
+		{
+			GameObject prop = new GameObject("Prop");
+			prop.AddComponent<exSpriteAnimation>();
+			states = prop.AddComponent<AnimStateMachine>();
+			states.m_states = new List<AnimState>
+			{
+				new AnimState { m_name = "Idle", m_transitionOnTime = new MinMaxRange(0.5f) },
+				new AnimState { m_name = "Spin", m_animation = clip, m_transitionOnFinish = true, m_nextState = "Rest" },
+				new AnimState { m_name = "Broken" },
+				new AnimState { m_name = "Rest", m_allowedTransitions = AnimState.eStates.State0 },
+			};
+		});
+		Engine.Run(25);
+		Assert.Equal("Idle", states.GetStateName());
+		Engine.Run(10);
+		Assert.Equal("Spin", states.GetStateName());
+		Assert.True(states.GetComponent<exSpriteAnimation>().IsPlaying("Spin"));
+		Engine.Run(5);
+		Assert.Equal("Spin", states.GetStateName());
+		Engine.Run(10);
+		Assert.Equal("Rest", states.GetStateName());
+
+		// Rest allows only Idle: Broken is refused whether set, queued or sent.
+		states.SetState("Broken");
+		states.QueueState("Broken");
+		Engine.Step();
+		states.gameObject.SendMessage("AnimSetState", "Broken");
+		Assert.Equal("Rest", states.GetStateName());
+
+		// A queued state waits for the next update.
+		states.QueueState("Idle");
+		Assert.Equal("Rest", states.GetStateName());
+		Engine.Step();
+		Assert.Equal("Idle", states.GetStateName());
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void ModifiersApplyByPriorityLowestFirstAndRemoveBySource()
+	{
+		ValueModifierStack stack = new ValueModifierStack();
+		stack.Add("Gear", ValueModifier.eModifierType.Add, 10, 0);
+		stack.Add("Gear", ValueModifier.eModifierType.Multiply, 3, 5);
+		stack.Add("Late", ValueModifier.eModifierType.Add, 1, 5);
+		stack.Add(new ValueModifier("Base", ValueModifier.eModifierType.Multiply, 2, -128));
+		// ((1 * 2) + 10) * 3 + 1: equal priorities keep the order they were added in.
+		Assert.Equal(37f, stack.Modify(1));
+		stack.Remove("Gear");
+		Assert.Equal(3f, stack.Modify(1));
+	}
+}
