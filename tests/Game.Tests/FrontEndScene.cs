@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+/// <summary>
+/// The front end's scene objects as the editor would hold them, with the plainest data, and the
+/// input the tests give them.
+/// </summary>
+public static class FrontEndScene
+{
+	public static readonly string[] TITLE_ITEMS = { "MsgStart", "MsgOptions", "MsgCredits", "MsgQuit" };
+
+	/// <summary>
+	/// The title scene: a menu camera, and a root holding the title's state machine and MenuMain,
+	/// whose text menu (a child shown in the loop state) sends its items' messages to the root.
+	/// </summary>
+	public static void RegisterTitle(string loopState = "TitleLoop")
+	{
+		Application.RegisterScene(SystemMain.SCENE_TITLE, () =>
+		{
+			new GameObject("CameraMenu").AddComponent<Camera>().gameObject.AddComponent<MenuCamera>();
+			GameObject root = new GameObject("MenuMain");
+			GameObject menu = new GameObject("Menu");
+			menu.transform.parent = root.transform;
+			menu.SetActive(false);
+			List<GameObject> menuList = new List<GameObject> { menu };
+			root.AddComponent<MenuStateMachine>().m_states = new List<MenuState>
+			{
+				new MenuState { m_name = "Splash", m_transitionOnTime = 1f },
+				new MenuState { m_name = "Cyleria", m_transitionOnTime = 1f },
+				new MenuState { m_name = "TitleIntro", m_transitionOnTime = 5f },
+				new MenuState { m_name = loopState, m_turnOn = menuList },
+				new MenuState { m_name = "Outro", m_turnOff = menuList },
+				new MenuState { m_name = "Options", m_turnOff = menuList, m_backTransitionOnInput = true, m_backState = loopState },
+				new MenuState { m_name = "Credits", m_turnOff = menuList, m_backTransitionOnInput = true, m_backState = loopState },
+			};
+			root.AddComponent<MenuMain>();
+			MenuTextMenu text = menu.AddComponent<MenuTextMenu>();
+			Program.SetField(text, "m_owner", root);
+			Program.SetField(text, "m_prefabMenuItemDefault", ItemPrefab());
+			foreach (string message in TITLE_ITEMS)
+			{
+				text.m_itemsData.Add(new MenuTextMenuItemData { m_enabled = true, m_text = message.Substring(3), m_message = message });
+			}
+		});
+	}
+
+	/// <summary>
+	/// A text button prefab without the spawn effect (which needs a pixel sprite).
+	/// </summary>
+	public static MenuTextMenuItem ItemPrefab()
+	{
+		GameObject go = new GameObject("MenuItem");
+		go.AddComponent<TextMesh>();
+		go.AddComponent<GUIText>();
+		MenuItemTextButton item = go.AddComponent<MenuItemTextButton>();
+		typeof(MenuTextMenuItem).GetField("m_useSpawnEffect", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(item, false);
+		Engine.Prefab(go);
+		return item;
+	}
+
+	public static MenuStateMachine TitleStates
+	{
+		get { return ((MenuMain)Object.FindObjectOfType(typeof(MenuMain))).GetComponent<MenuStateMachine>(); }
+	}
+
+	public static MenuTextMenu TitleMenu
+	{
+		get { return (MenuTextMenu)Object.FindObjectOfType(typeof(MenuTextMenu)); }
+	}
+
+	/// <summary>
+	/// Presses and releases a key: it is down during the next frame.
+	/// </summary>
+	public static void Press(KeyCode key)
+	{
+		Input.SetKey(key, true);
+		Engine.Step();
+		Input.SetKey(key, false);
+		Engine.Step();
+	}
+
+	/// <summary>
+	/// Runs the title from boot to the loop state, where the menu is up.
+	/// </summary>
+	public static void ToTitleLoop()
+	{
+		Engine.Run(125);
+		Press(KeyCode.Return);
+		Engine.Step();
+	}
+}
