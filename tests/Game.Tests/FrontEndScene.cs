@@ -59,6 +59,41 @@ public static class FrontEndScene
 		return item;
 	}
 
+	/// <summary>
+	/// Monster prefabs: a Player and its sprite.
+	/// </summary>
+	public static GameObject[] Monsters(int count)
+	{
+		GameObject[] monsters = new GameObject[count];
+		Engine.Build(() =>
+		{
+			for (int i = 0; i < count; i++)
+			{
+				monsters[i] = new GameObject("Monster" + i);
+				monsters[i].AddComponent<Player>();
+				monsters[i].AddComponent<exSprite>();
+				Engine.Prefab(monsters[i]);
+			}
+		});
+		return monsters;
+	}
+
+	/// <summary>
+	/// Gives the boot's SystemDeity one deity with three starting monsters and the given loadout.
+	/// </summary>
+	public static Deity SetDeity(int gold = 0, Weapon weapon = null, Powerup[] powerups = null, PlayerModifier[] modifiers = null)
+	{
+		Deity deity = new Deity();
+		Program.SetField(deity, "m_name", "Deity");
+		Program.SetField(deity, "m_startingMonsters", Monsters(3));
+		Program.SetField(deity, "m_gold", gold);
+		Program.SetField(deity, "m_startingWeapon", weapon);
+		Program.SetField(deity, "m_startingPowerups", powerups ?? new Powerup[0]);
+		Program.SetField(deity, "m_modifiers", modifiers ?? new PlayerModifier[0]);
+		Program.SetField(SystemDeity.Get, "m_deities", new Deity[] { deity });
+		return deity;
+	}
+
 	public static MenuStateMachine TitleStates
 	{
 		get { return ((MenuMain)Object.FindObjectOfType(typeof(MenuMain))).GetComponent<MenuStateMachine>(); }
