@@ -90,4 +90,85 @@ public class FrontEndTests : GameTest
 		Assert.Equal(0, SystemPlayers.GetNumHumanPlayers());
 		AssertNoScriptErrors();
 	}
+
+	/// <summary>
+	/// Holds a key for the given frames while the options screen updates the binding each frame;
+	/// returns what it shows.
+	/// </summary>
+	static string HoldToBind(int playerId, KeyCode key, int frames = 40)
+	{
+		string text; float ratio;
+		Input.SetKey(key, true);
+		for (int i = 0; i < frames; i++)
+		{
+			Engine.Step();
+			SystemInput.Get.UpdateBinding(playerId, false, out text, out ratio);
+		}
+		Input.SetKey(key, false);
+		Engine.Step();
+		SystemInput.Get.UpdateBinding(playerId, false, out text, out ratio);
+		return text;
+	}
+
+	static bool ActionDownOn(KeyCode key, eController controller)
+	{
+		Input.SetKey(key, true);
+		Engine.Step();
+		Input.SetKey(key, false);
+		bool down = SystemInput.InputDown(eInput.Action, controller);
+		Engine.Step();
+		return down;
+	}
+
+	// J3: a second keyboard is bound in the options by holding each input in turn; it then reads
+	// its own keys, and the bindings come back from the save at the next start.
+	[Fact]
+	public void SecondKeyboardBoundInOptionsReadsItsKeysAfterASave()
+	{
+		Boot();
+		SystemPlayers.Get.AssignPlayer(1, eController.Keyboard2);
+		Assert.True(SystemInput.Get.GetControllerRequiresBinding(1));
+		SystemInput.Get.StartBinding(1);
+		foreach (KeyCode key in new[] { KeyCode.A, KeyCode.D, KeyCode.W, KeyCode.S, KeyCode.F, KeyCode.G })
+		{
+			HoldToBind(1, key);
+		}
+		Assert.False(SystemInput.Get.GetControllerRequiresBinding(1));
+		Assert.True(ActionDownOn(KeyCode.F, eController.Keyboard2));
+		Assert.False(ActionDownOn(KeyCode.F, eController.Keyboard1));
+		Assert.True(ActionDownOn(KeyCode.Return, eController.Keyboard1));
+		Assert.False(ActionDownOn(KeyCode.Return, eController.Keyboard2));
+		SystemMain.Save();
+
+		Engine.Reset();
+		Boot();
+		Assert.True(SystemInput.GetSharedKeyboard());
+		Assert.True(ActionDownOn(KeyCode.F, eController.Keyboard2));
+		AssertNoScriptErrors();
+	}
+
+	// J3: Escape, arrows (while the first keyboard has no binding), another keyboard's keys and
+	// a short hold bind nothing; ResetBindings forgets every binding and the shared keyboard.
+	[Fact]
+	public void BindingRefusesReservedKeysAndResets()
+	{
+		Boot();
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		SystemPlayers.Get.AssignPlayer(1, eController.Keyboard2);
+		SystemPlayers.Get.AssignPlayer(2, eController.Keyboard3);
+		Assert.False(SystemInput.Get.GetControllerRequiresBinding(0));
+		Assert.False(SystemInput.Get.GetControllerRequiresBinding(3));
+		SystemInput.Get.StartBinding(1);
+		Assert.Equal("Hold left", HoldToBind(1, KeyCode.Escape));
+		Assert.Equal("Hold left", HoldToBind(1, KeyCode.UpArrow));
+		Assert.Equal("Hold left", HoldToBind(1, KeyCode.A, 10));
+		Assert.Equal("Hold right", HoldToBind(1, KeyCode.A));
+		SystemInput.Get.StartBinding(2);
+		Assert.Equal("Hold left", HoldToBind(2, KeyCode.A));
+		Assert.Equal("Hold right", HoldToBind(2, KeyCode.J));
+		SystemInput.Get.ResetBindings();
+		Assert.True(SystemInput.Get.GetControllerRequiresBinding(1));
+		Assert.False(SystemInput.GetSharedKeyboard());
+		AssertNoScriptErrors();
+	}
 }
