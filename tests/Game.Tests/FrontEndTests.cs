@@ -171,4 +171,84 @@ public class FrontEndTests : GameTest
 		Assert.False(SystemInput.GetSharedKeyboard());
 		AssertNoScriptErrors();
 	}
+
+	/// <summary>
+	/// Frames of the join screen, which asks SystemPlayers for assignment input each frame.
+	/// </summary>
+	static bool Join(int frames)
+	{
+		bool changed = false;
+		for (int i = 0; i < frames; i++)
+		{
+			Engine.Step();
+			changed |= SystemPlayers.Get.CheckAssignmentInput(false, false);
+		}
+		return changed;
+	}
+
+	// J4: pressing on a keyboard at the join screen assigns it to the first free player.
+	[Fact]
+	public void KeyboardPressJoinsAPlayer()
+	{
+		Boot();
+		Input.SetKey(KeyCode.Return, true);
+		Assert.True(Join(5));
+		Assert.Equal(eController.Keyboard1, SystemPlayers.GetPlayer(0).ControllerId);
+		Assert.True(SystemPlayers.GetPlayer(0).IsActive);
+		Assert.Equal(1, SystemPlayers.GetNumHumanPlayers());
+		AssertNoScriptErrors();
+	}
+
+	// J4: a second press of a joined keyboard changes nothing; bots cycle through the seats left
+	// and are cut back when a human takes a bot's seat; the balance set follows the player count;
+	// the bot difficulty cycles down and wraps.
+	[Fact]
+	public void BotsShareTheSeatsAndBalanceFollowsThePlayerCount()
+	{
+		Boot();
+		SystemPlayers players = SystemPlayers.Get;
+		players.AssignPlayer(eController.Keyboard1);
+		Input.SetKey(KeyCode.Return, true);
+		Assert.False(Join(5));
+		Assert.Equal(0, SystemBalance.Index);
+		SystemBot bots = SystemBot.Get;
+		Assert.Equal(new[] { 1, 2, 3, 0, 1, 2, 3 }, new[] { bots.ToggleNumBots(), bots.ToggleNumBots(), bots.ToggleNumBots(), bots.ToggleNumBots(), bots.ToggleNumBots(), bots.ToggleNumBots(), bots.ToggleNumBots() });
+		for (int i = 1; i < 4; i++)
+		{
+			players.AssignBot(i);
+		}
+		Assert.Equal(2, SystemBalance.Index);
+		players.AssignPlayer(eController.Keyboard2);
+		Assert.Equal(eController.Keyboard2, SystemPlayers.GetPlayer(1).ControllerId);
+		Assert.Equal(2, SystemPlayers.GetNumHumanPlayers());
+		Assert.Equal(2, bots.GetNumBots());
+		players.UnassignPlayer(3);
+		Assert.Equal(1, SystemBalance.Index);
+		players.UnassignPlayer(2);
+		players.UnassignPlayer(1);
+		Assert.Equal(0, SystemBalance.Index);
+		Assert.Equal(SystemBot.eDifficulty.Easy, bots.ToggleDifficulty());
+		Assert.Equal(SystemBot.eDifficulty.Hard, bots.ToggleDifficulty());
+		AssertNoScriptErrors();
+	}
+
+	// J4: confirmed players are saved as profiles of their controller (bots are not) and are
+	// offered again after the next start.
+	[Fact]
+	public void ConfirmedPlayersBecomeProfilesOfTheirController()
+	{
+		Boot();
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		SystemPlayers.GetPlayer(0).SetName("ANN");
+		SystemPlayers.Get.AssignBot(1);
+		SystemPlayers.GetPlayer(1).SetName("BOT");
+		SystemPlayers.Get.OnPlayersConfirmed();
+
+		Engine.Reset();
+		Boot();
+		Assert.Equal("ANN", SystemPlayers.Get.GetProfileNameForInput(eController.Keyboard1));
+		Assert.Null(SystemPlayers.Get.GetProfileNameForInput(eController.Keyboard2));
+		Assert.Equal(new[] { "ANN" }, SystemPlayers.Get.GetProfileNamesOrdered(eController.Keyboard2));
+		AssertNoScriptErrors();
+	}
 }
