@@ -94,6 +94,20 @@ public static class FrontEndScene
 		return deity;
 	}
 
+	/// <summary>
+	/// A prefab holding one component of type T.
+	/// </summary>
+	public static T Prefab<T>(string name) where T : Component
+	{
+		T component = null;
+		Engine.Build(() =>
+		{
+			component = new GameObject(name).AddComponent<T>();
+			Engine.Prefab(component.gameObject);
+		});
+		return component;
+	}
+
 	public static MenuStateMachine TitleStates
 	{
 		get { return ((MenuMain)Object.FindObjectOfType(typeof(MenuMain))).GetComponent<MenuStateMachine>(); }

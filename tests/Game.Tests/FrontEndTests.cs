@@ -251,4 +251,51 @@ public class FrontEndTests : GameTest
 		Assert.Equal(new[] { "ANN" }, SystemPlayers.Get.GetProfileNamesOrdered(eController.Keyboard2));
 		AssertNoScriptErrors();
 	}
+
+	// J5: an assigned player gets the deity's monsters, weapon, powerups, modifiers and gold.
+	[Fact]
+	public void AssignedPlayerGetsItsDeitysLoadout()
+	{
+		Boot();
+		Weapon sword = Prefab<Weapon>("Sword");
+		Powerup ring = Prefab<Powerup>("Ring");
+		PlayerModifier fast = new PlayerModifier { m_modify = PlayerModifier.eType.HeroSpeed, m_value = 2f };
+		Deity deity = SetDeity(10, sword, new[] { ring }, new[] { fast });
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		PlayerData player = SystemPlayers.GetPlayer(0);
+		Assert.Same(deity, player.GameData.GetDeity());
+		Assert.Equal(deity.GetStartingMonsters(), System.Array.ConvertAll(player.GameData.GetMonsterData(), m => m.GetPrefab()));
+		Assert.Same(sword, player.GameData.GetWeaponData().m_weapon);
+		Assert.Equal(new[] { ring }, player.GameData.GetPowerups());
+		Assert.Equal(3f, player.GameData.Modify(PlayerModifier.eType.HeroSpeed, 1f));
+		Assert.Equal(10f, player.Gold);
+		AssertNoScriptErrors();
+	}
+
+	// J5: without a deity weapon the first weapon is given; a new assignment resets gold and does
+	// not stack powerups or modifiers; a live hero keeps its weapon.
+	[Fact]
+	public void DeityLoadoutFallsBackResetsAndSparesTheHerosWeapon()
+	{
+		Boot();
+		PlayerModifier fast = new PlayerModifier { m_modify = PlayerModifier.eType.HeroSpeed, m_value = 2f };
+		SetDeity(5, null, new[] { Prefab<Powerup>("Ring") }, new[] { fast });
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		PlayerData player = SystemPlayers.GetPlayer(0);
+		Weapon first = player.GameData.GetWeaponData().m_weapon;
+		Assert.Equal("Weapon", first.m_weaponName);
+		player.OnGoldCollected(50f);
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		Assert.Equal(5f, player.Gold);
+		Assert.Single(player.GameData.GetPowerups());
+		Assert.Equal(3f, player.GameData.Modify(PlayerModifier.eType.HeroSpeed, 1f));
+
+		SetDeity(0, Prefab<Weapon>("Axe"));
+		player.OnGameObjectAssigned(new GameObject("Hero"), true, true);
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		Assert.Same(first, player.GameData.GetWeaponData().m_weapon);
+		SystemPlayers.Get.AssignBot(1);
+		Assert.Equal("Axe", SystemPlayers.GetPlayer(1).GameData.GetWeaponData().m_weapon.name);
+		AssertNoScriptErrors();
+	}
 }
