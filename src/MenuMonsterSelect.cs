@@ -34,15 +34,15 @@ public class MenuMonsterSelect : MonoBehaviour
 	    m_states.SetDelegateOnExitState(OnExitState);
 
         // Spread the starting monsters evenly over the slots. Slot i gets a monster when the
-        // running count passes n. For example, with 6 slots and 3 monsters, n = 2, so slots 2 and
-        // 5 are filled (the third monster is never placed) and the others stay empty.
+        // running count reaches n. For example, with 6 slots and 3 monsters, n = 2, so slots 1, 3
+        // and 5 are filled and the others stay empty.
         float n = (float)m_monsters.Length / (float)Singleton<Constants>.Get.m_startingMonsters.Length;
         float modifier = 0f;
         int index = 0;
         for (int i = 0; i < m_monsters.Length; ++i)
         {
             modifier++;
-            if (modifier > n)
+            if (modifier >= n)
             {
                 modifier -= n;
                 GameObject go = Singleton<Constants>.Get.m_startingMonsters[index];

@@ -95,6 +95,47 @@ public static class FrontEndScene
 	}
 
 	/// <summary>
+	/// The starting-monster screen: its states, a pointer, four monster slots around it (right,
+	/// up, left, down), three selected slots and an arrow per player.
+	/// </summary>
+	public static MenuStateMachine BuildMonsterSelect()
+	{
+		MenuStateMachine states = null;
+		Engine.Build(() =>
+		{
+			GameObject root = new GameObject("MenuMonsterSelect");
+			states = root.AddComponent<MenuStateMachine>();
+			foreach (string name in new[] { "Intro", "Idle", "Select1", "Select2", "Select3", "Selected", "Finished" })
+			{
+				states.m_states.Add(new MenuState { m_name = name, m_transitionOnTime = name.StartsWith("Select") ? 0f : 0.5f });
+			}
+			states.m_states[5].m_transitionOnTime = 0.5f;
+			GameObject pointer = new GameObject("Pointer");
+			pointer.AddComponent<SinMotion>().enabled = false;
+			exSprite[] monsters = new exSprite[4], selected = new exSprite[3];
+			GameObject[] arrows = new GameObject[4];
+			Vector3[] places = { Vector3.right, Vector3.up, Vector3.left, Vector3.down };
+			for (int i = 0; i < 4; i++)
+			{
+				monsters[i] = new GameObject("Slot" + i).AddComponent<exSprite>();
+				monsters[i].transform.parent = root.transform;
+				monsters[i].transform.localPosition = places[i];
+				arrows[i] = new GameObject("Arrow" + i);
+			}
+			for (int i = 0; i < 3; i++)
+			{
+				selected[i] = new GameObject("Selected" + i).AddComponent<exSprite>();
+			}
+			MenuMonsterSelect select = root.AddComponent<MenuMonsterSelect>();
+			Program.SetField(select, "m_pointer", pointer);
+			Program.SetField(select, "m_monsters", monsters);
+			Program.SetField(select, "m_monstersSelected", selected);
+			Program.SetField(select, "m_arrows", arrows);
+		});
+		return states;
+	}
+
+	/// <summary>
 	/// A prefab holding one component of type T.
 	/// </summary>
 	public static T Prefab<T>(string name) where T : Component

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using static FrontEndScene;
@@ -296,6 +297,60 @@ public class FrontEndTests : GameTest
 		Assert.Same(first, player.GameData.GetWeaponData().m_weapon);
 		SystemPlayers.Get.AssignBot(1);
 		Assert.Equal("Axe", SystemPlayers.GetPlayer(1).GameData.GetWeaponData().m_weapon.name);
+		AssertNoScriptErrors();
+	}
+
+	/// <summary>
+	/// Four starting monsters, the second one locked.
+	/// </summary>
+	static GameObject[] StartingMonstersOneLocked()
+	{
+		GameObject[] monsters = Monsters(4);
+		for (int i = 0; i < 4; i++)
+		{
+			monsters[i].GetComponent<exSprite>().SetSprite(null, i);
+		}
+		Constants.Get.m_startingMonsters = monsters;
+		Program.SetField(SystemUnlocks.Get, "m_unlocks", new System.Collections.Generic.List<SystemUnlocks.Unlock> { new SystemUnlocks.Unlock { m_prefab = monsters[1] } });
+		return monsters;
+	}
+
+	// J6: three unlocked starting monsters are picked in turn and given to every active player,
+	// then the game scene loads.
+	[Fact]
+	public void MonsterSelectGivesPlayersThreeUnlockedMonstersAndStartsTheGame()
+	{
+		Boot();
+		GameObject[] monsters = StartingMonstersOneLocked();
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		SystemPlayers.Get.AssignPlayer(1, eController.Keyboard2);
+		BuildMonsterSelect();
+		Engine.Run(720);
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+		GameObject[] picked = System.Array.ConvertAll(SystemPlayers.GetPlayer(0).GameData.GetMonsterData(), m => m.GetPrefab());
+		Assert.Equal(new[] { monsters[0], monsters[2], monsters[3] }, picked.OrderBy(m => m.name));
+		Assert.Equal(picked, System.Array.ConvertAll(SystemPlayers.GetPlayer(1).GameData.GetMonsterData(), m => m.GetPrefab()));
+		Assert.Null(SystemPlayers.GetPlayer(2).GameData.GetMonsterData()[0]);
+		AssertNoScriptErrors();
+	}
+
+	// J6: a player pushing the stick early in a pick draws the pointer to the monster on that
+	// side.
+	[Fact]
+	public void PlayerPushDrawsThePointerToItsSide()
+	{
+		Boot();
+		GameObject[] monsters = StartingMonstersOneLocked();
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		MenuStateMachine states = BuildMonsterSelect();
+		Engine.Run(70);
+		Assert.Equal("Select1", states.GetStateName());
+		Input.SetKey(KeyCode.LeftArrow, true);
+		Engine.Run(110);
+		Input.SetKey(KeyCode.LeftArrow, false);
+		Engine.Run(100);
+		Assert.Equal("Select2", states.GetStateName());
+		Assert.Same(monsters[2], ((GameObject[])typeof(MenuMonsterSelect).GetField("m_selectedMonsterObjs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(states.GetComponent<MenuMonsterSelect>()))[0]);
 		AssertNoScriptErrors();
 	}
 }
