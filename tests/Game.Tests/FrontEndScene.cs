@@ -48,13 +48,14 @@ public static class FrontEndScene
 	/// <summary>
 	/// A text button prefab without the spawn effect (which needs a pixel sprite).
 	/// </summary>
-	public static MenuTextMenuItem ItemPrefab()
+	public static MenuTextMenuItem ItemPrefab(float actionWait = 0.25f)
 	{
 		GameObject go = new GameObject("MenuItem");
 		go.AddComponent<TextMesh>();
 		go.AddComponent<GUIText>();
 		MenuItemTextButton item = go.AddComponent<MenuItemTextButton>();
 		typeof(MenuTextMenuItem).GetField("m_useSpawnEffect", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(item, false);
+		typeof(MenuTextMenuItem).GetField("m_actionWaitTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(item, actionWait);
 		Engine.Prefab(go);
 		return item;
 	}
@@ -133,6 +134,51 @@ public static class FrontEndScene
 			Program.SetField(select, "m_arrows", arrows);
 		});
 		return states;
+	}
+
+	/// <summary>
+	/// The game scene with the least a floor needs to reach play: its cameras and a
+	/// SystemLevel whose map is one room (of the balance's rooms) with nothing built beyond it.
+	/// </summary>
+	public static void RegisterGame()
+	{
+		Room room = Prefab<exSprite>("Room").gameObject.AddComponent<Room>();
+		room.m_doors.Add(new DoorData { m_direction = DoorData.eDirection.Down, m_position = new Vector2(0f, -40f) });
+		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])typeof(SystemBalance).GetField("m_balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SystemBalance.Get))
+		{
+			data.m_rooms = new[] { room };
+		}
+		GameObject flicker = Prefab<exSpriteAnimation>("Flicker").gameObject;
+		flicker.AddComponent<EffectFlicker>();
+		Application.RegisterScene("SceneGame", () =>
+		{
+			new GameObject("CameraMain").AddComponent<Camera>().gameObject.AddComponent<CameraMain>();
+			new GameObject("CameraGUI").AddComponent<Camera>();
+			SystemLevel level = new GameObject("SystemLevel").AddComponent<SystemLevel>();
+			Program.SetField(level, "m_flickerEffect", flicker);
+			MapGenerator map = new MapGenerator();
+			Program.SetField(map, "m_maxDepth", 0);
+			Program.SetField(level, "m_mapGenerator", map);
+		});
+	}
+
+	/// <summary>
+	/// Gives SystemMenu a pause and a tips popup: a text menu whose one item resumes. Its item
+	/// acts without a wait, as the pause stops game time (a wait in game time never ends).
+	/// </summary>
+	public static void SetPopups()
+	{
+		foreach (string field in new[] { "m_prefabPause", "m_prefabTips" })
+		{
+			Engine.Build(() =>
+			{
+				GameObject popup = new GameObject(field.Substring(8));
+				MenuTextMenu menu = popup.AddComponent<MenuTextMenu>();
+				Program.SetField(menu, "m_prefabMenuItemDefault", ItemPrefab(0f));
+				menu.m_itemsData.Add(new MenuTextMenuItemData { m_enabled = true, m_text = "Resume", m_message = "MsgResume" });
+				Program.SetField(SystemMenu.Get, field, Engine.Prefab(popup));
+			});
+		}
 	}
 
 	/// <summary>

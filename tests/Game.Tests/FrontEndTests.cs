@@ -353,4 +353,27 @@ public class FrontEndTests : GameTest
 		Assert.Same(monsters[2], ((GameObject[])typeof(MenuMonsterSelect).GetField("m_selectedMonsterObjs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(states.GetComponent<MenuMonsterSelect>()))[0]);
 		AssertNoScriptErrors();
 	}
+
+	// J7: Escape during play shows the pause menu, owned by SystemMenu, and stops time; a second
+	// Escape while paused is refused.
+	[Fact]
+	public void EscapeInPlayPausesTheGame()
+	{
+		Boot();
+		SetPopups();
+		RegisterGame();
+		Application.LoadLevel("SceneGame");
+		Engine.Run(10);
+		Assert.True(SystemLevel.Instance.GetMapBuildingComplete());
+		Press(KeyCode.Escape);
+		Assert.True(SystemTime.Paused);
+		Assert.Equal(0f, Time.timeScale);
+		Press(KeyCode.Escape);
+		Assert.Single(Object.FindObjectsOfType(typeof(MenuTextMenu)));
+		Press(KeyCode.Return);
+		Engine.Run(30);
+		Assert.False(SystemTime.Paused);
+		Assert.Equal(1f, Time.timeScale);
+		AssertNoScriptErrors();
+	}
 }
