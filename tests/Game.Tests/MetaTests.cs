@@ -1,0 +1,69 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class MetaTests : GameTest
+{
+	static Player s_imp, s_demon;
+
+	/// <summary>
+	/// Boots, gives every player three imps (each evolves to a demon for one level's vitae) and
+	/// starts a floor for them.
+	/// </summary>
+	static void BootWithMonsters(float evolveCost = -1f)
+	{
+		Boot();
+		Engine.Build(() =>
+		{
+			s_demon = MetaScene.Monster("Demon", evolveCost < 0f ? SystemBalance.VitaePerLevel : evolveCost);
+			s_imp = MetaScene.Monster("Imp", 1f, s_demon);
+		});
+		// The hero portraits play the weapon's clips.
+		Weapon weapon = Constants.Get.m_startingWeapons.GetSpawnItem().m_object.GetComponent<Weapon>();
+		weapon.m_animationIdle = weapon.m_animationRun = new exSpriteAnimClip();
+		MetaScene.Deity(s_imp, s_imp, s_imp);
+	}
+
+	static int Demons(int player)
+	{
+		return SystemPlayers.GetPlayer(player).GameData.GetMonsterData().Count(m => m.GetPrefab() == s_demon.gameObject);
+	}
+
+	static void GainLevels(int player, int levels)
+	{
+		PlayerData data = SystemPlayers.GetPlayer(player);
+		int to = (int)data.Level + levels;
+		while (data.Level < to) data.OnCollectXP(1);
+	}
+
+	static void RunUntil(System.Func<bool> done, int frames = 1200)
+	{
+		for (int i = 0; i < frames && !done(); i++) Engine.Step();
+	}
+
+	// J9: the level results screen counts up, shares vitae, bots evolve, Finished loads the next floor.
+	[Fact]
+	public void LevelResultsCountLevelsShareVitaeLetBotsEvolveAndLoadTheNextFloor()
+	{
+		BootWithMonsters();
+		SystemPlayers.Get.AssignBot(0);
+		SystemPlayers.Get.AssignBot(1);
+		SystemPlayers.Get.OnLevelStart();
+		GainLevels(0, 1);
+		SystemPlayers.Get.OnLevelComplete();
+		MenuLevelResults screen = null;
+		Application.RegisterScene("SceneMenuLevelResults", () => screen = MetaScene.LevelResults());
+		Application.RegisterScene("SceneGame", () => new GameObject("SystemLevel"));
+		Application.LoadLevel("SceneMenuLevelResults");
+
+		RunUntil(() => Application.loadedLevelName == "SceneGame");
+
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+		Assert.Equal(2, SystemMain.GetLevel());
+		// Player 0's level went to player 1 as vitae, which its bot spent on one evolution.
+		Assert.Equal(0, Demons(0));
+		Assert.Equal(1, Demons(1));
+		Assert.Equal(0f, SystemPlayers.GetPlayer(1).Vitae, 3);
+		AssertNoScriptErrors();
+	}
+}
