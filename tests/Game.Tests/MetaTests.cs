@@ -66,4 +66,82 @@ public class MetaTests : GameTest
 		Assert.Equal(0f, SystemPlayers.GetPlayer(1).Vitae, 3);
 		AssertNoScriptErrors();
 	}
+
+	static MenuLevelResults StartLevelResults()
+	{
+		MenuLevelResults screen = null;
+		Application.RegisterScene("SceneMenuLevelResults", () => screen = MetaScene.LevelResults());
+		Application.RegisterScene("SceneGame", () => new GameObject("SystemLevel"));
+		Application.LoadLevel("SceneMenuLevelResults");
+		Engine.Step();
+		return screen;
+	}
+
+	static void Press(KeyCode key)
+	{
+		Input.SetKey(key, true);
+		Engine.Step();
+		Input.SetKey(key, false);
+		Engine.Step();
+	}
+
+	// J9: each level gained is shared among the others, weighted toward the lower levels.
+	[Fact]
+	public void VitaeForALevelGoesToTheOthersRubberBandedTowardTheLowerLevel()
+	{
+		BootWithMonsters(100f);
+		for (int i = 0; i < 3; i++) SystemPlayers.Get.AssignBot(i);
+		GainLevels(2, 4);
+		SystemPlayers.Get.OnLevelStart();
+		GainLevels(0, 1);
+		StartLevelResults();
+
+		RunUntil(() => Application.loadedLevelName == "SceneGame");
+
+		// Levels 2, 1 and 5: a ratio of 0.5 * 4/9 weighs the level 5 player 7/9 against 1.
+		Assert.Equal(0f, SystemPlayers.GetPlayer(0).Vitae, 3);
+		Assert.Equal(2.25f, SystemPlayers.GetPlayer(1).Vitae, 3);
+		Assert.Equal(1.75f, SystemPlayers.GetPlayer(2).Vitae, 3);
+		// Nothing affordable: the bots are ready without evolving.
+		Assert.Equal(0, Demons(1) + Demons(2));
+		AssertNoScriptErrors();
+	}
+
+	// J9: a human picks a monster, buys its evolution, is refused one it can't afford, goes back and readies.
+	[Fact]
+	public void HumanBuysAnEvolutionIsRefusedTheNextAndReadiesThroughTheMenus()
+	{
+		BootWithMonsters();
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		SystemPlayers.Get.AssignBot(1);
+		SystemPlayers.Get.OnLevelStart();
+		GainLevels(1, 1);
+		MenuLevelResults screen = StartLevelResults();
+		MenuLevelResultsPlayer panel = screen.GetComponentsInChildren<MenuLevelResultsPlayer>(true)[0];
+		RunUntil(() => panel.GetStateName() == "SelectMonster");
+
+		Press(KeyCode.Space);	// the first imp
+		Assert.Equal("SelectUpgrade", panel.GetStateName());
+		Press(KeyCode.Space);	// its demon
+		Assert.Equal("Upgrading", panel.GetStateName());
+		RunUntil(() => panel.GetStateName() != "Upgrading");
+		Assert.Equal("SelectUpgradeMaxed", panel.GetStateName());
+		Assert.Equal(1, Demons(0));
+		Press(KeyCode.Space);	// BACK
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Space);	// the second imp
+		Press(KeyCode.Space);	// no vitae left for its demon
+		Assert.Equal("SelectUpgrade", panel.GetStateName());
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Space);	// BACK
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.DownArrow);
+		Assert.Equal("Upgrade", screen.GetComponent<MenuStateMachine>().GetStateName());	// waits for the human
+		Press(KeyCode.Space);	// READY
+
+		RunUntil(() => Application.loadedLevelName == "SceneGame");
+		Assert.Equal(1, Demons(0));
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+		AssertNoScriptErrors();
+	}
 }
