@@ -144,4 +144,107 @@ public class MetaTests : GameTest
 		Assert.Equal("SceneGame", Application.loadedLevelName);
 		AssertNoScriptErrors();
 	}
+
+	/// <summary>
+	/// Three players at the end of a game: ANN (the hero, least XP), BOB and the bot CAT (most XP).
+	/// The humans' profiles are saved.
+	/// </summary>
+	static void BootEndOfGame()
+	{
+		BootWithMonsters();
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		SystemPlayers.Get.AssignPlayer(1, eController.Keyboard2);
+		SystemPlayers.Get.AssignBot(2);
+		string[] names = { "ANN", "BOB", "CAT" };
+		float[] xp = { 10f, 50f, 100f };
+		for (int i = 0; i < 3; i++)
+		{
+			SystemPlayers.GetPlayer(i).SetName(names[i]);
+			SystemPlayers.GetPlayer(i).DebugIncrementLifeStat(PlayerStats.eStat.XPEarned, xp[i]);
+		}
+		SystemPlayers.Get.OnPlayersConfirmed();
+	}
+
+	static GameObject Find(Component root, string path)
+	{
+		foreach (string part in path.Split('/')) root = root.GetComponentsInChildren<Transform>(true).First(t => t.name == part);
+		return root.gameObject;
+	}
+
+	static string Text(Component root, string path)
+	{
+		return Find(root, path).GetComponent<TextMesh>().text;
+	}
+
+	static string Place(MenuWin win, int slot)
+	{
+		return Text(win, "Score" + slot + "/m_textName") + " " + Text(win, "Score" + slot + "/m_textNumber") + Text(win, "Score" + slot + "/m_textNumberExt");
+	}
+
+	// J10: a won game reaches the win screen; a lost one the boss cutscene, then the lose screen.
+	[Fact]
+	public void WonGameReachesTheWinScreenAndALostOneTheBossThenTheLoseScreen()
+	{
+		BootEndOfGame();
+		MenuWin win = null;
+		Application.RegisterScene("SceneMenuWin", () => win = MetaScene.Win(true));
+		Application.RegisterScene("SceneMenuBoss", MetaScene.Boss);
+		Application.RegisterScene("SceneMenuLose", () => win = MetaScene.Win(false));
+
+		SystemMain.OnGameCompleted(true);
+		Engine.Step();
+		Assert.Equal("SceneMenuWin", Application.loadedLevelName);
+		Assert.True(win != null && (bool)typeof(MenuWin).GetField("m_heroWon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(win));
+
+		SystemMain.OnGameCompleted(false);
+		RunUntil(() => Application.loadedLevelName == "SceneMenuLose");
+		Assert.Equal("SceneMenuLose", Application.loadedLevelName);
+		Assert.Equal("ANN 3RD", Place(win, 0));
+		AssertNoScriptErrors();
+	}
+
+	// J10: the hero comes first, the rest by XP; a losing hero places last, the ghosts of the top two play.
+	[Fact]
+	public void EndScreensRankTheHeroFirstThenByXPAndShowTheLosersGhosts()
+	{
+		BootEndOfGame();
+		MenuWin win = null;
+		Application.RegisterScene("SceneMenuWin", () => win = MetaScene.Win(true));
+		Application.RegisterScene("SceneMenuLose", () => win = MetaScene.Win(false));
+
+		Application.LoadLevel("SceneMenuWin");
+		Engine.Run(2);
+		// Three players fill slots 0, 1 and 3; the hero's slot shows no place.
+		Assert.Equal("ANN ", Place(win, 0));
+		Assert.Equal("CAT 2ND", Place(win, 1));
+		Assert.False(Find(win, "Score2").activeSelf);
+		Assert.Equal("BOB 3RD", Place(win, 3));
+		Assert.Equal(Mathf.FloorToInt(100f / SystemBalance.XPPerPickup).ToString(), Text(win, "Score1/m_textXP"));
+		Assert.Equal(2, MenuPlayerNumber.GetPlayerNumber(Find(win, "Score1")));
+
+		Application.LoadLevel("SceneMenuLose");
+		Engine.Run(2);
+		Assert.Equal(new[] { "ANN 3RD", "CAT 1ST", "BOB 2ND" }, new[] { Place(win, 0), Place(win, 1), Place(win, 3) });
+		exSpriteAnimation[] ghosts = win.GetComponentsInChildren<exSpriteAnimation>(true);
+		Assert.Equal("Ghost1P2", ghosts[0].GetCurrentAnimation().clip.name);
+		Assert.Equal("Ghost2P1", ghosts[1].GetCurrentAnimation().clip.name);
+		Assert.False(ghosts[2].gameObject.activeSelf);
+		AssertNoScriptErrors();
+	}
+
+	// J10/J8: a lost game deletes the hero's profile and saves, so it is gone after a restart.
+	[Fact]
+	public void LosingDeletesTheHerosProfileAndSavesIt()
+	{
+		BootEndOfGame();
+		Application.RegisterScene("SceneMenuLose", () => MetaScene.Win(false));
+		Application.LoadLevel("SceneMenuLose");
+		Engine.Run(2);
+		Assert.Equal(new[] { "BOB" }, SystemPlayers.Get.GetProfileNamesOrdered(eController.Keyboard2));
+
+		Engine.Reset();
+		Boot();
+		Assert.Equal(new[] { "BOB" }, SystemPlayers.Get.GetProfileNamesOrdered(eController.Keyboard2));
+		AssertNoScriptErrors();
+	}
 }
