@@ -247,4 +247,114 @@ public class MetaTests : GameTest
 		Assert.Equal(new[] { "BOB" }, SystemPlayers.Get.GetProfileNamesOrdered(eController.Keyboard2));
 		AssertNoScriptErrors();
 	}
+
+	static SystemUnlocks.Unlock Unlock(GameObject prefab, string type = null, string description = null)
+	{
+		return new SystemUnlocks.Unlock { m_prefab = prefab, m_type = type, m_description = description };
+	}
+
+	/// <summary>
+	/// The unlock list: the demon evolution, then the deity "Zeus" (a sub-item of the deity prefab).
+	/// </summary>
+	static GameObject SetUnlocks()
+	{
+		GameObject deities = null;
+		Engine.Build(() => Engine.Prefab(deities = new GameObject("Deities")));
+		Constants.Get.m_startingMonsters = new[] { s_imp.gameObject };
+		MetaScene.Set(SystemUnlocks.Get, "m_unlocks", new System.Collections.Generic.List<SystemUnlocks.Unlock> { Unlock(s_demon.gameObject), Unlock(deities, "Zeus") });
+		return deities;
+	}
+
+	// J11: a finished game unlocks the next entry and saves it; the unlock screen shows it; a new game starts.
+	[Fact]
+	public void FinishedGameUnlocksSavesShowsTheUnlockAndStartsANewGameAtTheTitle()
+	{
+		BootEndOfGame();
+		GameObject deities = SetUnlocks();
+		Application.LoadLevel("SceneMenuLevelResults");
+		Engine.Step();
+		MenuUnlock unlock = null;
+		Application.RegisterScene("SceneMenuWin", () => MetaScene.Win(true));
+		Application.RegisterScene("SceneMenuUnlock", () => unlock = MetaScene.Unlock());
+		Assert.True(SystemUnlocks.GetLocked(s_demon.gameObject));
+
+		SystemMain.OnGameCompleted(true);
+		Engine.Run(5);
+		Press(KeyCode.Space);
+		RunUntil(() => Application.loadedLevelName == "SceneMenuUnlock");
+		RunUntil(() => Text(unlock, "Text") != "");
+		Assert.Equal("NEW EVOLUTION UNLOCKED", Text(unlock, "Text"));
+		Assert.True(Find(unlock, "m_monsterArrow").activeSelf);
+		RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE);
+
+		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
+		Assert.Equal(0, SystemPlayers.GetActivePlayers());
+		Assert.Equal(1, SystemMain.GetLevel());
+		Assert.False(SystemUnlocks.GetLocked(s_demon.gameObject));
+		Assert.True(SystemUnlocks.GetLocked(deities, "Zeus"));
+
+		Engine.Reset();
+		BootWithMonsters();
+		deities = SetUnlocks();
+		Assert.False(SystemUnlocks.GetLocked(s_demon.gameObject));
+		Assert.True(SystemUnlocks.GetLocked(deities, "Zeus"));
+		Assert.Equal(1, SystemUnlocks.GetNumGamesPlayed());
+		AssertNoScriptErrors();
+	}
+
+	// J11: the unlock screen captions each unlock in turn: description, type, name, new monster, evolution.
+	[Fact]
+	public void UnlockScreenCaptionsEachUnlockInTurn()
+	{
+		BootWithMonsters();
+		GameObject deities = SetUnlocks();
+		Player bat = null;
+		Engine.Build(() => bat = MetaScene.Monster("Bat", 1f));
+		Constants.Get.m_startingMonsters = new[] { s_imp.gameObject, bat.gameObject };
+		// Shown on its own (no players), the screen shows every unlock.
+		MetaScene.Set(SystemUnlocks.Get, "m_unlocks", new System.Collections.Generic.List<SystemUnlocks.Unlock> {
+			Unlock(deities, "Zeus", "Thunder god"), Unlock(deities, "Zeus"), Unlock(deities), Unlock(bat.gameObject), Unlock(s_demon.gameObject) });
+		MenuUnlock unlock = null;
+		Application.RegisterScene("SceneMenuUnlock", () => unlock = MetaScene.Unlock());
+		Application.LoadLevel("SceneMenuUnlock");
+		Engine.Step();
+
+		var captions = new System.Collections.Generic.List<string>();
+		MenuStateMachine states = unlock.GetComponent<MenuStateMachine>();
+		for (int i = 0; i < 300 && Application.loadedLevelName == "SceneMenuUnlock"; i++)
+		{
+			Engine.Step();
+			if (states && states.GetStateName() == "UnlockIn" && states.GetStateTime() == 0f) captions.Add(Text(unlock, "Text"));
+		}
+		Assert.Equal(new[] { "THUNDER GOD UNLOCKED", "ZEUS UNLOCKED", "DEITIES UNLOCKED", "NEW MONSTER UNLOCKED", "NEW EVOLUTION UNLOCKED" }, captions);
+		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
+		AssertNoScriptErrors();
+	}
+
+	// J11: one unlock a game, in list order; with none left the win screen goes straight to a new game.
+	[Fact]
+	public void GamesUnlockOneEntryEachInOrderAndWithNoneLeftWinGoesStraightToTheTitle()
+	{
+		BootEndOfGame();
+		GameObject deities = SetUnlocks();
+		Application.RegisterScene("SceneMenuWin", () => MetaScene.Win(true));
+		Assert.False(SystemUnlocks.GetLocked(s_imp.gameObject));	// not in the list
+
+		SystemUnlocks.OnGameCompleted();
+		Assert.True(SystemUnlocks.GetLocked(deities, "Zeus"));
+		Assert.False(SystemUnlocks.GetLocked(deities));	// the prefab itself is not listed
+		SystemMain.OnGameCompleted(true);
+		Engine.Step();
+		Assert.False(SystemUnlocks.GetLocked(deities, "Zeus"));
+		Assert.True(SystemUnlocks.GetUnlocksPending());
+
+		SystemMain.OnGameCompleted(true);
+		Engine.Run(5);
+		Assert.False(SystemUnlocks.GetUnlocksPending());
+		Assert.Equal(3, SystemUnlocks.GetNumGamesPlayed());
+		Press(KeyCode.Space);
+		RunUntil(() => Application.loadedLevelName != "SceneMenuWin");
+		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
+		AssertNoScriptErrors();
+	}
 }
