@@ -18,4 +18,12 @@ public class MenuDebug : MonoBehaviour
 		}
 		return instance;
 	}
+
+	/// <summary>
+	/// Sent by SystemDebug when the menu closes; once the popup is gone SystemMenu resumes the game.
+	/// </summary>
+	private void MsgResume()
+	{
+		Destroy(gameObject);
+	}
 }

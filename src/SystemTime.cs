@@ -3,7 +3,8 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Game speed through Time.timeScale. Slow motion is keyed by its source, so each source ends
-/// only its own; the slowest running speed wins, and a pause (menu or timed) stops time.
+/// only its own; the slowest running speed wins, and a timed pause stops time. A menu pause is a
+/// flag: the menus shown while paused run on game time (their action delays and direction repeats).
 /// </summary>
 public class SystemTime : Singleton<SystemTime>
 {
@@ -70,7 +71,7 @@ public class SystemTime : Singleton<SystemTime>
 				scale = 0f;
 			}
 		}
-		Time.timeScale = m_paused ? 0f : scale;
+		Time.timeScale = scale;
 	}
 
 	void Awake()

@@ -357,4 +357,183 @@ public class MetaTests : GameTest
 		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
 		AssertNoScriptErrors();
 	}
+
+	/// <summary>
+	/// Boots with the title scene and a stand-in SceneGame that counts its loads.
+	/// </summary>
+	int BootToTitle()
+	{
+		Application.RegisterScene(SystemMain.SCENE_TITLE, () => m_title = MetaScene.Title());
+		Application.RegisterScene("SceneGame", () => { m_gameLoads++; new GameObject("SystemLevel"); });
+		BootWithMonsters();
+		return m_gameLoads;
+	}
+
+	MenuMain m_title;
+	int m_gameLoads;
+
+	string TitleState()
+	{
+		return m_title.GetComponent<MenuStateMachine>().GetStateName();
+	}
+
+	// J12: idle at the title past the delay, four bots play a level; ending it goes back to the title.
+	[Fact]
+	public void IdleTitleStartsAttractModeWithFourBotsAndEndingItReturnsToTheTitle()
+	{
+		BootToTitle();
+		Engine.Run(5);
+		Assert.Equal("TitleLoop", TitleState());
+
+		RunUntil(() => Application.loadedLevelName == "SceneGame", 700);
+		Assert.True(SystemMenu.GetAttractMode());
+		Assert.Equal(1, m_gameLoads);
+		for (int i = 0; i < 4; i++)
+		{
+			PlayerData bot = SystemPlayers.GetPlayer(i);
+			Assert.True(bot.IsActive && bot.IsBot);
+			Assert.InRange(bot.Level, 1, 8);
+			Assert.True(Demons(i) >= 2);	// at least two levels' vitae spent on evolving
+		}
+
+		SystemMenu.EndAttractMode();
+		Engine.Step();
+		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
+		Assert.False(SystemMenu.GetAttractMode());
+		Assert.Equal(0, SystemPlayers.GetActivePlayers());
+		AssertNoScriptErrors();
+	}
+
+	// J12: called every frame past the delay, attract mode starts once and keeps its bots.
+	[Fact]
+	public void StartingAttractModeAgainChangesNothing()
+	{
+		BootToTitle();
+		SystemMenu.StartAttractMode();
+		float[] levels = Enumerable.Range(0, 4).Select(i => SystemPlayers.GetPlayer(i).Vitae + 100f * SystemPlayers.GetPlayer(i).Level).ToArray();
+		SystemMenu.StartAttractMode();
+		Engine.Run(2);
+		Assert.Equal(levels, Enumerable.Range(0, 4).Select(i => SystemPlayers.GetPlayer(i).Vitae + 100f * SystemPlayers.GetPlayer(i).Level));
+		Assert.Equal(1, m_gameLoads);
+		AssertNoScriptErrors();
+	}
+
+	static readonly KeyCode[] SEQUENCE = { KeyCode.UpArrow, KeyCode.UpArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.LeftArrow,
+		KeyCode.RightArrow, KeyCode.LeftArrow, KeyCode.RightArrow, KeyCode.B, KeyCode.A, KeyCode.Return };
+
+	static void Type(params KeyCode[] keys)
+	{
+		Input.SetKey(KeyCode.Tab, true);
+		foreach (KeyCode key in keys) Press(key);
+	}
+
+	/// <summary>
+	/// Enables debugging with the Tab-held sequence and opens the debug menu with Tab+`.
+	/// </summary>
+	static MenuTextMenu OpenDebugMenu()
+	{
+		Engine.Build(() => MetaScene.Set(SystemDebug.Get, "m_prefabDebugMenu", MetaScene.DebugMenuPrefab()));
+		Type(SEQUENCE);
+		Type(KeyCode.BackQuote);
+		Input.SetKey(KeyCode.Tab, false);
+		Engine.Step();
+		return Popup();
+	}
+
+	static MenuTextMenu Popup()
+	{
+		MenuDebug popup = (MenuDebug)Object.FindObjectOfType(typeof(MenuDebug));
+		return popup ? popup.GetComponent<MenuTextMenu>() : null;
+	}
+
+	// J14: the Tab-held sequence enables debugging, Tab+` pauses under the debug menu, RESUME closes it.
+	[Fact]
+	public void DebugSequenceEnablesTheMenuWhichPausesAndResumes()
+	{
+		Boot();
+		MenuTextMenu menu = OpenDebugMenu();
+		Assert.True(SystemDebug.Enabled);
+		Assert.True(menu != null && SystemTime.Paused);
+		Assert.Equal(new[] { "RESUME", "Soak Test" }, menu.GetComponentsInChildren<MenuTextMenuItem>().Select(i => i.GetText()));
+
+		Press(KeyCode.Space);	// RESUME
+		Engine.Step();
+		Assert.Null(Popup());
+		Assert.False(SystemTime.Paused);
+		Assert.False(SystemDebug.GetSoakTest());
+		AssertNoScriptErrors();
+	}
+
+	// J14: a wrong key keeps the stage, releasing Tab starts again, and nothing opens before the sequence.
+	[Fact]
+	public void DebugSequenceSurvivesAWrongKeyButNotReleasingTab()
+	{
+		Boot();
+		Engine.Build(() => MetaScene.Set(SystemDebug.Get, "m_prefabDebugMenu", MetaScene.DebugMenuPrefab()));
+		Type(KeyCode.BackQuote);
+		Assert.Null(Popup());
+		Type(SEQUENCE.Take(5).ToArray());
+		Input.SetKey(KeyCode.Tab, false);
+		Engine.Step();
+		Type(SEQUENCE.Skip(5).ToArray());
+		Assert.False(SystemDebug.Enabled);	// the first half was dropped with Tab
+
+		Input.SetKey(KeyCode.Tab, false);
+		Engine.Step();
+		Type(SEQUENCE.Take(4).ToArray());
+		Press(KeyCode.Q);
+		Type(SEQUENCE.Skip(4).ToArray());
+		Assert.True(SystemDebug.Enabled);
+		AssertNoScriptErrors();
+	}
+
+	// J14: once enabled, Tab+1..4 seat keyboard 1, Tab+7..0 seat bots, Tab+, and Tab+. step the bot difficulty.
+	[Fact]
+	public void DebugKeysSeatPlayersAndBotsAndStepTheBotDifficultyOnlyWhenEnabled()
+	{
+		BootWithMonsters();
+		Type(KeyCode.Alpha2, KeyCode.Alpha0, KeyCode.Comma);
+		Assert.Equal(0, SystemPlayers.GetActivePlayers());
+		SystemBot.eDifficulty start = SystemBot.Get.GetDifficulty();
+
+		Type(SEQUENCE);
+		Type(KeyCode.Alpha2, KeyCode.Alpha0);
+		Assert.Equal(eController.Keyboard1, SystemPlayers.GetPlayer(1).ControllerId);
+		Assert.True(SystemPlayers.GetPlayer(3).IsBot);
+		Type(KeyCode.Alpha1);	// keyboard 1 moves to slot 0
+		Assert.Equal(eController.Keyboard1, SystemPlayers.GetPlayer(0).ControllerId);
+		Assert.False(SystemPlayers.GetPlayer(1).IsActive);
+
+		Type(KeyCode.Period, KeyCode.Period, KeyCode.Period);
+		Assert.Equal(SystemBot.eDifficulty.Hard, SystemBot.Get.GetDifficulty());
+		Type(KeyCode.Comma);
+		Assert.Equal(SystemBot.eDifficulty.Hard - 1, SystemBot.Get.GetDifficulty());
+		Assert.True(start <= SystemBot.eDifficulty.Hard);
+		AssertNoScriptErrors();
+	}
+
+	// J13: the debug menu's Soak Test makes the title start games and the end screen move on by itself.
+	[Fact]
+	public void SoakTestStartsGamesFromTheTitleAndLeavesTheEndScreenByItself()
+	{
+		BootToTitle();
+		MenuTextMenu menu = OpenDebugMenu();
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Space);	// Soak Test
+		Engine.Step();
+		Assert.True(SystemDebug.GetSoakTest() && Application.runInBackground);
+		Assert.Null(Popup());
+		Assert.False(SystemTime.Paused);
+
+		Application.LoadLevel(SystemMain.SCENE_TITLE);
+		RunUntil(() => TitleState() == "Outro", 20);
+		Assert.Equal("Outro", TitleState());
+
+		Application.RegisterScene("SceneMenuWin", () => MetaScene.Win(true));
+		SystemMain.OnGameCompleted(true);
+		RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE, 120);
+		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
+		Application.runInBackground = false;
+		AssertNoScriptErrors();
+	}
 }
