@@ -7,8 +7,8 @@ public class MetaTests : GameTest
 	static Player s_imp, s_demon;
 
 	/// <summary>
-	/// Boots, gives every player three imps (each evolves to a demon for one level's vitae) and
-	/// starts a floor for them.
+	/// Boots with one deity whose players start with three imps; an imp evolves to a demon for one
+	/// level's vitae (or the given cost).
 	/// </summary>
 	static void BootWithMonsters(float evolveCost = -1f)
 	{
@@ -51,10 +51,7 @@ public class MetaTests : GameTest
 		SystemPlayers.Get.OnLevelStart();
 		GainLevels(0, 1);
 		SystemPlayers.Get.OnLevelComplete();
-		MenuLevelResults screen = null;
-		Application.RegisterScene("SceneMenuLevelResults", () => screen = MetaScene.LevelResults());
-		Application.RegisterScene("SceneGame", () => new GameObject("SystemLevel"));
-		Application.LoadLevel("SceneMenuLevelResults");
+		StartLevelResults();
 
 		RunUntil(() => Application.loadedLevelName == "SceneGame");
 
@@ -194,7 +191,7 @@ public class MetaTests : GameTest
 		SystemMain.OnGameCompleted(true);
 		Engine.Step();
 		Assert.Equal("SceneMenuWin", Application.loadedLevelName);
-		Assert.True(win != null && (bool)typeof(MenuWin).GetField("m_heroWon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(win));
+		Assert.Equal("ANN ", Place(win, 0));	// a winning hero has no place
 
 		SystemMain.OnGameCompleted(false);
 		RunUntil(() => Application.loadedLevelName == "SceneMenuLose");
@@ -361,12 +358,11 @@ public class MetaTests : GameTest
 	/// <summary>
 	/// Boots with the title scene and a stand-in SceneGame that counts its loads.
 	/// </summary>
-	int BootToTitle()
+	void BootToTitle()
 	{
 		Application.RegisterScene(SystemMain.SCENE_TITLE, () => m_title = MetaScene.Title());
 		Application.RegisterScene("SceneGame", () => { m_gameLoads++; new GameObject("SystemLevel"); });
 		BootWithMonsters();
-		return m_gameLoads;
 	}
 
 	MenuMain m_title;
@@ -492,9 +488,10 @@ public class MetaTests : GameTest
 	public void DebugKeysSeatPlayersAndBotsAndStepTheBotDifficultyOnlyWhenEnabled()
 	{
 		BootWithMonsters();
+		SystemBot.eDifficulty start = SystemBot.Get.GetDifficulty();
 		Type(KeyCode.Alpha2, KeyCode.Alpha0, KeyCode.Comma);
 		Assert.Equal(0, SystemPlayers.GetActivePlayers());
-		SystemBot.eDifficulty start = SystemBot.Get.GetDifficulty();
+		Assert.Equal(start, SystemBot.Get.GetDifficulty());
 
 		Type(SEQUENCE);
 		Type(KeyCode.Alpha2, KeyCode.Alpha0);
@@ -508,7 +505,6 @@ public class MetaTests : GameTest
 		Assert.Equal(SystemBot.eDifficulty.Hard, SystemBot.Get.GetDifficulty());
 		Type(KeyCode.Comma);
 		Assert.Equal(SystemBot.eDifficulty.Hard - 1, SystemBot.Get.GetDifficulty());
-		Assert.True(start <= SystemBot.eDifficulty.Hard);
 		AssertNoScriptErrors();
 	}
 
