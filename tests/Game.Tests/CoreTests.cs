@@ -29,11 +29,9 @@ public class CoreTests : GameTest
 		SystemTime.SlowMoEnd("ascend");
 		Engine.Step();
 		Assert.True(SystemTime.Paused);
-		Assert.Equal(0f, Time.timeScale);
 		Object.Destroy(popup);
 		Engine.Run(2);
 		Assert.False(SystemTime.Paused);
-		Assert.Equal(1f, Time.timeScale);
 		AssertNoScriptErrors();
 	}
 

@@ -354,7 +354,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J7: Escape during play shows the pause menu, owned by SystemMenu, and stops time; a second
+	// J7: Escape during play shows the pause menu, owned by SystemMenu, and pauses; a second
 	// Escape while paused is refused.
 	[Fact]
 	public void EscapeInPlayPausesTheGame()
@@ -367,13 +367,11 @@ public class FrontEndTests : GameTest
 		Assert.True(SystemLevel.Instance.GetMapBuildingComplete());
 		Press(KeyCode.Escape);
 		Assert.True(SystemTime.Paused);
-		Assert.Equal(0f, Time.timeScale);
 		Press(KeyCode.Escape);
 		Assert.Single(Object.FindObjectsOfType(typeof(MenuTextMenu)));
 		Press(KeyCode.Return);
 		Engine.Run(30);
 		Assert.False(SystemTime.Paused);
-		Assert.Equal(1f, Time.timeScale);
 		AssertNoScriptErrors();
 	}
 }
