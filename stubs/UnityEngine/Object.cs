@@ -248,7 +248,8 @@ namespace UnityEngine
 		}
 
 		// As when Unity loads a new component: a saved field still null gets "", an empty array or
-		// List, or a new instance of its [Serializable] class (filled the same way), but never an Object.
+		// List, an empty AnimationCurve, or a new instance of its [Serializable] class (filled the
+		// same way), but never an Object.
 		internal static void ApplyDefaults(object obj)
 		{
 			foreach(FieldInfo f in Fields(obj.GetType(), false)) f.SetValue(obj, Fill(f.GetValue(obj), f.FieldType, 0));
@@ -261,6 +262,7 @@ namespace UnityEngine
 				if(t == typeof(string)) return "";
 				if(t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
 				if(IsList(t)) return Activator.CreateInstance(t);
+				if(t == typeof(AnimationCurve)) return new AnimationCurve();
 				if(depth >= DEPTH || !IsSavedClass(t)) return null;
 				value = New(t);
 			}

@@ -22,7 +22,8 @@ namespace UnityEngine
 		// min included, max excluded (also when max < min).
 		public static int Range(int min, int max)
 		{
-			return max >= min ? min + s_random.Next(max - min) : min - s_random.Next(min - max);
+			// The span is taken in long, so the whole int range (as attacks draw their ids) fits.
+			return (int)(max >= min ? min + s_random.NextInt64((long)max - min) : min - s_random.NextInt64((long)min - max));
 		}
 
 		// Both ends included.

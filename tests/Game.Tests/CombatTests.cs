@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
@@ -246,6 +247,106 @@ public class CombatTests : GameTest
 		Assert.Equal(10f, behind.GetHealthCurrent());
 		Assert.NotNull(GameObject.Find("Spark(Clone)"));
 		Assert.True(second == null);
+		AssertNoScriptErrors();
+	}
+
+	// A floor with a bot as the hero (slot 0) and a human on the keyboard, whose ghost takes a
+	// biting monster's body as a spawner gives it. The bite hitbox is pooled and carries a status
+	// that stops its victim moving.
+	static GameObject Duel(out PlayerData heroData, out PlayerData monsterData)
+	{
+		Program.Boot();
+		Engine.Run(3);
+		SceneGame.Register();
+		SystemPlayers.Get.AssignBot(0);
+		SystemPlayers.Get.AssignPlayer(1, eController.Keyboard1);
+		Application.LoadLevel("SceneGame");
+		SceneGame.RunUntil(() => SceneGame.Level != null && SceneGame.Level.GetMapBuildingComplete() && SceneGame.HeroData != null && SceneGame.HeroData.GameObject != null, 600);
+		heroData = SystemPlayers.GetPlayer(0);
+		monsterData = SystemPlayers.GetPlayer(1);
+
+		GameObject prefab = null;
+		Engine.Build(() =>
+		{
+			GameObject hitbox = new GameObject("Bite");
+			DamageEffect effect = hitbox.AddComponent<DamageEffect>();
+			Program.SetField(effect, "m_damage", 4f);
+			Status held = new GameObject("Held").AddComponent<Status>();
+			held.m_duration = 2f;
+			held.m_preventMove = true;
+			Program.SetField(effect, "m_status", Engine.Prefab(held.gameObject).GetComponent<Status>());
+			effect.m_contactData.Add(new ContactData());
+			Program.SetField(hitbox.AddComponent<Effect>(), "m_destroyAfterTime", 0.2f);
+			Engine.Prefab(hitbox);
+			prefab = Engine.Prefab((GameObject)Object.Instantiate(SceneGame.Monster));
+			Player player = prefab.GetComponent<Player>();
+			Program.SetField(player, "m_attacks", new List<AttackData>() { new AttackData() { m_animationFront = SceneGame.Clip("Bite", 0.3f, WrapMode.Once), m_cooldown = 0.5f } });
+			Program.SetField(player, "m_attackDamageEffects", new List<DamageEffectData>() { new DamageEffectData() { m_object = hitbox } });
+		});
+		GameObject monster = prefab.Spawn(heroData.GameObject.transform.position + new Vector3(-5, 0, 0));
+		monster.GetComponent<Player>().InitAsPlayer(monsterData);
+		Engine.Run(60);
+		return monster;
+	}
+
+	// The monster's player presses attack; the clip's event spawns the hitbox, which touches the hero.
+	static void Bite(GameObject monster, GameObject hero)
+	{
+		Input.SetKey(KeyCode.X, true);
+		Engine.Step();
+		Input.SetKey(KeyCode.X, false);
+		Engine.Step();
+		monster.SendMessage("AnimAttack", (object)0);
+		GameObject.Find("Bite(Clone)").SendMessage("OnTriggerEnter", hero.GetComponent<Collider>());
+		Engine.Step();
+	}
+
+	// J20: a monster's bite takes the hero's health, holds the hero with its status, knocks the hero
+	// away and credits the biter with favour and a hit.
+	[Fact]
+	public void MonsterBiteHurtsHoldsAndPushesTheHeroAndEarnsFavour()
+	{
+		PlayerData heroData, monsterData;
+		GameObject monster = Duel(out heroData, out monsterData);
+		GameObject hero = heroData.GameObject;
+
+		Bite(monster, hero);
+		Engine.Step();
+		Assert.Equal(11f, hero.GetComponent<Health>().GetHealthCurrent());
+		Assert.True(hero.GetComponent<Player>().GetStatusManager().GetPreventMove());
+		Assert.True(hero.rigidbody.velocity.x > 0f);
+		Assert.Equal(4f, monsterData.StatsLife.GetStat(PlayerStats.eStat.FavourEarned));
+		Assert.Equal(1f, monsterData.StatsLife.GetStat(PlayerStats.eStat.HitsHero));
+		AssertNoScriptErrors();
+	}
+
+	// J21: the monster that kills the hero gets the kill and its XP, then, in slow motion and
+	// invincible, becomes the hero with the ascend effect on it; the old hero becomes a ghost.
+	[Fact]
+	public void HeroKillerAscendsAndTheOldHeroBecomesAGhost()
+	{
+		PlayerData heroData, monsterData;
+		GameObject monster = Duel(out heroData, out monsterData);
+		GameObject glow = null;
+		Engine.Build(() => { glow = Engine.Prefab(new GameObject("Glow")); });
+		Program.SetField(SceneGame.Level, "m_heroAscendData", new HeroAscendData() { m_spawnEffect = glow, m_waitTimeEffect = 0.1f, m_waitTimeAscend = 0.1f, m_waitTimeHeroChange = 0.5f, m_waitTimeEnd = 0.5f, m_ascendGameSpeed = 0.5f });
+		heroData.GameObject.GetComponent<Health>().ChangeHealth(3f);
+
+		Bite(monster, heroData.GameObject);
+		Assert.Equal(1f, monsterData.StatsLife.GetStat(PlayerStats.eStat.KillsHero));
+		Assert.Equal(SystemBalance.XPPerHeroKilled, monsterData.XP);
+		Engine.Run(15);
+		Assert.Equal(0.5f, Time.timeScale);
+		Assert.False(monster.GetComponent<Health>().CanDamage(new DamageSource(null, null, heroData)));
+
+		Engine.Run(150);
+		Assert.True(monsterData.IsHero);
+		Assert.Equal("Hero", monsterData.GameObject.name);
+		Assert.Same(monsterData, SystemLevel.GetHeroPlayerData());
+		Assert.Same(monsterData.GameObject.transform, GameObject.Find("Glow(Clone)").transform.parent);
+		Assert.False(heroData.IsHero);
+		Assert.NotNull(heroData.GameObject.GetComponent<Ghost>());
+		Assert.Equal(1f, Time.timeScale);
 		AssertNoScriptErrors();
 	}
 }
