@@ -255,6 +255,15 @@ public class CombatTests : GameTest
 	// that stops its victim moving.
 	static GameObject Duel(out PlayerData heroData, out PlayerData monsterData)
 	{
+		GameObject prefab = BitingMonster(out heroData, out monsterData);
+		GameObject monster = prefab.Spawn(heroData.GameObject.transform.position + new Vector3(-5, 0, 0));
+		monster.GetComponent<Player>().InitAsPlayer(monsterData);
+		Engine.Run(60);
+		return monster;
+	}
+
+	static GameObject BitingMonster(out PlayerData heroData, out PlayerData monsterData)
+	{
 		Program.Boot();
 		Engine.Run(3);
 		SceneGame.Register();
@@ -283,10 +292,14 @@ public class CombatTests : GameTest
 			Program.SetField(player, "m_attacks", new List<AttackData>() { new AttackData() { m_animationFront = SceneGame.Clip("Bite", 0.3f, WrapMode.Once), m_cooldown = 0.5f } });
 			Program.SetField(player, "m_attackDamageEffects", new List<DamageEffectData>() { new DamageEffectData() { m_object = hitbox } });
 		});
-		GameObject monster = prefab.Spawn(heroData.GameObject.transform.position + new Vector3(-5, 0, 0));
-		monster.GetComponent<Player>().InitAsPlayer(monsterData);
-		Engine.Run(60);
-		return monster;
+		return prefab;
+	}
+
+	// The physics step's trigger-stay calls, which come after the scripts' FixedUpdate.
+	class Stay : MonoBehaviour
+	{
+		public GameObject m_player;
+		void FixedUpdate() { m_player.SendMessage("OnTriggerStay", GetComponent<Collider>()); }
 	}
 
 	// The monster's player presses attack; the clip's event spawns the hitbox, which touches the hero.
@@ -347,6 +360,56 @@ public class CombatTests : GameTest
 		Assert.False(heroData.IsHero);
 		Assert.NotNull(heroData.GameObject.GetComponent<Ghost>());
 		Assert.Equal(1f, Time.timeScale);
+		AssertNoScriptErrors();
+	}
+
+	// J22: a ghost over a monster statue in the room takes it with the action button and walks as
+	// that monster; killed by the hero, the player's ghost comes back.
+	[Fact]
+	public void GhostTakesAStatueAndReturnsAsAGhostWhenKilled()
+	{
+		PlayerData heroData, ghostData;
+		GameObject monsterPrefab = BitingMonster(out heroData, out ghostData);
+		GameObject ghost = ghostData.GameObject;
+		Room room = SystemLevel.GetCurrentRoom();
+		PropMonsterStatue statue = null;
+		Engine.Build(() =>
+		{
+			GameObject group = new GameObject("Monsters");
+			group.AddComponent<SpawnGroup>().m_items = new List<SpawnItem>() { new SpawnItem() { m_object = monsterPrefab } };
+			statue = new GameObject("Statue").AddComponent<PropMonsterStatue>();
+			Program.SetField(statue, "m_prefabMonsterGroup", group.GetComponent<SpawnGroup>());
+			statue.gameObject.AddComponent<BoxCollider>();
+			statue.gameObject.AddComponent<Stay>().m_player = ghost;
+			statue.transform.parent = room.transform;
+			statue.transform.position = room.transform.position;
+			Engine.Prefab(group);
+		});
+		Engine.Run(70);
+		Input.SetKey(KeyCode.X, true);
+		Engine.Step();
+		Input.SetKey(KeyCode.X, false);
+		Engine.Run(2);
+		Assert.True(statue == null);
+		Assert.True(ghostData.IsAlive);
+		Assert.NotNull(ghostData.GameObject.GetComponent<PlayerMovement>());
+		Assert.Null(ghostData.GameObject.GetComponent<Ghost>());
+		Assert.Equal(room.transform.position.x, ghostData.GameObject.transform.position.x);
+
+		Engine.Run(40);
+		DamageEffect sword = null;
+		Engine.Build(() => { sword = Hitbox("Sword", heroData.GameObject.transform.position, null); });
+		Program.SetField(sword, "m_damage", 100f);
+		sword.SendMessage("MsgSetSpawner", new DamageSource(sword.gameObject, heroData.GameObject, heroData));
+		sword.SendMessage("OnTriggerEnter", ghostData.GameObject.GetComponent<Collider>());
+		Engine.Step();
+		Assert.False(ghostData.IsAlive);
+		Assert.Equal(1f, heroData.StatsLife.GetStat(PlayerStats.eStat.KillsMonster));
+		GameObject newGhost = ghostData.GameObject;
+		Assert.NotNull(newGhost.GetComponent<Ghost>());
+		Assert.Equal("Spawn", SceneGame.Get(newGhost.GetComponent<Player>(), "m_state").ToString());
+		Engine.Run(100);
+		Assert.Equal("Idle", SceneGame.Get(newGhost.GetComponent<Player>(), "m_state").ToString());
 		AssertNoScriptErrors();
 	}
 }
