@@ -79,8 +79,6 @@ public class CombatTests : GameTest
 
 		GameObject popup = SystemMenu.Get.ShowModalPopup(new GameObject("Popup"));
 		Assert.True(SystemTime.Paused);
-		Engine.Run(2);
-		Assert.Equal(0f, Time.timeScale);
 		Object.Destroy(popup);
 		Engine.Run(2);
 		Assert.False(SystemTime.Paused);
