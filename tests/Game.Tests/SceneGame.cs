@@ -12,10 +12,11 @@ using UnityEngine;
 public static class SceneGame
 {
 	// Prefabs made by Register, for tests that need them.
-	public static GameObject Hero, Ghost, Monster, Indicator, Flicker, PropSpawner, GodStatue, Stairs, Portal, Prop, Lock, Trap, Statue, Pickup, Arrow, ArrowStairs, ArrowShop, ArrowPortal, ArrowHelpingHand;
+	public static GameObject Hero, Ghost, Monster, Indicator, Flicker, PropSpawner, GodStatue, Stairs, Portal, Prop, Lock, Trap, Statue, Pickup, Arrow, ArrowStairs, ArrowShop, ArrowPortal, ArrowHelpingHand, LowHealth;
 	public static GameObject[] Doors;
 	public static Room RoomCross, RoomCorridor, RoomShop, RoomPortal;
 	public static GUIPlayer PanelPrefab;
+	public static LevelTitle Title;
 	public static exSpriteAnimClip ClipIdle, ClipRun, ClipDead, ClipStairs;
 
 	public static SystemLevel Level { get { return Singleton<SystemLevel>.HasInstance() ? SystemLevel.Get : null; } }
@@ -44,9 +45,27 @@ public static class SceneGame
 		{
 			SystemPlayers.Get.AssignBot(i);
 		}
+		return Load();
+	}
+
+	/// <summary>
+	/// Loads SceneGame (the next floor, after the results) and runs until it plays.
+	/// </summary>
+	public static SystemLevel Load()
+	{
 		Application.LoadLevel("SceneGame");
-		RunUntil(() => Level != null && Level.GetMapBuildingComplete() && HeroData != null && HeroData.GameObject != null, 600);
-		return Level;
+		return RunUntilPlaying();
+	}
+
+	/// <summary>
+	/// Runs frames (a pending load first) until the floor is built and the hero spawned; null if
+	/// that did not happen within 600 frames.
+	/// </summary>
+	public static SystemLevel RunUntilPlaying()
+	{
+		Engine.Step();
+		bool playing = RunUntil(() => Level != null && Level.GetMapBuildingComplete() && HeroData != null && HeroData.GameObject != null, 600);
+		return playing ? Level : null;
 	}
 
 	/// <summary>
@@ -87,10 +106,17 @@ public static class SceneGame
 		Prefab(constants.m_guiNameBubble);
 		constants.m_spawnGroupContainer = Prefab(Make("SpawnGroupContainer"));
 
+		constants.m_tutorialData.m_toolTipPrefabs = Array.ConvertAll(new string[] { "Special", "XP", "ExitBoss", "Attack" }, n => Prefab(Make("ToolTip" + n)));
+
 		SystemBalance balance = Singleton<SystemBalance>.Get;
 		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])Get(balance, "m_balance"))
 		{
 			data.m_rooms = new Room[] { RoomCross, RoomCorridor };
+		}
+
+		foreach (Deity deity in (Deity[])Get(Singleton<SystemDeity>.Get, "m_deities"))
+		{
+			Set(deity, "m_startingMonsters", new GameObject[] { Monster, Monster, Monster });
 		}
 
 		PlayerSetup[] setups = (PlayerSetup[])Get(SystemPlayers.Get, "m_playerSetup");
@@ -113,6 +139,8 @@ public static class SceneGame
 		Set(systemLevel, "m_prefabHero", Hero);
 		Set(systemLevel, "m_prefabGhost", Ghost);
 		Set(systemLevel, "m_flickerEffect", Flicker);
+		Set(systemLevel, "m_prefabLevelTitle", Title);
+		Set(systemLevel, "m_prefabEffectLowHealth", LowHealth);
 		Set(systemLevel, "m_prefabPropSpawner", PropSpawner);
 		Set(systemLevel, "m_prefabGodStatue", GodStatue);
 		Set(systemLevel, "m_prefabPropsFeature", Group("PropsFeature", Prop));
@@ -140,9 +168,14 @@ public static class SceneGame
 		Set(map, "m_prefabStairs", Stairs);
 		Set(map, "m_prefabPortal", Portal);
 		Set(map, "m_portalRoom", RoomPortal);
+		Set(map, "m_firstPortalLevel", 2);
 		PowerupRoomManager shop = new PowerupRoomManager();
 		Set(shop, "m_powerupRoom", RoomShop);
 		Set(shop, "m_prefabTreasureProps", Group("Treasure", Prop));
+		Set(shop, "m_weapons", Constants.Get.m_startingWeapons);
+		Set(shop, "m_spells", Group("Spells", null));
+		Set(shop, "m_potions", Group("Potions", null));
+		Set(shop, "m_artifacts", Group("Artifacts", null));
 		Set(shop, "m_minDepth", 1);
 		Set(shop, "m_minRoomsFromStart", 1);
 		Set(map, "m_powerupRoomData", shop);
@@ -161,6 +194,10 @@ public static class SceneGame
 		GameObject insertCoin = new GameObject("InsertCoin");
 		insertCoin.transform.parent = gui.transform;
 		Set(guiGame, "m_insertCoin", insertCoin);
+		Set(guiGame, "m_plrOffset1", new float[] { 0.5f });
+		Set(guiGame, "m_plrOffset2", new float[] { 0.25f, 0.75f });
+		Set(guiGame, "m_plrOffset3", new float[] { 0.2f, 0.5f, 0.8f });
+		Set(guiGame, "m_plrOffset4", new float[] { 0.1f, 0.35f, 0.65f, 0.9f });
 	}
 
 	static void MakePrefabs()
@@ -182,7 +219,13 @@ public static class SceneGame
 		flickerAnimation.animations.Add(Clip("ScreenFlickerLoop", 0.5f, WrapMode.Loop));
 		Prefab(Flicker);
 
-		PropSpawner = Prefab(Placed(Make("PropSpawner", typeof(PropSpawner)), 4f));
+		PropSpawner = Placed(Make("PropSpawner", typeof(PropSpawner), typeof(AnimStateMachine)), 4f);
+		PropSpawner.GetComponent<AnimStateMachine>().m_states.Add(new AnimState() { m_name = "Inactive" });
+		Set(PropSpawner.GetComponent<PropSpawner>(), "m_candles", new exSpriteAnimation[] { Child(PropSpawner, "Candle", typeof(exSpriteAnimation)).GetComponent<exSpriteAnimation>() });
+		GameObject spawnEffect = Child(PropSpawner, "SpawnEffect", typeof(exSprite), typeof(Renderer));
+		spawnEffect.SetActive(false);
+		Set(PropSpawner.GetComponent<PropSpawner>(), "m_spawnEffectSprite", spawnEffect.GetComponent<exSprite>());
+		Prefab(PropSpawner);
 		GodStatue = Prefab(Placed(Make("GodStatue"), 4f));
 		Prop = Prefab(Placed(Make("Prop"), 2f));
 		Trap = Prefab(Placed(Make("Trap"), 2f));
@@ -190,6 +233,7 @@ public static class SceneGame
 		Statue = Prefab(Placed(Make("Statue"), 2f));
 		Pickup = Prefab(Placed(Make("Pickup", typeof(Pickup)), 1f));
 		Portal = Prefab(Placed(Make("Portal"), 4f));
+		LowHealth = Prefab(Make("LowHealth"));
 		Arrow = Prefab(Make("Arrow"));
 		ArrowStairs = Prefab(Make("ArrowStairs"));
 		ArrowShop = Prefab(Make("ArrowShop"));
@@ -215,6 +259,15 @@ public static class SceneGame
 		RoomPortal = MakeRoom("RoomPortal", 30f, 30f, DoorData.eDirection.Up, DoorData.eDirection.Right, DoorData.eDirection.Down, DoorData.eDirection.Left);
 
 		PanelPrefab = MakePanel();
+
+		GameObject title = Make("LevelTitle", typeof(LevelTitle));
+		Title = title.GetComponent<LevelTitle>();
+		Set(Title, "m_stringPlayerText", new string[] { "{0} leads" });
+		Set(Title, "m_stringFloorNames", new string[] { "Crypt" });
+		Set(Title, "m_textLevel", Child(title, "Level", typeof(TextMesh)).GetComponent<TextMesh>());
+		Set(Title, "m_textPlayer", Child(title, "Player", typeof(TextMesh)).GetComponent<TextMesh>());
+		Set(Title, "m_textFloor", Child(title, "Floor", typeof(TextMesh)).GetComponent<TextMesh>());
+		Prefab(title);
 	}
 
 	static GameObject MakePlayer(string name, bool hero, bool ghost)
@@ -251,7 +304,7 @@ public static class SceneGame
 		room.m_maxLargeProps = new MinMaxRange(0f, 1f);
 		room.m_maxFeatureProps = new MinMaxRange(0f, 1f);
 
-		GameObject bounds = Make("RoomBounds", typeof(CollisionShape2D));
+		GameObject bounds = Make("RoomBounds", typeof(CollisionShape2D), typeof(MeshCollider));
 		bounds.transform.parent = go.transform;
 		CollisionShape2D shape = bounds.GetComponent<CollisionShape2D>();
 		shape.m_points = new List<Vector2>() { new Vector2(-w, -h), new Vector2(-w, h), new Vector2(w, h), new Vector2(w, -h) };
@@ -333,7 +386,8 @@ public static class SceneGame
 	{
 		GameObject go = Make(name, typeof(SpawnGroup));
 		SpawnGroup group = go.GetComponent<SpawnGroup>();
-		group.m_items = new List<SpawnItem>() { new SpawnItem() { m_object = item } };
+		group.m_items = new List<SpawnItem>();
+		if (item != null) group.m_items.Add(new SpawnItem() { m_object = item });
 		Prefab(go);
 		return group;
 	}
