@@ -138,4 +138,94 @@ public class LevelTests : GameTest
 		Assert.False(SystemMenu.GetAttractMode());
 		AssertNoScriptErrors();
 	}
+
+	// ---- J18: rooms, camera, doors and locks ----
+
+	[Fact]
+	public void AHeroInsideALockedRoomBlocksItsDoorsAndTheCameraFollowsUntilTheLockBreaks()
+	{
+		Boot();
+		Balance(b =>
+		{
+			b.m_roomsBetweenEnemies = new MinMaxRange(1000); b.m_enemiesPerRoomAverage = 0;
+			b.m_roomsBetweenGodStatues = new MinMaxRange(1000);
+			b.m_roomsBetweenTraps = new MinMaxRange(-1); b.m_trapsPerRoom = new MinMaxRange(1);
+			b.m_roomsBetweenLocks = new MinMaxRange(-1); b.m_locksPerRoom = new MinMaxRange(1);
+		});
+		SceneGame.Start(1, 1);
+		Room room = PlainNeighbour(Root);
+		Door door = Root.m_doors.First(d => d.m_room == room).m_doorObject;
+		Assert.False(room.GetSeenRoom());
+
+		Enter(room, 60);
+		Assert.Same(room, SystemLevel.GetCurrentRoom());
+		Assert.True(room.GetSeenRoom() && room.HasTraps());
+		Assert.True(room.GetDoorsLocked());
+		Assert.True(door.GetBlocked());
+		Assert.True(door.GetOpen());
+		Assert.True(SceneGame.Camera.transform.position.x != 0f && Mathf.Abs(SceneGame.Camera.transform.position.x - room.transform.position.x) < Mathf.Abs(room.transform.position.x));
+
+		PropDoorLockBreakable doorLock = room.GetComponentInChildren<PropDoorLockBreakable>();
+		doorLock.SendMessage("OnKilled", new DamageInfo(1f, 0f, 0f, Vector2.zero, null));
+		Engine.Run(2);
+		Assert.False(door.GetBlocked());
+		Assert.False(room.GetDoorsLocked());
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void EnemiesAliveKeepTheDoorsShutAndArrowsPointToUnseenRoomsAndFoundStairs()
+	{
+		SceneGame.Start(1, 1);
+		// Only doors to unseen rooms get an arrow once the new-room delay has passed.
+		Engine.Run(30);
+		Assert.Equal(Root.m_doors.Count(d => d.m_room != null), Object.FindObjectsOfType(typeof(Transform)).Count(t => t.name == "Arrow(Clone)"));
+
+		// A monster statue makes a monster of the ghost: the current room's doors shut while it lives.
+		PlayerData other = SystemPlayers.GetPlayer(1 - SceneGame.HeroData.Id);
+		Assert.True(SceneGame.Level.SpawnMonster(other.GameObject.GetComponent<Player>(), SceneGame.Monster.GetComponent<Player>(), (Vector2)Root.transform.position));
+		Engine.Run(5);
+		Door door = Root.m_doors.First(d => d.m_doorObject != null).m_doorObject;
+		Assert.Equal(1, SystemLevel.GetEnemiesAlive());
+		Assert.False(door.GetOpen());
+		Assert.True(SystemLevel.GetDoorsLocked());
+		Player monster = other.GameObject.GetComponent<Player>();
+		SceneGame.Level.OnPlayerKilled(monster, new DamageInfo(1f, 0f, 0f, Vector2.zero, null));
+		Engine.Run(2);
+		Assert.Equal(0, SystemLevel.GetEnemiesAlive());
+		Assert.True(door.GetOpen());
+
+		// The stairs arrow shows the way once the stairs were seen.
+		Room stairsRoom = Rooms().Single(r => r.HasStairs());
+		Enter(stairsRoom);
+		Enter(Root, 60);
+		GameObject arrow = GameObject.Find("ArrowStairs(Clone)");
+		DoorData toStairs = Root.GetDoorToStairs();
+		Assert.Equal((Vector2)Root.transform.position + toStairs.m_position - toStairs.GetDirectionVector() * 10f, (Vector2)arrow.transform.position);
+		AssertNoScriptErrors();
+	}
+
+	// ---- J19: room content and balance by player count ----
+
+	[Fact]
+	public void RoomsGetEnemySpawnersOnFirstEntrySpacedByTheBalanceRange()
+	{
+		Boot();
+		Balance(b => { b.m_roomsBetweenEnemies = new MinMaxRange(1); b.m_enemiesPerRoom = new MinMaxRange(2); b.m_enemiesPerRoomAverage = 0; });
+		SceneGame.Start(1, 1);
+		Room[] rooms = Rooms().Where(r => r != Root && !r.m_corridor && !r.HasPowerups()).Take(4).ToArray();
+
+		Assert.Empty(Root.GetComponentsInChildren<PropSpawner>());
+		foreach (Room room in rooms) Enter(room);
+		// With one room between, every other room entered gets the rolled number of spawners.
+		int[] spawners = rooms.Select(r => r.GetComponentsInChildren<PropSpawner>().Length).ToArray();
+		Assert.All(spawners, n => Assert.True(n == 0 || n == 2));
+		for (int i = 1; i < rooms.Length; i++) Assert.NotEqual(spawners[i - 1], spawners[i]);
+		Assert.All(rooms, r => Assert.Equal(r.GetNumUnspawnedEnemies() > 0, r.m_hasEnemies));
+		// Each room keeps the content it got the first time.
+		int props = rooms[0].transform.childCount;
+		Enter(rooms[0]);
+		Assert.Equal(props, rooms[0].transform.childCount);
+		AssertNoScriptErrors();
+	}
 }
