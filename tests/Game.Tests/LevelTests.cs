@@ -30,15 +30,9 @@ public class LevelTests : GameTest
 		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])SceneGame.Get(Singleton<SystemBalance>.Get, "m_balance")) set(data);
 	}
 
-	static void Boot2()
-	{
-		Boot();
-	}
-
 	static void ReachStairs()
 	{
-		GameObject stairs = Object.FindObjectOfType(typeof(Stairs)) is Stairs s ? s.gameObject : null;
-		stairs.SendMessage("OnTriggerEnter", HeroObject.collider);
+		((Stairs)Object.FindObjectOfType(typeof(Stairs))).SendMessage("OnTriggerEnter", HeroObject.collider);
 	}
 
 	// ---- J17: level start and map generation ----
@@ -226,6 +220,152 @@ public class LevelTests : GameTest
 		int props = rooms[0].transform.childCount;
 		Enter(rooms[0]);
 		Assert.Equal(props, rooms[0].transform.childCount);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void ARunningAverageBelowItsTargetForcesTheMostSpawnersUntilItCatchesUp()
+	{
+		Boot();
+		Balance(b => { b.m_roomsBetweenEnemies = new MinMaxRange(1000); b.m_enemiesPerRoom = new MinMaxRange(1, 3); b.m_enemiesPerRoomAverage = 2.5f; });
+		SceneGame.Start(1, 1);
+		Room[] rooms = Rooms().Where(r => r != Root && !r.m_corridor && !r.HasPowerups()).Take(3).ToArray();
+		foreach (Room room in rooms) Enter(room);
+		// The average starts at 2 (the target rounded down): the first room gets the maximum, 3,
+		// which lifts it to 2.5, and no spacing is ever reached after that.
+		Assert.Equal(new[] { 3, 0, 0 }, rooms.Select(r => r.GetComponentsInChildren<PropSpawner>().Length));
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void TheBalanceBandFollowsThePlayerCountAndResetsTheBaseModifiers()
+	{
+		Boot();
+		SystemBalance.BalanceData[] bands = (SystemBalance.BalanceData[])SceneGame.Get(Singleton<SystemBalance>.Get, "m_balance");
+		for (int i = 0; i < 3; i++)
+		{
+			bands[i].m_heroHealth = 10 * (i + 1);
+			bands[i].m_monsterHealthMultiplier = i + 1;
+		}
+		PlayerGameData data = SystemPlayers.GetPlayer(0).GameData;
+		int[] expected = { 0, 0, 1, 2 };
+		for (int players = 1; players <= 4; players++)
+		{
+			if (players == 1) SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+			else SystemPlayers.Get.AssignBot(players - 1);
+			Assert.Equal(expected[players - 1], SystemBalance.Index);
+			Assert.Equal(10f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.HeroHealth, 0f));
+			Assert.Equal(5f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.MonsterHealth, 5f));
+		}
+		SystemPlayers.Get.UnassignPlayer(3);
+		Assert.Equal(1, SystemBalance.Index);
+		Assert.Equal(20f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
+		AssertNoScriptErrors();
+	}
+
+	// ---- J28: HUD ----
+
+	// The flicker's spawn clip ends with its event, which shows the HUD.
+	static void ShowHud()
+	{
+		((EffectFlicker)Object.FindObjectOfType(typeof(EffectFlicker))).SendMessage("OnSpawnComplete");
+		Engine.Run(2);
+	}
+
+	static GUIPlayer[] Panels() { return SceneGame.Gui.GetComponentsInChildren<GUIPlayer>(true); }
+	static string Text(GUIPlayer panel, string field) { return ((TextMesh)SceneGame.Get(panel, field)).text; }
+
+	[Fact]
+	public void TheHudShowsAPanelPerActivePlayerThatFollowsItsData()
+	{
+		SceneGame.Start(1, 1);
+		ShowHud();
+
+		GUIPlayer[] panels = Panels();
+		Assert.Equal(4, panels.Length);
+		Assert.Equal(new[] { true, true, false, false }, panels.Select(p => p.gameObject.activeSelf));
+		Assert.Equal(new[] { 0.25f, 0.75f }, panels.Take(2).Select(p => p.GetComponent<ScreenAlign>().m_offsetRatio.x));
+		PlayerData hero = SceneGame.HeroData;
+		GUIPlayer panel = panels[hero.Id];
+		Assert.Equal(hero.Name, Text(panel, "m_name"));
+
+		hero.OnGoldCollected(25f);
+		hero.OnCollectXP(1000f);
+		HeroObject.GetComponent<Health>().ChangeHealth(4f);
+		Engine.Run(2);
+		Assert.Equal(Mathf.FloorToInt(hero.Gold).ToString(), Text(panel, "m_gold"));
+		Assert.Equal(Mathf.FloorToInt(hero.Level).ToString(), Text(panel, "m_level"));
+		Assert.Equal("2", Text(panel, "m_level"));
+		GUIBar bar = (GUIBar)SceneGame.Get(panel, "m_barHealth");
+		Assert.True(bar.gameObject.activeSelf);
+		Assert.Equal(4f, (float)SceneGame.Get(bar, "m_current"));
+		Assert.False(((GUIBar)SceneGame.Get(panels[1 - hero.Id], "m_barHealth")).gameObject.activeSelf);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void TheHudHidesWithTheGlobalFlagAndTheHeroBarsFollowItsHealth()
+	{
+		SceneGame.Start(1, 1);
+		ShowHud();
+		SceneGame.Set(Singleton<SystemMain>.Get, "m_guiHidden", true);
+		Engine.Run(1);
+		Assert.All(Panels(), p => Assert.False(p.gameObject.activeSelf));
+		SceneGame.Set(Singleton<SystemMain>.Get, "m_guiHidden", false);
+		Engine.Run(1);
+		Assert.Equal(2, Panels().Count(p => p.gameObject.activeSelf));
+
+		// The bar over the hero shows for a while after its health changes, then hides.
+		GUIHealthBar healthBar = HeroObject.GetComponentInChildren<GUIHealthBar>();
+		Health health = HeroObject.GetComponent<Health>();
+		health.ChangeHealth(health.GetHealthCurrent() - 1f);
+		Engine.Run(1);
+		Assert.True(healthBar.m_barHealth.enabled);
+		Assert.Equal(health.GetHealthMax(), healthBar.m_total.scale.x);
+		Assert.Equal(health.GetHealthCurrent() + 1f, healthBar.m_barDamage.scale.x);
+		Engine.Run(60);
+		Assert.False(healthBar.m_barHealth.enabled);
+		// The hero's name bubble appears over it once its delay has passed.
+		Assert.Equal(SceneGame.HeroData.Name, HeroObject.GetComponentInChildren<GUINameBubble>().GetComponent<exSpriteFont>().text);
+		AssertNoScriptErrors();
+	}
+
+	// ---- J30: tutorial tool-tips ----
+
+	[Fact]
+	public void AHumanHeroMissingMostOfTheXpGetsTheXpTipOnceItHasHeld()
+	{
+		SceneGame.Start(1, 0);
+		Engine.Run(5);
+		SceneGame.HeroData.OnSpawnXP(20);
+		Engine.Run(60);
+		Assert.Null(GameObject.Find("ToolTipXP(Clone)"));
+		Engine.Run(40);
+		Assert.NotNull(GameObject.Find("ToolTipXP(Clone)"));
+		AssertNoScriptErrors();
+	}
+
+	[Theory]
+	[InlineData(1, 0, 2)]
+	[InlineData(0, 1, 0)]
+	public void TheXpTipShowsUpToItsShowCountForAHumanHeroAndNeverForABot(int humans, int bots, int shown)
+	{
+		SceneGame.Start(humans, bots);
+		Assert.Equal(2, Constants.Get.m_tutorialData.m_toolTipXPShowCount);
+		int appeared = 0;
+		bool present = false;
+		for (int round = 0; round < 3; round++)
+		{
+			SceneGame.HeroData.OnSpawnXP(20);
+			for (int frame = 0; frame < 180; frame++)
+			{
+				Engine.Step();
+				bool now = GameObject.Find("ToolTipXP(Clone)") != null;
+				if (now && !present) appeared++;
+				present = now;
+			}
+		}
+		Assert.Equal(shown, appeared);
 		AssertNoScriptErrors();
 	}
 }
