@@ -1,0 +1,371 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The level jobs (J17-J19, J27, J28, J30) on the objects SceneGame holds.
+/// </summary>
+public class LevelTests : GameTest
+{
+	static Room Root { get { return SceneGame.Map.GetRootRoom(); } }
+	static Room[] Rooms() { return GameObject.Find("Rooms").GetComponentsInChildren<Room>(); }
+	static GameObject HeroObject { get { return SceneGame.HeroData.GameObject; } }
+
+	// The hero's collider meets the room's "RoomBounds" trigger and stands in the room's middle.
+	static void Enter(Room room, int frames = 10)
+	{
+		HeroObject.transform.position = (Vector2)room.transform.position;
+		HeroObject.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Engine.Run(frames);
+	}
+
+	// A neighbour of the root that is a plain room (no stairs, no shop).
+	static Room PlainNeighbour(Room room)
+	{
+		return room.m_doors.Select(d => d.m_room).First(r => r != null && !r.HasStairs() && !r.HasPowerups() && !r.m_corridor);
+	}
+
+	static void Balance(System.Action<SystemBalance.BalanceData> set)
+	{
+		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])SceneGame.Get(Singleton<SystemBalance>.Get, "m_balance")) set(data);
+	}
+
+	static void ReachStairs()
+	{
+		((Stairs)Object.FindObjectOfType(typeof(Stairs))).SendMessage("OnTriggerEnter", HeroObject.collider);
+	}
+
+	// ---- J17: level start and map generation ----
+
+	[Fact]
+	public void LoadingTheLevelBuildsAFloorOfLinkedRoomsWithStairsAndSpawnsTheHeroInTheRoot()
+	{
+		SceneGame.Start(1, 1);
+
+		Room[] rooms = Rooms();
+		Assert.True(SceneGame.Level.GetMapBuildingComplete());
+		Assert.Equal(SceneGame.Map.GetNumRooms(), rooms.Length);
+		Assert.True(rooms.Count(r => !r.m_corridor) >= 5);
+		Assert.Equal(new Vector3(0, 0, 100), Root.transform.position);
+		Assert.Single(rooms, r => r.HasStairs());
+		Assert.Single(rooms, r => r.HasPowerups());
+		// Every link is one door object shared by the doorways on both sides; the rooms form a tree.
+		foreach (Room room in rooms)
+		{
+			foreach (DoorData door in room.m_doors.Where(d => d.m_room != null))
+			{
+				DoorData back = door.m_room.FindDoor(door.GetOppositeDirection());
+				Assert.Same(room, back.m_room);
+				Assert.NotNull(door.m_doorObject);
+				Assert.Same(door.m_doorObject, back.m_doorObject);
+			}
+		}
+		Assert.Equal(rooms.Length - 1, GameObject.Find("Doors").transform.childCount);
+
+		Assert.Equal("Hero", HeroObject.name);
+		Assert.True(Root.IsPointInRoom(HeroObject.transform.position));
+		PlayerData other = SystemPlayers.GetPlayer(1 - SceneGame.HeroData.Id);
+		Assert.NotNull(other.GameObject.GetComponent<Ghost>());
+		Assert.Equal((Vector2)Root.transform.position, (Vector2)SceneGame.Camera.transform.position);
+		Assert.Same(Root, SystemLevel.GetCurrentRoom());
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void TheNextFloorKeepsTheHeroAndItsHealthShowsItsTitleAndHasAPortalRoomFromThePortalLevel()
+	{
+		SceneGame.Start(1, 1);
+		Assert.DoesNotContain(Rooms(), r => r.HasPortal());
+		PlayerData hero = SceneGame.HeroData;
+		HeroObject.GetComponent<Health>().ChangeHealth(2f);
+
+		ReachStairs();
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuLevelResults", 120));
+		Assert.NotNull(SceneGame.Load());
+
+		Assert.Equal(2, SystemMain.GetLevel());
+		Assert.Same(hero, SceneGame.HeroData);
+		Assert.Equal(2f, HeroObject.GetComponent<Health>().GetHealthCurrent());
+		Room portal = Rooms().Single(r => r.HasPortal());
+		Assert.Contains(portal.GetComponentsInChildren<Transform>(), t => t.name == "Portal(Clone)");
+		LevelTitle title = (LevelTitle)Object.FindObjectOfType(typeof(LevelTitle));
+		Assert.Equal("Level 2", ((TextMesh)SceneGame.Get(title, "m_textLevel")).text);
+		Assert.Equal(hero.Name + " leads", System.Text.RegularExpressions.Regex.Replace(((TextMesh)SceneGame.Get(title, "m_textPlayer")).text, "<[^>]*>", ""));
+		AssertNoScriptErrors();
+	}
+
+	// ---- J27: level exit by the stairs ----
+
+	[Fact]
+	public void TheHeroOnOpenStairsEndsTheFloorAndGoesToTheResultsAfterTheExitTime()
+	{
+		SceneGame.Start(1, 1);
+		Health health = HeroObject.GetComponent<Health>();
+		health.ChangeHealth(3f);
+
+		ReachStairs();
+		Assert.Equal(Player.ePlayerState.Stairs, HeroObject.GetComponent<Player>().GetState());
+		Engine.Run(30);
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuLevelResults", 60));
+		Assert.Equal(3f, SystemPlayers.Get.GetHeroInitialHealth());
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void ClosedStairsAndOtherPlayersDoNotEndTheFloorAndAttractModeReturnsToTheTitle()
+	{
+		SceneGame.Start(1, 1);
+		Stairs stairs = (Stairs)Object.FindObjectOfType(typeof(Stairs));
+		PlayerData other = SystemPlayers.GetPlayer(1 - SceneGame.HeroData.Id);
+		stairs.SendMessage("OnTriggerEnter", other.GameObject.collider);
+		stairs.Close();
+		stairs.SendMessage("OnTriggerEnter", HeroObject.collider);
+		Engine.Run(120);
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+		Assert.NotEqual(Player.ePlayerState.Stairs, HeroObject.GetComponent<Player>().GetState());
+
+		SystemMenu.StartAttractMode();
+		Assert.NotNull(SceneGame.RunUntilPlaying());
+		ReachStairs();
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE, 120));
+		Assert.False(SystemMenu.GetAttractMode());
+		AssertNoScriptErrors();
+	}
+
+	// ---- J18: rooms, camera, doors and locks ----
+
+	[Fact]
+	public void AHeroInsideALockedRoomBlocksItsDoorsAndTheCameraFollowsUntilTheLockBreaks()
+	{
+		Boot();
+		Balance(b =>
+		{
+			b.m_roomsBetweenEnemies = new MinMaxRange(1000); b.m_enemiesPerRoomAverage = 0;
+			b.m_roomsBetweenGodStatues = new MinMaxRange(1000);
+			b.m_roomsBetweenTraps = new MinMaxRange(-1); b.m_trapsPerRoom = new MinMaxRange(1);
+			b.m_roomsBetweenLocks = new MinMaxRange(-1); b.m_locksPerRoom = new MinMaxRange(1);
+		});
+		SceneGame.Start(1, 1);
+		Room room = PlainNeighbour(Root);
+		Door door = Root.m_doors.First(d => d.m_room == room).m_doorObject;
+		Assert.False(room.GetSeenRoom());
+
+		Enter(room, 60);
+		Assert.Same(room, SystemLevel.GetCurrentRoom());
+		Assert.True(room.GetSeenRoom() && room.HasTraps());
+		Assert.True(room.GetDoorsLocked());
+		Assert.True(door.GetBlocked());
+		Assert.True(door.GetOpen());
+		Assert.True(SceneGame.Camera.transform.position.x != 0f && Mathf.Abs(SceneGame.Camera.transform.position.x - room.transform.position.x) < Mathf.Abs(room.transform.position.x));
+
+		PropDoorLockBreakable doorLock = room.GetComponentInChildren<PropDoorLockBreakable>();
+		doorLock.SendMessage("OnKilled", new DamageInfo(1f, 0f, 0f, Vector2.zero, null));
+		Engine.Run(2);
+		Assert.False(door.GetBlocked());
+		Assert.False(room.GetDoorsLocked());
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void EnemiesAliveKeepTheDoorsShutAndArrowsPointToUnseenRoomsAndFoundStairs()
+	{
+		SceneGame.Start(1, 1);
+		// Only doors to unseen rooms get an arrow once the new-room delay has passed.
+		Engine.Run(30);
+		Assert.Equal(Root.m_doors.Count(d => d.m_room != null), Object.FindObjectsOfType(typeof(Transform)).Count(t => t.name == "Arrow(Clone)"));
+
+		// A monster statue makes a monster of the ghost: the current room's doors shut while it lives.
+		PlayerData other = SystemPlayers.GetPlayer(1 - SceneGame.HeroData.Id);
+		Assert.True(SceneGame.Level.SpawnMonster(other.GameObject.GetComponent<Player>(), SceneGame.Monster.GetComponent<Player>(), (Vector2)Root.transform.position));
+		Engine.Run(5);
+		Door door = Root.m_doors.First(d => d.m_doorObject != null).m_doorObject;
+		Assert.Equal(1, SystemLevel.GetEnemiesAlive());
+		Assert.False(door.GetOpen());
+		Assert.True(SystemLevel.GetDoorsLocked());
+		Player monster = other.GameObject.GetComponent<Player>();
+		SceneGame.Level.OnPlayerKilled(monster, new DamageInfo(1f, 0f, 0f, Vector2.zero, null));
+		Engine.Run(2);
+		Assert.Equal(0, SystemLevel.GetEnemiesAlive());
+		Assert.True(door.GetOpen());
+
+		// The stairs arrow shows the way once the stairs were seen.
+		Room stairsRoom = Rooms().Single(r => r.HasStairs());
+		Enter(stairsRoom);
+		Enter(Root, 60);
+		GameObject arrow = GameObject.Find("ArrowStairs(Clone)");
+		DoorData toStairs = Root.GetDoorToStairs();
+		Assert.Equal((Vector2)Root.transform.position + toStairs.m_position - toStairs.GetDirectionVector() * 10f, (Vector2)arrow.transform.position);
+		AssertNoScriptErrors();
+	}
+
+	// ---- J19: room content and balance by player count ----
+
+	[Fact]
+	public void RoomsGetEnemySpawnersOnFirstEntrySpacedByTheBalanceRange()
+	{
+		Boot();
+		Balance(b => { b.m_roomsBetweenEnemies = new MinMaxRange(1); b.m_enemiesPerRoom = new MinMaxRange(2); b.m_enemiesPerRoomAverage = 0; });
+		SceneGame.Start(1, 1);
+		Room[] rooms = Rooms().Where(r => r != Root && !r.m_corridor && !r.HasPowerups()).Take(4).ToArray();
+
+		Assert.Empty(Root.GetComponentsInChildren<PropSpawner>());
+		foreach (Room room in rooms) Enter(room);
+		// With one room between, every other room entered gets the rolled number of spawners.
+		int[] spawners = rooms.Select(r => r.GetComponentsInChildren<PropSpawner>().Length).ToArray();
+		Assert.All(spawners, n => Assert.True(n == 0 || n == 2));
+		for (int i = 1; i < rooms.Length; i++) Assert.NotEqual(spawners[i - 1], spawners[i]);
+		Assert.All(rooms, r => Assert.Equal(r.GetNumUnspawnedEnemies() > 0, r.m_hasEnemies));
+		// Each room keeps the content it got the first time.
+		int props = rooms[0].transform.childCount;
+		Enter(rooms[0]);
+		Assert.Equal(props, rooms[0].transform.childCount);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void ARunningAverageBelowItsTargetForcesTheMostSpawnersUntilItCatchesUp()
+	{
+		Boot();
+		Balance(b => { b.m_roomsBetweenEnemies = new MinMaxRange(1000); b.m_enemiesPerRoom = new MinMaxRange(1, 3); b.m_enemiesPerRoomAverage = 2.5f; });
+		SceneGame.Start(1, 1);
+		Room[] rooms = Rooms().Where(r => r != Root && !r.m_corridor && !r.HasPowerups()).Take(3).ToArray();
+		foreach (Room room in rooms) Enter(room);
+		// The average starts at 2 (the target rounded down): the first room gets the maximum, 3,
+		// which lifts it to 2.5, and no spacing is ever reached after that.
+		Assert.Equal(new[] { 3, 0, 0 }, rooms.Select(r => r.GetComponentsInChildren<PropSpawner>().Length));
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void TheBalanceBandFollowsThePlayerCountAndResetsTheBaseModifiers()
+	{
+		Boot();
+		SystemBalance.BalanceData[] bands = (SystemBalance.BalanceData[])SceneGame.Get(Singleton<SystemBalance>.Get, "m_balance");
+		for (int i = 0; i < 3; i++)
+		{
+			bands[i].m_heroHealth = 10 * (i + 1);
+			bands[i].m_monsterHealthMultiplier = i + 1;
+		}
+		PlayerGameData data = SystemPlayers.GetPlayer(0).GameData;
+		int[] expected = { 0, 0, 1, 2 };
+		for (int players = 1; players <= 4; players++)
+		{
+			if (players == 1) SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+			else SystemPlayers.Get.AssignBot(players - 1);
+			Assert.Equal(expected[players - 1], SystemBalance.Index);
+			Assert.Equal(10f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.HeroHealth, 0f));
+			Assert.Equal(5f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.MonsterHealth, 5f));
+		}
+		SystemPlayers.Get.UnassignPlayer(3);
+		Assert.Equal(1, SystemBalance.Index);
+		Assert.Equal(20f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
+		AssertNoScriptErrors();
+	}
+
+	// ---- J28: HUD ----
+
+	// The flicker's spawn clip ends with its event, which shows the HUD.
+	static void ShowHud()
+	{
+		((EffectFlicker)Object.FindObjectOfType(typeof(EffectFlicker))).SendMessage("OnSpawnComplete");
+		Engine.Run(2);
+	}
+
+	static GUIPlayer[] Panels() { return SceneGame.Gui.GetComponentsInChildren<GUIPlayer>(true); }
+	static string Text(GUIPlayer panel, string field) { return ((TextMesh)SceneGame.Get(panel, field)).text; }
+
+	[Fact]
+	public void TheHudShowsAPanelPerActivePlayerThatFollowsItsData()
+	{
+		SceneGame.Start(1, 1);
+		ShowHud();
+
+		GUIPlayer[] panels = Panels();
+		Assert.Equal(4, panels.Length);
+		Assert.Equal(new[] { true, true, false, false }, panels.Select(p => p.gameObject.activeSelf));
+		Assert.Equal(new[] { 0.25f, 0.75f }, panels.Take(2).Select(p => p.GetComponent<ScreenAlign>().m_offsetRatio.x));
+		PlayerData hero = SceneGame.HeroData;
+		GUIPlayer panel = panels[hero.Id];
+		Assert.Equal(hero.Name, Text(panel, "m_name"));
+
+		hero.OnGoldCollected(25f);
+		hero.OnCollectXP(1000f);
+		HeroObject.GetComponent<Health>().ChangeHealth(4f);
+		Engine.Run(2);
+		Assert.Equal(Mathf.FloorToInt(hero.Gold).ToString(), Text(panel, "m_gold"));
+		Assert.Equal(Mathf.FloorToInt(hero.Level).ToString(), Text(panel, "m_level"));
+		Assert.Equal("2", Text(panel, "m_level"));
+		GUIBar bar = (GUIBar)SceneGame.Get(panel, "m_barHealth");
+		Assert.True(bar.gameObject.activeSelf);
+		Assert.Equal(4f, (float)SceneGame.Get(bar, "m_current"));
+		Assert.False(((GUIBar)SceneGame.Get(panels[1 - hero.Id], "m_barHealth")).gameObject.activeSelf);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void TheHudHidesWithTheGlobalFlagAndTheHeroBarsFollowItsHealth()
+	{
+		SceneGame.Start(1, 1);
+		ShowHud();
+		SceneGame.Set(Singleton<SystemMain>.Get, "m_guiHidden", true);
+		Engine.Run(1);
+		Assert.All(Panels(), p => Assert.False(p.gameObject.activeSelf));
+		SceneGame.Set(Singleton<SystemMain>.Get, "m_guiHidden", false);
+		Engine.Run(1);
+		Assert.Equal(2, Panels().Count(p => p.gameObject.activeSelf));
+
+		// The bar over the hero shows for a while after its health changes, then hides.
+		GUIHealthBar healthBar = HeroObject.GetComponentInChildren<GUIHealthBar>();
+		Health health = HeroObject.GetComponent<Health>();
+		health.ChangeHealth(health.GetHealthCurrent() - 1f);
+		Engine.Run(1);
+		Assert.True(healthBar.m_barHealth.enabled);
+		Assert.Equal(health.GetHealthMax(), healthBar.m_total.scale.x);
+		Assert.Equal(health.GetHealthCurrent() + 1f, healthBar.m_barDamage.scale.x);
+		Engine.Run(60);
+		Assert.False(healthBar.m_barHealth.enabled);
+		// The hero's name bubble appears over it once its delay has passed.
+		Assert.Equal(SceneGame.HeroData.Name, HeroObject.GetComponentInChildren<GUINameBubble>().GetComponent<exSpriteFont>().text);
+		AssertNoScriptErrors();
+	}
+
+	// ---- J30: tutorial tool-tips ----
+
+	[Fact]
+	public void AHumanHeroMissingMostOfTheXpGetsTheXpTipOnceItHasHeld()
+	{
+		SceneGame.Start(1, 0);
+		Engine.Run(5);
+		SceneGame.HeroData.OnSpawnXP(20);
+		Engine.Run(60);
+		Assert.Null(GameObject.Find("ToolTipXP(Clone)"));
+		Engine.Run(40);
+		Assert.NotNull(GameObject.Find("ToolTipXP(Clone)"));
+		AssertNoScriptErrors();
+	}
+
+	[Theory]
+	[InlineData(1, 0, 2)]
+	[InlineData(0, 1, 0)]
+	public void TheXpTipShowsUpToItsShowCountForAHumanHeroAndNeverForABot(int humans, int bots, int shown)
+	{
+		SceneGame.Start(humans, bots);
+		Assert.Equal(2, Constants.Get.m_tutorialData.m_toolTipXPShowCount);
+		int appeared = 0;
+		bool present = false;
+		for (int round = 0; round < 3; round++)
+		{
+			SceneGame.HeroData.OnSpawnXP(20);
+			for (int frame = 0; frame < 180; frame++)
+			{
+				Engine.Step();
+				bool now = GameObject.Find("ToolTipXP(Clone)") != null;
+				if (now && !present) appeared++;
+				present = now;
+			}
+		}
+		Assert.Equal(shown, appeared);
+		AssertNoScriptErrors();
+	}
+}
