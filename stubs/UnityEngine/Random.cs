@@ -22,8 +22,10 @@ namespace UnityEngine
 		// min included, max excluded (also when max < min).
 		public static int Range(int min, int max)
 		{
-			// The span is taken in long, so the whole int range (as attacks draw their ids) fits.
-			return (int)(max >= min ? min + s_random.NextInt64((long)max - min) : min - s_random.NextInt64((long)min - max));
+			// A span past int's range (as attacks draw their ids over all of it) is taken in long.
+			long span = System.Math.Abs((long)max - min);
+			long offset = span <= int.MaxValue ? s_random.Next((int)span) : s_random.NextInt64(span);
+			return (int)(max >= min ? min + offset : min - offset);
 		}
 
 		// Both ends included.
