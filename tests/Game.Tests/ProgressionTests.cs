@@ -99,4 +99,58 @@ public class ProgressionTests : GameTest
 		Assert.Equal(3, player.GameData.GetPowerupCount());
 		AssertNoScriptErrors();
 	}
+	// A prop with the AnimStateMachine states the editor gives it.
+	static T PropWithStates<T>(params string[] states) where T : Prop
+	{
+		T prop = null;
+		Engine.Build(() =>
+		{
+			GameObject go = new GameObject(typeof(T).Name);
+			AnimStateMachine machine = go.AddComponent<AnimStateMachine>();
+			foreach (string state in states) machine.m_states.Add(new AnimState() { m_name = state });
+			prop = go.AddComponent<T>();
+		});
+		return prop;
+	}
+
+	// The body a player acts through (Player.Update hands it to the prop it stands by).
+	static Player Body(PlayerData data)
+	{
+		Player player = null;
+		Engine.Build(() =>
+		{
+			GameObject go = new GameObject("Body");
+			go.AddComponent<Rigidbody>();
+			player = go.AddComponent<Player>();
+			Program.SetField(player, "m_playerData", data);
+		});
+		return player;
+	}
+
+	[Fact]
+	public void GodStatueSpendsOneLevelTokenPerUpgradeOnlyForTheHero()
+	{
+		Boot();
+		Balance().m_xpCurve = new AnimationCurve(new Keyframe(1, 1), new Keyframe(10, 1));
+		PlayerData heroData = SystemPlayers.GetPlayer(0), monsterData = SystemPlayers.GetPlayer(1);
+		heroData.OnGameObjectAssigned(null, true, true);
+		for (int i = 0; i < 3; i++) heroData.OnCollectXP(1f);
+		Assert.Equal(3f, heroData.LevelTokens);
+		PropGodStatue statue = PropWithStates<PropGodStatue>("Inactive", "Activate", "Active", "ActiveInRange", "Deactivate");
+		Program.SetField(statue, "m_godType", PropGodStatue.eGod.Strength);
+		Player hero = Body(heroData), monster = Body(monsterData);
+		Engine.Run(2);
+
+		Assert.False(statue.OnAction(hero, true));	// the alt button does nothing
+		Assert.False(statue.OnAction(monster, false));	// nor does a monster
+		Assert.True(statue.OnAction(hero, false));
+		Assert.True(statue.OnAction(hero, false));
+		Assert.Equal(1f, heroData.GameData.Modify(PlayerModifier.eType.HeroDamage, 1f));
+		Assert.True(statue.OnAction(hero, false));	// every third strength point adds x1.25 damage
+		Assert.Equal(1.25f, heroData.GameData.Modify(PlayerModifier.eType.HeroDamage, 1f));
+		Assert.Equal(0f, heroData.LevelTokens);
+		Assert.False(statue.OnAction(hero, false));	// no token left
+		Assert.Equal(3f, heroData.StatsGame.GetStat(PlayerStats.eStat.HeroStrength));
+		AssertNoScriptErrors();
+	}
 }
