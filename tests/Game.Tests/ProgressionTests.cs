@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -107,7 +108,9 @@ public class ProgressionTests : GameTest
 		{
 			GameObject go = new GameObject(typeof(T).Name);
 			AnimStateMachine machine = go.AddComponent<AnimStateMachine>();
-			foreach (string state in states) machine.m_states.Add(new AnimState() { m_name = state });
+			// Activate and Deactivate play a clip and move on when it ends.
+			foreach (string state in states) machine.m_states.Add(new AnimState() { m_name = state, m_transitionOnFinish = state.EndsWith("ctivate"),
+				m_nextState = state == "Deactivate" ? states[0] : "" });
 			prop = go.AddComponent<T>();
 		});
 		return prop;
@@ -151,6 +154,174 @@ public class ProgressionTests : GameTest
 		Assert.Equal(0f, heroData.LevelTokens);
 		Assert.False(statue.OnAction(hero, false));	// no token left
 		Assert.Equal(3f, heroData.StatsGame.GetStat(PlayerStats.eStat.HeroStrength));
+		AssertNoScriptErrors();
+	}
+	// ---- in a running level (SceneGame) ----
+
+	static void AllBands(System.Action<SystemBalance.BalanceData> set)
+	{
+		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])SceneGame.Get(SystemBalance.Get, "m_balance")) set(data);
+	}
+
+	static Player HeroBody()
+	{
+		return SceneGame.HeroData.GameObject.GetComponent<Player>();
+	}
+
+	// The level's start sequence holds the hero in a cutscene; this runs until it can be played.
+	static void StartLevel(int humans, int bots)
+	{
+		SceneGame.Start(humans, bots);
+		Assert.True(SceneGame.RunUntil(() => HeroBody().GetState() == Player.ePlayerState.Idle, 900));
+	}
+
+	// The physics engine's part: each physics step, after FixedUpdate cleared the player's props,
+	// a player standing in a trigger gets OnTriggerStay for it.
+	static IEnumerator Touching(Player body, Collider other)
+	{
+		while (body != null && other != null)
+		{
+			yield return new WaitForFixedUpdate();
+			if (body != null && other != null && other.gameObject.activeInHierarchy) body.SendMessage("OnTriggerStay", other);
+		}
+	}
+
+	// Stands the hero by a thing for a few frames, then presses the action key (X on keyboard 1).
+	static void StandByAndPress(Component thing, int frames = 10)
+	{
+		SceneGame.Level.StartCoroutine(Touching(HeroBody(), thing.collider));
+		Engine.Run(frames);
+		Input.SetKey(KeyCode.X, true);
+		Engine.Step();
+		Input.SetKey(KeyCode.X, false);
+		Engine.Run(2);
+	}
+
+	// A prop with its state machine and trigger, placed in the room the hero is in.
+	static T PropInRoom<T>(params string[] states) where T : Prop
+	{
+		T prop = PropWithStates<T>(states);
+		Room room = SystemLevel.GetCurrentRoom();
+		prop.transform.parent = room.transform;
+		prop.transform.position = room.transform.position;
+		Engine.Build(() => prop.gameObject.AddComponent<BoxCollider>());
+		return prop;
+	}
+
+	static GameObject PickupOf<T>(string message, float amount, GameObject item = null) where T : Pickup
+	{
+		GameObject go = null;
+		Engine.Build(() =>
+		{
+			go = new GameObject("Pickup", typeof(BoxCollider));
+			T pickup = go.AddComponent<T>();
+			typeof(Pickup).GetField("m_message", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pickup, message);
+			typeof(Pickup).GetField("m_msgParams", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pickup, new MsgParams() { m_float = amount, m_object = item });
+		});
+		return go;
+	}
+
+	[Fact]
+	public void HeroLevelsUpFromXPPickupsAndSpendsTheTokenAtAGodStatue()
+	{
+		Boot();
+		AllBands(b => { b.m_xpPerPickup = 0.5f; b.m_xpCurve = new AnimationCurve(new Keyframe(1, 1), new Keyframe(10, 1)); });
+		StartLevel(1, 1);
+		Player hero = HeroBody();
+		float healthMax = hero.GetComponent<Health>().GetHealthMax();
+
+		for (int i = 0; i < 2; i++)
+		{
+			GameObject xp = PickupOf<Pickup>("MsgCollectXP", 0f);
+			hero.SendMessage("OnTriggerEnter", xp.collider);
+			Engine.Step();
+			Assert.True(xp == null);	// collected once, then gone
+		}
+		Assert.Equal(2f, SceneGame.HeroData.Level);
+		Assert.Equal(1f, SceneGame.HeroData.LevelTokens);
+
+		PropGodStatue statue = PropInRoom<PropGodStatue>("Inactive", "Activate", "Active", "ActiveInRange", "Deactivate");
+		StandByAndPress(statue);
+		Assert.Equal(0f, SceneGame.HeroData.LevelTokens);
+		Assert.Equal(1f, SceneGame.HeroData.StatsGame.GetStat(PlayerStats.eStat.HeroVitality));
+		Assert.Equal(healthMax + 1f, hero.GetComponent<Health>().GetHealthMax());
+		AssertNoScriptErrors();
+	}
+	[Fact]
+	public void HeroPaysFavourForAPowerupPickupAndItsModifierApplies()
+	{
+		Boot();
+		AllBands(b => { b.m_favourStarting = 20; b.m_powerupCostMultiplier = 2; });
+		StartLevel(1, 1);
+		Engine.Build(() => Constants.Get.m_prefabEffectTextPickupCost = Engine.Prefab(new GameObject("Cost", typeof(EffectText), typeof(TextMesh))).GetComponent<EffectText>());
+		Player hero = HeroBody();
+		Powerup boots = PowerupPrefab("Boots", Powerup.eStackType.NoStack, Mod(PlayerModifier.eType.HeroSpeed, 1.5f));
+		GameObject first = PickupOf<PickupPowerup>("MsgCollectPowerup", 0f, boots.gameObject), second = PickupOf<PickupPowerup>("MsgCollectPowerup", 0f, boots.gameObject);
+		Program.SetField(first.GetComponent<PickupPowerup>(), "m_favourRequired", 8f);
+		Program.SetField(second.GetComponent<PickupPowerup>(), "m_favourRequired", 8f);
+		Engine.Run(130);	// a new pickup can't be touched for 2 s
+
+		hero.SendMessage("OnTriggerEnter", first.collider);
+		Engine.Step();
+		Assert.True(first == null);
+		Assert.Equal(4f, SceneGame.HeroData.Favour);	// 8 at the x2 cost multiplier
+		Assert.True(SceneGame.HeroData.GameData.HasPowerup(boots));
+		Assert.Equal(1.5f, SceneGame.HeroData.GameData.Modify(PlayerModifier.eType.HeroSpeed, 1f));
+
+		hero.SendMessage("OnTriggerEnter", second.collider);	// 4 favour can't pay 16
+		Engine.Step();
+		Assert.True(second != null);
+		Assert.Equal(4f, SceneGame.HeroData.Favour);
+		AssertNoScriptErrors();
+	}
+
+	// The HUD's store box (GUIGame shows an item's info in it) and a shop item for sale in the
+	// hero's room, as PowerupRoomManager sets one up.
+	static PropPurchasable ForSale(Powerup item, PropPurchasable.eType type)
+	{
+		GUIGame gui = SceneGame.Gui;
+		if (SceneGame.Get(gui, "m_guiStore") == null)
+		{
+			Engine.Build(() =>
+			{
+				GameObject box = new GameObject("GUIStore", typeof(GUIStore));
+				box.transform.parent = gui.transform;
+				GUIStore store = box.GetComponent<GUIStore>();
+				foreach (string text in new[] { "m_textTitle", "m_textBuy", "m_textNoBuy", "m_textCost" }) Program.SetField(store, text, new GameObject(text, typeof(TextMesh)).GetComponent<TextMesh>());
+				Program.SetField(store, "m_textDescription", new GameObject("Description", typeof(GUIText), typeof(TextMesh)).GetComponent<GUIText>());
+				Program.SetField(store, "m_containerBuy", new GameObject("Buy"));
+				Program.SetField(store, "m_containerNoBuy", new GameObject("NoBuy"));
+				Program.SetField(store, "m_portrait", new GameObject("Portrait", typeof(exSpriteAnimation)).GetComponent<exSpriteAnimation>());
+				Program.SetField(gui, "m_guiStore", store);
+			});
+		}
+		PropPurchasable prop = PropInRoom<PropPurchasable>();
+		Engine.Build(() =>
+		{
+			prop.gameObject.AddComponent<exSprite>();
+			prop.gameObject.AddComponent<ColorTinter>();
+			Program.SetField(prop, "m_indicator", new GameObject("Indicator"));
+			Program.SetField(prop, "m_bubbleAnim", prop.gameObject.AddComponent<Animation>());
+		});
+		prop.SetPurchasable(item, type);
+		return prop;
+	}
+
+	[Fact]
+	public void HeroWithEnoughGoldBuysAnArtifactAndOwnsIt()
+	{
+		Boot();
+		AllBands(b => b.m_goldStarting = 30);
+		StartLevel(1, 1);
+		Powerup ring = PowerupPrefab("Ring", Powerup.eStackType.NoStack, Mod(PlayerModifier.eType.HeroDamage, 2f));
+		ring.m_cost = 20;
+		PropPurchasable item = ForSale(ring, PropPurchasable.eType.Artifact);
+
+		StandByAndPress(item);
+		Assert.Equal(10f, SceneGame.HeroData.Gold);
+		Assert.True(SceneGame.HeroData.GameData.HasPowerup(ring));
+		Assert.Equal(2f, SceneGame.HeroData.GameData.Modify(PlayerModifier.eType.HeroDamage, 1f));
+		Assert.True(item == null);	// sold
 		AssertNoScriptErrors();
 	}
 }
