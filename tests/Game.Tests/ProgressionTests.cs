@@ -177,9 +177,9 @@ public class ProgressionTests : GameTest
 
 	// The physics engine's part: each physics step, after FixedUpdate cleared the player's props,
 	// a player standing in a trigger gets OnTriggerStay for it.
-	static IEnumerator Touching(Player body, Collider other)
+	static IEnumerator Touching(Player body, Collider other, int steps)
 	{
-		while (body != null && other != null)
+		for (int i = 0; i < steps && body != null && other != null; i++)
 		{
 			yield return new WaitForFixedUpdate();
 			if (body != null && other != null && other.gameObject.activeInHierarchy) body.SendMessage("OnTriggerStay", other);
@@ -189,7 +189,7 @@ public class ProgressionTests : GameTest
 	// Stands the hero by a thing for a few frames, then presses the action key (X on keyboard 1).
 	static void StandByAndPress(Component thing, int frames = 10)
 	{
-		SceneGame.Level.StartCoroutine(Touching(HeroBody(), thing.collider));
+		SceneGame.Level.StartCoroutine(Touching(HeroBody(), thing.collider, frames + 2));
 		Engine.Run(frames);
 		Input.SetKey(KeyCode.X, true);
 		Engine.Step();
@@ -322,6 +322,87 @@ public class ProgressionTests : GameTest
 		Assert.True(SceneGame.HeroData.GameData.HasPowerup(ring));
 		Assert.Equal(2f, SceneGame.HeroData.GameData.Modify(PlayerModifier.eType.HeroDamage, 1f));
 		Assert.True(item == null);	// sold
+		AssertNoScriptErrors();
+	}
+	[Fact]
+	public void PurchaseIsRefusedWithoutEnoughGoldOrForAnOwnedArtifact()
+	{
+		Boot();
+		AllBands(b => b.m_goldStarting = 30);
+		StartLevel(1, 1);
+		PlayerData hero = SceneGame.HeroData;
+		Powerup ring = PowerupPrefab("Ring", Powerup.eStackType.NoStack), cloak = PowerupPrefab("Cloak", Powerup.eStackType.Stack);
+		ring.m_cost = 20;
+		cloak.m_cost = 40;
+		hero.GameData.AddPowerup(ring, null);	// the ring is owned already
+
+		PropPurchasable owned = ForSale(ring, PropPurchasable.eType.Artifact);
+		Assert.True(owned.GetAlreadyOwned());
+		StandByAndPress(owned);
+		Assert.Equal(30f, hero.Gold);
+		Assert.True(owned != null);
+
+		PropPurchasable costly = ForSale(cloak, PropPurchasable.eType.Artifact);
+		StandByAndPress(costly);
+		Assert.Equal(30f, hero.Gold);
+		Assert.False(hero.GameData.HasPowerup(cloak));
+		Assert.True(costly != null);
+
+		hero.GameData.AddModifier("Haggle", Mod(PlayerModifier.eType.PurchasableCost, 0.74f));	// 29.6, floored to 29
+		Assert.Equal(29f, costly.GetCost());
+		StandByAndPress(costly);
+		Assert.Equal(1f, hero.Gold);
+		Assert.True(hero.GameData.HasPowerup(cloak));
+		AssertNoScriptErrors();
+	}
+
+	static GameObject Gold(int value)
+	{
+		GameObject gold = PickupOf<Pickup>("MsgCollectGold", value);
+		gold.name = "Gold" + value;
+		return Engine.Prefab(gold);
+	}
+
+	[Fact]
+	public void FavourBecomesGoldAtTheStatueWhoseTeleporterTakesTheHeroToTheStore()
+	{
+		Boot();
+		AllBands(b => { b.m_favourStarting = 5; b.m_goldPerFavour = 10; });
+		StartLevel(1, 1);
+		PlayerData hero = SceneGame.HeroData;
+		string[] states = { "Inactive", "InactiveInRange", "Activate", "Active", "ActiveInRange", "Deactivate", "Disabled", "Action" };
+		PropStoreTeleporter teleporterPrefab = PropWithStates<PropStoreTeleporter>(states);
+		Engine.Build(() =>
+		{
+			teleporterPrefab.gameObject.AddComponent<BoxCollider>();
+			teleporterPrefab.gameObject.AddComponent<SpawnConstraints>().SetDistFromWall(2f);
+			Program.SetField(teleporterPrefab, "m_textContainer", new GameObject("Text"));
+			Engine.Prefab(teleporterPrefab.gameObject);
+		});
+		PropGodStatueGold statue = PropInRoom<PropGodStatueGold>(states);
+		Engine.Build(() =>
+		{
+			Program.SetField(statue, "m_textContainer", new GameObject("Text"));
+			Program.SetField(statue, "m_textBlood", new GameObject("Blood", typeof(TextMesh)).GetComponent<TextMesh>());
+			Program.SetField(statue, "m_prefabGold1", Gold(1));
+			Program.SetField(statue, "m_prefabGold10", Gold(10));
+			Program.SetField(statue, "m_propStoreTeleporterPrefab", teleporterPrefab.gameObject);
+		});
+		statue.SendMessage("MsgSpawnProps");	// as the level does for the god statue it places
+		Room room = SystemLevel.GetCurrentRoom(), shop = room.FindPowerupRoom(null);
+		PropStoreTeleporter teleporter = ((GameObject)SceneGame.Get(statue, "m_propStoreTeleporter")).GetComponent<PropStoreTeleporter>();
+
+		StandByAndPress(statue, 30);
+		Assert.Equal(0f, hero.Favour);
+		Engine.Run(10);
+		Pickup[] gold = System.Array.FindAll((Pickup[])Object.FindObjectsOfType(typeof(Pickup)), p => p.GetMessage() == "MsgCollectGold");
+		Assert.Equal(5, gold.Length);	// 50 gold, a 10 for each point of favour
+		foreach (Pickup coin in gold) HeroBody().SendMessage("OnTriggerEnter", coin.collider);
+		Assert.Equal(50f, hero.Gold);
+
+		StandByAndPress(teleporter, 30);
+		Assert.True(SceneGame.RunUntil(() => SystemLevel.GetCurrentRoom() == shop, 300));
+		Assert.Equal(35f, hero.Gold);
 		AssertNoScriptErrors();
 	}
 }
