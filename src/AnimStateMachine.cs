@@ -138,6 +138,14 @@ public class AnimStateMachine : MonoBehaviour
 		SetStateIfFound(stateName);
 	}
 
+	/// <summary>
+	/// Received by name, e.g. the boss encounter setting the portal's states.
+	/// </summary>
+	public void MsgSetState(string stateName)
+	{
+		SetState(stateName);
+	}
+
 	public void QueueState(int state)
 	{
 		m_stateQueued = state;

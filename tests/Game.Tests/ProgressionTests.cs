@@ -100,17 +100,23 @@ public class ProgressionTests : GameTest
 		Assert.Equal(3, player.GameData.GetPowerupCount());
 		AssertNoScriptErrors();
 	}
-	// A prop with the AnimStateMachine states the editor gives it.
+	// An AnimStateMachine with the states the editor gives it; Activate and Deactivate play a clip
+	// and move on when it ends.
+	static AnimStateMachine Machine(GameObject go, params string[] states)
+	{
+		AnimStateMachine machine = go.AddComponent<AnimStateMachine>();
+		foreach (string state in states) machine.m_states.Add(new AnimState() { m_name = state, m_transitionOnFinish = state.EndsWith("ctivate"),
+			m_nextState = state == "Deactivate" ? states[0] : "" });
+		return machine;
+	}
+
 	static T PropWithStates<T>(params string[] states) where T : Prop
 	{
 		T prop = null;
 		Engine.Build(() =>
 		{
 			GameObject go = new GameObject(typeof(T).Name);
-			AnimStateMachine machine = go.AddComponent<AnimStateMachine>();
-			// Activate and Deactivate play a clip and move on when it ends.
-			foreach (string state in states) machine.m_states.Add(new AnimState() { m_name = state, m_transitionOnFinish = state.EndsWith("ctivate"),
-				m_nextState = state == "Deactivate" ? states[0] : "" });
+			Machine(go, states);
 			prop = go.AddComponent<T>();
 		});
 		return prop;
@@ -403,6 +409,78 @@ public class ProgressionTests : GameTest
 		StandByAndPress(teleporter, 30);
 		Assert.True(SceneGame.RunUntil(() => SystemLevel.GetCurrentRoom() == shop, 300));
 		Assert.Equal(35f, hero.Gold);
+		AssertNoScriptErrors();
+	}
+	// The portal prop in the hero's room (six stones, each with its dormant, waking and melting
+	// clips) and the level's boss encounter data: entry and boss rooms, a boss with a critical part,
+	// the hero's portal clips.
+	static PropPortal PortalAndEncounter(out GameObject critical)
+	{
+		PropPortal portal = PropInRoom<PropPortal>("Inactive", "InactiveInRange", "Active", "ActiveInRange", "Action", "OpenPortal", "TeleportBack", "Disabled", "DestroyPortal");
+		GameObject boss = null, part = null;
+		Engine.Build(() =>
+		{
+			exSpriteAnimation[] stones = new exSpriteAnimation[6];
+			for (int i = 0; i < 6; i++)
+			{
+				stones[i] = new GameObject("Stone", typeof(exSpriteAnimation)).GetComponent<exSpriteAnimation>();
+				foreach (string clip in new[] { "Wake", "Dormant", "Melt" }) stones[i].animations.Add(SceneGame.Clip(clip, 0.5f, WrapMode.Once));
+			}
+			Program.SetField(portal, "m_stones", stones);
+			Program.SetField(portal, "m_textInactiveInRange", new GameObject("TextInactive"));
+			Program.SetField(portal, "m_textActiveInRange", new GameObject("TextActive"));
+			Program.SetField(portal, "m_portal", Machine(new GameObject("Gate"), "Activate", "Deactivate", "DeactivateFinal"));
+			Program.SetField(portal, "m_triforce", new GameObject("Triforce", typeof(AnimStateMachine)).GetComponent<AnimStateMachine>());
+
+			boss = new GameObject("Boss");
+			part = new GameObject("Eye");
+			part.transform.parent = boss.transform;
+			Program.SetField(boss.AddComponent<Boss>(), "m_criticalPart", part);
+			boss.AddComponent<SpawnConstraints>();
+			Engine.Prefab(boss);
+		});
+		critical = null;
+		BossEncounter encounter = (BossEncounter)SceneGame.Get(SceneGame.Level, "m_bossEncounter");
+		Program.SetField(encounter, "m_bossRoom", SceneGame.RoomCross);
+		Program.SetField(encounter, "m_entryRooms", new Room[] { SceneGame.RoomCross });
+		Program.SetField(encounter, "m_boss", boss);
+		foreach (string group in new[] { "m_entryRoomStatues", "m_entryRoomProps", "m_bossRoomProps" })
+		{
+			Engine.Build(() => Program.SetField(encounter, group, Engine.Prefab(new GameObject(group, typeof(SpawnGroup))).GetComponent<SpawnGroup>()));
+		}
+		foreach (string clip in new[] { "m_playerActivatePortalAnim", "m_playerEnterPortalAnim", "m_playerTeleportedAnim", "m_playerExitPortalAnim" })
+		{
+			Program.SetField(encounter, clip, SceneGame.Clip(clip, 0.5f, WrapMode.Once));
+		}
+		Program.SetField(encounter, "m_playerDeathAnims", new exSpriteAnimClip[] { SceneGame.Clip("Death", 0.5f, WrapMode.Once) });
+		return portal;
+	}
+
+	static void ReachLevel10()
+	{
+		AllBands(b => b.m_xpCurve = new AnimationCurve(new Keyframe(1, 1), new Keyframe(10, 1)));
+		for (int i = 0; i < 9; i++) SceneGame.HeroData.OnCollectXP(1f);
+	}
+
+	[Fact]
+	public void PortalWakesAtLevel10AndTakesTheHeroToTheBoss()
+	{
+		StartLevel(1, 1);
+		GameObject critical;
+		PropPortal portal = PortalAndEncounter(out critical);
+		AnimStateMachine states = portal.GetComponent<AnimStateMachine>();
+		Engine.Run(5);
+		Assert.Equal("Inactive", states.GetStateName());
+		ReachLevel10();
+		Engine.Run(3);
+		Assert.Equal("Active", states.GetStateName());
+
+		StandByAndPress(portal);
+		Assert.True(SystemLevel.GetBossEncounterActive());
+		Assert.Equal(1, SceneGame.HeroData.BossAttempts);
+		Assert.True(SceneGame.RunUntil(() => SceneGame.HeroData.GameObject.transform.position.x > 9000f, 900));
+		Assert.Equal("OpenPortal", states.GetStateName());
+		Assert.NotNull(Object.FindObjectOfType(typeof(Boss)));
 		AssertNoScriptErrors();
 	}
 }
