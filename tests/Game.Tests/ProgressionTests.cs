@@ -433,13 +433,13 @@ public class ProgressionTests : GameTest
 			Program.SetField(portal, "m_triforce", new GameObject("Triforce", typeof(AnimStateMachine)).GetComponent<AnimStateMachine>());
 
 			boss = new GameObject("Boss");
-			part = new GameObject("Eye");
+			part = new GameObject("Eye", typeof(Health));
 			part.transform.parent = boss.transform;
 			Program.SetField(boss.AddComponent<Boss>(), "m_criticalPart", part);
 			boss.AddComponent<SpawnConstraints>();
 			Engine.Prefab(boss);
 		});
-		critical = null;
+		critical = part;
 		BossEncounter encounter = (BossEncounter)SceneGame.Get(SceneGame.Level, "m_bossEncounter");
 		Program.SetField(encounter, "m_bossRoom", SceneGame.RoomCross);
 		Program.SetField(encounter, "m_entryRooms", new Room[] { SceneGame.RoomCross });
@@ -481,6 +481,63 @@ public class ProgressionTests : GameTest
 		Assert.True(SceneGame.RunUntil(() => SceneGame.HeroData.GameObject.transform.position.x > 9000f, 900));
 		Assert.Equal("OpenPortal", states.GetStateName());
 		Assert.NotNull(Object.FindObjectOfType(typeof(Boss)));
+		AssertNoScriptErrors();
+	}
+	// Plays up to the hero standing in the boss's entry room.
+	static PropPortal EnterBossEncounter(int attemptsBefore, out GameObject critical, System.Action<exSpriteAnimation[]> woken = null)
+	{
+		StartLevel(1, 1);
+		PropPortal portal = PortalAndEncounter(out critical);
+		for (int i = 0; i < attemptsBefore; i++) SceneGame.HeroData.OnBossEncounterStarted();
+		ReachLevel10();
+		Engine.Run(3);
+		if (woken != null) woken((exSpriteAnimation[])SceneGame.Get(portal, "m_stones"));
+		StandByAndPress(portal);
+		Assert.True(SceneGame.RunUntil(() => SceneGame.HeroData.GameObject.transform.position.x > 9000f, 900));
+		Assert.True(SceneGame.RunUntil(() => HeroBody().GetState() == Player.ePlayerState.Idle, 900));	// the hero plays on
+		return portal;
+	}
+
+	[Fact]
+	public void TheLastAllowedAttemptLostEndsTheGameAsALoss()
+	{
+		GameObject critical;
+		// two stones stay dormant for each attempt made
+		PropPortal portal = EnterBossEncounter(Constants.BOSS_ATTEMPTS_ALLOWED - 1, out critical, stones => { Assert.False(stones[3].IsPlaying("Wake")); Assert.True(stones[4].IsPlaying("Wake")); });
+		Assert.Equal("DestroyPortal", portal.GetComponent<AnimStateMachine>().GetStateName());	// no attempt is left
+		Assert.Equal(3, SystemPlayers.GetTotalBossAttempts());
+
+		SceneGame.HeroData.GameObject.GetComponent<Health>().Suicide();
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuBoss", 900));
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void AnEarlierAttemptLostSendsTheHeroBackToThePortal()
+	{
+		GameObject critical;
+		PropPortal portal = EnterBossEncounter(0, out critical);
+		GameObject body = SceneGame.HeroData.GameObject;
+		body.GetComponent<Health>().Suicide();
+		Assert.True(SceneGame.RunUntil(() => !SystemLevel.GetBossEncounterActive(), 900));
+		Assert.Equal("Disabled", portal.GetComponent<AnimStateMachine>().GetStateName());
+		Assert.NotSame(body, SceneGame.HeroData.GameObject);	// a new body at the portal, in the room left
+		Assert.True(SceneGame.HeroData.GameObject.transform.position.x < 9000f);
+		Assert.Equal(1, SystemPlayers.GetTotalBossAttempts());
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void KillingTheBossWinsTheGame()
+	{
+		GameObject critical;
+		EnterBossEncounter(0, out critical);
+		GameObject boss = ((Boss)Object.FindObjectOfType(typeof(Boss))).gameObject;
+		Health eye = boss.GetComponentInChildren<Health>();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		eye.Damage(new DamageInfo(1000f, 0f, 0f, Vector2.right, new DamageSource(hero, hero, null)) { m_victim = eye.gameObject });
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuWin", 1200));
 		AssertNoScriptErrors();
 	}
 }
