@@ -122,33 +122,18 @@ public class ProgressionTests : GameTest
 		return prop;
 	}
 
-	// The body a player acts through (Player.Update hands it to the prop it stands by).
-	static Player Body(PlayerData data)
-	{
-		Player player = null;
-		Engine.Build(() =>
-		{
-			GameObject go = new GameObject("Body");
-			go.AddComponent<Rigidbody>();
-			player = go.AddComponent<Player>();
-			Program.SetField(player, "m_playerData", data);
-		});
-		return player;
-	}
-
 	[Fact]
 	public void GodStatueSpendsOneLevelTokenPerUpgradeOnlyForTheHero()
 	{
-		Boot();
-		Balance().m_xpCurve = new AnimationCurve(new Keyframe(1, 1), new Keyframe(10, 1));
-		PlayerData heroData = SystemPlayers.GetPlayer(0), monsterData = SystemPlayers.GetPlayer(1);
-		heroData.OnGameObjectAssigned(null, true, true);
+		StartLevel(1, 1);
+		PlayerData heroData = SceneGame.HeroData;
+		AllBands(b => b.m_xpCurve = new AnimationCurve(new Keyframe(1, 1), new Keyframe(10, 1)));
 		for (int i = 0; i < 3; i++) heroData.OnCollectXP(1f);
 		Assert.Equal(3f, heroData.LevelTokens);
-		PropGodStatue statue = PropWithStates<PropGodStatue>("Inactive", "Activate", "Active", "ActiveInRange", "Deactivate");
+		PropGodStatue statue = PropInRoom<PropGodStatue>("Inactive", "Activate", "Active", "ActiveInRange", "Deactivate");
 		Program.SetField(statue, "m_godType", PropGodStatue.eGod.Strength);
-		Player hero = Body(heroData), monster = Body(monsterData);
-		Engine.Run(2);
+		Engine.Run(5);
+		Player hero = HeroBody(), monster = SystemPlayers.GetPlayer(1).GameObject.GetComponent<Player>();
 
 		Assert.False(statue.OnAction(hero, true));	// the alt button does nothing
 		Assert.False(statue.OnAction(monster, false));	// nor does a monster
@@ -162,6 +147,7 @@ public class ProgressionTests : GameTest
 		Assert.Equal(3f, heroData.StatsGame.GetStat(PlayerStats.eStat.HeroStrength));
 		AssertNoScriptErrors();
 	}
+
 	// ---- in a running level (SceneGame) ----
 
 	static void AllBands(System.Action<SystemBalance.BalanceData> set)
@@ -430,7 +416,7 @@ public class ProgressionTests : GameTest
 			Program.SetField(portal, "m_textInactiveInRange", new GameObject("TextInactive"));
 			Program.SetField(portal, "m_textActiveInRange", new GameObject("TextActive"));
 			Program.SetField(portal, "m_portal", Machine(new GameObject("Gate"), "Activate", "Deactivate", "DeactivateFinal"));
-			Program.SetField(portal, "m_triforce", new GameObject("Triforce", typeof(AnimStateMachine)).GetComponent<AnimStateMachine>());
+			Program.SetField(portal, "m_triforce", Machine(new GameObject("Triforce"), "Inactive", "Inactive1", "Inactive2", "Depleted", "Active1", "Active2", "Active3", "Action1", "Action2", "Action3"));
 
 			boss = new GameObject("Boss");
 			part = new GameObject("Eye", typeof(Health));
