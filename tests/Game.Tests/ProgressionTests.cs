@@ -526,4 +526,37 @@ public class ProgressionTests : GameTest
 		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuWin", 1200));
 		AssertNoScriptErrors();
 	}
+	[Fact]
+	public void FullTeleportStatueTakesTheHeroToTheStoreOnlyWhenTheGoldIsThere()
+	{
+		Boot();
+		AllBands(b => { b.m_favourStarting = 5; b.m_goldPerFavour = 10; });
+		StartLevel(1, 1);
+		PlayerData hero = SceneGame.HeroData;
+		PropGodStatueGoldTeleport statue = PropInRoom<PropGodStatueGoldTeleport>("Inactive", "InactiveInRange", "Activate", "Active", "ActiveInRange", "Deactivate", "Disabled", "Action", "FullActive", "FullInRange", "FullAction", "FullDeactivate");
+		AnimState action = statue.GetComponent<AnimStateMachine>().m_states[7];
+		action.m_transitionOnFinish = true;	// converting fills the statue
+		action.m_nextState = "FullActive";
+		Engine.Build(() =>
+		{
+			foreach (string text in new[] { "m_textContainerBlood", "m_textContainerGold" }) Program.SetField(statue, text, new GameObject(text));
+			Program.SetField(statue, "m_textBlood", new GameObject("Blood", typeof(TextMesh)).GetComponent<TextMesh>());
+			Program.SetField(statue, "m_prefabGold10", Gold(10));
+		});
+		Room shop = SystemLevel.GetCurrentRoom().FindPowerupRoom(null);
+
+		StandByAndPress(statue, 30);
+		Assert.Equal(0f, hero.Favour);
+		Engine.Run(10);
+		Assert.Equal("FullActive", statue.GetComponent<AnimStateMachine>().GetStateName());
+		StandByAndPress(statue, 30);	// no gold yet for the teleport
+		Assert.NotSame(shop, SystemLevel.GetCurrentRoom());
+
+		foreach (Pickup coin in (Pickup[])Object.FindObjectsOfType(typeof(Pickup))) if (coin.GetMessage() == "MsgCollectGold") HeroBody().SendMessage("OnTriggerEnter", coin.collider);
+		Assert.Equal(50f, hero.Gold);
+		StandByAndPress(statue, 30);
+		Assert.True(SceneGame.RunUntil(() => SystemLevel.GetCurrentRoom() == shop, 300));
+		Assert.Equal(35f, hero.Gold);
+		AssertNoScriptErrors();
+	}
 }
