@@ -247,7 +247,7 @@ public class PropPurchasable : Prop
 
     public bool GetAlreadyOwned()
     {
-        // Only artifacts of stack type Single count as owned. Non-artifacts short-circuit before
+        // Only artifacts of stack type NoStack count as owned. Non-artifacts short-circuit before
         // m_powerup is touched, so weapon props with no powerup are fine here.
         return (this.m_purchasableType == eType.Artifact && this.m_powerup.GetStackType() == Powerup.eStackType.NoStack && SystemLevel.GetHeroPlayerData().GameData.HasPowerup(this.m_powerup));
     }
