@@ -294,7 +294,7 @@ public class CombatTests : GameTest
 	}
 
 	// The physics step's trigger-stay calls, which come after the scripts' FixedUpdate.
-	class Stay : MonoBehaviour
+	internal class Stay : MonoBehaviour
 	{
 		public GameObject m_player;
 		void FixedUpdate() { m_player.SendMessage("OnTriggerStay", GetComponent<Collider>()); }

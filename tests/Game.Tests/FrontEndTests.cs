@@ -374,4 +374,71 @@ public class FrontEndTests : GameTest
 		Assert.False(SystemTime.Paused);
 		AssertNoScriptErrors();
 	}
+	// J7: Escape pauses a played floor but is refused on the attract floor.
+	[Fact]
+	public void PauseIsRefusedInAttractMode()
+	{
+		SceneGame.Start(1, 0);
+		SetPopups();
+		Press(KeyCode.Escape);
+		Assert.True(SystemTime.Paused);
+		Press(KeyCode.Return);
+		Engine.Step();
+		Assert.False(SystemTime.Paused);
+
+		SystemMenu.StartAttractMode();
+		Assert.NotNull(SceneGame.RunUntilPlaying());
+		Press(KeyCode.Escape);
+		Engine.Run(30);
+		Assert.False(SystemTime.Paused);
+		Assert.Null(Object.FindObjectOfType(typeof(MenuTextMenu)));
+		AssertNoScriptErrors();
+	}
+
+	// J7: a sign in the hero's room wakes while the hero stands at it; the action button then shows
+	// the hero's tips, which pause until resumed. Alt does not read it, nor a sign still waking.
+	[Fact]
+	public void AHeroActioningASignGetsTheTipsWhichPause()
+	{
+		SceneGame.Start(1, 0);
+		SetPopups();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		AnimStateMachine sign = null;
+		Engine.Build(() =>
+		{
+			GameObject go = new GameObject("Sign", typeof(PropSign), typeof(BoxCollider));
+			go.transform.parent = SystemLevel.GetCurrentRoom().transform;
+			sign = go.AddComponent<AnimStateMachine>();
+			foreach (string name in new[] { "Inactive", "Activate:0.5", "Active", "Deactivate:0.1" })
+			{
+				string[] parts = name.Split(':');
+				sign.m_states.Add(new AnimState { m_name = parts[0], m_transitionOnTime = new MinMaxRange(parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 0f) });
+			}
+			sign.m_states[3].m_nextState = "Inactive";
+			go.AddComponent<CombatTests.Stay>().m_player = hero;
+		});
+		Engine.Run(50);	// the hero's intro cutscene, then a few frames at the sign
+		Assert.Equal("Activate", sign.GetStateName());
+		Press(KeyCode.X);
+		Assert.False(SystemTime.Paused);
+		Engine.Run(30);
+		Assert.Equal("Active", sign.GetStateName());
+		Press(KeyCode.Z);
+		Assert.False(SystemTime.Paused);
+
+		Press(KeyCode.X);
+		Assert.True(SystemTime.Paused);
+		MenuTextMenu tips = (MenuTextMenu)Object.FindObjectOfType(typeof(MenuTextMenu));
+		Assert.Equal("Tips(Clone)", tips.name);
+		Assert.Equal(SceneGame.HeroData.Id, (int)SceneGame.Get(tips, "m_playerId"));
+		Press(KeyCode.Return);
+		Engine.Step();
+		Assert.False(SystemTime.Paused);
+
+		// Once the hero has left, the sign goes back to sleep.
+		Object.Destroy(sign.GetComponent<CombatTests.Stay>());
+		Engine.Run(20);
+		Assert.Equal("Inactive", sign.GetStateName());
+		AssertNoScriptErrors();
+	}
 }
