@@ -374,6 +374,7 @@ public class FrontEndTests : GameTest
 		Assert.False(SystemTime.Paused);
 		AssertNoScriptErrors();
 	}
+
 	// J7: Escape pauses a played floor but is refused on the attract floor.
 	[Fact]
 	public void PauseIsRefusedInAttractMode()

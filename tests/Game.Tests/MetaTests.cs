@@ -430,6 +430,11 @@ public class MetaTests : GameTest
 	{
 		Engine.Build(() => MetaScene.Set(SystemDebug.Get, "m_prefabDebugMenu", MetaScene.DebugMenuPrefab()));
 		Type(SEQUENCE);
+		return ShowDebugMenu();
+	}
+
+	static MenuTextMenu ShowDebugMenu()
+	{
 		Type(KeyCode.BackQuote);
 		Input.SetKey(KeyCode.Tab, false);
 		Engine.Step();
@@ -530,6 +535,76 @@ public class MetaTests : GameTest
 		RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE, 120);
 		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
 		Application.runInBackground = false;
+		AssertNoScriptErrors();
+	}
+
+	/// <summary>
+	/// Selects the debug menu's item of that name with Down and actions it.
+	/// </summary>
+	static void Choose(MenuTextMenu menu, string item)
+	{
+		int id = menu.GetComponentsInChildren<MenuTextMenuItem>().Select(i => i.GetText()).ToList().IndexOf(item);
+		for (int i = 0; i < id; i++) Press(KeyCode.DownArrow);
+		Press(KeyCode.Space);
+		Engine.Step();
+	}
+
+	// J14: on a floor started with debugging on, the menu holds the level's items: "Open Doors"
+	// kills the monster that kept the doors shut, "Win Game" ends the game; the items go with the floor.
+	[Fact]
+	public void LevelDebugItemsOpenTheDoorsAndWinTheGameAndLeaveWithTheFloor()
+	{
+		BootWithMonsters();
+		OpenDebugMenu();
+		Press(KeyCode.Space);	// RESUME
+		SceneGame.Start(1, 1);
+		PlayerData other = SystemPlayers.GetPlayer(1 - SceneGame.HeroData.Id);
+		Program.SetField(SceneGame.Monster.GetComponent<Health>(), "m_healthMax", 5f);	// alive, so it can die
+		SceneGame.Level.SpawnMonster(other.GameObject.GetComponent<Player>(), SceneGame.Monster.GetComponent<Player>(), (Vector2)SystemLevel.GetCurrentRoom().transform.position);
+		Engine.Run(5);
+		Assert.True(SystemLevel.GetDoorsLocked());
+
+		MenuTextMenu menu = ShowDebugMenu();
+		Assert.Equal(13, menu.GetItemCount());
+		Choose(menu, "Open Doors");
+		Engine.Run(2);
+		Assert.False(other.IsAlive);
+		Assert.Equal(0, SystemLevel.GetEnemiesAlive());
+		Assert.False(SystemLevel.GetDoorsLocked());
+
+		Application.RegisterScene("SceneMenuWin", () => MetaScene.Win(true));
+		Choose(ShowDebugMenu(), "Win Game");
+		Assert.Equal("SceneMenuWin", Application.loadedLevelName);
+		Assert.Equal(new[] { "RESUME", "Soak Test" }, ShowDebugMenu().GetComponentsInChildren<MenuTextMenuItem>().Select(i => i.GetText()));
+		AssertNoScriptErrors();
+	}
+
+	// J14: on a floor, Tab+F, G and X give every player favour, gold and XP once debugging is on;
+	// Tab+S takes the hero to the shop and Tab+R reloads the floor.
+	[Fact]
+	public void LevelDebugKeysGiveFavourGoldAndXPTakeTheHeroToTheShopAndReload()
+	{
+		SceneGame.Start(1, 1);
+		PlayerData hero = SceneGame.HeroData, other = SystemPlayers.GetPlayer(1 - hero.Id);
+		Type(KeyCode.G);
+		Assert.Equal(0f, hero.Gold);
+
+		Type(SEQUENCE);
+		Type(KeyCode.F, KeyCode.G, KeyCode.X);
+		Assert.Equal(new[] { 5f, 10f, 1f }, new[] { other.Favour, other.Gold, other.XP });
+		Assert.Equal(10f, hero.Gold);
+
+		Type(KeyCode.S);
+		Room shop = SystemLevel.GetCurrentRoom();
+		Assert.True(shop.m_isPowerupRoom);
+		Assert.Equal((Vector2)shop.transform.position, (Vector2)hero.GameObject.transform.position);
+
+		SystemLevel level = SceneGame.Level;
+		Type(KeyCode.R);
+		Input.SetKey(KeyCode.Tab, false);
+		Assert.NotNull(SceneGame.RunUntilPlaying());
+		Assert.NotSame(level, SceneGame.Level);
+		Assert.False(SystemLevel.GetCurrentRoom().m_isPowerupRoom);
 		AssertNoScriptErrors();
 	}
 }
