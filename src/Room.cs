@@ -1113,9 +1113,8 @@ public class Room : MonoBehaviour
         {
             if (module.m_room != prevRoom && module.m_room != null)
             {
-                // This checks this room's own flag, not the neighbour's, and returns the first
-                // eligible door.
-                if (m_hasGodStatues)
+                // The first door into a room with god statues is returned at once.
+                if (module.m_room.m_hasGodStatues)
                 {
                     return module;
                 }

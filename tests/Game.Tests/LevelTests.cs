@@ -199,6 +199,71 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
+	// Rooms get no spawners and no locks, so their doors never lock.
+	static void NoFights()
+	{
+		Balance(b => { b.m_enemiesPerRoom = new MinMaxRange(0); b.m_enemiesPerRoomAverage = 0; b.m_locksPerRoom = new MinMaxRange(0); });
+	}
+
+	// Where SystemLevel places a guide arrow for a door of the room, and where arrows of a kind stand.
+	static Vector2 ArrowAt(Room room, DoorData door) { return (Vector2)room.transform.position + door.m_position - door.GetDirectionVector() * 10f; }
+	static Vector2[] Arrows(string name)
+	{
+		return Object.FindObjectsOfType(typeof(Transform)).Cast<Transform>().Where(t => t.name == name + "(Clone)" && t.gameObject.activeInHierarchy).Select(t => (Vector2)t.position).ToArray();
+	}
+
+	[Fact]
+	public void TheHelpingHandLeadsAWeakFavouredHeroToAGodStatueThenWithTheStoreArrowToTheStore()
+	{
+		Boot();
+		NoFights();
+		Balance(b => b.m_roomsBetweenGodStatues = new MinMaxRange(-1));
+		SceneGame.Start(1, 1);
+		PlayerData hero = SceneGame.HeroData, other = SystemPlayers.GetPlayer(1 - hero.Id);
+		hero.DebugIncrementLifeStat(PlayerStats.eStat.FavourEarned, 20f);
+		for (int i = 0; i < 4; i++) other.OnCollectXP(1e6f);
+		// A dead end whose neighbour leads elsewhere to the store gets a god statue.
+		Room end = Rooms().First(r => r.m_doors.Count(d => d.m_room != null) == 1 && !r.HasPowerups() && !r.HasStairs() && r != Root
+			&& r.GetFirstDoor().m_room.GetDoorToPowerupRoom().m_room != r);
+		Room room = end.GetFirstDoor().m_room;
+		Enter(end);
+		Assert.True(end.HasGodStatues());
+		Balance(b => b.m_roomsBetweenGodStatues = new MinMaxRange(1000));
+
+		Enter(room, 60);
+		Assert.False(room.HasGodStatues());
+		Assert.Equal(new[] { ArrowAt(room, room.m_doors.First(d => d.m_room == end)) }, Arrows("ArrowHelpingHand"));
+		Assert.Empty(Arrows("ArrowShop"));
+
+		// Once a room by the store was seen, both arrows point the way to it.
+		Enter(Rooms().Single(r => r.HasPowerups()));
+		Enter(room, 60);
+		Vector2 toStore = ArrowAt(room, room.GetDoorToPowerupRoom());
+		Assert.Equal(new[] { toStore }, Arrows("ArrowShop"));
+		Assert.Equal(new[] { toStore }, Arrows("ArrowHelpingHand"));
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void FromThePortalFloorAHeroOfLevelTenIsShownTheWayToThePortal()
+	{
+		Boot();
+		SceneGame.Set(Singleton<SystemMain>.Get, "m_level", 2);
+		NoFights();
+		SceneGame.Start(1, 1);
+		Room room = Rooms().First(r => r.GetDoorToPortalRoom() != null && r.GetDoorToPortalRoom() != r.GetFirstDoor() && !r.HasPowerups());
+		Enter(room, 60);
+		Assert.Empty(Arrows("ArrowPortal"));
+
+		for (int i = 0; i < 9; i++) SceneGame.HeroData.OnCollectXP(1e6f);
+		Assert.Equal(10f, SceneGame.HeroData.Level);
+		Enter(Root);
+		Enter(room, 60);
+		Assert.Equal(new[] { ArrowAt(room, room.GetDoorToPortalRoom()) }, Arrows("ArrowPortal"));
+		Assert.Empty(Arrows("ArrowStairs"));
+		AssertNoScriptErrors();
+	}
+
 	// ---- J19: room content and balance by player count ----
 
 	[Fact]
