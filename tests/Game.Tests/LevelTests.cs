@@ -433,4 +433,43 @@ public class LevelTests : GameTest
 		Assert.Equal(shown, appeared);
 		AssertNoScriptErrors();
 	}
+
+	static int Tips(string name) { return Object.FindObjectsOfType(typeof(Transform)).Cast<Transform>().Count(t => t.name == "ToolTip" + name + "(Clone)" && t.gameObject.activeInHierarchy); }
+
+	[Fact]
+	public void AHumanMonsterLeavingItsSpecialUnusedGetsTheSpecialTipUpToItsShowCountAndABotNever()
+	{
+		SceneGame.Start(2, 1);
+		Player monster = SceneGame.Monster.GetComponent<Player>();
+		SceneGame.Set(monster, "m_hasSpecialAttack", true);
+		SceneGame.Set(monster, "m_specialAttack", new AttackData());
+		SceneGame.Set(monster, "m_specialAttackChargeTime", 1f);
+		Constants.Get.m_tutorialData.m_toolTipSpecialUnusedTime = 2f;
+		PlayerData[] others = Enumerable.Range(0, 3).Select(SystemPlayers.GetPlayer).Where(p => !p.IsHero).ToArray();
+		int[] shown = new int[3];
+		for (int round = 0; round < 3; round++)
+		{
+			// Both others (the human and the bot) become monsters with a special, which charges and stays unused.
+			foreach (PlayerData data in others) Assert.True(SceneGame.Level.SpawnMonster(data.GameObject.GetComponent<Player>(), monster, (Vector2)Root.transform.position));
+			// Ready after its 1 s charge, the tip waits for 2 s unused (the unused time is kept over deaths).
+			Engine.Run(150);
+			if (round == 0) Assert.Equal(0, Tips("Special"));
+			Engine.Run(60);
+			shown[round] = Tips("Special");
+			if (round == 0)
+			{
+				// The tip follows the human's monster.
+				Transform human = others.Single(p => !p.IsBot).GameObject.transform;
+				human.position += new Vector3(7f, 3f, 0f);
+				Engine.Step();
+				Assert.Equal((Vector2)human.position, (Vector2)GameObject.Find("ToolTipSpecial(Clone)").transform.position);
+			}
+			// Death hides the tip.
+			foreach (PlayerData data in others) SceneGame.Level.OnPlayerKilled(data.GameObject.GetComponent<Player>(), new DamageInfo(1f, 0f, 0f, Vector2.zero, null));
+			Engine.Run(90);
+			Assert.Equal(0, Tips("Special"));
+		}
+		Assert.Equal(new[] { 1, 1, 0 }, shown);
+		AssertNoScriptErrors();
+	}
 }
