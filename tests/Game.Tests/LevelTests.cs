@@ -395,6 +395,41 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
+	[Fact]
+	public void TheHeroXpBarAndTheGhostEctoplasmBarShowTheirValuesOnChangeThenHide()
+	{
+		Boot();
+		Balance(b => b.m_xpCurve = new AnimationCurve(new Keyframe(0f, 10f), new Keyframe(100f, 10f)));
+		SceneGame.Start(1, 1);
+		PlayerData hero = SceneGame.HeroData, ghost = SystemPlayers.GetPlayer(1 - hero.Id);
+		GUIXPBar xp = HeroObject.GetComponentInChildren<GUIXPBar>();
+		GUIEctoplasmBar ecto = ghost.GameObject.GetComponentInChildren<GUIEctoplasmBar>();
+		Engine.Step();
+		Assert.False(xp.m_current.enabled || ecto.m_current.enabled);
+
+		hero.OnCollectXP(4f);
+		ghost.OnEctoplasmCollected(0.5f);
+		Engine.Step();
+		Assert.True(xp.m_current.enabled && ecto.m_current.enabled);
+		Assert.Equal(new[] { 10f, 4f }, new[] { xp.m_total.scale.x, xp.m_current.scale.x });
+		Assert.Equal(0.5f, ecto.m_current.scale.x);
+		// A whole unit of ectoplasm (a fodder ready) shows the bar full.
+		ghost.OnEctoplasmCollected(0.5f);
+		Engine.Step();
+		Assert.Equal(1f, ecto.m_current.scale.x);
+		Engine.Run(150);
+		Assert.False(xp.m_current.enabled || ecto.m_current.enabled);
+
+		// A level gained fills the bar at the old level, then it runs on to the XP left over.
+		hero.OnCollectXP(8f);
+		Engine.Step();
+		Assert.Equal(10f, xp.m_current.scale.x);
+		Assert.True(SceneGame.RunUntil(() => xp.m_currentAnimated.scale.x == 2f, 200));
+		Assert.True(xp.m_current.enabled);
+		Assert.Equal(new[] { 10f, 2f }, new[] { xp.m_total.scale.x, xp.m_current.scale.x });
+		AssertNoScriptErrors();
+	}
+
 	// ---- J30: tutorial tool-tips ----
 
 	[Fact]

@@ -99,6 +99,8 @@ public static class SceneGame
 		Constants constants = Constants.Get;
 		constants.m_guiHealthBar = Bar<GUIHealthBar>("m_total", "m_barHealth", "m_barDamage", "m_barHeal", "m_barBossProtection");
 		constants.m_guiXPBar = Bar<GUIXPBar>("m_total", "m_current", "m_currentAnimated");
+		// XP only grows: the bar animates its rises (and the levels passed), none of its falls.
+		constants.m_guiXPBar.m_animDecreaseSpeed = 0f;
 		constants.m_guiEctoplasmBar = Bar<GUIEctoplasmBar>("m_total", "m_current", "m_currentAnimated");
 		constants.m_guiNameBubble = Make("GUINameBubble", typeof(GUINameBubble), typeof(exSprite), typeof(exSpriteFont));
 		Set(constants.m_guiNameBubble.GetComponent<GUINameBubble>(), "m_spriteNames", new string[] { "P1", "P2", "P3", "P4" });
@@ -120,11 +122,13 @@ public static class SceneGame
 		}
 
 		PlayerSetup[] setups = (PlayerSetup[])Get(SystemPlayers.Get, "m_playerSetup");
+		GameObject fodderIndicator = Prefab(Make("FodderIndicator", typeof(exSprite)));
 		for (int i = 0; i < setups.Length; i++)
 		{
 			if (setups[i] == null) setups[i] = new PlayerSetup();
 			setups[i].m_ghost = Ghost;
 			setups[i].m_indicator = Indicator;
+			setups[i].m_ghostFodderIndicator = fodderIndicator;
 			setups[i].m_heroMaterial = new Material((Shader)null);
 			setups[i].m_heroClipMaterial = new Material((Shader)null);
 			setups[i].m_colourGUI = Color.white;
