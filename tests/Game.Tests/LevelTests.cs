@@ -430,6 +430,60 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
+	// The physics step's trigger-stay calls, which come after the scripts' FixedUpdate.
+	class Stay : MonoBehaviour
+	{
+		public GameObject m_player;
+		void FixedUpdate() { m_player.SendMessage("OnTriggerStay", GetComponent<Collider>()); }
+	}
+
+	[Fact]
+	public void AStoreItemByTheHeroShowsInTheStoreBoxAndOnceBoughtItsIconJoinsTheHeroPanel()
+	{
+		SceneGame.Start(1, 1);
+		ShowHud();
+		exSpriteAnimClip icon = SceneGame.Clip("ElixirIcon", 0.5f, WrapMode.Loop);
+		PropPurchasable item = null;
+		Engine.Build(() =>
+		{
+			GameObject potion = new GameObject("Elixir", typeof(Powerup), typeof(exSprite));
+			Powerup powerup = potion.GetComponent<Powerup>();
+			powerup.m_displayName = "Elixir";
+			powerup.m_description = "Heals";
+			powerup.m_cost = 30f;
+			SceneGame.Set(powerup, "m_guiIcon", icon);
+			Engine.Prefab(potion);
+			GameObject go = new GameObject("Purchasable", typeof(PropPurchasable), typeof(exSprite), typeof(ColorTinter), typeof(BoxCollider), typeof(Animation));
+			go.transform.parent = Root.transform;
+			item = go.GetComponent<PropPurchasable>();
+			SceneGame.Set(item, "m_indicator", new GameObject("Indicator"));
+			SceneGame.Set(item, "m_bubbleAnim", go.GetComponent<Animation>());
+			item.SetPurchasable(powerup, PropPurchasable.eType.Potion);
+		});
+		Assert.True(SceneGame.RunUntil(() => HeroObject.GetComponent<Player>().GetState() == Player.ePlayerState.Idle, 600));
+		item.gameObject.AddComponent<Stay>().m_player = HeroObject;
+		Engine.Run(2);
+
+		GUIStore store = (GUIStore)SceneGame.Get(SceneGame.Gui, "m_guiStore");
+		string Text(string field) { return ((TextMesh)SceneGame.Get(store, field)).text; }
+		Assert.True(store.gameObject.activeSelf);
+		Assert.Equal(new[] { "Elixir", "30", "NOT ENOUGH GOLD" }, new[] { Text("m_textTitle"), Text("m_textCost"), Text("m_textNoBuy") });
+		Assert.Equal("Heals", store.GetComponentInChildren<GUIText>().GetComponentInChildren<TextMesh>().text);
+		Assert.False(((GameObject)SceneGame.Get(store, "m_containerBuy")).activeSelf);
+
+		PlayerData hero = SceneGame.HeroData;
+		hero.OnGoldCollected(50f);
+		Input.SetKey(KeyCode.X, true);
+		Engine.Run(2);
+		Input.SetKey(KeyCode.X, false);
+		Engine.Run(2);
+		Assert.Equal(20f, hero.Gold);
+		Assert.False(store.gameObject.activeSelf);
+		GUIPowerups powerups = Panels()[hero.Id].GetComponentInChildren<GUIPowerups>();
+		Assert.Same(icon, powerups.GetComponentInChildren<exSpriteAnimation>().GetCurrentAnimation().clip);
+		AssertNoScriptErrors();
+	}
+
 	// ---- J30: tutorial tool-tips ----
 
 	[Fact]

@@ -198,6 +198,18 @@ public static class SceneGame
 		GameObject insertCoin = new GameObject("InsertCoin");
 		insertCoin.transform.parent = gui.transform;
 		Set(guiGame, "m_insertCoin", insertCoin);
+		GameObject store = Child(gui, "GUIStore", typeof(GUIStore));
+		GUIStore guiStore = store.GetComponent<GUIStore>();
+		foreach (string field in new[] { "m_textTitle", "m_textBuy", "m_textNoBuy", "m_textCost" })
+		{
+			Set(guiStore, field, Child(store, field, typeof(TextMesh)).GetComponent<TextMesh>());
+		}
+		Set(guiStore, "m_textDescription", Child(Child(store, "Description", typeof(GUIText)), "Text", typeof(TextMesh)).transform.parent.GetComponent<GUIText>());
+		Set(guiStore, "m_containerBuy", Child(store, "Buy"));
+		Set(guiStore, "m_containerNoBuy", Child(store, "NoBuy"));
+		Set(guiStore, "m_portrait", Child(store, "Portrait", typeof(exSprite), typeof(exSpriteAnimation)).GetComponent<exSpriteAnimation>());
+		store.SetActive(false);
+		Set(guiGame, "m_guiStore", guiStore);
 		Set(guiGame, "m_plrOffset1", new float[] { 0.5f });
 		Set(guiGame, "m_plrOffset2", new float[] { 0.25f, 0.75f });
 		Set(guiGame, "m_plrOffset3", new float[] { 0.2f, 0.5f, 0.8f });
@@ -340,6 +352,7 @@ public static class SceneGame
 		Set(panel, "m_vitae", Child(go, "Vitae", typeof(TextMesh)).GetComponent<TextMesh>());
 		Set(panel, "m_vitaeContainer", Child(go, "VitaeContainer", typeof(MenuFlashEffect)).GetComponent<MenuFlashEffect>());
 		Set(panel, "m_portrait", Child(go, "Portrait", typeof(exSprite), typeof(exClipping)).GetComponent<exSprite>());
+		Set(panel, "m_powerups", Child(go, "Powerups", typeof(GUIPowerups)).GetComponent<GUIPowerups>());
 		Prefab(go);
 		return panel;
 	}
