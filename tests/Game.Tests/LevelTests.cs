@@ -199,6 +199,71 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
+	// Rooms get no spawners and no locks, so their doors never lock.
+	static void NoFights()
+	{
+		Balance(b => { b.m_enemiesPerRoom = new MinMaxRange(0); b.m_enemiesPerRoomAverage = 0; b.m_locksPerRoom = new MinMaxRange(0); });
+	}
+
+	// Where SystemLevel places a guide arrow for a door of the room, and where arrows of a kind stand.
+	static Vector2 ArrowAt(Room room, DoorData door) { return (Vector2)room.transform.position + door.m_position - door.GetDirectionVector() * 10f; }
+	static Vector2[] Arrows(string name)
+	{
+		return Object.FindObjectsOfType(typeof(Transform)).Cast<Transform>().Where(t => t.name == name + "(Clone)" && t.gameObject.activeInHierarchy).Select(t => (Vector2)t.position).ToArray();
+	}
+
+	[Fact]
+	public void TheHelpingHandLeadsAWeakFavouredHeroToAGodStatueThenWithTheStoreArrowToTheStore()
+	{
+		Boot();
+		NoFights();
+		Balance(b => b.m_roomsBetweenGodStatues = new MinMaxRange(-1));
+		SceneGame.Start(1, 1);
+		PlayerData hero = SceneGame.HeroData, other = SystemPlayers.GetPlayer(1 - hero.Id);
+		hero.DebugIncrementLifeStat(PlayerStats.eStat.FavourEarned, 20f);
+		for (int i = 0; i < 4; i++) other.OnCollectXP(1e6f);
+		// A dead end whose neighbour leads elsewhere to the store gets a god statue.
+		Room end = Rooms().First(r => r.m_doors.Count(d => d.m_room != null) == 1 && !r.HasPowerups() && !r.HasStairs() && r != Root
+			&& r.GetFirstDoor().m_room.GetDoorToPowerupRoom().m_room != r);
+		Room room = end.GetFirstDoor().m_room;
+		Enter(end);
+		Assert.True(end.HasGodStatues());
+		Balance(b => b.m_roomsBetweenGodStatues = new MinMaxRange(1000));
+
+		Enter(room, 60);
+		Assert.False(room.HasGodStatues());
+		Assert.Equal(new[] { ArrowAt(room, room.m_doors.First(d => d.m_room == end)) }, Arrows("ArrowHelpingHand"));
+		Assert.Empty(Arrows("ArrowShop"));
+
+		// Once a room by the store was seen, both arrows point the way to it.
+		Enter(Rooms().Single(r => r.HasPowerups()));
+		Enter(room, 60);
+		Vector2 toStore = ArrowAt(room, room.GetDoorToPowerupRoom());
+		Assert.Equal(new[] { toStore }, Arrows("ArrowShop"));
+		Assert.Equal(new[] { toStore }, Arrows("ArrowHelpingHand"));
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void FromThePortalFloorAHeroOfLevelTenIsShownTheWayToThePortal()
+	{
+		Boot();
+		SceneGame.Set(Singleton<SystemMain>.Get, "m_level", 2);
+		NoFights();
+		SceneGame.Start(1, 1);
+		Room room = Rooms().First(r => r.GetDoorToPortalRoom() != null && r.GetDoorToPortalRoom() != r.GetFirstDoor() && !r.HasPowerups());
+		Enter(room, 60);
+		Assert.Empty(Arrows("ArrowPortal"));
+
+		for (int i = 0; i < 9; i++) SceneGame.HeroData.OnCollectXP(1e6f);
+		Assert.Equal(10f, SceneGame.HeroData.Level);
+		Enter(Root);
+		Enter(room, 60);
+		Assert.Equal(new[] { ArrowAt(room, room.GetDoorToPortalRoom()) }, Arrows("ArrowPortal"));
+		Assert.Empty(Arrows("ArrowStairs"));
+		AssertNoScriptErrors();
+	}
+
 	// ---- J19: room content and balance by player count ----
 
 	[Fact]
@@ -330,6 +395,95 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
+	[Fact]
+	public void TheHeroXpBarAndTheGhostEctoplasmBarShowTheirValuesOnChangeThenHide()
+	{
+		Boot();
+		Balance(b => b.m_xpCurve = new AnimationCurve(new Keyframe(0f, 10f), new Keyframe(100f, 10f)));
+		SceneGame.Start(1, 1);
+		PlayerData hero = SceneGame.HeroData, ghost = SystemPlayers.GetPlayer(1 - hero.Id);
+		GUIXPBar xp = HeroObject.GetComponentInChildren<GUIXPBar>();
+		GUIEctoplasmBar ecto = ghost.GameObject.GetComponentInChildren<GUIEctoplasmBar>();
+		Engine.Step();
+		Assert.False(xp.m_current.enabled || ecto.m_current.enabled);
+
+		hero.OnCollectXP(4f);
+		ghost.OnEctoplasmCollected(0.5f);
+		Engine.Step();
+		Assert.True(xp.m_current.enabled && ecto.m_current.enabled);
+		Assert.Equal(new[] { 10f, 4f }, new[] { xp.m_total.scale.x, xp.m_current.scale.x });
+		Assert.Equal(0.5f, ecto.m_current.scale.x);
+		// A whole unit of ectoplasm (a fodder ready) shows the bar full.
+		ghost.OnEctoplasmCollected(0.5f);
+		Engine.Step();
+		Assert.Equal(1f, ecto.m_current.scale.x);
+		Engine.Run(150);
+		Assert.False(xp.m_current.enabled || ecto.m_current.enabled);
+
+		// A level gained fills the bar at the old level, then it runs on to the XP left over.
+		hero.OnCollectXP(8f);
+		Engine.Step();
+		Assert.Equal(10f, xp.m_current.scale.x);
+		Assert.True(SceneGame.RunUntil(() => xp.m_currentAnimated.scale.x == 2f, 200));
+		Assert.True(xp.m_current.enabled);
+		Assert.Equal(new[] { 10f, 2f }, new[] { xp.m_total.scale.x, xp.m_current.scale.x });
+		AssertNoScriptErrors();
+	}
+
+	// The physics step's trigger-stay calls, which come after the scripts' FixedUpdate.
+	class Stay : MonoBehaviour
+	{
+		public GameObject m_player;
+		void FixedUpdate() { m_player.SendMessage("OnTriggerStay", GetComponent<Collider>()); }
+	}
+
+	[Fact]
+	public void AStoreItemByTheHeroShowsInTheStoreBoxAndOnceBoughtItsIconJoinsTheHeroPanel()
+	{
+		SceneGame.Start(1, 1);
+		ShowHud();
+		exSpriteAnimClip icon = SceneGame.Clip("ElixirIcon", 0.5f, WrapMode.Loop);
+		PropPurchasable item = null;
+		Engine.Build(() =>
+		{
+			GameObject potion = new GameObject("Elixir", typeof(Powerup), typeof(exSprite));
+			Powerup powerup = potion.GetComponent<Powerup>();
+			powerup.m_displayName = "Elixir";
+			powerup.m_description = "Heals";
+			powerup.m_cost = 30f;
+			SceneGame.Set(powerup, "m_guiIcon", icon);
+			Engine.Prefab(potion);
+			GameObject go = new GameObject("Purchasable", typeof(PropPurchasable), typeof(exSprite), typeof(ColorTinter), typeof(BoxCollider), typeof(Animation));
+			go.transform.parent = Root.transform;
+			item = go.GetComponent<PropPurchasable>();
+			SceneGame.Set(item, "m_indicator", new GameObject("Indicator"));
+			SceneGame.Set(item, "m_bubbleAnim", go.GetComponent<Animation>());
+			item.SetPurchasable(powerup, PropPurchasable.eType.Potion);
+		});
+		Assert.True(SceneGame.RunUntil(() => HeroObject.GetComponent<Player>().GetState() == Player.ePlayerState.Idle, 600));
+		item.gameObject.AddComponent<Stay>().m_player = HeroObject;
+		Engine.Run(2);
+
+		GUIStore store = (GUIStore)SceneGame.Get(SceneGame.Gui, "m_guiStore");
+		string Text(string field) { return ((TextMesh)SceneGame.Get(store, field)).text; }
+		Assert.True(store.gameObject.activeSelf);
+		Assert.Equal(new[] { "Elixir", "30", "NOT ENOUGH GOLD" }, new[] { Text("m_textTitle"), Text("m_textCost"), Text("m_textNoBuy") });
+		Assert.Equal("Heals", store.GetComponentInChildren<GUIText>().GetComponentInChildren<TextMesh>().text);
+		Assert.False(((GameObject)SceneGame.Get(store, "m_containerBuy")).activeSelf);
+
+		PlayerData hero = SceneGame.HeroData;
+		hero.OnGoldCollected(50f);
+		Input.SetKey(KeyCode.X, true);
+		Engine.Run(2);
+		Input.SetKey(KeyCode.X, false);
+		Engine.Run(2);
+		Assert.Equal(20f, hero.Gold);
+		Assert.False(store.gameObject.activeSelf);
+		GUIPowerups powerups = Panels()[hero.Id].GetComponentInChildren<GUIPowerups>();
+		Assert.Same(icon, powerups.GetComponentInChildren<exSpriteAnimation>().GetCurrentAnimation().clip);
+		AssertNoScriptErrors();
+	}
+
 	// ---- J30: tutorial tool-tips ----
 
 	[Fact]
@@ -366,6 +520,45 @@ public class LevelTests : GameTest
 			}
 		}
 		Assert.Equal(shown, appeared);
+		AssertNoScriptErrors();
+	}
+
+	static int Tips(string name) { return Object.FindObjectsOfType(typeof(Transform)).Cast<Transform>().Count(t => t.name == "ToolTip" + name + "(Clone)" && t.gameObject.activeInHierarchy); }
+
+	[Fact]
+	public void AHumanMonsterLeavingItsSpecialUnusedGetsTheSpecialTipUpToItsShowCountAndABotNever()
+	{
+		SceneGame.Start(2, 1);
+		Player monster = SceneGame.Monster.GetComponent<Player>();
+		SceneGame.Set(monster, "m_hasSpecialAttack", true);
+		SceneGame.Set(monster, "m_specialAttack", new AttackData());
+		SceneGame.Set(monster, "m_specialAttackChargeTime", 1f);
+		Constants.Get.m_tutorialData.m_toolTipSpecialUnusedTime = 2f;
+		PlayerData[] others = Enumerable.Range(0, 3).Select(SystemPlayers.GetPlayer).Where(p => !p.IsHero).ToArray();
+		int[] shown = new int[3];
+		for (int round = 0; round < 3; round++)
+		{
+			// Both others (the human and the bot) become monsters with a special, which charges and stays unused.
+			foreach (PlayerData data in others) Assert.True(SceneGame.Level.SpawnMonster(data.GameObject.GetComponent<Player>(), monster, (Vector2)Root.transform.position));
+			// Ready after its 1 s charge, the tip waits for 2 s unused (the unused time is kept over deaths).
+			Engine.Run(150);
+			if (round == 0) Assert.Equal(0, Tips("Special"));
+			Engine.Run(60);
+			shown[round] = Tips("Special");
+			if (round == 0)
+			{
+				// The tip follows the human's monster.
+				Transform human = others.Single(p => !p.IsBot).GameObject.transform;
+				human.position += new Vector3(7f, 3f, 0f);
+				Engine.Step();
+				Assert.Equal((Vector2)human.position, (Vector2)GameObject.Find("ToolTipSpecial(Clone)").transform.position);
+			}
+			// Death hides the tip.
+			foreach (PlayerData data in others) SceneGame.Level.OnPlayerKilled(data.GameObject.GetComponent<Player>(), new DamageInfo(1f, 0f, 0f, Vector2.zero, null));
+			Engine.Run(90);
+			Assert.Equal(0, Tips("Special"));
+		}
+		Assert.Equal(new[] { 1, 1, 0 }, shown);
 		AssertNoScriptErrors();
 	}
 }

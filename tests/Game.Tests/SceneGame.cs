@@ -99,6 +99,8 @@ public static class SceneGame
 		Constants constants = Constants.Get;
 		constants.m_guiHealthBar = Bar<GUIHealthBar>("m_total", "m_barHealth", "m_barDamage", "m_barHeal", "m_barBossProtection");
 		constants.m_guiXPBar = Bar<GUIXPBar>("m_total", "m_current", "m_currentAnimated");
+		// XP only grows: the bar animates its rises (and the levels passed), none of its falls.
+		constants.m_guiXPBar.m_animDecreaseSpeed = 0f;
 		constants.m_guiEctoplasmBar = Bar<GUIEctoplasmBar>("m_total", "m_current", "m_currentAnimated");
 		constants.m_guiNameBubble = Make("GUINameBubble", typeof(GUINameBubble), typeof(exSprite), typeof(exSpriteFont));
 		Set(constants.m_guiNameBubble.GetComponent<GUINameBubble>(), "m_spriteNames", new string[] { "P1", "P2", "P3", "P4" });
@@ -120,11 +122,13 @@ public static class SceneGame
 		}
 
 		PlayerSetup[] setups = (PlayerSetup[])Get(SystemPlayers.Get, "m_playerSetup");
+		GameObject fodderIndicator = Prefab(Make("FodderIndicator", typeof(exSprite)));
 		for (int i = 0; i < setups.Length; i++)
 		{
 			if (setups[i] == null) setups[i] = new PlayerSetup();
 			setups[i].m_ghost = Ghost;
 			setups[i].m_indicator = Indicator;
+			setups[i].m_ghostFodderIndicator = fodderIndicator;
 			setups[i].m_heroMaterial = new Material((Shader)null);
 			setups[i].m_heroClipMaterial = new Material((Shader)null);
 			setups[i].m_colourGUI = Color.white;
@@ -194,6 +198,18 @@ public static class SceneGame
 		GameObject insertCoin = new GameObject("InsertCoin");
 		insertCoin.transform.parent = gui.transform;
 		Set(guiGame, "m_insertCoin", insertCoin);
+		GameObject store = Child(gui, "GUIStore", typeof(GUIStore));
+		GUIStore guiStore = store.GetComponent<GUIStore>();
+		foreach (string field in new[] { "m_textTitle", "m_textBuy", "m_textNoBuy", "m_textCost" })
+		{
+			Set(guiStore, field, Child(store, field, typeof(TextMesh)).GetComponent<TextMesh>());
+		}
+		Set(guiStore, "m_textDescription", Child(Child(store, "Description", typeof(GUIText)), "Text", typeof(TextMesh)).transform.parent.GetComponent<GUIText>());
+		Set(guiStore, "m_containerBuy", Child(store, "Buy"));
+		Set(guiStore, "m_containerNoBuy", Child(store, "NoBuy"));
+		Set(guiStore, "m_portrait", Child(store, "Portrait", typeof(exSprite), typeof(exSpriteAnimation)).GetComponent<exSpriteAnimation>());
+		store.SetActive(false);
+		Set(guiGame, "m_guiStore", guiStore);
 		Set(guiGame, "m_plrOffset1", new float[] { 0.5f });
 		Set(guiGame, "m_plrOffset2", new float[] { 0.25f, 0.75f });
 		Set(guiGame, "m_plrOffset3", new float[] { 0.2f, 0.5f, 0.8f });
@@ -336,6 +352,7 @@ public static class SceneGame
 		Set(panel, "m_vitae", Child(go, "Vitae", typeof(TextMesh)).GetComponent<TextMesh>());
 		Set(panel, "m_vitaeContainer", Child(go, "VitaeContainer", typeof(MenuFlashEffect)).GetComponent<MenuFlashEffect>());
 		Set(panel, "m_portrait", Child(go, "Portrait", typeof(exSprite), typeof(exClipping)).GetComponent<exSprite>());
+		Set(panel, "m_powerups", Child(go, "Powerups", typeof(GUIPowerups)).GetComponent<GUIPowerups>());
 		Prefab(go);
 		return panel;
 	}
