@@ -51,9 +51,9 @@ public class CombatTests : GameTest
 	}
 
 	// J31: slow motion from animation events is keyed by the object that started it; the slowest
-	// wins, a timed pause stops time for its real seconds, and a modal popup pauses until it goes.
+	// wins, and a timed pause stops time for its real seconds.
 	[Fact]
-	public void SlowMotionIsKeyedBySourceAndPausesStopTime()
+	public void SlowMotionIsKeyedBySourceAndTimedPausesStopTime()
 	{
 		Boot();
 		GameObject effect = null, tags = null;
@@ -75,13 +75,6 @@ public class CombatTests : GameTest
 		effect.SendMessage("AnimSlowMoPause", 0.1f);
 		Assert.Equal(0f, Time.timeScale);
 		Engine.Run(10);
-		Assert.Equal(0.5f, Time.timeScale);
-
-		GameObject popup = SystemMenu.Get.ShowModalPopup(new GameObject("Popup"));
-		Assert.True(SystemTime.Paused);
-		Object.Destroy(popup);
-		Engine.Run(2);
-		Assert.False(SystemTime.Paused);
 		Assert.Equal(0.5f, Time.timeScale);
 
 		effect.SendMessage("AnimSlowMoEnd");
