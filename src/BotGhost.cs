@@ -51,6 +51,8 @@ public class BotGhost : Bot
     void Update()
     {
         base.Update();
+        // base.Update may disable the component, so check again before acting.
+        if (!enabled) return;
 
         bool find = false;
         Vector2 pos = Vector2.zero;

@@ -114,9 +114,14 @@ public static class SceneGame
 			data.m_rooms = new Room[] { RoomCross, RoomCorridor };
 		}
 
+		// Every hero holds a swappable powerup from its deity, which a bot hero's shopping weighs.
+		Powerup relic = Make("Relic", typeof(Powerup)).GetComponent<Powerup>();
+		Set(relic, "m_stackType", Powerup.eStackType.Swap);
+		Prefab(relic.gameObject);
 		foreach (Deity deity in (Deity[])Get(Singleton<SystemDeity>.Get, "m_deities"))
 		{
 			Set(deity, "m_startingMonsters", new GameObject[] { Monster, Monster, Monster });
+			Set(deity, "m_startingPowerups", new Powerup[] { relic });
 		}
 
 		PlayerSetup[] setups = (PlayerSetup[])Get(SystemPlayers.Get, "m_playerSetup");
@@ -272,7 +277,12 @@ public static class SceneGame
 
 	static GameObject MakePlayer(string name, bool hero, bool ghost)
 	{
-		GameObject go = Make(name, typeof(Player), typeof(PlayerMovement), typeof(Health), typeof(exSprite), typeof(Renderer), typeof(exSpriteAnimation), typeof(Animation), typeof(BoxCollider), typeof(Rigidbody));
+		// The bot comes first, so its simulated input is there when Player reads it in the same
+		// frame; it is off until InitAsPlayer turns it on for a bot's player.
+		Type bot = hero ? typeof(BotHero) : ghost ? typeof(BotGhost) : typeof(BotMonster);
+		GameObject go = Make(name, bot, typeof(Player), typeof(PlayerMovement), typeof(Health), typeof(exSprite), typeof(Renderer), typeof(exSpriteAnimation), typeof(Animation), typeof(BoxCollider), typeof(Rigidbody));
+		go.GetComponent<Bot>().enabled = false;
+		if (!hero) Set(go.GetComponent<Health>(), "m_healthMax", 10f);
 		if (ghost) go.AddComponent<Ghost>();
 		go.tag = "Player";
 		Player player = go.GetComponent<Player>();
@@ -300,6 +310,8 @@ public static class SceneGame
 			door.m_position = new Vector2(door.GetDirectionVector().x * w, door.GetDirectionVector().y * h);
 			room.m_doors.Add(door);
 		}
+		room.m_wallContainer = Child(go, "Walls");
+		room.m_topWallContainer = Child(go, "TopWalls");
 		room.m_maxSmallProps = new MinMaxRange(1f, 2f);
 		room.m_maxLargeProps = new MinMaxRange(0f, 1f);
 		room.m_maxFeatureProps = new MinMaxRange(0f, 1f);
