@@ -134,4 +134,75 @@ public class BotTests : GameTest
 		Assert.True(monster.GetComponent<BotMonster>().enabled);
 		AssertNoScriptErrors();
 	}
+
+	// J22: a ghost with ectoplasm for a fodder presses its special: a fodder monster, driven by AI
+	// for that ghost's player, comes out at one of its indicators and the ectoplasm is spent.
+	[Fact]
+	public void GhostSpendsEctoplasmOnAFodder()
+	{
+		Program.Boot();
+		Engine.Run(3);
+		SceneGame.Register();
+		PlayerSetup setup = ((PlayerSetup[])SceneGame.Get(SystemPlayers.Get, "m_playerSetup"))[1];
+		Engine.Build(() => { setup.m_ghostFodderIndicator = Engine.Prefab(new GameObject("FodderIndicator", typeof(exSprite))); });
+		setup.m_fodder = SceneGame.Monster;
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard2);
+		SystemPlayers.Get.AssignPlayer(1, eController.Keyboard1);
+		SceneGame.Load();
+		PlayerData ghostData = SystemPlayers.GetPlayer(1);
+		Engine.Run(70);
+		ghostData.OnEctoplasmCollected(1000f);
+		float before = ghostData.Ectoplasm;
+		Engine.Step();
+		int monsters = SystemLevel.Get.GetMonstersSpawned().Count;
+
+		Input.SetKey(KeyCode.Z, true);
+		Engine.Step();
+		Input.SetKey(KeyCode.Z, false);
+		Engine.Step();
+		List<GameObject> spawned = SystemLevel.Get.GetMonstersSpawned();
+		Assert.Equal(monsters + 1, spawned.Count);
+		Assert.Same(ghostData, SceneGame.Get(spawned[spawned.Count - 1].GetComponent<Player>(), "m_spawner"));
+		Assert.Equal(before - SystemBalance.EctoplasmFodderCost, ghostData.Ectoplasm);
+		AssertNoScriptErrors();
+	}
+
+	// J31: CameraTags' animation events drive the level camera: a zoom on the hero eases it to the
+	// offset and size asked for until the zoom ends; a shake jolts it by up to its strength for
+	// the time given, then it settles.
+	[Fact]
+	public void CameraTagsZoomOnTheHeroAndShakeTheLevelCamera()
+	{
+		SceneGame.Start(1, 0);
+		GameObject hero = SceneGame.HeroData.GameObject;
+		CameraTags tags = null;
+		Engine.Build(() =>
+		{
+			tags = new GameObject("CameraTags").AddComponent<CameraTags>();
+			Program.SetField(tags, "m_zoomParams", new[] { new CameraMain.ZoomParams() { m_position = new Vector2(0, 10), m_zoomOnHero = true, m_size = 20f } });
+		});
+		Transform camera = SceneGame.Camera.transform;
+
+		tags.SendMessage("AnimZoom", (object)0);
+		tags.SendMessage("AnimZoom", (object)5);
+		Engine.Run(180);
+		Assert.True(((Vector2)(camera.position - hero.transform.position) - new Vector2(0, 10)).magnitude < 0.1f);
+		Assert.Equal(20f, SceneGame.Camera.camera.orthographicSize, 1);
+		tags.SendMessage("AnimZoomEnd");
+		Assert.False(SceneGame.Camera.GetZoomed());
+
+		Engine.Run(180);
+		Vector3 still = camera.position;
+		tags.SendMessage("AnimShake3", 0.5f);
+		float largest = 0f;
+		for (int i = 0; i < 30; i++)
+		{
+			Engine.Step();
+			largest = Mathf.Max(largest, (camera.position - still).magnitude);
+		}
+		Assert.InRange(largest, 1f, 5.7f);
+		Engine.Run(5);
+		Assert.True((camera.position - still).magnitude < 0.01f);
+		AssertNoScriptErrors();
+	}
 }
