@@ -554,7 +554,7 @@ public class LevelTests : GameTest
 				Assert.Equal((Vector2)human.position, (Vector2)GameObject.Find("ToolTipSpecial(Clone)").transform.position);
 			}
 			// Death hides the tip.
-			foreach (PlayerData data in others) SceneGame.Level.OnPlayerKilled(data.GameObject.GetComponent<Player>(), new DamageInfo(1f, 0f, 0f, Vector2.zero, null));
+			foreach (PlayerData data in others) data.GameObject.GetComponent<Health>().Suicide();
 			Engine.Run(90);
 			Assert.Equal(0, Tips("Special"));
 		}
