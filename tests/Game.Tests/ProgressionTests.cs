@@ -559,4 +559,29 @@ public class ProgressionTests : GameTest
 		Assert.Equal(35f, hero.Gold);
 		AssertNoScriptErrors();
 	}
+
+	[Fact]
+	public void ShopRoomStocksOneItemAtEachMarkerWithAWeaponPricedForTheParty()
+	{
+		StartLevel(1, 1);
+		Room shop = SystemLevel.GetCurrentRoom().FindPowerupRoom(null);
+		PowerupRoomManager manager = SceneGame.Map.GetPowerupRoomData();
+		RoomPowerup stock = shop.GetComponent<RoomPowerup>();
+		PropPurchasable[] items = shop.GetComponentsInChildren<PropPurchasable>();
+		Assert.Equal(4, items.Length);
+		PropPurchasable Sold(PropPurchasable.eType type, GameObject[] markers)
+		{
+			PropPurchasable item = System.Array.Find(items, p => p.GetPurchasableType() == type);
+			Assert.Equal((Vector2)markers[0].transform.position, (Vector2)item.transform.position);
+			return item;
+		}
+		Assert.Same(manager.GetSpellsGroup().m_items[0].m_object, Sold(PropPurchasable.eType.Spell, stock.GetSpellPositions()).GetPowerup().gameObject);
+		Assert.Same(manager.GetArtifactsGroup().m_items[0].m_object, Sold(PropPurchasable.eType.Artifact, stock.GetArtifactPositions()).GetPowerup().gameObject);
+		Assert.Same(manager.GetPotionsGroup().m_items[0].m_object, Sold(PropPurchasable.eType.Potion, stock.GetPotionPositions()).GetPowerup().gameObject);
+		// the hero's 20-gold weapon and no gold: a window of 22 to 47, which only the 30 fits
+		WeaponData weapon = Sold(PropPurchasable.eType.Weapon, stock.GetWeaponPositions()).GetWeaponData();
+		Assert.Equal("Weapon30", weapon.m_weapon.m_weaponName);
+		Assert.Equal(30f, weapon.GetCost());
+		AssertNoScriptErrors();
+	}
 }

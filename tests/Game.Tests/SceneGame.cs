@@ -13,7 +13,8 @@ public static class SceneGame
 {
 	// Prefabs made by Register, for tests that need them.
 	public static GameObject Hero, Ghost, Monster, Indicator, Flicker, PropSpawner, GodStatue, Stairs, Portal, Prop, Lock, Trap, Statue, Pickup, Arrow, ArrowStairs, ArrowShop, ArrowPortal, ArrowHelpingHand, LowHealth;
-	public static GameObject[] Doors;
+	public static GameObject[] Doors, ShopWeapons;
+	public static PropPurchasable ShopItem;
 	public static Room RoomCross, RoomCorridor, RoomShop, RoomPortal;
 	public static GUIPlayer PanelPrefab;
 	public static LevelTitle Title;
@@ -176,10 +177,13 @@ public static class SceneGame
 		PowerupRoomManager shop = new PowerupRoomManager();
 		Set(shop, "m_powerupRoom", RoomShop);
 		Set(shop, "m_prefabTreasureProps", Group("Treasure", Prop));
-		Set(shop, "m_weapons", Constants.Get.m_startingWeapons);
-		Set(shop, "m_spells", Group("Spells", null));
-		Set(shop, "m_potions", Group("Potions", null));
-		Set(shop, "m_artifacts", Group("Artifacts", null));
+		SpawnGroup weapons = Group("ShopWeapons", null);
+		foreach (GameObject weapon in ShopWeapons) weapons.m_items.Add(new SpawnItem() { m_object = weapon });
+		Set(shop, "m_weapons", weapons);
+		Set(shop, "m_spells", Group("Spells", Prefab(Make("Spell", typeof(Powerup)))));
+		Set(shop, "m_potions", Group("Potions", Prefab(Make("Potion", typeof(Powerup)))));
+		Set(shop, "m_artifacts", Group("Artifacts", Prefab(Make("Artifact", typeof(Powerup)))));
+		Set(shop, "m_prefabPropPurchasable", ShopItem);
 		Set(shop, "m_minDepth", 1);
 		Set(shop, "m_minRoomsFromStart", 1);
 		Set(map, "m_powerupRoomData", shop);
@@ -271,7 +275,28 @@ public static class SceneGame
 		RoomCorridor = MakeRoom("RoomCorridor", 40f, 10f, DoorData.eDirection.Right, DoorData.eDirection.Left);
 		RoomCorridor.m_corridor = true;
 		RoomShop = MakeRoom("RoomShop", 30f, 30f, DoorData.eDirection.Up, DoorData.eDirection.Right, DoorData.eDirection.Down, DoorData.eDirection.Left);
-		RoomShop.gameObject.AddComponent<RoomPowerup>();
+		// The shop's stock markers (one of each kind), the item prop sold at each, and weapons
+		// costing 10, 30 and 300 that keep their base cost.
+		RoomPowerup stock = RoomShop.gameObject.AddComponent<RoomPowerup>();
+		string[] kinds = { "m_weaponPositions", "m_spellPositions", "m_artifactPositions", "m_potionPositions" };
+		for (int i = 0; i < 4; i++)
+		{
+			GameObject marker = Child(RoomShop.gameObject, kinds[i]);
+			marker.transform.localPosition = new Vector3(i % 2 == 0 ? -10f : 10f, i < 2 ? 10f : -10f, 0f);
+			Set(stock, kinds[i], new GameObject[] { marker });
+		}
+		GameObject item = Placed(Make("PropPurchasable", typeof(PropPurchasable), typeof(exSprite), typeof(ColorTinter), typeof(Animation), typeof(BoxCollider)), 2f);
+		Set(item.GetComponent<PropPurchasable>(), "m_indicator", Child(item, "Indicator"));
+		Set(item.GetComponent<PropPurchasable>(), "m_bubbleAnim", item.GetComponent<Animation>());
+		ShopItem = Prefab(item).GetComponent<PropPurchasable>();
+		ShopWeapons = Array.ConvertAll(new int[] { 10, 30, 300 }, cost =>
+		{
+			Weapon weapon = Make("Weapon" + cost, typeof(Weapon)).GetComponent<Weapon>();
+			weapon.m_weaponName = "Weapon" + cost;
+			weapon.m_cost = cost;
+			weapon.m_chanceOfDamageLow = weapon.m_chanceOfDamageHigh = weapon.m_chanceOfSpeedLow = weapon.m_chanceOfSpeedHigh = 0f;
+			return Prefab(weapon.gameObject);
+		});
 		RoomPortal = MakeRoom("RoomPortal", 30f, 30f, DoorData.eDirection.Up, DoorData.eDirection.Right, DoorData.eDirection.Down, DoorData.eDirection.Left);
 
 		PanelPrefab = MakePanel();
