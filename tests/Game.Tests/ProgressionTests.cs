@@ -584,4 +584,34 @@ public class ProgressionTests : GameTest
 		Assert.Equal(30f, weapon.GetCost());
 		AssertNoScriptErrors();
 	}
+
+	[Fact]
+	public void WeaponPropSwapsTheHerosWeaponForFavourOnlyWhenItCanBePaid()
+	{
+		Boot();
+		AllBands(b => b.m_favourStarting = 40);
+		StartLevel(1, 1);
+		PlayerData hero = SceneGame.HeroData;
+		WeaponData old = hero.GameData.GetWeaponData();
+		PropWeapon prop = PropInRoom<PropWeapon>("Inactive", "Activate", "Active", "Deactivate");
+		TextMesh name = null, cost = null;
+		Engine.Build(() =>
+		{
+			Program.SetField(prop, "m_weapon", SceneGame.ShopWeapons[1].GetComponent<Weapon>());
+			Program.SetField(prop, "m_text", name = new GameObject("Name", typeof(TextMesh)).GetComponent<TextMesh>());
+			Program.SetField(prop, "m_textCost", cost = new GameObject("Cost", typeof(TextMesh)).GetComponent<TextMesh>());
+		});
+
+		StandByAndPress(prop);
+		Assert.Equal(10f, hero.Favour);
+		Assert.Equal("Weapon30", hero.GameData.GetWeaponData().m_weapon.m_weaponName);
+		Assert.Equal(old.GetDisplayName(), name.text);	// the prop now offers the old weapon
+		Assert.Equal("f" + old.GetCost(), cost.text);
+
+		StandByAndPress(prop);	// 10 favour can't pay for the old one back (15 or more)
+		Assert.Equal(10f, hero.Favour);
+		Assert.Equal("Weapon30", hero.GameData.GetWeaponData().m_weapon.m_weaponName);
+		Assert.Equal(old.GetDisplayName(), name.text);
+		AssertNoScriptErrors();
+	}
 }
