@@ -614,4 +614,22 @@ public class ProgressionTests : GameTest
 		Assert.Equal(old.GetDisplayName(), name.text);
 		AssertNoScriptErrors();
 	}
+
+	[Fact]
+	public void BossWaitsUnseenInItsRoomAndEndsTheGameAsAWinOnceTheHeroHasEnteredIt()
+	{
+		StartLevel(1, 1);
+		Room room = System.Linq.Enumerable.First(SystemLevel.GetCurrentRoom().m_doors, d => d.m_room != null && !d.m_room.HasPowerups() && !d.m_room.HasStairs()).m_room;
+		Engine.Build(() => new GameObject("Boss", typeof(Boss)).transform.parent = room.transform);
+		Engine.Run(600);	// unseen: it keeps waiting
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => room.GetSeenRoom(), 10));
+		// the boss looks again within 5 s; the game ends 4 s after
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuWin", 9 * 60 + 30));
+		AssertNoScriptErrors();
+	}
 }
