@@ -400,7 +400,7 @@ public class ProgressionTests : GameTest
 	// The portal prop in the hero's room (six stones, each with its dormant, waking and melting
 	// clips) and the level's boss encounter data: entry and boss rooms, a boss with a critical part,
 	// the hero's portal clips.
-	static PropPortal PortalAndEncounter(out GameObject critical)
+	static PropPortal PortalAndEncounter(out GameObject critical, GameObject bossPrefab = null)
 	{
 		PropPortal portal = PropInRoom<PropPortal>("Inactive", "InactiveInRange", "Active", "ActiveInRange", "Action", "OpenPortal", "TeleportBack", "Disabled", "DestroyPortal");
 		GameObject boss = null, part = null;
@@ -429,7 +429,7 @@ public class ProgressionTests : GameTest
 		BossEncounter encounter = (BossEncounter)SceneGame.Get(SceneGame.Level, "m_bossEncounter");
 		Program.SetField(encounter, "m_bossRoom", SceneGame.RoomCross);
 		Program.SetField(encounter, "m_entryRooms", new Room[] { SceneGame.RoomCross });
-		Program.SetField(encounter, "m_boss", boss);
+		Program.SetField(encounter, "m_boss", bossPrefab ?? boss);
 		foreach (string group in new[] { "m_entryRoomStatues", "m_entryRoomProps", "m_bossRoomProps" })
 		{
 			Engine.Build(() => Program.SetField(encounter, group, Engine.Prefab(new GameObject(group, typeof(SpawnGroup))).GetComponent<SpawnGroup>()));
@@ -470,10 +470,10 @@ public class ProgressionTests : GameTest
 		AssertNoScriptErrors();
 	}
 	// Plays up to the hero standing in the boss's entry room.
-	static PropPortal EnterBossEncounter(int attemptsBefore, out GameObject critical, System.Action<exSpriteAnimation[]> woken = null)
+	static PropPortal EnterBossEncounter(int attemptsBefore, out GameObject critical, System.Action<exSpriteAnimation[]> woken = null, GameObject bossPrefab = null)
 	{
 		StartLevel(1, 1);
-		PropPortal portal = PortalAndEncounter(out critical);
+		PropPortal portal = PortalAndEncounter(out critical, bossPrefab == null ? null : bossPrefab);
 		for (int i = 0; i < attemptsBefore; i++) SceneGame.HeroData.OnBossEncounterStarted();
 		ReachLevel10();
 		Engine.Run(3);
@@ -630,6 +630,76 @@ public class ProgressionTests : GameTest
 		Assert.True(SceneGame.RunUntil(() => room.GetSeenRoom(), 10));
 		// the boss looks again within 5 s; the game ends 4 s after
 		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuWin", 9 * 60 + 30));
+		AssertNoScriptErrors();
+	}
+
+	// The tentacle blob: its states, mouth, eye and tentacles (traps), weak point and head; it
+	// throws a plain bomber every second.
+	static GameObject TentacleBlob()
+	{
+		GameObject boss = null;
+		Engine.Build(() =>
+		{
+			boss = new GameObject("TentacleBlob", typeof(SpawnConstraints));
+			MenuStateMachine states = MetaScene.States(boss, "Wait", "OnEnterRoom:0.1", "Spawn:0.1", "Idle", "Vulnerable:0.1", "VulnerableOut:0.1", "Win", "Dead", "Death");
+			MetaScene.State(states, "VulnerableOut").m_nextState = "Idle";
+			BossTentacleBlob blob = boss.AddComponent<BossTentacleBlob>();
+			Program.SetField(blob, "m_prefabBomber", Engine.Prefab(new GameObject("Bomber")));
+			Program.SetField(blob, "m_spawnBombTime", new MinMaxRange(1f, 1f));
+			Program.SetField(blob, "m_mouthCollision", MetaScene.Child(boss, "Mouth").AddComponent<TriggerCallback>());
+			PropTrapData shared = Engine.Prefab(new GameObject("TrapData", typeof(PropTrapData))).GetComponent<PropTrapData>();
+			shared.m_actionableIndicator = Engine.Prefab(new GameObject("Actionable"));
+			foreach (string part in new[] { "m_eye", "m_tentacleL", "m_tentacleR" })
+			{
+				GameObject trap = MetaScene.Child(boss, part);
+				Machine(trap, "Inactive", "Activate", "Active", "ActiveInRange", "Deactivate", "Disabled", "ActivateWon", "ActiveWon");
+				Program.SetField(blob, part, trap.AddComponent<PropTrap>());
+				Program.SetField(trap.GetComponent<PropTrap>(), "m_sharedData", shared);
+				Program.SetField(trap.GetComponent<PropTrap>(), "m_showIndicator", false);
+			}
+			GameObject weakPoint = MetaScene.Child(boss, "WeakPoint");
+			Machine(weakPoint, "Idle", "VulnerableLoop");
+			Program.SetField(weakPoint.AddComponent<Health>(), "m_healthMax", 10f);
+			weakPoint.AddComponent<Animation>();
+			Program.SetField(blob, "m_weakPoint", weakPoint.AddComponent<PropHitable>());
+			Program.SetField(blob, "m_headCollision", MetaScene.Child(boss, "Head"));
+			Engine.Prefab(boss);
+		});
+		return boss;
+	}
+
+	[Fact]
+	public void TentacleBlobWakesForTheHeroThrowsBombsOpensUpToOneInItsMouthAndWinsWhenTheHeroDies()
+	{
+		GameObject critical;
+		EnterBossEncounter(0, out critical, null, TentacleBlob());
+		BossTentacleBlob blob = (BossTentacleBlob)Object.FindObjectOfType(typeof(BossTentacleBlob));
+		MenuStateMachine states = blob.GetComponent<MenuStateMachine>();
+		Room room = blob.transform.parent.GetComponent<Room>();
+		Engine.Run(120);
+		Assert.Equal("Wait", states.GetStateName());
+		Assert.Null(GameObject.Find("Bomber(Clone)"));
+
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => states.GetStateName() == "Idle", 120));
+		Assert.True(blob.GetAttackable());
+		Engine.Run(65);
+		Assert.NotNull(GameObject.Find("Bomber(Clone)"));
+
+		GameObject bomb = null;
+		Engine.Build(() => bomb = new GameObject(BossTentacleBlobBomb.STR_BOMB, typeof(BoxCollider)));
+		blob.transform.FindChild("Mouth").SendMessage("OnCollisionEnter", new Collision() { collider = bomb.collider });
+		Assert.Equal("Vulnerable", states.GetStateName());
+		Engine.Step();
+		Assert.True(bomb == null);
+		Assert.True(SceneGame.RunUntil(() => states.GetStateName() == "Idle", 60));
+
+		hero.GetComponent<Health>().Suicide();
+		Assert.True(SceneGame.RunUntil(() => states.GetStateName() == "Win", 10));
+		Engine.Run(2);
+		Assert.Equal("ActivateWon", blob.transform.FindChild("m_eye").GetComponent<AnimStateMachine>().GetStateName());
 		AssertNoScriptErrors();
 	}
 }
