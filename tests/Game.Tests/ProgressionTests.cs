@@ -473,7 +473,7 @@ public class ProgressionTests : GameTest
 	static PropPortal EnterBossEncounter(int attemptsBefore, out GameObject critical, System.Action<exSpriteAnimation[]> woken = null, GameObject bossPrefab = null)
 	{
 		StartLevel(1, 1);
-		PropPortal portal = PortalAndEncounter(out critical, bossPrefab == null ? null : bossPrefab);
+		PropPortal portal = PortalAndEncounter(out critical, bossPrefab);
 		for (int i = 0; i < attemptsBefore; i++) SceneGame.HeroData.OnBossEncounterStarted();
 		ReachLevel10();
 		Engine.Run(3);
