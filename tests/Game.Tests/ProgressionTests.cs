@@ -400,7 +400,7 @@ public class ProgressionTests : GameTest
 	// The portal prop in the hero's room (six stones, each with its dormant, waking and melting
 	// clips) and the level's boss encounter data: entry and boss rooms, a boss with a critical part,
 	// the hero's portal clips.
-	static PropPortal PortalAndEncounter(out GameObject critical)
+	static PropPortal PortalAndEncounter(out GameObject critical, GameObject bossPrefab = null)
 	{
 		PropPortal portal = PropInRoom<PropPortal>("Inactive", "InactiveInRange", "Active", "ActiveInRange", "Action", "OpenPortal", "TeleportBack", "Disabled", "DestroyPortal");
 		GameObject boss = null, part = null;
@@ -429,7 +429,7 @@ public class ProgressionTests : GameTest
 		BossEncounter encounter = (BossEncounter)SceneGame.Get(SceneGame.Level, "m_bossEncounter");
 		Program.SetField(encounter, "m_bossRoom", SceneGame.RoomCross);
 		Program.SetField(encounter, "m_entryRooms", new Room[] { SceneGame.RoomCross });
-		Program.SetField(encounter, "m_boss", boss);
+		Program.SetField(encounter, "m_boss", bossPrefab ?? boss);
 		foreach (string group in new[] { "m_entryRoomStatues", "m_entryRoomProps", "m_bossRoomProps" })
 		{
 			Engine.Build(() => Program.SetField(encounter, group, Engine.Prefab(new GameObject(group, typeof(SpawnGroup))).GetComponent<SpawnGroup>()));
@@ -470,10 +470,10 @@ public class ProgressionTests : GameTest
 		AssertNoScriptErrors();
 	}
 	// Plays up to the hero standing in the boss's entry room.
-	static PropPortal EnterBossEncounter(int attemptsBefore, out GameObject critical, System.Action<exSpriteAnimation[]> woken = null)
+	static PropPortal EnterBossEncounter(int attemptsBefore, out GameObject critical, System.Action<exSpriteAnimation[]> woken = null, GameObject bossPrefab = null)
 	{
 		StartLevel(1, 1);
-		PropPortal portal = PortalAndEncounter(out critical);
+		PropPortal portal = PortalAndEncounter(out critical, bossPrefab);
 		for (int i = 0; i < attemptsBefore; i++) SceneGame.HeroData.OnBossEncounterStarted();
 		ReachLevel10();
 		Engine.Run(3);
@@ -557,6 +557,149 @@ public class ProgressionTests : GameTest
 		StandByAndPress(statue, 30);
 		Assert.True(SceneGame.RunUntil(() => SystemLevel.GetCurrentRoom() == shop, 300));
 		Assert.Equal(35f, hero.Gold);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void ShopRoomStocksOneItemAtEachMarkerWithAWeaponPricedForTheParty()
+	{
+		StartLevel(1, 1);
+		Room shop = SystemLevel.GetCurrentRoom().FindPowerupRoom(null);
+		PowerupRoomManager manager = SceneGame.Map.GetPowerupRoomData();
+		RoomPowerup stock = shop.GetComponent<RoomPowerup>();
+		PropPurchasable[] items = shop.GetComponentsInChildren<PropPurchasable>();
+		Assert.Equal(4, items.Length);
+		PropPurchasable Sold(PropPurchasable.eType type, GameObject[] markers)
+		{
+			PropPurchasable item = System.Array.Find(items, p => p.GetPurchasableType() == type);
+			Assert.Equal((Vector2)markers[0].transform.position, (Vector2)item.transform.position);
+			return item;
+		}
+		Assert.Same(manager.GetSpellsGroup().m_items[0].m_object, Sold(PropPurchasable.eType.Spell, stock.GetSpellPositions()).GetPowerup().gameObject);
+		Assert.Same(manager.GetArtifactsGroup().m_items[0].m_object, Sold(PropPurchasable.eType.Artifact, stock.GetArtifactPositions()).GetPowerup().gameObject);
+		Assert.Same(manager.GetPotionsGroup().m_items[0].m_object, Sold(PropPurchasable.eType.Potion, stock.GetPotionPositions()).GetPowerup().gameObject);
+		// the hero's 20-gold weapon and no gold: a window of 22 to 47, which only the 30 fits
+		WeaponData weapon = Sold(PropPurchasable.eType.Weapon, stock.GetWeaponPositions()).GetWeaponData();
+		Assert.Equal("Weapon30", weapon.m_weapon.m_weaponName);
+		Assert.Equal(30f, weapon.GetCost());
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void WeaponPropSwapsTheHerosWeaponForFavourOnlyWhenItCanBePaid()
+	{
+		Boot();
+		AllBands(b => b.m_favourStarting = 40);
+		StartLevel(1, 1);
+		PlayerData hero = SceneGame.HeroData;
+		WeaponData old = hero.GameData.GetWeaponData();
+		PropWeapon prop = PropInRoom<PropWeapon>("Inactive", "Activate", "Active", "Deactivate");
+		TextMesh name = null, cost = null;
+		Engine.Build(() =>
+		{
+			Program.SetField(prop, "m_weapon", SceneGame.ShopWeapons[1].GetComponent<Weapon>());
+			Program.SetField(prop, "m_text", name = new GameObject("Name", typeof(TextMesh)).GetComponent<TextMesh>());
+			Program.SetField(prop, "m_textCost", cost = new GameObject("Cost", typeof(TextMesh)).GetComponent<TextMesh>());
+		});
+
+		StandByAndPress(prop);
+		Assert.Equal(10f, hero.Favour);
+		Assert.Equal("Weapon30", hero.GameData.GetWeaponData().m_weapon.m_weaponName);
+		Assert.Equal(old.GetDisplayName(), name.text);	// the prop now offers the old weapon
+		Assert.Equal("f" + old.GetCost(), cost.text);
+
+		StandByAndPress(prop);	// 10 favour can't pay for the old one back (15 or more)
+		Assert.Equal(10f, hero.Favour);
+		Assert.Equal("Weapon30", hero.GameData.GetWeaponData().m_weapon.m_weaponName);
+		Assert.Equal(old.GetDisplayName(), name.text);
+		AssertNoScriptErrors();
+	}
+
+	[Fact]
+	public void BossWaitsUnseenInItsRoomAndEndsTheGameAsAWinOnceTheHeroHasEnteredIt()
+	{
+		StartLevel(1, 1);
+		Room room = System.Linq.Enumerable.First(SystemLevel.GetCurrentRoom().m_doors, d => d.m_room != null && !d.m_room.HasPowerups() && !d.m_room.HasStairs()).m_room;
+		Engine.Build(() => new GameObject("Boss", typeof(Boss)).transform.parent = room.transform);
+		Engine.Run(600);	// unseen: it keeps waiting
+		Assert.Equal("SceneGame", Application.loadedLevelName);
+
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => room.GetSeenRoom(), 10));
+		// the boss looks again within 5 s; the game ends 4 s after
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuWin", 9 * 60 + 30));
+		AssertNoScriptErrors();
+	}
+
+	// The tentacle blob: its states, mouth, eye and tentacles (traps), weak point and head; it
+	// throws a plain bomber every second.
+	static GameObject TentacleBlob()
+	{
+		GameObject boss = null;
+		Engine.Build(() =>
+		{
+			boss = new GameObject("TentacleBlob", typeof(SpawnConstraints));
+			MenuStateMachine states = MetaScene.States(boss, "Wait", "OnEnterRoom:0.1", "Spawn:0.1", "Idle", "Vulnerable:0.1", "VulnerableOut:0.1", "Win", "Dead", "Death");
+			MetaScene.State(states, "VulnerableOut").m_nextState = "Idle";
+			BossTentacleBlob blob = boss.AddComponent<BossTentacleBlob>();
+			Program.SetField(blob, "m_prefabBomber", Engine.Prefab(new GameObject("Bomber")));
+			Program.SetField(blob, "m_spawnBombTime", new MinMaxRange(1f, 1f));
+			Program.SetField(blob, "m_mouthCollision", MetaScene.Child(boss, "Mouth").AddComponent<TriggerCallback>());
+			PropTrapData shared = Engine.Prefab(new GameObject("TrapData", typeof(PropTrapData))).GetComponent<PropTrapData>();
+			shared.m_actionableIndicator = Engine.Prefab(new GameObject("Actionable"));
+			foreach (string part in new[] { "m_eye", "m_tentacleL", "m_tentacleR" })
+			{
+				GameObject trap = MetaScene.Child(boss, part);
+				Machine(trap, "Inactive", "Activate", "Active", "ActiveInRange", "Deactivate", "Disabled", "ActivateWon", "ActiveWon");
+				Program.SetField(blob, part, trap.AddComponent<PropTrap>());
+				Program.SetField(trap.GetComponent<PropTrap>(), "m_sharedData", shared);
+				Program.SetField(trap.GetComponent<PropTrap>(), "m_showIndicator", false);
+			}
+			GameObject weakPoint = MetaScene.Child(boss, "WeakPoint");
+			Machine(weakPoint, "Idle", "VulnerableLoop");
+			Program.SetField(weakPoint.AddComponent<Health>(), "m_healthMax", 10f);
+			weakPoint.AddComponent<Animation>();
+			Program.SetField(blob, "m_weakPoint", weakPoint.AddComponent<PropHitable>());
+			Program.SetField(blob, "m_headCollision", MetaScene.Child(boss, "Head"));
+			Engine.Prefab(boss);
+		});
+		return boss;
+	}
+
+	[Fact]
+	public void TentacleBlobWakesForTheHeroThrowsBombsOpensUpToOneInItsMouthAndWinsWhenTheHeroDies()
+	{
+		GameObject critical;
+		EnterBossEncounter(0, out critical, null, TentacleBlob());
+		BossTentacleBlob blob = (BossTentacleBlob)Object.FindObjectOfType(typeof(BossTentacleBlob));
+		MenuStateMachine states = blob.GetComponent<MenuStateMachine>();
+		Room room = blob.transform.parent.GetComponent<Room>();
+		Engine.Run(120);
+		Assert.Equal("Wait", states.GetStateName());
+		Assert.Null(GameObject.Find("Bomber(Clone)"));
+
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => states.GetStateName() == "Idle", 120));
+		Assert.True(blob.GetAttackable());
+		Engine.Run(65);
+		Assert.NotNull(GameObject.Find("Bomber(Clone)"));
+
+		GameObject bomb = null;
+		Engine.Build(() => bomb = new GameObject(BossTentacleBlobBomb.STR_BOMB, typeof(BoxCollider)));
+		blob.transform.FindChild("Mouth").SendMessage("OnCollisionEnter", new Collision() { collider = bomb.collider });
+		Assert.Equal("Vulnerable", states.GetStateName());
+		Engine.Step();
+		Assert.True(bomb == null);
+		Assert.True(SceneGame.RunUntil(() => states.GetStateName() == "Idle", 60));
+
+		hero.GetComponent<Health>().Suicide();
+		Assert.True(SceneGame.RunUntil(() => states.GetStateName() == "Win", 10));
+		Engine.Run(2);
+		Assert.Equal("ActivateWon", blob.transform.FindChild("m_eye").GetComponent<AnimStateMachine>().GetStateName());
 		AssertNoScriptErrors();
 	}
 }
