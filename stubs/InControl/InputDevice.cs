@@ -5,12 +5,6 @@ namespace InControl
 {
 	public class InputDevice
 	{
-		public InputDevice(string name)
-		{
-			Name = name;
-			Controls = new InputControl[(int)InputControlType.Button19 + 1];
-		}
-
 		public string Name { get; private set; }
 		public bool IsKnown { get; private set; }
 		public InputControl[] Controls { get; private set; }

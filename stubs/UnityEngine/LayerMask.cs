@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.LayerMask: a bit mask of layers, convertible to and from int.
+// Stand-in for UnityEngine.LayerMask: a bit mask of layers, convertible from int.
 namespace UnityEngine
 {
 	public struct LayerMask
@@ -6,8 +6,6 @@ namespace UnityEngine
 		private int m_mask;
 
 		public int value { get { return m_mask; } set { m_mask = value; } }
-
-		public static implicit operator int(LayerMask mask) { return mask.m_mask; }
 
 		public static implicit operator LayerMask(int intVal)
 		{

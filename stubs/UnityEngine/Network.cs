@@ -4,9 +4,6 @@ namespace UnityEngine
 	public enum NetworkPeerType
 	{
 		Disconnected = 0,
-		Server = 1,
-		Client = 2,
-		Connecting = 3,
 	}
 
 	public enum RPCMode

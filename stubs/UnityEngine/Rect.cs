@@ -25,8 +25,6 @@ namespace UnityEngine
 			return new Rect(left, top, right - left, bottom - top);
 		}
 
-		public float x { get { return m_x; } set { m_x = value; } }
-		public float y { get { return m_y; } set { m_y = value; } }
 		public float width { get { return m_width; } set { m_width = value; } }
 		public float height { get { return m_height; } set { m_height = value; } }
 
