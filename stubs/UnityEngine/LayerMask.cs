@@ -5,7 +5,7 @@ namespace UnityEngine
 	{
 		private int m_mask;
 
-		public int value { get { return m_mask; } set { m_mask = value; } }
+		public int value { get { return m_mask; } }
 
 		public static implicit operator LayerMask(int intVal)
 		{

@@ -25,7 +25,7 @@ namespace UnityEngine
 			return new Rect(left, top, right - left, bottom - top);
 		}
 
-		public float width { get { return m_width; } set { m_width = value; } }
+		public float width { get { return m_width; } }
 		public float height { get { return m_height; } set { m_height = value; } }
 
 		// Setting one edge keeps the opposite edge where it is.
