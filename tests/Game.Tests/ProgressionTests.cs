@@ -702,4 +702,73 @@ public class ProgressionTests : GameTest
 		Assert.Equal("ActivateWon", blob.transform.FindChild("m_eye").GetComponent<AnimStateMachine>().GetStateName());
 		AssertNoScriptErrors();
 	}
+	// The bomber the blob throws: a monster body driven by its bomb AI, whose one attack (its
+	// Explode clip) spawns the boss explosion; hit by the hero it becomes a rolling "Bomb".
+	static GameObject Bomber(out GameObject roll, out GameObject explosion)
+	{
+		GameObject bomber = null, r = null, e = null;
+		Engine.Build(() =>
+		{
+			e = Engine.Prefab(new GameObject("Effect_BombExplosionBoss"));
+			r = new GameObject("BombRoll", typeof(BossTentacleBlobBombRoll), typeof(exSpriteAnimation), typeof(BoxCollider));
+			Program.SetField(r.GetComponent<BossTentacleBlobBombRoll>(), "m_sprite", MetaScene.Child(r, "Sprite").AddComponent<exSprite>());
+			Engine.Prefab(r);
+			bomber = new GameObject("Bomber", typeof(BossTentacleBlobBomb), typeof(Player), typeof(PlayerMovement), typeof(Health), typeof(exSprite), typeof(Renderer), typeof(exSpriteAnimation), typeof(Animation), typeof(BoxCollider), typeof(Rigidbody));
+			Player body = bomber.GetComponent<Player>();
+			foreach (string clip in new[] { "m_animationIdle", "m_animationRun", "m_animationDead" }) Program.SetField(body, clip, SceneGame.Clip(clip, 0.5f, WrapMode.Loop));
+			Program.SetField(body, "m_showDirectionIndicator", false);
+			Program.SetField(body, "m_attacks", new System.Collections.Generic.List<AttackData> { new AttackData { m_animationFront = SceneGame.Clip("Explode", 0.5f, WrapMode.Once) } });
+			Program.SetField(body, "m_attackDamageEffects", new System.Collections.Generic.List<DamageEffectData> { new DamageEffectData { m_object = e } });
+			Program.SetField(bomber.GetComponent<Health>(), "m_healthMax", 10f);
+			Program.SetField(bomber.GetComponent<BossTentacleBlobBomb>(), "m_explodeTime", new MinMaxRange(2f, 2f));
+			Program.SetField(bomber.GetComponent<BossTentacleBlobBomb>(), "m_hitEffect", r);
+			Engine.Prefab(bomber);
+		});
+		roll = r;
+		explosion = e;
+		return bomber;
+	}
+
+	// The blob throwing the given bomber in its room, its mouth a collider on the boss layer; plays
+	// until the hero has entered the boss room and the blob idles.
+	static BossTentacleBlob BlobThrowing(GameObject bomber)
+	{
+		GameObject prefab = TentacleBlob();
+		BossTentacleBlob blob = prefab.GetComponent<BossTentacleBlob>();
+		Program.SetField(blob, "m_prefabBomber", bomber);
+		Program.SetField(blob, "m_spawnBombZone", new Rect(-10f, -10f, 20f, 10f));
+		Engine.Build(() => prefab.transform.FindChild("Mouth").gameObject.AddComponent<BoxCollider>().gameObject.layer = 16);
+		GameObject critical;
+		EnterBossEncounter(0, out critical, null, prefab);
+		blob = (BossTentacleBlob)Object.FindObjectOfType(typeof(BossTentacleBlob));
+		Room room = blob.transform.parent.GetComponent<Room>();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => blob.GetComponent<MenuStateMachine>().GetStateName() == "Idle", 120));
+		return blob;
+	}
+
+	[Fact]
+	public void BlobsBomberIsAMonsterThatExplodesOnceItsTimeIsUpAndThenGoes()
+	{
+		GameObject roll, explosion;
+		BossTentacleBlob blob = BlobThrowing(Bomber(out roll, out explosion));
+		BossTentacleBlobBomb bomb = null;
+		Assert.True(SceneGame.RunUntil(() => (bomb = (BossTentacleBlobBomb)Object.FindObjectOfType(typeof(BossTentacleBlobBomb))) != null, 70));
+		Engine.Step();	// started
+		Player body = bomb.GetComponent<Player>();
+		Assert.True(body.GetIsAI());
+		Assert.Equal(1, SystemLevel.GetEnemiesAlive());
+		Assert.Equal((Vector2)SystemLevel.GetCurrentRoom().transform.position, bomb.GetBombTarget());	// no door: the mouth offset from the room
+		Engine.Run(60);
+		Assert.False(body.GetAttackComponent().GetAttacking());	// 2 s to go off
+
+		Assert.True(SceneGame.RunUntil(() => body.GetAttackComponent().GetAttacking(), 70));
+		Assert.True(bomb.GetComponent<exSpriteAnimation>().IsPlaying("Explode"));
+		body.SendMessage("AnimAttack", (object)0);	// the clip's attack frame
+		Assert.NotNull(GameObject.Find("Effect_BombExplosionBoss(Clone)"));
+		Assert.True(SceneGame.RunUntil(() => !bomb.gameObject.activeSelf, 60));	// despawned when the clip ends
+		AssertNoScriptErrors();
+	}
 }
