@@ -771,4 +771,43 @@ public class ProgressionTests : GameTest
 		Assert.True(SceneGame.RunUntil(() => !bomb.gameObject.activeSelf, 60));	// despawned when the clip ends
 		AssertNoScriptErrors();
 	}
+	[Fact]
+	public void HeroHitBomberRollsAimedAtTheMouthShowsOnlyOnWaterAndOpensTheBlobUp()
+	{
+		GameObject rollPrefab, explosion;
+		BossTentacleBlob blob = BlobThrowing(Bomber(out rollPrefab, out explosion));
+		BossTentacleBlobBomb bomb = null;
+		Assert.True(SceneGame.RunUntil(() => (bomb = (BossTentacleBlobBomb)Object.FindObjectOfType(typeof(BossTentacleBlobBomb))) != null, 70));
+		Engine.Run(35);	// past its spawn invulnerability
+		Vector2 mouth = bomb.GetBombTarget();
+		bomb.transform.position = mouth + new Vector2(15f, -20f);	// straight up it would pass 15 right of the centre
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.GetComponent<PlayerMovement>().SetDirection(Vector2.up);
+		bomb.GetComponent<Health>().Damage(new DamageInfo(1f, 0f, 0f, Vector2.up, new DamageSource(hero, hero, SceneGame.HeroData)) { m_victim = bomb.gameObject });
+		GameObject roll = GameObject.Find(BossTentacleBlobBomb.STR_BOMB);
+		Assert.NotNull(roll.GetComponent<BossTentacleBlobBombRoll>());
+		Assert.False(bomb.gameObject.activeSelf);
+		Assert.Equal(Mathf.Atan2(20f, -5f) * Mathf.Rad2Deg, roll.transform.rotation.eulerAngles.z, 3);	// steered to the mouth's right edge
+
+		exSprite sprite = roll.GetComponentInChildren<exSprite>();
+		GameObject water = null;
+		Engine.Build(() => water = new GameObject("WaterCollision", typeof(BoxCollider)));
+		roll.SendMessage("OnTriggerStay", water.collider);
+		Assert.True(SceneGame.RunUntil(() => sprite.enabled, 5));	// shown while it touches water
+		Assert.True(SceneGame.RunUntil(() => !sprite.enabled, 5));
+		Engine.Run(60);
+		roll.SendMessage("OnTriggerStay", water.collider);
+		Engine.Run(5);
+		Assert.False(sprite.enabled);	// not after its stop time
+
+		Collider mouthCollider = blob.transform.FindChild("Mouth").collider;
+		float y = roll.transform.position.y;
+		roll.SendMessage("OnCollisionEnter", new Collision() { collider = mouthCollider });
+		mouthCollider.SendMessage("OnCollisionEnter", new Collision() { collider = roll.collider });
+		Assert.Equal(y - 5f, roll.transform.position.y, 3);	// stopped at the boss
+		Assert.Equal("Vulnerable", blob.GetComponent<MenuStateMachine>().GetStateName());
+		Engine.Step();
+		Assert.True(roll == null);
+		AssertNoScriptErrors();
+	}
 }
