@@ -810,4 +810,63 @@ public class ProgressionTests : GameTest
 		Assert.True(roll == null);
 		AssertNoScriptErrors();
 	}
+	[Fact]
+	public void DestructableDoorThrowsBombersUntilABossBombGoesOffAtItsHeadThenLetsTheHeroThrough()
+	{
+		GameObject roll, explosionPrefab, door = null;
+		GameObject bomber = Bomber(out roll, out explosionPrefab);
+		Engine.Build(() =>
+		{
+			door = new GameObject("BossDoor", typeof(BossDestructableDoor), typeof(Health), typeof(SpawnConstraints));
+			Program.SetField(door.GetComponent<Health>(), "m_healthMax", 100f);
+			GameObject head = MetaScene.Child(door, "Head");
+			head.AddComponent<Rigidbody>();
+			Program.SetField(head.AddComponent<Health>(), "m_healthMax", 10f);
+			BossDestructableDoor data = door.GetComponent<BossDestructableDoor>();
+			Program.SetField(data, "m_prefabBomber", bomber);
+			Program.SetField(data, "m_spawnBombTime", new MinMaxRange(1f, 1f));
+			Program.SetField(data, "m_initialBombDelay", 0.5f);
+			Program.SetField(data, "m_spawnBombZone", new Rect(-10f, -10f, 20f, 10f));
+			Program.SetField(data, "m_headCollision", head);
+			Engine.Prefab(door);
+		});
+		GameObject critical;
+		EnterBossEncounter(0, out critical, null, door);
+		BossDestructableDoor boss = (BossDestructableDoor)Object.FindObjectOfType(typeof(BossDestructableDoor));
+		Room room = boss.transform.parent.GetComponent<Room>();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => SystemLevel.GetCurrentRoom() == room, 10));
+		Assert.False(boss.GetCanGoThrough());
+
+		// a bomber started in the door's room aims at the door
+		BossTentacleBlobBomb bomb = null;
+		Assert.True(SceneGame.RunUntil(() => (bomb = System.Array.Find((BossTentacleBlobBomb[])Object.FindObjectsOfType(typeof(BossTentacleBlobBomb)), b => b.GetBombTarget() == (Vector2)boss.transform.position)) != null, 130));
+		Player body = bomb.GetComponent<Player>();
+		Assert.True(SceneGame.RunUntil(() => body.GetAttackComponent().GetAttacking(), 130));
+		body.SendMessage("AnimAttack", (object)0);
+		GameObject explosion = GameObject.Find("Effect_BombExplosionBoss(Clone)");
+		Health head = boss.transform.FindChild("Head").GetComponent<Health>();
+		System.Action<GameObject, Vector2> blast = (source, at) =>
+		{
+			source.transform.position = at;
+			head.Damage(new DamageInfo(1f, 0f, 0f, Vector2.up, new DamageSource(source, bomb.gameObject, null)) { m_victim = head.gameObject });
+		};
+		blast(explosion, (Vector2)boss.transform.position + new Vector2(0f, 30f));	// too far from the door
+		blast(bomb.gameObject, boss.transform.position);	// not a boss bomb
+		Assert.True(boss.GetComponent<Health>().IsAlive());
+		Assert.False(boss.GetCanGoThrough());
+
+		blast(explosion, (Vector2)boss.transform.position + new Vector2(0f, 20f));
+		Assert.False(boss.GetComponent<Health>().IsAlive());
+		Assert.True(boss.GetCanGoThrough());
+		Assert.False(head.rigidbody.detectCollisions);
+		GameObject marker = null;
+		Engine.Build(() => marker = Engine.Prefab(new GameObject("Thrown")));
+		Program.SetField(boss, "m_prefabBomber", marker);
+		Engine.Run(90);
+		Assert.Null(GameObject.Find("Thrown(Clone)"));	// it throws nothing more
+		AssertNoScriptErrors();
+	}
 }
