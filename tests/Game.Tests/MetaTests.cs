@@ -607,4 +607,49 @@ public class MetaTests : GameTest
 		Assert.False(SystemLevel.GetCurrentRoom().m_isPowerupRoom);
 		AssertNoScriptErrors();
 	}
+	// J30 (OverlayText): the win screen's hero name, drawn in a back and a front layer, shows the
+	// hero's name in both and takes the colours of the hero's player number from its score slot.
+	[Fact]
+	public void WinScreenHeroNameShowsInBothLayersInTheHerosColours()
+	{
+		BootEndOfGame();
+		OverlayText name = null;
+		exSpriteFont front = null;
+		Color[] tops = { Color.red, Color.green, Color.blue, Color.yellow }, backs = { new Color(0.2f, 0.2f, 0.2f), new Color(0.5f, 0f, 0.5f), Color.white, Color.black };
+		Application.RegisterScene("SceneMenuWin", () =>
+		{
+			MenuWin win = MetaScene.Win(true);
+			name = ((OverlayText)SceneGame.Get(win, "m_heroNameText"));
+			name.transform.parent = Find(win, "Score0").transform;	// the hero's slot
+			name.gameObject.AddComponent<exSpriteFont>();
+			name.gameObject.AddComponent<TextMesh>();
+			front = MetaScene.Child(name.gameObject, "Front").AddComponent<exSpriteFont>();
+			MetaScene.Set(name, "m_overlay", front);
+			MetaScene.Set(name, "m_overlayMesh", MetaScene.Child(name.gameObject, "FrontMesh").AddComponent<TextMesh>());
+			System.Type type = typeof(OverlayText).GetNestedType("OverlayColours", System.Reflection.BindingFlags.NonPublic);
+			System.Array colours = System.Array.CreateInstance(type, 4);
+			for (int p = 0; p < 4; p++)
+			{
+				object c = System.Activator.CreateInstance(type);
+				MetaScene.Set(c, "m_top", tops[p]);
+				MetaScene.Set(c, "m_backTop", backs[p]);
+				MetaScene.Set(c, "m_shadow", Color.black);
+				colours.SetValue(c, p);
+			}
+			MetaScene.Set(name, "m_colours", colours);
+		});
+		SystemPlayers.GetPlayer(0).OnGameObjectAssigned(null, false, true);
+		SystemPlayers.GetPlayer(1).OnGameObjectAssigned(null, true, true);	// BOB leads
+
+		Application.LoadLevel("SceneMenuWin");
+		Engine.Run(2);
+		Assert.Equal("BOB", front.text);
+		Assert.Equal("BOB", name.GetComponent<exSpriteFont>().text);
+		Assert.Equal("BOB", name.GetComponent<TextMesh>().text);
+		Assert.Equal("BOB", name.transform.FindChild("FrontMesh").GetComponent<TextMesh>().text);
+		Assert.Equal(Color.green, front.topColor);	// player 2's colours, not the first
+		Assert.Equal(new Color(0.5f, 0f, 0.5f), name.GetComponent<exSpriteFont>().topColor);
+		Assert.Equal(Color.black, name.GetComponent<exSpriteFont>().shadowColor);
+		AssertNoScriptErrors();
+	}
 }
