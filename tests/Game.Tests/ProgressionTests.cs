@@ -702,4 +702,171 @@ public class ProgressionTests : GameTest
 		Assert.Equal("ActivateWon", blob.transform.FindChild("m_eye").GetComponent<AnimStateMachine>().GetStateName());
 		AssertNoScriptErrors();
 	}
+	// The bomber the blob throws: a monster body driven by its bomb AI, whose one attack (its
+	// Explode clip) spawns the boss explosion; hit by the hero it becomes a rolling "Bomb".
+	static GameObject Bomber(out GameObject roll, out GameObject explosion)
+	{
+		GameObject bomber = null, r = null, e = null;
+		Engine.Build(() =>
+		{
+			e = Engine.Prefab(new GameObject("Effect_BombExplosionBoss"));
+			r = new GameObject("BombRoll", typeof(BossTentacleBlobBombRoll), typeof(exSpriteAnimation), typeof(BoxCollider));
+			Program.SetField(r.GetComponent<BossTentacleBlobBombRoll>(), "m_sprite", MetaScene.Child(r, "Sprite").AddComponent<exSprite>());
+			Engine.Prefab(r);
+			bomber = new GameObject("Bomber", typeof(BossTentacleBlobBomb), typeof(Player), typeof(PlayerMovement), typeof(Health), typeof(exSprite), typeof(Renderer), typeof(exSpriteAnimation), typeof(Animation), typeof(BoxCollider), typeof(Rigidbody));
+			Player body = bomber.GetComponent<Player>();
+			foreach (string clip in new[] { "m_animationIdle", "m_animationRun", "m_animationDead" }) Program.SetField(body, clip, SceneGame.Clip(clip, 0.5f, WrapMode.Loop));
+			Program.SetField(body, "m_showDirectionIndicator", false);
+			Program.SetField(body, "m_attacks", new System.Collections.Generic.List<AttackData> { new AttackData { m_animationFront = SceneGame.Clip("Explode", 0.5f, WrapMode.Once) } });
+			Program.SetField(body, "m_attackDamageEffects", new System.Collections.Generic.List<DamageEffectData> { new DamageEffectData { m_object = e } });
+			Program.SetField(bomber.GetComponent<Health>(), "m_healthMax", 10f);
+			Program.SetField(bomber.GetComponent<BossTentacleBlobBomb>(), "m_explodeTime", new MinMaxRange(2f, 2f));
+			Program.SetField(bomber.GetComponent<BossTentacleBlobBomb>(), "m_hitEffect", r);
+			Engine.Prefab(bomber);
+		});
+		roll = r;
+		explosion = e;
+		return bomber;
+	}
+
+	// The blob throwing the given bomber in its room, its mouth a collider on the boss layer; plays
+	// until the hero has entered the boss room and the blob idles.
+	static BossTentacleBlob BlobThrowing(GameObject bomber)
+	{
+		GameObject prefab = TentacleBlob();
+		BossTentacleBlob blob = prefab.GetComponent<BossTentacleBlob>();
+		Program.SetField(blob, "m_prefabBomber", bomber);
+		Program.SetField(blob, "m_spawnBombZone", new Rect(-10f, -10f, 20f, 10f));
+		Engine.Build(() => prefab.transform.FindChild("Mouth").gameObject.AddComponent<BoxCollider>().gameObject.layer = 16);
+		GameObject critical;
+		EnterBossEncounter(0, out critical, null, prefab);
+		blob = (BossTentacleBlob)Object.FindObjectOfType(typeof(BossTentacleBlob));
+		Room room = blob.transform.parent.GetComponent<Room>();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => blob.GetComponent<MenuStateMachine>().GetStateName() == "Idle", 120));
+		return blob;
+	}
+
+	[Fact]
+	public void BlobsBomberIsAMonsterThatExplodesOnceItsTimeIsUpAndThenGoes()
+	{
+		GameObject roll, explosion;
+		BossTentacleBlob blob = BlobThrowing(Bomber(out roll, out explosion));
+		BossTentacleBlobBomb bomb = null;
+		Assert.True(SceneGame.RunUntil(() => (bomb = (BossTentacleBlobBomb)Object.FindObjectOfType(typeof(BossTentacleBlobBomb))) != null, 70));
+		Engine.Step();	// started
+		Player body = bomb.GetComponent<Player>();
+		Assert.True(body.GetIsAI());
+		Assert.Equal(1, SystemLevel.GetEnemiesAlive());
+		Assert.Equal((Vector2)SystemLevel.GetCurrentRoom().transform.position, bomb.GetBombTarget());	// no door: the mouth offset from the room
+		Engine.Run(60);
+		Assert.False(body.GetAttackComponent().GetAttacking());	// 2 s to go off
+
+		Assert.True(SceneGame.RunUntil(() => body.GetAttackComponent().GetAttacking(), 70));
+		Assert.True(bomb.GetComponent<exSpriteAnimation>().IsPlaying("Explode"));
+		body.SendMessage("AnimAttack", (object)0);	// the clip's attack frame
+		Assert.NotNull(GameObject.Find("Effect_BombExplosionBoss(Clone)"));
+		Assert.True(SceneGame.RunUntil(() => !bomb.gameObject.activeSelf, 60));	// despawned when the clip ends
+		AssertNoScriptErrors();
+	}
+	[Fact]
+	public void HeroHitBomberRollsAimedAtTheMouthShowsOnlyOnWaterAndOpensTheBlobUp()
+	{
+		GameObject rollPrefab, explosion;
+		BossTentacleBlob blob = BlobThrowing(Bomber(out rollPrefab, out explosion));
+		BossTentacleBlobBomb bomb = null;
+		Assert.True(SceneGame.RunUntil(() => (bomb = (BossTentacleBlobBomb)Object.FindObjectOfType(typeof(BossTentacleBlobBomb))) != null, 70));
+		Engine.Run(35);	// past its spawn invulnerability
+		Vector2 mouth = bomb.GetBombTarget();
+		bomb.transform.position = mouth + new Vector2(15f, -20f);	// straight up it would pass 15 right of the centre
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.GetComponent<PlayerMovement>().SetDirection(Vector2.up);
+		bomb.GetComponent<Health>().Damage(new DamageInfo(1f, 0f, 0f, Vector2.up, new DamageSource(hero, hero, SceneGame.HeroData)) { m_victim = bomb.gameObject });
+		GameObject roll = GameObject.Find(BossTentacleBlobBomb.STR_BOMB);
+		Assert.NotNull(roll.GetComponent<BossTentacleBlobBombRoll>());
+		Assert.False(bomb.gameObject.activeSelf);
+		Assert.Equal(Mathf.Atan2(20f, -5f) * Mathf.Rad2Deg, roll.transform.rotation.eulerAngles.z, 3);	// steered to the mouth's right edge
+
+		exSprite sprite = roll.GetComponentInChildren<exSprite>();
+		GameObject water = null;
+		Engine.Build(() => water = new GameObject("WaterCollision", typeof(BoxCollider)));
+		roll.SendMessage("OnTriggerStay", water.collider);
+		Assert.True(SceneGame.RunUntil(() => sprite.enabled, 5));	// shown while it touches water
+		Assert.True(SceneGame.RunUntil(() => !sprite.enabled, 5));
+		Engine.Run(60);
+		roll.SendMessage("OnTriggerStay", water.collider);
+		Engine.Run(5);
+		Assert.False(sprite.enabled);	// not after its stop time
+
+		Collider mouthCollider = blob.transform.FindChild("Mouth").collider;
+		float y = roll.transform.position.y;
+		roll.SendMessage("OnCollisionEnter", new Collision() { collider = mouthCollider });
+		mouthCollider.SendMessage("OnCollisionEnter", new Collision() { collider = roll.collider });
+		Assert.Equal(y - 5f, roll.transform.position.y, 3);	// stopped at the boss
+		Assert.Equal("Vulnerable", blob.GetComponent<MenuStateMachine>().GetStateName());
+		Engine.Step();
+		Assert.True(roll == null);
+		AssertNoScriptErrors();
+	}
+	[Fact]
+	public void DestructableDoorThrowsBombersUntilABossBombGoesOffAtItsHeadThenLetsTheHeroThrough()
+	{
+		GameObject roll, explosionPrefab, door = null;
+		GameObject bomber = Bomber(out roll, out explosionPrefab);
+		Engine.Build(() =>
+		{
+			door = new GameObject("BossDoor", typeof(BossDestructableDoor), typeof(Health), typeof(SpawnConstraints));
+			Program.SetField(door.GetComponent<Health>(), "m_healthMax", 100f);
+			GameObject head = MetaScene.Child(door, "Head");
+			head.AddComponent<Rigidbody>();
+			Program.SetField(head.AddComponent<Health>(), "m_healthMax", 10f);
+			BossDestructableDoor data = door.GetComponent<BossDestructableDoor>();
+			Program.SetField(data, "m_prefabBomber", bomber);
+			Program.SetField(data, "m_spawnBombTime", new MinMaxRange(1f, 1f));
+			Program.SetField(data, "m_initialBombDelay", 0.5f);
+			Program.SetField(data, "m_spawnBombZone", new Rect(-10f, -10f, 20f, 10f));
+			Program.SetField(data, "m_headCollision", head);
+			Engine.Prefab(door);
+		});
+		GameObject critical;
+		EnterBossEncounter(0, out critical, null, door);
+		BossDestructableDoor boss = (BossDestructableDoor)Object.FindObjectOfType(typeof(BossDestructableDoor));
+		Room room = boss.transform.parent.GetComponent<Room>();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		hero.transform.position = (Vector2)room.transform.position;
+		hero.SendMessage("OnTriggerEnter", room.transform.FindChild("RoomBounds").collider);
+		Assert.True(SceneGame.RunUntil(() => SystemLevel.GetCurrentRoom() == room, 10));
+		Assert.False(boss.GetCanGoThrough());
+
+		// a bomber started in the door's room aims at the door
+		BossTentacleBlobBomb bomb = null;
+		Assert.True(SceneGame.RunUntil(() => (bomb = System.Array.Find((BossTentacleBlobBomb[])Object.FindObjectsOfType(typeof(BossTentacleBlobBomb)), b => b.GetBombTarget() == (Vector2)boss.transform.position)) != null, 130));
+		Player body = bomb.GetComponent<Player>();
+		Assert.True(SceneGame.RunUntil(() => body.GetAttackComponent().GetAttacking(), 130));
+		body.SendMessage("AnimAttack", (object)0);
+		GameObject explosion = GameObject.Find("Effect_BombExplosionBoss(Clone)");
+		Health head = boss.transform.FindChild("Head").GetComponent<Health>();
+		System.Action<GameObject, Vector2> blast = (source, at) =>
+		{
+			source.transform.position = at;
+			head.Damage(new DamageInfo(1f, 0f, 0f, Vector2.up, new DamageSource(source, bomb.gameObject, null)) { m_victim = head.gameObject });
+		};
+		blast(explosion, (Vector2)boss.transform.position + new Vector2(0f, 30f));	// too far from the door
+		blast(bomb.gameObject, boss.transform.position);	// not a boss bomb
+		Assert.True(boss.GetComponent<Health>().IsAlive());
+		Assert.False(boss.GetCanGoThrough());
+
+		blast(explosion, (Vector2)boss.transform.position + new Vector2(0f, 20f));
+		Assert.False(boss.GetComponent<Health>().IsAlive());
+		Assert.True(boss.GetCanGoThrough());
+		Assert.False(head.rigidbody.detectCollisions);
+		GameObject marker = null;
+		Engine.Build(() => marker = Engine.Prefab(new GameObject("Thrown")));
+		Program.SetField(boss, "m_prefabBomber", marker);
+		Engine.Run(90);
+		Assert.Null(GameObject.Find("Thrown(Clone)"));	// it throws nothing more
+		AssertNoScriptErrors();
+	}
 }
