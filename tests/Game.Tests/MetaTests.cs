@@ -615,7 +615,7 @@ public class MetaTests : GameTest
 		BootEndOfGame();
 		OverlayText name = null;
 		exSpriteFont front = null;
-		Color[] tops = { Color.red, Color.green, Color.blue, Color.yellow }, backs = { new Color(0.2f, 0.2f, 0.2f), new Color(0.5f, 0f, 0.5f), Color.white, Color.black };
+		Color[] tops = { Color.red, Color.green, Color.blue, Color.yellow }, backs = { new Color(0.2f, 0.2f, 0.2f, 1f), new Color(0.5f, 0f, 0.5f, 1f), Color.white, Color.black };
 		Application.RegisterScene("SceneMenuWin", () =>
 		{
 			MenuWin win = MetaScene.Win(true);
@@ -648,7 +648,7 @@ public class MetaTests : GameTest
 		Assert.Equal("BOB", name.GetComponent<TextMesh>().text);
 		Assert.Equal("BOB", name.transform.FindChild("FrontMesh").GetComponent<TextMesh>().text);
 		Assert.Equal(Color.green, front.topColor);	// player 2's colours, not the first
-		Assert.Equal(new Color(0.5f, 0f, 0.5f), name.GetComponent<exSpriteFont>().topColor);
+		Assert.Equal(new Color(0.5f, 0f, 0.5f, 1f), name.GetComponent<exSpriteFont>().topColor);
 		Assert.Equal(Color.black, name.GetComponent<exSpriteFont>().shadowColor);
 		AssertNoScriptErrors();
 	}
