@@ -33,12 +33,20 @@ public class SaveTests : GameTest
 	[Fact]
 	public void DamagedSaveFileIsRefusedWithAReasonAndTheHelperFallsBack()
 	{
-		File.WriteAllBytes("Crawl.sav", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+		// A save made through the helper, then damaged where it was kept.
+		SaveHelper save = new SaveHelper();
+		save.StartSave(7);
+		save.Commit();
+		byte[] damaged = { 1, 2, 3, 4, 5, 6, 7, 8 };
+		foreach (string path in Directory.GetFiles("SteamRemoteStorage")) File.WriteAllBytes(path, damaged);
+
+		File.WriteAllBytes("damaged.sav", damaged);
 		SaveStrategyFile file = new SaveStrategyFile();
+		file.SetPath("damaged.sav");
 		Assert.False(file.Load());
 		Assert.StartsWith("Load failed:", file.GetLog());
 
-		// Neither the remote copy nor the file can be read, so the helper reads PlayerPrefs instead.
+		// Neither the remote copy nor a file can be read, so the helper reads PlayerPrefs instead.
 		UnityEngine.PlayerPrefs.SetInt("ver", 7);
 		UnityEngine.PlayerPrefs.SetInt("score", 99);
 		int score = 0;
