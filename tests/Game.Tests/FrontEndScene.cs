@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 
 /// <summary>
@@ -54,8 +53,8 @@ public static class FrontEndScene
 		go.AddComponent<TextMesh>();
 		go.AddComponent<GUIText>();
 		MenuItemTextButton item = go.AddComponent<MenuItemTextButton>();
-		typeof(MenuTextMenuItem).GetField("m_useSpawnEffect", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(item, false);
-		typeof(MenuTextMenuItem).GetField("m_actionWaitTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(item, actionWait);
+		Program.SetField(item, "m_useSpawnEffect", false);
+		Program.SetField(item, "m_actionWaitTime", actionWait);
 		Engine.Prefab(go);
 		return item;
 	}
@@ -144,7 +143,7 @@ public static class FrontEndScene
 	{
 		Room room = Prefab<exSprite>("Room").gameObject.AddComponent<Room>();
 		room.m_doors.Add(new DoorData { m_direction = DoorData.eDirection.Down, m_position = new Vector2(0f, -40f) });
-		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])typeof(SystemBalance).GetField("m_balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SystemBalance.Get))
+		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])SceneGame.Get(SystemBalance.Get, "m_balance"))
 		{
 			data.m_rooms = new[] { room };
 		}

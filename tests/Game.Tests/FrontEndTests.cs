@@ -350,7 +350,7 @@ public class FrontEndTests : GameTest
 		Input.SetKey(KeyCode.LeftArrow, false);
 		Engine.Run(100);
 		Assert.Equal("Select2", states.GetStateName());
-		Assert.Same(monsters[2], ((GameObject[])typeof(MenuMonsterSelect).GetField("m_selectedMonsterObjs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(states.GetComponent<MenuMonsterSelect>()))[0]);
+		Assert.Same(monsters[2], ((GameObject[])SceneGame.Get(states.GetComponent<MenuMonsterSelect>(), "m_selectedMonsterObjs"))[0]);
 		AssertNoScriptErrors();
 	}
 

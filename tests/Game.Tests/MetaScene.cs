@@ -14,12 +14,7 @@ static class MetaScene
 	/// </summary>
 	public static void Set(object target, string name, object value)
 	{
-		for (System.Type t = target.GetType(); t != null; t = t.BaseType)
-		{
-			FieldInfo field = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-			if (field != null) { field.SetValue(target, value); return; }
-		}
-		throw new System.MissingFieldException(name);
+		Program.SetField(target, name, value);
 	}
 
 	public static GameObject Child(GameObject parent, string name)

@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -11,7 +10,7 @@ public class ProgressionTests : GameTest
 	// The balance set the game reads now (the band SystemBalance picked for the player count).
 	static SystemBalance.BalanceData Balance()
 	{
-		object sets = typeof(SystemBalance).GetField("m_balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SystemBalance.Get);
+		object sets = SceneGame.Get(SystemBalance.Get, "m_balance");
 		return ((SystemBalance.BalanceData[])sets)[SystemBalance.Index];
 	}
 
@@ -207,8 +206,8 @@ public class ProgressionTests : GameTest
 		{
 			go = new GameObject("Pickup", typeof(BoxCollider));
 			T pickup = go.AddComponent<T>();
-			typeof(Pickup).GetField("m_message", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pickup, message);
-			typeof(Pickup).GetField("m_msgParams", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pickup, new MsgParams() { m_float = amount, m_object = item });
+			Program.SetField(pickup, "m_message", message);
+			Program.SetField(pickup, "m_msgParams", new MsgParams() { m_float = amount, m_object = item });
 		});
 		return go;
 	}
