@@ -36,11 +36,6 @@ public class MetaTests : GameTest
 		while (data.Level < to) data.OnCollectXP(1);
 	}
 
-	static void RunUntil(System.Func<bool> done, int frames = 1200)
-	{
-		for (int i = 0; i < frames && !done(); i++) Engine.Step();
-	}
-
 	// J9: the level results screen counts up, shares vitae, bots evolve, Finished loads the next floor.
 	[Fact]
 	public void LevelResultsCountLevelsShareVitaeLetBotsEvolveAndLoadTheNextFloor()
@@ -53,7 +48,7 @@ public class MetaTests : GameTest
 		SystemPlayers.Get.OnLevelComplete();
 		StartLevelResults();
 
-		RunUntil(() => Application.loadedLevelName == "SceneGame");
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame");
 
 		Assert.Equal("SceneGame", Application.loadedLevelName);
 		Assert.Equal(2, SystemMain.GetLevel());
@@ -74,14 +69,6 @@ public class MetaTests : GameTest
 		return screen;
 	}
 
-	static void Press(KeyCode key)
-	{
-		Input.SetKey(key, true);
-		Engine.Step();
-		Input.SetKey(key, false);
-		Engine.Step();
-	}
-
 	// J9: each level gained is shared among the others, weighted toward the lower levels.
 	[Fact]
 	public void VitaeForALevelGoesToTheOthersRubberBandedTowardTheLowerLevel()
@@ -93,7 +80,7 @@ public class MetaTests : GameTest
 		GainLevels(0, 1);
 		StartLevelResults();
 
-		RunUntil(() => Application.loadedLevelName == "SceneGame");
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame");
 
 		// Levels 2, 1 and 5: a ratio of 0.5 * 4/9 weighs the level 5 player 7/9 against 1.
 		Assert.Equal(0f, SystemPlayers.GetPlayer(0).Vitae, 3);
@@ -115,28 +102,28 @@ public class MetaTests : GameTest
 		GainLevels(1, 1);
 		MenuLevelResults screen = StartLevelResults();
 		MenuLevelResultsPlayer panel = screen.GetComponentsInChildren<MenuLevelResultsPlayer>(true)[0];
-		RunUntil(() => panel.GetStateName() == "SelectMonster");
+		SceneGame.RunUntil(() => panel.GetStateName() == "SelectMonster");
 
-		Press(KeyCode.Space);	// the first imp
+		FrontEndScene.Press(KeyCode.Space);	// the first imp
 		Assert.Equal("SelectUpgrade", panel.GetStateName());
-		Press(KeyCode.Space);	// its demon
+		FrontEndScene.Press(KeyCode.Space);	// its demon
 		Assert.Equal("Upgrading", panel.GetStateName());
-		RunUntil(() => panel.GetStateName() != "Upgrading");
+		SceneGame.RunUntil(() => panel.GetStateName() != "Upgrading");
 		Assert.Equal("SelectUpgradeMaxed", panel.GetStateName());
 		Assert.Equal(1, Demons(0));
-		Press(KeyCode.Space);	// BACK
-		Press(KeyCode.DownArrow);
-		Press(KeyCode.Space);	// the second imp
-		Press(KeyCode.Space);	// no vitae left for its demon
+		FrontEndScene.Press(KeyCode.Space);	// BACK
+		FrontEndScene.Press(KeyCode.DownArrow);
+		FrontEndScene.Press(KeyCode.Space);	// the second imp
+		FrontEndScene.Press(KeyCode.Space);	// no vitae left for its demon
 		Assert.Equal("SelectUpgrade", panel.GetStateName());
-		Press(KeyCode.DownArrow);
-		Press(KeyCode.Space);	// BACK
-		Press(KeyCode.DownArrow);
-		Press(KeyCode.DownArrow);
+		FrontEndScene.Press(KeyCode.DownArrow);
+		FrontEndScene.Press(KeyCode.Space);	// BACK
+		FrontEndScene.Press(KeyCode.DownArrow);
+		FrontEndScene.Press(KeyCode.DownArrow);
 		Assert.Equal("Upgrade", screen.GetComponent<MenuStateMachine>().GetStateName());	// waits for the human
-		Press(KeyCode.Space);	// READY
+		FrontEndScene.Press(KeyCode.Space);	// READY
 
-		RunUntil(() => Application.loadedLevelName == "SceneGame");
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame");
 		Assert.Equal(1, Demons(0));
 		Assert.Equal("SceneGame", Application.loadedLevelName);
 		AssertNoScriptErrors();
@@ -194,7 +181,7 @@ public class MetaTests : GameTest
 		Assert.Equal("ANN ", Place(win, 0));	// a winning hero has no place
 
 		SystemMain.OnGameCompleted(false);
-		RunUntil(() => Application.loadedLevelName == "SceneMenuLose");
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuLose");
 		Assert.Equal("SceneMenuLose", Application.loadedLevelName);
 		Assert.Equal("ANN 3RD", Place(win, 0));
 		AssertNoScriptErrors();
@@ -277,12 +264,12 @@ public class MetaTests : GameTest
 
 		SystemMain.OnGameCompleted(true);
 		Engine.Run(5);
-		Press(KeyCode.Space);
-		RunUntil(() => Application.loadedLevelName == "SceneMenuUnlock");
-		RunUntil(() => Text(unlock, "Text") != "");
+		FrontEndScene.Press(KeyCode.Space);
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuUnlock");
+		SceneGame.RunUntil(() => Text(unlock, "Text") != "");
 		Assert.Equal("NEW EVOLUTION UNLOCKED", Text(unlock, "Text"));
 		Assert.True(Find(unlock, "m_monsterArrow").activeSelf);
-		RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE);
+		SceneGame.RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE);
 
 		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
 		Assert.Equal(0, SystemPlayers.GetActivePlayers());
@@ -349,8 +336,8 @@ public class MetaTests : GameTest
 		Engine.Run(5);
 		Assert.False(SystemUnlocks.GetUnlocksPending());
 		Assert.Equal(3, SystemUnlocks.GetNumGamesPlayed());
-		Press(KeyCode.Space);
-		RunUntil(() => Application.loadedLevelName != "SceneMenuWin");
+		FrontEndScene.Press(KeyCode.Space);
+		SceneGame.RunUntil(() => Application.loadedLevelName != "SceneMenuWin");
 		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
 		AssertNoScriptErrors();
 	}
@@ -381,7 +368,7 @@ public class MetaTests : GameTest
 		Engine.Run(5);
 		Assert.Equal("TitleLoop", TitleState());
 
-		RunUntil(() => Application.loadedLevelName == "SceneGame", 700);
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame", 700);
 		Assert.True(SystemMenu.GetAttractMode());
 		Assert.Equal(1, m_gameLoads);
 		for (int i = 0; i < 4; i++)
@@ -420,7 +407,7 @@ public class MetaTests : GameTest
 	static void Type(params KeyCode[] keys)
 	{
 		Input.SetKey(KeyCode.Tab, true);
-		foreach (KeyCode key in keys) Press(key);
+		foreach (KeyCode key in keys) FrontEndScene.Press(key);
 	}
 
 	/// <summary>
@@ -457,7 +444,7 @@ public class MetaTests : GameTest
 		Assert.True(menu != null && SystemTime.Paused);
 		Assert.Equal(new[] { "RESUME", "Soak Test" }, menu.GetComponentsInChildren<MenuTextMenuItem>().Select(i => i.GetText()));
 
-		Press(KeyCode.Space);	// RESUME
+		FrontEndScene.Press(KeyCode.Space);	// RESUME
 		Engine.Step();
 		Assert.Null(Popup());
 		Assert.False(SystemTime.Paused);
@@ -482,7 +469,7 @@ public class MetaTests : GameTest
 		Input.SetKey(KeyCode.Tab, false);
 		Engine.Step();
 		Type(SEQUENCE.Take(4).ToArray());
-		Press(KeyCode.Q);
+		FrontEndScene.Press(KeyCode.Q);
 		Type(SEQUENCE.Skip(4).ToArray());
 		Assert.True(SystemDebug.Enabled);
 		AssertNoScriptErrors();
@@ -519,20 +506,20 @@ public class MetaTests : GameTest
 	{
 		BootToTitle();
 		MenuTextMenu menu = OpenDebugMenu();
-		Press(KeyCode.DownArrow);
-		Press(KeyCode.Space);	// Soak Test
+		FrontEndScene.Press(KeyCode.DownArrow);
+		FrontEndScene.Press(KeyCode.Space);	// Soak Test
 		Engine.Step();
 		Assert.True(SystemDebug.GetSoakTest() && Application.runInBackground);
 		Assert.Null(Popup());
 		Assert.False(SystemTime.Paused);
 
 		Application.LoadLevel(SystemMain.SCENE_TITLE);
-		RunUntil(() => TitleState() == "Outro", 20);
+		SceneGame.RunUntil(() => TitleState() == "Outro", 20);
 		Assert.Equal("Outro", TitleState());
 
 		Application.RegisterScene("SceneMenuWin", () => MetaScene.Win(true));
 		SystemMain.OnGameCompleted(true);
-		RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE, 120);
+		SceneGame.RunUntil(() => Application.loadedLevelName == SystemMain.SCENE_TITLE, 120);
 		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
 		Application.runInBackground = false;
 		AssertNoScriptErrors();
@@ -544,8 +531,8 @@ public class MetaTests : GameTest
 	static void Choose(MenuTextMenu menu, string item)
 	{
 		int id = menu.GetComponentsInChildren<MenuTextMenuItem>().Select(i => i.GetText()).ToList().IndexOf(item);
-		for (int i = 0; i < id; i++) Press(KeyCode.DownArrow);
-		Press(KeyCode.Space);
+		for (int i = 0; i < id; i++) FrontEndScene.Press(KeyCode.DownArrow);
+		FrontEndScene.Press(KeyCode.Space);
 		Engine.Step();
 	}
 
@@ -556,7 +543,7 @@ public class MetaTests : GameTest
 	{
 		BootWithMonsters();
 		OpenDebugMenu();
-		Press(KeyCode.Space);	// RESUME
+		FrontEndScene.Press(KeyCode.Space);	// RESUME
 		SceneGame.Start(1, 1);
 		PlayerData other = SystemPlayers.GetPlayer(1 - SceneGame.HeroData.Id);
 		Program.SetField(SceneGame.Monster.GetComponent<Health>(), "m_healthMax", 5f);	// alive, so it can die

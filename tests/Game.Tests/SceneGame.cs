@@ -72,7 +72,7 @@ public static class SceneGame
 	/// <summary>
 	/// Runs frames until the condition holds; false if it did not within the frames given.
 	/// </summary>
-	public static bool RunUntil(Func<bool> done, int frames)
+	public static bool RunUntil(Func<bool> done, int frames = 1200)
 	{
 		for (int i = 0; i < frames; i++)
 		{
