@@ -1522,9 +1522,7 @@ public class SystemLevel : Singleton<SystemLevel>
 						{
 							if (door.m_room.GetSeenRoom() == false || door.m_room.GetDoorToUnopenedDoor(m_currentRoom, ref junk) != null)
 							{
-								// These positions use this object's transform, not the current
-								// room's, unlike CreateArrow.
-								Vector3 pos = transform.position + (Vector3)door.m_position;
+								Vector3 pos = m_currentRoom.transform.position + (Vector3)door.m_position;
 								Quaternion rotation = Utils.GetDirectionRotation(door.GetDirectionVector());
 								m_goArrows.Add(ExtentionsMethodsPool.Spawn(m_arrowData.m_prefabGoArrow, pos, rotation));
 							}

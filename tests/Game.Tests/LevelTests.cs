@@ -191,7 +191,10 @@ public class LevelTests : GameTest
 
 		// The stairs arrow shows the way once the stairs were seen.
 		Room stairsRoom = Rooms().Single(r => r.HasStairs());
-		Enter(stairsRoom);
+		Enter(stairsRoom, 60);
+		// Away from the root, the arrow to an unseen neighbour stands at that door.
+		DoorData unseen = stairsRoom.m_doors.First(d => d.m_room != null && !d.m_room.GetSeenRoom() && !d.m_room.HasPowerups());
+		Assert.Contains((Vector2)stairsRoom.transform.position + unseen.m_position, Arrows("Arrow"));
 		Enter(Root, 60);
 		GameObject arrow = GameObject.Find("ArrowStairs(Clone)");
 		DoorData toStairs = Root.GetDoorToStairs();
