@@ -38,7 +38,7 @@ public class SystemMenu : Singleton<SystemMenu>
 	{
 		m_instance.m_attractMode = false;
 		SystemPlayers.Get.EndAttractMode();
-		Application.LoadLevel(SystemMain.SCENE_TITLE);
+		SystemMain.ResetNewGame();
 	}
 
 	public static bool GetSeenSplashScreens()

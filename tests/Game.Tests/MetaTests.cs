@@ -384,6 +384,10 @@ public class MetaTests : GameTest
 		Assert.Equal(SystemMain.SCENE_TITLE, Application.loadedLevelName);
 		Assert.False(SystemMenu.GetAttractMode());
 		Assert.Equal(0, SystemPlayers.GetActivePlayers());
+		// A player seated afterwards starts fresh, not at the demo bot's level.
+		SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+		Assert.Equal(1, SystemPlayers.GetPlayer(0).Level);
+		Assert.Equal(0f, SystemPlayers.GetPlayer(0).XP);
 		AssertNoScriptErrors();
 	}
 
