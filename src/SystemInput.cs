@@ -1383,7 +1383,7 @@ public class SystemInput : Singleton<SystemInput>, ISaveable
 			// Held directions repeat as down events: first after 0.2 s, then each gap shrinks by
 			// 0.9 to a floor of 0.1 s (0.2, 0.18, 0.162, ...).
 			input.m_changeTimer -= Time.deltaTime;
-			if (input.m_changeTimer < 0.0f)
+			if (input.m_changeTimer <= 0.0f)
 			{
 				input.m_changeTimer = input.m_changeTime;
 				input.m_changeTime *= SystemInput.DIRECTION_BUTTON_CHANGE_TIME_MULT;

@@ -57,10 +57,16 @@ public class SystemMenu : Singleton<SystemMenu>
 	}
 
 	/// <summary>
-	/// Pauses the game until the popup is destroyed, and returns it.
+	/// Pauses the game until the popup is destroyed, and returns it. While one is up, another is
+	/// destroyed and null returned.
 	/// </summary>
 	public GameObject ShowModalPopup(GameObject popup)
 	{
+		if (m_popup != null)
+		{
+			Destroy(popup);
+			return null;
+		}
 		m_popup = popup;
 		SystemTime.SetPaused(true);
 		return popup;
@@ -85,9 +91,13 @@ public class SystemMenu : Singleton<SystemMenu>
 		{
 			return;
 		}
-		MenuTextMenu menu = ShowModalPopup(Instantiate(prefab) as GameObject).GetComponent<MenuTextMenu>();
-		menu.SetOwner(gameObject);
-		menu.SetPlayerId(playerId);
+		GameObject popup = ShowModalPopup(Instantiate(prefab) as GameObject);
+		if (popup != null)
+		{
+			MenuTextMenu menu = popup.GetComponent<MenuTextMenu>();
+			menu.SetOwner(gameObject);
+			menu.SetPlayerId(playerId);
+		}
 	}
 
 	/// <summary>

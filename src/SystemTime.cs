@@ -3,8 +3,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Game speed through Time.timeScale. Slow motion is keyed by its source, so each source ends
-/// only its own; the slowest running speed wins, and a timed pause stops time. A menu pause is a
-/// flag: the menus shown while paused run on game time (their action delays and direction repeats).
+/// only its own; the slowest running speed wins, and a timed pause or a menu pause stops time.
 /// </summary>
 public class SystemTime : Singleton<SystemTime>
 {
@@ -59,7 +58,7 @@ public class SystemTime : Singleton<SystemTime>
 
 	private void UpdateTimeScale()
 	{
-		float scale = 1f;
+		float scale = m_paused ? 0f : 1f;
 		foreach (float speed in m_slowMo.Values)
 		{
 			scale = Mathf.Min(scale, speed);

@@ -136,32 +136,6 @@ public static class FrontEndScene
 	}
 
 	/// <summary>
-	/// The game scene with the least a floor needs to reach play: its cameras and a
-	/// SystemLevel whose map is one room (of the balance's rooms) with nothing built beyond it.
-	/// </summary>
-	public static void RegisterGame()
-	{
-		Room room = Prefab<exSprite>("Room").gameObject.AddComponent<Room>();
-		room.m_doors.Add(new DoorData { m_direction = DoorData.eDirection.Down, m_position = new Vector2(0f, -40f) });
-		foreach (SystemBalance.BalanceData data in (SystemBalance.BalanceData[])SceneGame.Get(SystemBalance.Get, "m_balance"))
-		{
-			data.m_rooms = new[] { room };
-		}
-		GameObject flicker = Prefab<exSpriteAnimation>("Flicker").gameObject;
-		flicker.AddComponent<EffectFlicker>();
-		Application.RegisterScene("SceneGame", () =>
-		{
-			new GameObject("CameraMain").AddComponent<Camera>().gameObject.AddComponent<CameraMain>();
-			new GameObject("CameraGUI").AddComponent<Camera>();
-			SystemLevel level = new GameObject("SystemLevel").AddComponent<SystemLevel>();
-			Program.SetField(level, "m_flickerEffect", flicker);
-			MapGenerator map = new MapGenerator();
-			Program.SetField(map, "m_maxDepth", 0);
-			Program.SetField(level, "m_mapGenerator", map);
-		});
-	}
-
-	/// <summary>
 	/// Gives SystemMenu a pause and a tips popup: a text menu whose one item resumes. Its item
 	/// acts without a wait, as the pause stops game time (a wait in game time never ends).
 	/// </summary>

@@ -354,24 +354,30 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J7: Escape during play shows the pause menu, owned by SystemMenu, and pauses; a second
-	// Escape while paused is refused.
+	// J7: Escape during play shows the pause menu, owned by SystemMenu, and pauses: a held direction
+	// gives the hero no speed under it; a second Escape while paused is refused; resumed, it runs.
 	[Fact]
 	public void EscapeInPlayPausesTheGame()
 	{
-		Boot();
+		SceneGame.Start(1, 0);
 		SetPopups();
-		RegisterGame();
-		Application.LoadLevel("SceneGame");
-		Engine.Run(10);
-		Assert.True(SystemLevel.Instance.GetMapBuildingComplete());
+		Rigidbody hero = SceneGame.HeroData.GameObject.rigidbody;
+		Engine.Run(50);	// the hero's intro cutscene
 		Press(KeyCode.Escape);
 		Assert.True(SystemTime.Paused);
 		Press(KeyCode.Escape);
 		Assert.Single(Object.FindObjectsOfType(typeof(MenuTextMenu)));
+		Input.SetKey(KeyCode.RightArrow, true);
+		Engine.Run(20);
+		Assert.Equal(Vector3.zero, hero.velocity);
+		Input.SetKey(KeyCode.RightArrow, false);
 		Press(KeyCode.Return);
 		Engine.Run(30);
 		Assert.False(SystemTime.Paused);
+		Input.SetKey(KeyCode.RightArrow, true);
+		Engine.Run(20);
+		Input.SetKey(KeyCode.RightArrow, false);
+		Assert.True(hero.velocity.x > 0f);
 		AssertNoScriptErrors();
 	}
 
@@ -432,9 +438,12 @@ public class FrontEndTests : GameTest
 		MenuTextMenu tips = (MenuTextMenu)Object.FindObjectOfType(typeof(MenuTextMenu));
 		Assert.Equal("Tips(Clone)", tips.name);
 		Assert.Equal(SceneGame.HeroData.Id, (int)SceneGame.Get(tips, "m_playerId"));
-		Press(KeyCode.Return);
+		// The action key that closes the tips reaches the hero at the sign too: no second tips opens.
+		Press(KeyCode.X);
 		Engine.Step();
 		Assert.False(SystemTime.Paused);
+		Assert.Null(Object.FindObjectOfType(typeof(MenuTextMenu)));
+		Assert.Equal(1f, Time.timeScale);
 
 		// Once the hero has left, the sign goes back to sleep.
 		Object.Destroy(sign.GetComponent<CombatTests.Stay>());
