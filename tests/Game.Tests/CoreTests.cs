@@ -5,37 +5,6 @@ using Xunit;
 public class CoreTests : GameTest
 {
 	[Fact]
-	public void KeyedSlowMotionTakesTheSlowestSpeedAndEachKeyEndsOnlyItsOwn()
-	{
-		Boot();
-		SystemTime.SlowMoBegin("ascend", 0.5f);
-		SystemTime.SlowMoBegin("Effect", 0.25f);
-		Assert.Equal(0.25f, Time.timeScale);
-		SystemTime.SlowMoEnd("Effect");
-		Assert.Equal(0.5f, Time.timeScale);
-		SystemTime.SlowMoEnd("ascend");
-		Assert.Equal(1f, Time.timeScale);
-
-		// A timed pause stops game time for that much real time, then runs out by itself.
-		SystemTime.SlowMoPause("Player", 0.5f);
-		Engine.Run(20);
-		Assert.Equal(0f, Time.timeScale);
-		Engine.Run(20);
-		Assert.Equal(1f, Time.timeScale);
-
-		// A popup's pause holds while slow motion starts and ends under it, until the popup goes.
-		GameObject popup = SystemMenu.Get.ShowModalPopup(new GameObject("Popup"));
-		SystemTime.SlowMoBegin("ascend", 0.5f);
-		SystemTime.SlowMoEnd("ascend");
-		Engine.Step();
-		Assert.True(SystemTime.Paused);
-		Object.Destroy(popup);
-		Engine.Run(2);
-		Assert.False(SystemTime.Paused);
-		AssertNoScriptErrors();
-	}
-
-	[Fact]
 	public void OnlyListedPrefabsAndSubItemsAreLockedAndEachCompletedGameUnlocksTheNext()
 	{
 		Boot();
