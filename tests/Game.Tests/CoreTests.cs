@@ -4,43 +4,6 @@ using Xunit;
 
 public class CoreTests : GameTest
 {
-	[Fact]
-	public void OnlyListedPrefabsAndSubItemsAreLockedAndEachCompletedGameUnlocksTheNext()
-	{
-		Boot();
-		GameObject weapon = null, monster = null, other = null;
-		Engine.Build(() =>
-		{
-			weapon = Engine.Prefab(new GameObject("Weapon"));
-			monster = Engine.Prefab(new GameObject("Monster"));
-			other = Engine.Prefab(new GameObject("Other"));
-		});
-		Program.SetField(SystemUnlocks.Get, "m_unlocks", new List<SystemUnlocks.Unlock>
-		{
-			new SystemUnlocks.Unlock { m_prefab = monster },
-			new SystemUnlocks.Unlock { m_prefab = weapon, m_type = "Combo" },
-		});
-
-		Assert.True(SystemUnlocks.GetLocked(monster));
-		Assert.True(SystemUnlocks.GetLocked(weapon, "Combo"));
-		Assert.False(SystemUnlocks.GetLocked(weapon));
-		Assert.True(SystemUnlocks.GetUnlocked(weapon, "Other combo"));
-		Assert.True(SystemUnlocks.GetUnlocked(other));
-		Assert.False(SystemUnlocks.GetUnlocksPending());
-
-		SystemMain.OnGameCompleted(true);
-		Assert.Equal(1, SystemUnlocks.GetNumGamesPlayed());
-		Assert.True(SystemUnlocks.GetUnlocked(monster));
-		Assert.True(SystemUnlocks.GetLocked(weapon, "Combo"));
-		Assert.True(SystemUnlocks.GetUnlocksPending());
-		Assert.Same(monster, SystemUnlocks.Get.GetLastUnlocks()[0].m_prefab);
-
-		SystemMain.OnGameCompleted(false);
-		Assert.True(SystemUnlocks.GetUnlocked(weapon, "Combo"));
-		Assert.Equal(2, SystemUnlocks.GetNumGamesPlayed());
-		AssertNoScriptErrors();
-	}
-
 	// A room 100 square with a box in the middle, added as Room.InitPathfinder adds them.
 	static Pathfinder Room(float obstacleMinY, float obstacleMaxY)
 	{

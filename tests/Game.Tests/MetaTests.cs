@@ -327,6 +327,7 @@ public class MetaTests : GameTest
 		SystemUnlocks.OnGameCompleted();
 		Assert.True(SystemUnlocks.GetLocked(deities, "Zeus"));
 		Assert.False(SystemUnlocks.GetLocked(deities));	// the prefab itself is not listed
+		Assert.False(SystemUnlocks.GetLocked(deities, "Hera"));	// nor its other sub-items
 		SystemMain.OnGameCompleted(true);
 		Engine.Step();
 		Assert.False(SystemUnlocks.GetLocked(deities, "Zeus"));
