@@ -73,25 +73,6 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J2/J12: idling in the loop past the attract delay starts attract mode once: four bots and
-	// the game scene.
-	[Fact]
-	public void IdleTitleLoopStartsAttractMode()
-	{
-		RegisterTitle();
-		Boot();
-		SetDeity();
-		ToTitleLoop();
-		Engine.Run(590);
-		Assert.False(SystemMenu.GetAttractMode());
-		Engine.Run(20);
-		Assert.True(SystemMenu.GetAttractMode());
-		Assert.Equal("SceneGame", Application.loadedLevelName);
-		Assert.Equal(4, SystemPlayers.GetActivePlayers());
-		Assert.Equal(0, SystemPlayers.GetNumHumanPlayers());
-		AssertNoScriptErrors();
-	}
-
 	/// <summary>
 	/// Holds a key for the given frames while the options screen updates the binding each frame;
 	/// returns what it shows.

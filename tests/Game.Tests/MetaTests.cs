@@ -366,10 +366,11 @@ public class MetaTests : GameTest
 	public void IdleTitleStartsAttractModeWithFourBotsAndEndingItReturnsToTheTitle()
 	{
 		BootToTitle();
-		Engine.Run(5);
+		Engine.Run(590);
 		Assert.Equal("TitleLoop", TitleState());
+		Assert.False(SystemMenu.GetAttractMode());
 
-		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame", 700);
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame", 30);
 		Assert.True(SystemMenu.GetAttractMode());
 		Assert.Equal(1, m_gameLoads);
 		for (int i = 0; i < 4; i++)
