@@ -181,13 +181,19 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J4: a second press of a joined keyboard changes nothing; bots cycle through the seats left
-	// and are cut back when a human takes a bot's seat; the balance set follows the player count;
-	// the bot difficulty cycles down and wraps.
+	// J4/J19: a second press of a joined keyboard changes nothing; bots cycle through the seats left
+	// and are cut back when a human takes a bot's seat; the balance set follows the player count
+	// and its base modifiers replace the last set's; the bot difficulty cycles down and wraps.
 	[Fact]
 	public void BotsShareTheSeatsAndBalanceFollowsThePlayerCount()
 	{
 		Boot();
+		SystemBalance.BalanceData[] bands = (SystemBalance.BalanceData[])SceneGame.Get(SystemBalance.Get, "m_balance");
+		for (int i = 0; i < 3; i++)
+		{
+			bands[i].m_heroHealth = 10 * (i + 1);
+			bands[i].m_monsterHealthMultiplier = i + 1;
+		}
 		SystemPlayers players = SystemPlayers.Get;
 		players.AssignPlayer(eController.Keyboard1);
 		Input.SetKey(KeyCode.Return, true);
@@ -200,12 +206,16 @@ public class FrontEndTests : GameTest
 			players.AssignBot(i);
 		}
 		Assert.Equal(2, SystemBalance.Index);
+		PlayerGameData data = SystemPlayers.GetPlayer(0).GameData;
+		Assert.Equal(30f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
+		Assert.Equal(15f, data.Modify(PlayerModifier.eType.MonsterHealth, 5f));
 		players.AssignPlayer(eController.Keyboard2);
 		Assert.Equal(eController.Keyboard2, SystemPlayers.GetPlayer(1).ControllerId);
 		Assert.Equal(2, SystemPlayers.GetNumHumanPlayers());
 		Assert.Equal(2, bots.GetNumBots());
 		players.UnassignPlayer(3);
 		Assert.Equal(1, SystemBalance.Index);
+		Assert.Equal(20f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
 		players.UnassignPlayer(2);
 		players.UnassignPlayer(1);
 		Assert.Equal(0, SystemBalance.Index);

@@ -305,32 +305,6 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	[Fact]
-	public void TheBalanceBandFollowsThePlayerCountAndResetsTheBaseModifiers()
-	{
-		Boot();
-		SystemBalance.BalanceData[] bands = (SystemBalance.BalanceData[])SceneGame.Get(Singleton<SystemBalance>.Get, "m_balance");
-		for (int i = 0; i < 3; i++)
-		{
-			bands[i].m_heroHealth = 10 * (i + 1);
-			bands[i].m_monsterHealthMultiplier = i + 1;
-		}
-		PlayerGameData data = SystemPlayers.GetPlayer(0).GameData;
-		int[] expected = { 0, 0, 1, 2 };
-		for (int players = 1; players <= 4; players++)
-		{
-			if (players == 1) SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
-			else SystemPlayers.Get.AssignBot(players - 1);
-			Assert.Equal(expected[players - 1], SystemBalance.Index);
-			Assert.Equal(10f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.HeroHealth, 0f));
-			Assert.Equal(5f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.MonsterHealth, 5f));
-		}
-		SystemPlayers.Get.UnassignPlayer(3);
-		Assert.Equal(1, SystemBalance.Index);
-		Assert.Equal(20f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
-		AssertNoScriptErrors();
-	}
-
 	// ---- J28: HUD ----
 
 	// The flicker's spawn clip ends with its event, which shows the HUD.
