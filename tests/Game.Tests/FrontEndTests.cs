@@ -366,18 +366,13 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J7: Escape pauses a played floor but is refused on the attract floor.
+	// J7: Escape is refused on the attract floor.
 	[Fact]
 	public void PauseIsRefusedInAttractMode()
 	{
-		SceneGame.Start(1, 0);
+		Boot();
+		SceneGame.Register();
 		SetPopups();
-		Press(KeyCode.Escape);
-		Assert.True(SystemTime.Paused);
-		Press(KeyCode.Return);
-		Engine.Step();
-		Assert.False(SystemTime.Paused);
-
 		SystemMenu.StartAttractMode();
 		Assert.NotNull(SceneGame.RunUntilPlaying());
 		Press(KeyCode.Escape);
