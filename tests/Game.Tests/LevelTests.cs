@@ -463,26 +463,12 @@ public class LevelTests : GameTest
 
 	// ---- J30: tutorial tool-tips ----
 
-	[Fact]
-	public void AHumanHeroMissingMostOfTheXpGetsTheXpTipOnceItHasHeld()
-	{
-		SceneGame.Start(1, 0);
-		Engine.Run(5);
-		SceneGame.HeroData.OnSpawnXP(20);
-		Engine.Run(60);
-		Assert.Null(GameObject.Find("ToolTipXP(Clone)"));
-		Engine.Run(40);
-		Assert.NotNull(GameObject.Find("ToolTipXP(Clone)"));
-		AssertNoScriptErrors();
-	}
-
 	[Theory]
 	[InlineData(1, 0, 2)]
 	[InlineData(0, 1, 0)]
 	public void TheXpTipShowsUpToItsShowCountForAHumanHeroAndNeverForABot(int humans, int bots, int shown)
 	{
 		SceneGame.Start(humans, bots);
-		Assert.Equal(2, Constants.Get.m_tutorialData.m_toolTipXPShowCount);
 		int appeared = 0;
 		bool present = false;
 		for (int round = 0; round < 3; round++)
@@ -492,6 +478,7 @@ public class LevelTests : GameTest
 			{
 				Engine.Step();
 				bool now = GameObject.Find("ToolTipXP(Clone)") != null;
+				Assert.False(now && round == 0 && frame < 60);	// the missed XP must hold first
 				if (now && !present) appeared++;
 				present = now;
 			}
