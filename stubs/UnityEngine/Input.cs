@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input and KeyCode: key, mouse button and axis state set by the host's part, an example or a test; GetKeyDown is true for one frame.
+// Stand-in for UnityEngine.Input and KeyCode: key and mouse button state set by the host's part, an example or a test (axes stay at 0); GetKeyDown is true for one frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -43,13 +43,12 @@ namespace UnityEngine
 	{
 		static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
 		static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>(), s_nextDown = new HashSet<KeyCode>();
-		static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
 
 		public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
 		public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
 		public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
 		public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-		public static float GetAxis(string axisName) { float value; return s_axes.TryGetValue(axisName, out value) ? value : 0f; }
+		public static float GetAxis(string axisName) { return 0f; }
 		public static bool anyKey { get { return s_held.Count > 0; } }
 		public static bool anyKeyDown { get { return s_down.Count > 0; } }
 
@@ -60,9 +59,6 @@ namespace UnityEngine
 			if(!held) s_held.Remove(key);
 			else if(s_held.Add(key)) s_nextDown.Add(key);
 		}
-
-		// Host and tests: the value GetAxis returns until it is set again.
-		public static void SetAxis(string axisName, float value) { s_axes[axisName] = value; }
 
 		internal static void NextFrame()
 		{
@@ -76,7 +72,6 @@ namespace UnityEngine
 			s_held.Clear();
 			s_down.Clear();
 			s_nextDown.Clear();
-			s_axes.Clear();
 		}
 	}
 }
