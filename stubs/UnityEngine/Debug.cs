@@ -5,8 +5,8 @@ namespace UnityEngine
 {
 	public static class Debug
 	{
-		// False, as in a release build, unless a test or example sets it.
-		public static bool isDebugBuild { get; set; }
+		// False, as in a release build.
+		public static bool isDebugBuild { get; }
 
 		public static void Log(object message) { Console.WriteLine(message); }
 		public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
