@@ -29,10 +29,6 @@ public class Door : MonoBehaviour
 	/// </summary>
 	[SerializeField] private GameObject m_unseenObject;
 
-	/// <summary>
-	/// The door as the room it was spawned from sees it.
-	/// </summary>
-	private DoorData m_data;
 	private Room m_roomFrom;
 	private Room m_roomTo;
 	private eDoorStyle m_style = eDoorStyle.Normal;
@@ -41,9 +37,11 @@ public class Door : MonoBehaviour
 	private float m_alphaFrom = 1f;
 	private float m_alphaTo = 1f;
 
+	/// <summary>
+	/// MapGenerator passes the door's data; the door needs nothing from it.
+	/// </summary>
 	public void SetData(DoorData data)
 	{
-		m_data = data;
 	}
 
 	public void SetRooms(Room from, Room to)
