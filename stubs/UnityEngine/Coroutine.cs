@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's YieldInstruction, WaitForSeconds, WaitForEndOfFrame, WaitForFixedUpdate and Coroutine, which the frame loop resumes.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -27,13 +26,13 @@ namespace UnityEngine
 
 	// A running routine. Yielding null (or anything not below) resumes after the next frame's Update;
 	// WaitForSeconds once that much scaled time has passed; WaitForFixedUpdate after FixedUpdate;
-	// WaitForEndOfFrame after LateUpdate; a Coroutine when it ends; an IEnumerator runs inside this one.
+	// WaitForEndOfFrame after LateUpdate; a Coroutine when it ends.
 	public sealed class Coroutine : YieldInstruction
 	{
 		internal readonly MonoBehaviour m_owner;
 		internal readonly string m_name;	// the iterator method's name, for StopCoroutine(string)
 		internal bool m_done;
-		readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
+		readonly IEnumerator m_routine;
 		object m_wait;			// what it last yielded
 		int m_frame;			// the frame in which it did
 		double m_resumeAt;		// scaled time a WaitForSeconds ends
@@ -43,7 +42,7 @@ namespace UnityEngine
 		internal Coroutine(MonoBehaviour owner, IEnumerator routine)
 		{
 			m_owner = owner;
-			m_stack.Push(routine);
+			m_routine = routine;
 			string type = routine.GetType().Name;	// the compiler names iterators "<Method>d__N"
 			int open = type.IndexOf('<'), close = type.IndexOf('>');
 			m_name = open >= 0 && close > open ? type.Substring(open + 1, close - open - 1) : type;
@@ -52,7 +51,6 @@ namespace UnityEngine
 		internal void Stop()
 		{
 			m_done = true;
-			m_stack.Clear();
 		}
 
 		// Whether it waits for this part of the frame: WaitForFixedUpdate or WaitForEndOfFrame, or
@@ -73,11 +71,10 @@ namespace UnityEngine
 			{
 				while(!m_done)
 				{
-					IEnumerator top = m_stack.Peek();
 					bool more;
 					try
 					{
-						more = top.MoveNext();
+						more = m_routine.MoveNext();
 					}
 					catch(Exception e)
 					{
@@ -88,20 +85,10 @@ namespace UnityEngine
 					if(m_done) return;
 					if(!more)
 					{
-						m_stack.Pop();
-						if(m_stack.Count == 0)
-						{
-							Finish();
-							return;
-						}
-						continue;
+						Finish();
+						return;
 					}
-					object yielded = top.Current;
-					if(yielded is IEnumerator)
-					{
-						m_stack.Push((IEnumerator)yielded);
-						continue;
-					}
+					object yielded = m_routine.Current;
 					Coroutine child = yielded as Coroutine;
 					if(child != null && child.m_done) continue;
 					if(child != null) child.m_waiter = this;
