@@ -178,12 +178,8 @@ public class SystemMain : Singleton<SystemMain>
 		}
 	}
 
-	/// <summary>
-	/// What the run changed is saved as it ends, so the next run loads it.
-	/// </summary>
 	void OnApplicationQuit()
 	{
 		s_shutdownInProgress = true;
-		Save();
 	}
 }
