@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application: the platform this runs on, scene loading (scenes are what a test or example registered) and quitting.
+// Stand-in for UnityEngine.Application: the platform this runs on, scene loading (scenes are what the start or the tests registered) and quitting.
 using System;
 using System.Collections.Generic;
 
@@ -38,7 +38,7 @@ namespace UnityEngine
 		// The frame loop stops at the end of this frame.
 		public static void Quit() { Engine.s_quit = true; }
 
-		// Host, examples and tests: what the scene holds, built (as by Engine.Build) when it is loaded.
+		// The start or the tests: what the scene holds, built (as by Engine.Build) when it is loaded.
 		public static void RegisterScene(string name, Action build)
 		{
 			IndexOf(name);

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop, called only by the host's part, examples and tests: the world of GameObjects, script callbacks and messages by name, coroutines, the destroy queue and scene loading.
+// Stand-in for Unity's player loop, called only by the start or the tests: the world of GameObjects, script callbacks and messages by name, coroutines, the destroy queue and scene loading.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -341,8 +341,8 @@ namespace UnityEngine
 			foreach(Transform child in go.m_transform.m_children) Collect(child.m_gameObject, objects, components);
 		}
 
-		// Destroys every object whose hierarchy DontDestroyOnLoad does not keep, builds the scene a test
-		// or example registered under that name, and sends OnLevelWasLoaded(index) to all objects.
+		// Destroys every object whose hierarchy DontDestroyOnLoad does not keep, builds the scene the start
+		// or the tests registered under that name, and sends OnLevelWasLoaded(index) to all objects.
 		static void LoadLevel(string name)
 		{
 			FlushDestroyed();

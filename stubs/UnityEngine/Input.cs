@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input and KeyCode: key and mouse button state set by the host's part, an example or a test (axes stay at 0); GetKeyDown is true for one frame.
+// Stand-in for UnityEngine.Input and KeyCode: key and mouse button state set by the start or the tests (axes stay at 0); GetKeyDown is true for one frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
