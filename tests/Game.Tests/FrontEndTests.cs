@@ -73,25 +73,6 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J2/J12: idling in the loop past the attract delay starts attract mode once: four bots and
-	// the game scene.
-	[Fact]
-	public void IdleTitleLoopStartsAttractMode()
-	{
-		RegisterTitle();
-		Boot();
-		SetDeity();
-		ToTitleLoop();
-		Engine.Run(590);
-		Assert.False(SystemMenu.GetAttractMode());
-		Engine.Run(20);
-		Assert.True(SystemMenu.GetAttractMode());
-		Assert.Equal("SceneGame", Application.loadedLevelName);
-		Assert.Equal(4, SystemPlayers.GetActivePlayers());
-		Assert.Equal(0, SystemPlayers.GetNumHumanPlayers());
-		AssertNoScriptErrors();
-	}
-
 	/// <summary>
 	/// Holds a key for the given frames while the options screen updates the binding each frame;
 	/// returns what it shows.
@@ -200,13 +181,19 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J4: a second press of a joined keyboard changes nothing; bots cycle through the seats left
-	// and are cut back when a human takes a bot's seat; the balance set follows the player count;
-	// the bot difficulty cycles down and wraps.
+	// J4/J19: a second press of a joined keyboard changes nothing; bots cycle through the seats left
+	// and are cut back when a human takes a bot's seat; the balance set follows the player count
+	// and its base modifiers replace the last set's; the bot difficulty cycles down and wraps.
 	[Fact]
 	public void BotsShareTheSeatsAndBalanceFollowsThePlayerCount()
 	{
 		Boot();
+		SystemBalance.BalanceData[] bands = (SystemBalance.BalanceData[])SceneGame.Get(SystemBalance.Get, "m_balance");
+		for (int i = 0; i < 3; i++)
+		{
+			bands[i].m_heroHealth = 10 * (i + 1);
+			bands[i].m_monsterHealthMultiplier = i + 1;
+		}
 		SystemPlayers players = SystemPlayers.Get;
 		players.AssignPlayer(eController.Keyboard1);
 		Input.SetKey(KeyCode.Return, true);
@@ -219,12 +206,16 @@ public class FrontEndTests : GameTest
 			players.AssignBot(i);
 		}
 		Assert.Equal(2, SystemBalance.Index);
+		PlayerGameData data = SystemPlayers.GetPlayer(0).GameData;
+		Assert.Equal(30f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
+		Assert.Equal(15f, data.Modify(PlayerModifier.eType.MonsterHealth, 5f));
 		players.AssignPlayer(eController.Keyboard2);
 		Assert.Equal(eController.Keyboard2, SystemPlayers.GetPlayer(1).ControllerId);
 		Assert.Equal(2, SystemPlayers.GetNumHumanPlayers());
 		Assert.Equal(2, bots.GetNumBots());
 		players.UnassignPlayer(3);
 		Assert.Equal(1, SystemBalance.Index);
+		Assert.Equal(20f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
 		players.UnassignPlayer(2);
 		players.UnassignPlayer(1);
 		Assert.Equal(0, SystemBalance.Index);
@@ -381,18 +372,13 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J7: Escape pauses a played floor but is refused on the attract floor.
+	// J7: Escape is refused on the attract floor.
 	[Fact]
 	public void PauseIsRefusedInAttractMode()
 	{
-		SceneGame.Start(1, 0);
+		Boot();
+		SceneGame.Register();
 		SetPopups();
-		Press(KeyCode.Escape);
-		Assert.True(SystemTime.Paused);
-		Press(KeyCode.Return);
-		Engine.Step();
-		Assert.False(SystemTime.Paused);
-
 		SystemMenu.StartAttractMode();
 		Assert.NotNull(SceneGame.RunUntilPlaying());
 		Press(KeyCode.Escape);

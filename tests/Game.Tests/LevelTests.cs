@@ -305,32 +305,6 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	[Fact]
-	public void TheBalanceBandFollowsThePlayerCountAndResetsTheBaseModifiers()
-	{
-		Boot();
-		SystemBalance.BalanceData[] bands = (SystemBalance.BalanceData[])SceneGame.Get(Singleton<SystemBalance>.Get, "m_balance");
-		for (int i = 0; i < 3; i++)
-		{
-			bands[i].m_heroHealth = 10 * (i + 1);
-			bands[i].m_monsterHealthMultiplier = i + 1;
-		}
-		PlayerGameData data = SystemPlayers.GetPlayer(0).GameData;
-		int[] expected = { 0, 0, 1, 2 };
-		for (int players = 1; players <= 4; players++)
-		{
-			if (players == 1) SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
-			else SystemPlayers.Get.AssignBot(players - 1);
-			Assert.Equal(expected[players - 1], SystemBalance.Index);
-			Assert.Equal(10f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.HeroHealth, 0f));
-			Assert.Equal(5f * (expected[players - 1] + 1), data.Modify(PlayerModifier.eType.MonsterHealth, 5f));
-		}
-		SystemPlayers.Get.UnassignPlayer(3);
-		Assert.Equal(1, SystemBalance.Index);
-		Assert.Equal(20f, data.Modify(PlayerModifier.eType.HeroHealth, 0f));
-		AssertNoScriptErrors();
-	}
-
 	// ---- J28: HUD ----
 
 	// The flicker's spawn clip ends with its event, which shows the HUD.
@@ -489,26 +463,12 @@ public class LevelTests : GameTest
 
 	// ---- J30: tutorial tool-tips ----
 
-	[Fact]
-	public void AHumanHeroMissingMostOfTheXpGetsTheXpTipOnceItHasHeld()
-	{
-		SceneGame.Start(1, 0);
-		Engine.Run(5);
-		SceneGame.HeroData.OnSpawnXP(20);
-		Engine.Run(60);
-		Assert.Null(GameObject.Find("ToolTipXP(Clone)"));
-		Engine.Run(40);
-		Assert.NotNull(GameObject.Find("ToolTipXP(Clone)"));
-		AssertNoScriptErrors();
-	}
-
 	[Theory]
 	[InlineData(1, 0, 2)]
 	[InlineData(0, 1, 0)]
 	public void TheXpTipShowsUpToItsShowCountForAHumanHeroAndNeverForABot(int humans, int bots, int shown)
 	{
 		SceneGame.Start(humans, bots);
-		Assert.Equal(2, Constants.Get.m_tutorialData.m_toolTipXPShowCount);
 		int appeared = 0;
 		bool present = false;
 		for (int round = 0; round < 3; round++)
@@ -518,6 +478,7 @@ public class LevelTests : GameTest
 			{
 				Engine.Step();
 				bool now = GameObject.Find("ToolTipXP(Clone)") != null;
+				Assert.False(now && round == 0 && frame < 60);	// the missed XP must hold first
 				if (now && !present) appeared++;
 				present = now;
 			}

@@ -327,6 +327,7 @@ public class MetaTests : GameTest
 		SystemUnlocks.OnGameCompleted();
 		Assert.True(SystemUnlocks.GetLocked(deities, "Zeus"));
 		Assert.False(SystemUnlocks.GetLocked(deities));	// the prefab itself is not listed
+		Assert.False(SystemUnlocks.GetLocked(deities, "Hera"));	// nor its other sub-items
 		SystemMain.OnGameCompleted(true);
 		Engine.Step();
 		Assert.False(SystemUnlocks.GetLocked(deities, "Zeus"));
@@ -365,10 +366,11 @@ public class MetaTests : GameTest
 	public void IdleTitleStartsAttractModeWithFourBotsAndEndingItReturnsToTheTitle()
 	{
 		BootToTitle();
-		Engine.Run(5);
+		Engine.Run(590);
 		Assert.Equal("TitleLoop", TitleState());
+		Assert.False(SystemMenu.GetAttractMode());
 
-		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame", 700);
+		SceneGame.RunUntil(() => Application.loadedLevelName == "SceneGame", 30);
 		Assert.True(SystemMenu.GetAttractMode());
 		Assert.Equal(1, m_gameLoads);
 		for (int i = 0; i < 4; i++)
