@@ -2,12 +2,14 @@ using UnityEngine;
 using System.Collections.Generic;
 
 /// <summary>
-/// Keeps despawned objects for reuse by their prefab. A reused object gets "Recycle" (with its
-/// prefab) and "PreSpawn" as it is taken, and "OnSpawn" when its spawn is finalized; a new one
-/// runs Awake and Start instead. Without a pool, spawning instantiates and despawning destroys.
+/// Keeps despawned objects of the prefabs in m_prefabsPooled for reuse by their prefab. A reused
+/// object gets "Recycle" (with its prefab) and "PreSpawn" as it is taken, and "OnSpawn" when its
+/// spawn is finalized; a new one runs Awake and Start instead. Objects of other prefabs, and all
+/// without a pool, are instantiated on spawn and destroyed on despawn.
 /// </summary>
 public class SystemPool : Singleton<SystemPool>
 {
+	[SerializeField] private List<GameObject> m_prefabsPooled = new List<GameObject>();
 	private Dictionary<GameObject, List<GameObject>> m_pooled = new Dictionary<GameObject, List<GameObject>>();
 	private Dictionary<GameObject, GameObject> m_spawnedPrefabs = new Dictionary<GameObject, GameObject>();
 	private List<GameObject> m_reused = new List<GameObject>();
@@ -42,7 +44,7 @@ public class SystemPool : Singleton<SystemPool>
 		{
 			spawned.transform.parent = parent;
 		}
-		if (HasInstance())
+		if (HasInstance() && m_instance.m_prefabsPooled.Contains(prefab))
 		{
 			m_instance.m_spawnedPrefabs[spawned] = prefab;
 		}
@@ -58,7 +60,8 @@ public class SystemPool : Singleton<SystemPool>
 	}
 
 	/// <summary>
-	/// An object the pool did not spawn is destroyed.
+	/// An object the pool did not spawn, or not of a pooled prefab, is taken out of play at once
+	/// and destroyed.
 	/// </summary>
 	public static void Despawn(GameObject obj)
 	{
@@ -80,6 +83,7 @@ public class SystemPool : Singleton<SystemPool>
 		}
 		else
 		{
+			obj.SetActive(false);
 			Destroy(obj);
 		}
 	}

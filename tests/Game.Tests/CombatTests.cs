@@ -17,8 +17,9 @@ public class CombatTests : GameTest
 		return cue;
 	}
 
-	// J31: an effect despawns itself into the pool at the end of its life; spawning its prefab again
-	// reuses it, and OnSpawn starts it afresh (offset applied from the new position, life restarted).
+	// J31: an effect of a prefab the pool lists despawns itself into the pool at the end of its
+	// life; spawning its prefab again reuses it, and OnSpawn starts it afresh (offset applied from
+	// the new position, life restarted).
 	[Fact]
 	public void PooledEffectComesBackThroughOnSpawn()
 	{
@@ -32,6 +33,7 @@ public class CombatTests : GameTest
 			Program.SetField(effect, "m_offsetX", new MinMaxRange(3f));
 			Engine.Prefab(prefab);
 		});
+		Program.SetField(SystemPool.Get, "m_prefabsPooled", new List<GameObject>() { prefab });
 
 		GameObject first = prefab.Spawn(new Vector3(10, 0, 0));
 		Engine.Step();
@@ -244,9 +246,9 @@ public class CombatTests : GameTest
 	// A floor with a bot as the hero (slot 0) and a human on the keyboard, whose ghost takes a
 	// biting monster's body as a spawner gives it. The bite hitbox is pooled and carries a status
 	// that stops its victim moving.
-	static GameObject Duel(out PlayerData heroData, out PlayerData monsterData)
+	static GameObject Duel(out PlayerData heroData, out PlayerData monsterData, out GameObject prefab)
 	{
-		GameObject prefab = BitingMonster(out heroData, out monsterData);
+		prefab = BitingMonster(out heroData, out monsterData);
 		GameObject monster = prefab.Spawn(heroData.GameObject.transform.position + new Vector3(-5, 0, 0));
 		monster.GetComponent<Player>().InitAsPlayer(monsterData);
 		Engine.Run(60);
@@ -277,10 +279,10 @@ public class CombatTests : GameTest
 			Program.SetField(effect, "m_status", Engine.Prefab(held.gameObject).GetComponent<Status>());
 			effect.m_contactData.Add(new ContactData());
 			Program.SetField(hitbox.AddComponent<Effect>(), "m_destroyAfterTime", 0.2f);
-			Engine.Prefab(hitbox);
+			((List<GameObject>)SceneGame.Get(SystemPool.Get, "m_prefabsPooled")).Add(Engine.Prefab(hitbox));
 			prefab = Engine.Prefab((GameObject)Object.Instantiate(SceneGame.Monster));
 			Player player = prefab.GetComponent<Player>();
-			Program.SetField(player, "m_attacks", new List<AttackData>() { new AttackData() { m_animationFront = SceneGame.Clip("Bite", 0.3f, WrapMode.Once), m_cooldown = 0.5f } });
+			Program.SetField(player, "m_attacks", new List<AttackData>() { new AttackData() { m_animationFront = SceneGame.Clip("Bite", 0.3f, WrapMode.Once), m_cooldown = 0.5f, m_botData = new BotAttackData() { m_rangeOuter = 8f } } });
 			Program.SetField(player, "m_attackDamageEffects", new List<DamageEffectData>() { new DamageEffectData() { m_object = hitbox } });
 		});
 		return prefab;
@@ -311,7 +313,7 @@ public class CombatTests : GameTest
 	public void MonsterBiteHurtsHoldsAndPushesTheHeroAndEarnsFavour()
 	{
 		PlayerData heroData, monsterData;
-		GameObject monster = Duel(out heroData, out monsterData);
+		GameObject monster = Duel(out heroData, out monsterData, out _);
 		GameObject hero = heroData.GameObject;
 
 		Bite(monster, hero);
@@ -325,14 +327,26 @@ public class CombatTests : GameTest
 	}
 
 	// J21: the monster that kills the hero gets the kill and its XP, then, in slow motion and
-	// invincible, becomes the hero with the ascend effect on it; the old hero becomes a ghost.
+	// invincible, becomes the hero with the ascend effect on it; the old hero becomes a ghost, who
+	// wins the next change the same way from a statue's monster body.
 	[Fact]
 	public void HeroKillerAscendsAndTheOldHeroBecomesAGhost()
 	{
 		PlayerData heroData, monsterData;
-		GameObject monster = Duel(out heroData, out monsterData);
+		GameObject prefab, monster = Duel(out heroData, out monsterData, out prefab);
 		GameObject glow = null;
-		Engine.Build(() => { glow = Engine.Prefab(new GameObject("Glow")); });
+		PropMonsterStatue statue = null;
+		foreach (PropSpawner spawner in Object.FindObjectsOfType(typeof(PropSpawner))) Object.Destroy(spawner.gameObject);	// no altar draws the bot ghost
+		Engine.Build(() =>
+		{
+			glow = Engine.Prefab(new GameObject("Glow"));
+			GameObject group = Engine.Prefab(new GameObject("Monsters"));
+			group.AddComponent<SpawnGroup>().m_items = new List<SpawnItem>() { new SpawnItem() { m_object = prefab } };
+			statue = new GameObject("Statue", typeof(BoxCollider)).AddComponent<PropMonsterStatue>();
+			Program.SetField(statue, "m_prefabMonsterGroup", group.GetComponent<SpawnGroup>());
+			statue.transform.parent = SystemLevel.GetCurrentRoom().transform;
+			statue.transform.position = heroData.GameObject.transform.position;
+		});
 		Program.SetField(SceneGame.Level, "m_heroAscendData", new HeroAscendData() { m_spawnEffect = glow, m_waitTimeEffect = 0.1f, m_waitTimeAscend = 0.1f, m_waitTimeHeroChange = 0.5f, m_waitTimeEnd = 0.5f, m_ascendGameSpeed = 0.5f });
 		heroData.GameObject.GetComponent<Health>().ChangeHealth(3f);
 
@@ -351,6 +365,14 @@ public class CombatTests : GameTest
 		Assert.False(heroData.IsHero);
 		Assert.NotNull(heroData.GameObject.GetComponent<Ghost>());
 		Assert.Equal(1f, Time.timeScale);
+
+		// The old hero's bot ghost takes a statue of the killer's kind; that body bites the new hero to death.
+		statue.gameObject.AddComponent<Stay>().m_player = heroData.GameObject;
+		monsterData.GameObject.GetComponent<Health>().ChangeHealth(3f);
+		Assert.True(SceneGame.RunUntil(() => heroData.IsAlive && heroData.GameObject.GetComponent<Player>().GetState() == Player.ePlayerState.Attack, 600));
+		heroData.GameObject.SendMessage("AnimAttack", (object)0);
+		GameObject.Find("Bite(Clone)").SendMessage("OnTriggerEnter", monsterData.GameObject.collider);
+		Assert.True(SceneGame.RunUntil(() => heroData.IsHero, 200));
 		AssertNoScriptErrors();
 	}
 

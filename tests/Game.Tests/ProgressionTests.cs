@@ -768,6 +768,8 @@ public class ProgressionTests : GameTest
 		body.SendMessage("AnimAttack", (object)0);	// the clip's attack frame
 		Assert.NotNull(GameObject.Find("Effect_BombExplosionBoss(Clone)"));
 		Assert.True(SceneGame.RunUntil(() => !bomb.gameObject.activeSelf, 60));	// despawned when the clip ends
+		BossTentacleBlobBomb[] earlier = (BossTentacleBlobBomb[])Object.FindObjectsOfType(typeof(BossTentacleBlobBomb));
+		Assert.True(SceneGame.RunUntil(() => System.Array.Exists((BossTentacleBlobBomb[])Object.FindObjectsOfType(typeof(BossTentacleBlobBomb)), b => System.Array.IndexOf(earlier, b) < 0 && b.GetComponent<Player>().GetAttackComponent().GetAttacking()), 200));	// one thrown since goes off too
 		AssertNoScriptErrors();
 	}
 	[Fact]

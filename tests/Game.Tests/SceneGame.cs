@@ -6,7 +6,7 @@ using UnityEngine;
 /// What "SceneGame" holds, with the plainest data the level reads: a SystemLevel with its
 /// MapGenerator and prefabs, "CameraMain", "CameraGUI" and "GUIGame". The persistent systems'
 /// editor data the level needs (room prefabs in SystemBalance, PlayerSetup, the HUD prefabs of
-/// Constants) is set on the booted systems by Register.
+/// Constants, the prefabs SystemPool reuses) is set on the booted systems by Register.
 /// Use: SceneGame.Start(humans, bots) boots, assigns players and loads the level until it plays.
 /// </summary>
 public static class SceneGame
@@ -108,6 +108,8 @@ public static class SceneGame
 		constants.m_guiNameBubble.GetComponent<exSprite>().SetSprite(Atlas("P1", "P2", "P3", "P4"), 0, false);
 		Prefab(constants.m_guiNameBubble);
 		constants.m_spawnGroupContainer = Prefab(Make("SpawnGroupContainer"));
+		// The pool reuses the prefabs made for it (their scripts take Recycle, PreSpawn or OnSpawn).
+		Set(SystemPool.Get, "m_prefabsPooled", new List<GameObject>() { Lock });
 
 		constants.m_tutorialData.m_toolTipPrefabs = Array.ConvertAll(new string[] { "Special", "XP", "ExitBoss", "Attack" }, n => Prefab(Make("ToolTip" + n)));
 
