@@ -77,7 +77,7 @@ public class AnimMotion : MonoBehaviour
 
         m_originalPosition = transform.position;
         m_originalAngle = transform.eulerAngles.z;
-        m_originalScale = Vector2.zero;
+        m_originalScale = new Vector3(transform.localScale.x - 1f, transform.localScale.y - 1f, 0f);
 
         m_cachedPosition = m_originalPosition;
         m_cachedAngle = m_originalAngle;
@@ -102,7 +102,7 @@ public class AnimMotion : MonoBehaviour
         transform.eulerAngles = new Vector3(0f, 0f, m_originalAngle + m_animObject.transform.localEulerAngles.z);
 
         m_originalScale += transform.localScale - m_cachedScale;
-        // The child's local scale of one at rest is added here to a base that starts at zero.
+        // The child's local scale of one at rest is added here to a base that starts one below the original x/y scale.
         transform.localScale = m_originalScale + new Vector3(m_animObject.transform.localScale.x, m_animObject.transform.localScale.y, transform.localScale.z);
 
         // Cached so the next frame can tell outside changes apart from this script's own writes.
