@@ -440,14 +440,20 @@ public class Attacks
 
     public void StartAttack(int effectId)
     {
-        if (effectId < 0 || effectId >= m_data.m_attackDamageEffects.Count)
+        List<DamageEffectData> effectDataArray = m_data.m_attackDamageEffects;
+        if (m_specialAttackOverride && m_attackId == m_data.m_specialAttackId)
+        {
+            effectDataArray = m_specialDamageEffects;
+        }
+
+        if (effectId < 0 || effectId >= effectDataArray.Count)
         {
             Debug.LogWarning("No effect with id " + effectId + " in player " + m_owner.GetAttackSpawner(-1).name);
             return;
         }
 
         // A new delayed effect overwrites any pending one, so only the last delayed effect spawns.
-        float delay = m_data.m_attackDamageEffects[effectId].m_spawnDelay.GetRandom();
+        float delay = effectDataArray[effectId].m_spawnDelay.GetRandom();
         if (delay <= 0.0f)
         {
             SpawnDamageEffect(effectId);
@@ -520,13 +526,13 @@ public class Attacks
         {   
             m_playerMovement.SetAnimMoveInputRatios(attackData.m_moveInputRatioMin, attackData.m_moveInputRatioMax);
 
-            string animToPlay = attackData.m_animationFront.name;
+            string animToPlay = attackData.m_animationFront ? attackData.m_animationFront.name : null;
          
             // Start off it angle animation, find one in the correct angle range, if any
             foreach (var animAngle in attackData.m_animAngles)
             {
                 // Both bounds are exclusive. The first matching entry wins, and the front
-                // animation is used when none match.
+                // animation, if any, is used when none match.
                 if (animAngle.m_animation && m_playerMovement.GetInputAngle() > animAngle.m_angleRange.m_min && m_playerMovement.GetInputAngle() < animAngle.m_angleRange.Max)
                 {
                     animToPlay = animAngle.m_animation.name;
@@ -537,8 +543,11 @@ public class Attacks
             ValueModifierStack attackSpeedModifierStack = m_owner.GetAttackSpeedModifierStack();
             // Sets the speed on the named animation. Because it is set before Play, the new speed
             // applies from the first frame.
-            m_spriteAnimation.GetAnimation(animToPlay).speed = (attackSpeedModifierStack != null ? attackSpeedModifierStack.Modify(m_data.m_attackSpeed) : m_data.m_attackSpeed);
-            m_spriteAnimation.Play(animToPlay);
+            if (animToPlay != null)
+            {
+                m_spriteAnimation.GetAnimation(animToPlay).speed = (attackSpeedModifierStack != null ? attackSpeedModifierStack.Modify(m_data.m_attackSpeed) : m_data.m_attackSpeed);
+                m_spriteAnimation.Play(animToPlay);
+            }
         }
         else if (attackData.m_animationFront)
         {
