@@ -130,6 +130,7 @@ public class BossEncounter
         }
 	
         m_encounterActive = true;
+        m_heroKilled = false;
         m_portal = portal;
 
         GameObject hero = SystemLevel.GetHeroPlayerData().GameObject;
