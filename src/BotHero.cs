@@ -390,7 +390,7 @@ public class BotHero : Bot
         }
 
         // Don't update the Player until the game has really started
-        if (!SystemLevel.GetHeroPlayerData().IsActive)
+        if (SystemLevel.GetHeroPlayerData() == null || !SystemLevel.GetHeroPlayerData().IsActive)
         {
             return;
         }

@@ -211,13 +211,13 @@ public class BotMonster : Bot
         // base.Update may disable the component, so check again before acting.
         if (!enabled) return;
 
-        if ((GetTarget() != SystemLevel.GetHeroPlayerData().GameObject) && SystemLevel.GetHeroPlayerData() != null)
+        if (SystemLevel.GetHeroPlayerData() != null && (GetTarget() != SystemLevel.GetHeroPlayerData().GameObject))
         {
             SetTarget(SystemLevel.GetHeroPlayerData().GameObject);
         }
 
         // Nothing is decided while the hero is inactive, so the phase timers also stop.
-        if (!SystemLevel.GetHeroPlayerData().IsActive)
+        if (SystemLevel.GetHeroPlayerData() == null || !SystemLevel.GetHeroPlayerData().IsActive)
             return;
 
         m_agressionTimer -= Time.deltaTime;
