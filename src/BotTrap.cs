@@ -76,7 +76,7 @@ public class BotTrap : Bot
             return;
         }
 
-        if ((GetTarget() != SystemLevel.GetHeroPlayerData().GameObject) && SystemLevel.GetHeroPlayerData() != null)
+        if (SystemLevel.GetHeroPlayerData() != null && (GetTarget() != SystemLevel.GetHeroPlayerData().GameObject))
         {
             SetTarget(SystemLevel.GetHeroPlayerData().GameObject);
         }
