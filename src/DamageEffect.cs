@@ -145,7 +145,7 @@ public class DamageEffect : MonoBehaviour
         {
             // Only a hitbox still attached to its owner pushes that owner back, 140 units for 0.3
             // s, away from the blocked contact.
-            if (m_source.m_attached && m_source.m_sourceOwner != null)
+            if (m_source != null && m_source.m_attached && m_source.m_sourceOwner != null)
             {
                 var player = m_source.m_sourceOwner.GetComponent<PlayerMovement>();
                 if (player)
@@ -177,6 +177,8 @@ public class DamageEffect : MonoBehaviour
 
     void FixedUpdate()
     {
+        m_collidedThisUpdate = false;
+
         // Drops callback objects that Unity destroyed. Iterating backwards keeps RemoveAt from
         // skipping entries.
         for (int i = m_collideCallbacks.Count - 1; i >= 0; i--)
@@ -341,7 +343,7 @@ public class DamageEffect : MonoBehaviour
 
             // A detached effect, such as a projectile, is despawned when blocked. An attached
             // effect stays but is switched off.
-            if (!m_source.m_attached)
+            if (m_source != null && !m_source.m_attached)
             {
                 ExtentionsMethodsPool.Despawn(gameObject);
             }

@@ -40,15 +40,15 @@ public class DamageNullifier : MonoBehaviour
     }
 
     /// <summary>
-    /// Blocks only attacks from a different player unless m_nullifyOwnEffects is set. Requires both
-    /// effects to have a source.
+    /// Blocks only attacks from a different player unless m_nullifyOwnEffects is set. A blocked
+    /// effect with no source counts as another player's; this effect needs a source.
     /// </summary>
     public bool CanNullify(DamageEffect toNullify)
     {
         if (m_damageEffect == null || toNullify == null)
             return false;
 
-        return m_nullifyOwnEffects || (m_damageEffect.GetSource().m_sourcePlayer != toNullify.GetSource().m_sourcePlayer);
+        return m_nullifyOwnEffects || toNullify.GetSource() == null || (m_damageEffect.GetSource().m_sourcePlayer != toNullify.GetSource().m_sourcePlayer);
     }
 
     public bool CanNullify(PlayerData player)
@@ -68,7 +68,7 @@ public class DamageNullifier : MonoBehaviour
         if (m_damageEffect == null || toNullify == null)
             return false;
 
-        bool nullified = m_nullifyOwnEffects || (m_damageEffect.GetSource().m_sourcePlayer != toNullify.GetSource().m_sourcePlayer);
+        bool nullified = m_nullifyOwnEffects || toNullify.GetSource() == null || (m_damageEffect.GetSource().m_sourcePlayer != toNullify.GetSource().m_sourcePlayer);
         if (nullified)
         {
             if (m_spawnOnHit != null)
