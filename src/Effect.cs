@@ -95,6 +95,11 @@ public class Effect : MonoBehaviour
 	{
 		m_timeSinceSpawn = 0;
 		m_originalRotation = prefab.transform.localRotation;
+		if(m_spriteComponent != null)
+		{
+			exSprite prefabSprite = prefab.GetComponent<exSprite>();
+			m_spriteComponent.color = m_spriteComponent.color.WithAlpha(prefabSprite != null ? prefabSprite.color.a : 1.0f);
+		}
 		m_fadeAlphaStart = 1.0f;
 	}
 		
