@@ -18,10 +18,13 @@ public class EffectText : MonoBehaviour
 		
 		if(m_mesh != null)
 		{
-			// The wrapper exists only if the wrap width was positive at Start; changing the width
-			// afterwards leaves it unset.
+			// The wrapper is created at Start if the wrap width is positive, or here on first use.
 			if(m_wrapWidth > 0)			
 			{
+				if(m_textWrapper == null)
+				{
+					m_textWrapper = new TextWrapper(m_mesh);
+				}
 				text = m_textWrapper.WrapText(text, m_wrapWidth);
 			}
 			
