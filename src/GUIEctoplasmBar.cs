@@ -108,7 +108,7 @@ public class GUIEctoplasmBar : MonoBehaviour
 				m_currentAnimated.enabled = false;
 
 				// Make sure the last available fodder is the same as the player data so the bar appears correct when it shows again
-				m_lastFodderAvailable = m_data.Ectoplasm;
+				m_lastFodderAvailable = m_data.GetFodderAvailable();
 			}
 			else
 			{
