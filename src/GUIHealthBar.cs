@@ -86,10 +86,13 @@ public class GUIHealthBar : MonoBehaviour
         // try and get one, only happens once (not efficient)
         if (m_health == null)
         {
-            // Only runs while no Health is set; there is no null check on the result before its
+            // Only runs while no Health is set; the result is checked for null before its
             // value is read.
             m_health = transform.root.GetComponent<Health>();
-            m_lastHealth = m_health.GetHealthCurrent();
+            if (m_health != null)
+            {
+                m_lastHealth = m_health.GetHealthCurrent();
+            }
             m_healthGained = 0f;
             m_healthLost = 0f;
             m_showTimer = 0f;
