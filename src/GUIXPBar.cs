@@ -79,13 +79,13 @@ public class GUIXPBar : MonoBehaviour
 			{
 				m_showTimer = m_showTime;
 				m_lastValue = GetValue();
-				// Growth in one direction snaps straight to the new value; only the opposite
-				// direction animates.
-				if (m_lastValue < m_valueAnimated && m_animIncreaseSpeed > 0.0f)
+				// A change in a direction whose animation speed is not positive snaps straight
+				// to the new value; otherwise it animates.
+				if (m_lastValue < m_valueAnimated && m_animDecreaseSpeed <= 0.0f)
 				{
 					m_valueAnimated = m_lastValue;
 				}
-				if (m_lastValue > m_valueAnimated && m_animDecreaseSpeed > 0.0f)
+				if (m_lastValue > m_valueAnimated && m_animIncreaseSpeed <= 0.0f)
 				{
 					m_valueAnimated = m_lastValue;
 				}
