@@ -15,7 +15,7 @@ public class HitZone : MonoBehaviour
 
     void OnSpawn()
     {
-        m_originalPosition = transform.localPosition;
+        m_originalPosition = transform.parent ? transform.position - transform.parent.position : transform.localPosition;
         m_originalRotation = transform.localRotation;
     }
 
