@@ -267,8 +267,12 @@ public class MapGenerator
 					Debug.DrawLine(raycastPos, raycastPos + (Vector3)m_currentRoom.m_doors[m_currentDoorIndex].GetDirectionVector()*RAYCAST_LENGTH, Color.red, 10.1f);
 				}
 				if(!didHit){
-					IncrementCurrentNewRoom();
-					return true;
+					if(IncrementCurrentNewRoom())
+						return true;
+					m_currentNewRoomsTried = 0;
+					m_currentNewRoomIndex = -1;
+					m_portalRoomTried = false;
+					m_powerupRoomTried = false;
 				}
 			}
 		}
@@ -352,7 +356,7 @@ public class MapGenerator
 
 		// Tries each prefab at most once per door, starting at a random index and wrapping; portal
 		// and powerup attempts use up one of these tries.
-		if(m_currentNewRoomsTried < SystemBalance.RoomsCount)
+		if(m_currentNewRoomsTried <= SystemBalance.RoomsCount)
 		{
 			if(CanSpawnFromDoor(GetCurrentNewRoom(), m_currentRoom, m_currentRoom.m_doors[m_currentDoorIndex]))
 			{
