@@ -40,6 +40,7 @@ public class MenuFlashEffect : MonoBehaviour
 		if (m_inCoroutine)
 		{
 			EndFlash();
+			m_inCoroutine = false;
 
 		}
 	}
