@@ -98,7 +98,7 @@ public class MenuLevelResults : MonoBehaviour
 
 				m_playerInProgess = 0;
 				// Starts results with player 0. Later players are advanced in OnUpdateState.
-				if (SystemPlayers.GetPlayer(m_playerInProgess).IsActive || !m_debug)
+				if (SystemPlayers.GetPlayer(m_playerInProgess).IsActive || m_debug)
 				{
 					m_playerMenues[m_playerInProgess].SetState("NameFlash");
 				}
