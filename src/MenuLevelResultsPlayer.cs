@@ -234,7 +234,10 @@ public class MenuLevelResultsPlayer : MonoBehaviour
                     if (itemMonster != null)
                     {
                         PlayerMonsterData pmd = m_data.GameData.GetMonsterData()[i];
-                        itemMonster.SetMonster(pmd.GetPrefab().GetComponent<Player>(), m_data);
+                        if (pmd != null)
+                        {
+                            itemMonster.SetMonster(pmd.GetPrefab().GetComponent<Player>(), m_data);
+                        }
                     }
                 }
                 MenuTextMenuItemData data2 = new MenuTextMenuItemData();
@@ -255,8 +258,7 @@ public class MenuLevelResultsPlayer : MonoBehaviour
                 int selectedMonster = -1;
                 int selectedUpgrade = -1;
                 int currMonster = UnityEngine.Random.Range(0, 3);
-                // If every slot is null the loop never advances currMonster, so it retries the
-                // same slot until i reaches 3.
+                // Empty slots are skipped, so each of the three slots is tried once.
                 for (int i = 0; i < 3 && (selectedMonster < 0 && selectedUpgrade <0); ++i)
                 {
                     PlayerMonsterData pmd = m_data.GameData.GetMonsterData()[currMonster];
@@ -281,21 +283,21 @@ public class MenuLevelResultsPlayer : MonoBehaviour
                                 currUpgrade = 0;
                             }
                         }
-                        ++currMonster;
-                        if (currMonster >= 3)
-                        {
-                            currMonster = 0;
-                        }
+                    }
+                    ++currMonster;
+                    if (currMonster >= 3)
+                    {
+                        currMonster = 0;
                     }
                 }
                 if (selectedMonster >= 0 && selectedUpgrade >= 0)
                 {
                     // Entering SelectUpgrade rebuilds m_selectUpgradeMenu, so the padding and
                     // selection below apply to the rebuilt menu.
-                    m_stateMachine.SetState("SelectUpgrade");
-
                     m_selectedMonster = selectedMonster;
                     m_selectedUpgrade = selectedUpgrade;
+
+                    m_stateMachine.SetState("SelectUpgrade");
                     
                     // Map the upgrade index to a menu row. For two upgrades the rows are [0, gap,
                     // 1, gap], so index 1 becomes row 2. For one upgrade the rows are [gap, 0,
