@@ -120,6 +120,7 @@ public class MenuSpawnEffect : MonoBehaviour
         yield return new WaitForSeconds(0.13f);
 
         ExtentionsMethodsPool.Despawn(m_pixelSprite);
+        m_pixelSprite = null;
 
         m_originalPos = transform.position;
         // Scaling happens about the pivot, so the object is shifted by offset minus scaled offset
