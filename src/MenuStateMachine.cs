@@ -334,7 +334,7 @@ public class MenuStateMachine : MonoBehaviour
         MenuState state = m_states[m_state];
         // Recursive: a chain of instant back states unwinds in one call, and the rest of this
         // state's setup is skipped.
-        if (state.m_backTransitionInstant == true && m_state < oldState)
+        if (state.m_backTransitionInstant == true && m_state < oldState && (state.m_backStateId >= 0 || m_state > 0))
         {
             SetState(state.m_backStateId >= 0 ? state.m_backStateId : m_state - 1);
             return;
