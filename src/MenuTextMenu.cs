@@ -161,6 +161,7 @@ public class MenuTextMenu : MonoBehaviour
 			
 			if (m_hideDisabledItems)
 			{
+				MenuTextMenuItem oldSelectedItem = m_items.IsIndexValid(m_selectedItem) ? m_items[m_selectedItem] : null;
 				if (!enabled)
 				{
 					// While m_hideDisabledItems is set, m_items holds only enabled items, so
@@ -168,12 +169,17 @@ public class MenuTextMenu : MonoBehaviour
 					m_items.Remove(m_itemsAll[itemId]);
 					m_itemsAll[itemId].gameObject.SetActive(false);
 				}
-				else if (m_items[itemId] != m_itemsAll[itemId])
+				else if (!m_items.Contains(m_itemsAll[itemId]))
 				{
-					m_items.Insert(itemId, m_itemsAll[itemId]);
+					m_items.Insert(GetNavigableIndex(itemId), m_itemsAll[itemId]);
 					m_itemsAll[itemId].gameObject.SetActive(true);
 				}
 				UpdateItemPositions();
+				m_selectedItem = m_items.FindIndex((MenuTextMenuItem item) => { return item == oldSelectedItem;});
+				if (m_selectedItem < 0)
+				{
+					SelectFirstEnabledItem();
+				}
 			}
 		}
 	}
@@ -192,9 +198,9 @@ public class MenuTextMenu : MonoBehaviour
 				m_items.Remove(m_itemsAll[itemId]);
 				m_itemsAll[itemId].gameObject.SetActive(false);
 			}
-			else if (m_items[itemId] != m_itemsAll[itemId])
+			else if (!m_items.Contains(m_itemsAll[itemId]))
 			{
-				m_items.Insert(itemId, m_itemsAll[itemId]);
+				m_items.Insert(GetNavigableIndex(itemId), m_itemsAll[itemId]);
 				m_itemsAll[itemId].gameObject.SetActive(true);
 			}
 			UpdateItemPositions();
@@ -274,7 +280,7 @@ public class MenuTextMenu : MonoBehaviour
 			m_items.Add(menuItem);
 		}
 		// The first enabled item added becomes the selection; m_selectedItem stays -1 until then.
-		if (m_selectedItem == -1 && menuItem.enabled)
+		if (m_selectedItem == -1 && menuItem.GetEnabled())
 		{
 			m_selectedItem = m_items.Count - 1;
 			menuItem.OnSelect(true);
@@ -306,10 +312,14 @@ public class MenuTextMenu : MonoBehaviour
 		m_items.Insert(index, menuItem);
 		m_itemsAll.Insert(index, menuItem);
 
-		if (m_selectedItem == -1 && menuItem.enabled)
+		if (m_selectedItem == -1 && menuItem.GetEnabled())
 		{
-			m_selectedItem = m_items.Count - 1;
+			m_selectedItem = index;
 			menuItem.OnSelect(true);
+		}
+		else if (m_selectedItem >= index)
+		{
+			m_selectedItem++;
 		}
 		UpdateItemPositions();
 		gameObject.SetActive(wasActive);
@@ -320,11 +330,17 @@ public class MenuTextMenu : MonoBehaviour
 	{
 		if (m_itemsAll.IsIndexValid(index))
 		{
+			MenuTextMenuItem oldSelectedItem = m_items.IsIndexValid(m_selectedItem) ? m_items[m_selectedItem] : null;
 			// The item is removed from m_items by reference, since its index there can differ from
 			// its index in m_itemsAll.
 			m_items.Remove(m_itemsAll[index]);
 			Destroy(m_itemsAll[index].gameObject);
 			m_itemsAll.RemoveAt(index);
+			m_selectedItem = m_items.FindIndex((MenuTextMenuItem item) => { return item == oldSelectedItem;});
+			if (m_selectedItem < 0)
+			{
+				SelectFirstEnabledItem();
+			}
 		}
 		UpdateItemPositions();
 	}
@@ -458,11 +474,11 @@ public class MenuTextMenu : MonoBehaviour
 			Rect hotspotMax = new Rect(0,0,0,0);
 			// Only rows in the scrolled window are tested, and hotspotMax grows to enclose all of
 			// their hotspots.
-			for (int i = m_scrollOffset; i < m_items.Count && (m_maxItems <= 0 || GetRow(i) <= m_scrollOffset + m_maxItems); i++)
+			for (int i = m_scrollOffset * m_columns; i < m_items.Count && (m_maxItems <= 0 || GetRow(i) <= m_scrollOffset + m_maxItems); i++)
 			{
 				var item = m_items[i];
 				Rect hotspot = item.GetHotspot();
-				if (i == m_scrollOffset)
+				if (i == m_scrollOffset * m_columns)
 				{
 					hotspotMax = new Rect(hotspot);
 				}
@@ -686,6 +702,19 @@ public class MenuTextMenu : MonoBehaviour
 	int GetColumn(int item)
 	{
 		return item % m_columns;
+	}
+
+	int GetNavigableIndex(int itemId)
+	{
+		int index = 0;
+		for (int i = 0; i < itemId; ++i)
+		{
+			if (m_items.Contains(m_itemsAll[i]))
+			{
+				index++;
+			}
+		}
+		return index;
 	}
 	
 	/// <summary>
