@@ -84,8 +84,8 @@ public class MenuUnlock : MonoBehaviour
 					//sprite icon
 					m_icon.gameObject.SetActive(true);
 					m_icon.GetComponent<exSprite>().SetSprite(sprite.atlas, sprite.index, false);
-					// The material goes onto m_iconMonsterFrom, not m_icon.
-					m_iconMonsterFrom.renderer.material = sprite.renderer.sharedMaterial;
+					// The material goes onto m_icon with its sprite.
+					m_icon.renderer.material = sprite.renderer.sharedMaterial;
 				}
 			}
 
