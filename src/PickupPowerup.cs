@@ -24,7 +24,7 @@ public class PickupPowerup : Pickup
 		{
 			GameObject priceTextObj = Constants.Get.m_prefabEffectTextPickupCost.gameObject.Spawn(transform.position + new Vector3(0f, -5f, -50f), Quaternion.identity, transform);
 			m_priceText = priceTextObj.GetComponent<EffectText>();
-			m_priceText.SetText("f" + m_favourRequired);
+			m_priceText.SetText("f" + (m_favourRequired*SystemBalance.PowerupCostMultiplier));
 		}
 		
 		m_sprite = GetComponent<exSprite>();
