@@ -1126,9 +1126,12 @@ public class Player : MonoBehaviour, IAttacksOwner, IPickupCollector
         Attacks.PlayerAttacksData attackData = new Attacks.PlayerAttacksData();
         if (m_hasSpecialAttack)
         {
-            // This appends to the serialized list on every Init. A pooled object initialised twice
-            // adds the special attack twice, and m_specialAttackId points at the last copy.
-            m_attacks.Add(m_specialAttack);
+            // This appends to the serialized list only if the special attack is not already its
+            // last entry, so a pooled object initialised twice keeps a single copy.
+            if (m_attacks.Count == 0 || m_attacks[m_attacks.Count - 1] != m_specialAttack)
+            {
+                m_attacks.Add(m_specialAttack);
+            }
             // Special attack id is its index in m_attacks, for example 2 when there are two normal
             // attacks; -1 means none.
             attackData.m_specialAttackId = m_attacks.Count - 1;
