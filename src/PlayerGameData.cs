@@ -12,7 +12,7 @@ public class PlayerGameData
 {
     /// <summary>
     /// Builds one modifier stack per modifier type and a shuffled monster order sized to the given
-    /// count; SetStartingMonsters later resizes the monster data but not the shuffle list.
+    /// count; SetStartingMonsters later resizes both the monster data and the shuffle list.
     /// </summary>
     public PlayerGameData(int numplayerMonsters)
     {
@@ -114,11 +114,15 @@ public class PlayerGameData
     {
         m_numPlayerMonsters = monsters.Length;
         m_monsterData = new PlayerMonsterData[m_numPlayerMonsters];
+        m_shuffledMonsterIdList = new int[m_numPlayerMonsters];
+        m_currMonsterShuffleId = 0;
         for (int i = 0; i < m_numPlayerMonsters; ++i)
         {
             m_monsterData[i] = new PlayerMonsterData();
             m_monsterData[i].Initialise(monsters[i]);
+            m_shuffledMonsterIdList[i] = i;
         }
+        m_shuffledMonsterIdList.Shuffle();
     }
 
     //===================================

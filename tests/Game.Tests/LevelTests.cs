@@ -146,6 +146,8 @@ public class LevelTests : GameTest
 			b.m_roomsBetweenTraps = new MinMaxRange(-1); b.m_trapsPerRoom = new MinMaxRange(1);
 			b.m_roomsBetweenLocks = new MinMaxRange(-1); b.m_locksPerRoom = new MinMaxRange(1);
 		});
+		// A floor whose root has a plain neighbour with room for its lock.
+		UnityEngine.Random.seed = 4;
 		SceneGame.Start(1, 1);
 		Room room = PlainNeighbour(Root);
 		Door door = Root.m_doors.First(d => d.m_room == room).m_doorObject;
@@ -170,6 +172,8 @@ public class LevelTests : GameTest
 	[Fact]
 	public void EnemiesAliveKeepTheDoorsShutAndArrowsPointToUnseenRoomsAndFoundStairs()
 	{
+		Boot();
+		NoFights();
 		SceneGame.Start(1, 1);
 		// Only doors to unseen rooms get an arrow once the new-room delay has passed.
 		Engine.Run(30);
