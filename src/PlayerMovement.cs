@@ -280,7 +280,7 @@ public class PlayerMovement : MonoBehaviour {
 				}
 				
 				// do another raycast from the tangent minus pos
-				if(Physics.Raycast(transform.position - tangentOffset, m_velocity, out hit, dist + 2.0f, VELOCITY_RAYCAST_MASK)) {
+				if(Physics.Raycast(transform.position - tangentOffset, m_velocity, out hit, dist, VELOCITY_RAYCAST_MASK)) {
 					makingMove = true;
 					m_velocity -= (Vector2)hit.normal * Vector2.Dot(m_velocity, hit.normal);
 				}
@@ -403,12 +403,11 @@ public class PlayerMovement : MonoBehaviour {
 
 	// scalar is assumed to only flip horizontal (x-axis)
 	public Quaternion GetFaceRotationNoFlip() {
-		// Facing is mirrored through both axes when the sprite is flipped on x.
+		// Facing is mirrored on x when the sprite is flipped on x.
 		Vector3 dir = GetFaceDirection();
 
 		if(transform.localScale.x < 0.0f) {
 			dir.x = -dir.x;
-			dir.y = -dir.y;
 		}
 
 		return Utils.GetDirectionRotation((Vector2)dir);
@@ -604,7 +603,7 @@ public class PlayerMovement : MonoBehaviour {
 		else if(changeDirectionOnZeroNodirCondition && m_ai == true && m_playerAI != null) {
 			// if we are not moving, still update facing direction (since raw input has been cleared)
 			m_faceDirection = m_playerAI.GetFaceDirection();
-			m_faceAngle = Mathf.Atan2(input.y, input.x) * Mathf.Rad2Deg;
+			m_faceAngle = Mathf.Atan2(m_faceDirection.y, m_faceDirection.x) * Mathf.Rad2Deg;
 		}
 
 		// check for need to flip
