@@ -68,6 +68,8 @@ public class PlayerShadow : MonoBehaviour
 		
 		if( m_specialEffect != null )
 		{
+			CoroutineSpecialEffectSpawnCleanup( null, null );
+			m_specialEffectNormalAlpha = -1f;
 			ExtentionsMethodsPool.Despawn( m_specialEffect );
 			m_specialEffect = null;
 		}
@@ -153,6 +155,8 @@ public class PlayerShadow : MonoBehaviour
 		{
 			if( m_specialEffect != null )
 			{
+				CoroutineSpecialEffectSpawnCleanup( null, null );
+				m_specialEffectNormalAlpha = -1f;
 				ExtentionsMethodsPool.Despawn( m_specialEffect );
 				m_specialEffect = null;
 				
@@ -182,6 +186,8 @@ public class PlayerShadow : MonoBehaviour
 						// Remove special effect
 						if( m_specialEffect != null )
 						{
+							CoroutineSpecialEffectSpawnCleanup( null, null );
+							m_specialEffectNormalAlpha = -1f;
 							ExtentionsMethodsPool.Despawn( m_specialEffect );
 							m_specialEffect = null;
 						}
