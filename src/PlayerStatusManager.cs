@@ -305,7 +305,7 @@ public class PlayerStatusManager
                 // Deals a tick each time the countdown crosses a multiple of m_damageRate. For
                 // example, with a rate of 0.5 and a time going from -0.98 to -1.02, the remainder
                 // jumps from -0.48 to -0.02, so it rises and one tick fires.
-                if(as_status.m_data.m_damage > 0.0f && (as_status.m_timeActive % as_status.m_data.m_damageRate) >= (prevTime % as_status.m_data.m_damageRate))
+                if(as_status.m_data.m_damage > 0.0f && (as_status.m_timeActive % as_status.m_data.m_damageRate) > (prevTime % as_status.m_data.m_damageRate))
                 {
                     m_healthComponent.Damage(new DamageInfo(
                         as_status.m_data.m_damage,
