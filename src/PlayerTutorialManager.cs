@@ -107,6 +107,7 @@ public class PlayerTuteManager
 					tip.m_hide = false;
 					tip.m_timeShown = 0f;
 					ExtentionsMethodsPool.Despawn( tip.m_gameObject );
+					tip.m_gameObject = null;
 				}
 			}
 			

@@ -474,16 +474,17 @@ public class LevelTests : GameTest
 	{
 		SceneGame.Start(humans, bots);
 		int appeared = 0;
-		bool present = false;
+		GameObject present = null;
 		for (int round = 0; round < 3; round++)
 		{
 			SceneGame.HeroData.OnSpawnXP(20);
 			for (int frame = 0; frame < 180; frame++)
 			{
 				Engine.Step();
-				bool now = GameObject.Find("ToolTipXP(Clone)") != null;
-				Assert.False(now && round == 0 && frame < 60);	// the missed XP must hold first
-				if (now && !present) appeared++;
+				GameObject now = GameObject.Find("ToolTipXP(Clone)");
+				Assert.False(now != null && round == 0 && frame < 60);	// the missed XP must hold first
+				// A tip hidden while the XP is still missed is followed by the next in the same frame.
+				if (now != null && now != present) appeared++;
 				present = now;
 			}
 		}
