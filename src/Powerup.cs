@@ -628,6 +628,8 @@ public class Powerup : MonoBehaviour, IAttacksOwner, IPurchasable
 		
 		if (movementData.m_tokenOffsetPoints.Count > 0)
 		{
+			m_tokenOffsetPoint %= movementData.m_tokenOffsetPoints.Count;
+			
 			// Offset points only cycle when the offset time range is non-zero. Otherwise the token
 			// stays at the current point.
 			if (movementData.m_tokenOffsetTime.Min > 0 || movementData.m_tokenOffsetTime.Max > 0)
