@@ -18,7 +18,7 @@ public class PropComparer : IComparer<Prop>
 	{
 		if( a == null )
 		{
-			return 1;
+			return ( b == null ) ? 0 : 1;
 		}
 		if( b == null )
 		{
