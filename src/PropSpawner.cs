@@ -55,8 +55,8 @@ public class PropSpawner : Prop
         m_numSpawnsUsed = 0;
         for(int i = 0; i < NumSpawnsMax; ++i)
         {
-            // Each candle is lit with about a 30% chance, whatever the spawn count.
-            if(Random.value > 0.7f)
+            // One candle is lit for each spawn allowed.
+            if(i < m_numSpawnsInitial)
             {
                 m_candles[i].Play( "CandleLit" );
             }
@@ -212,14 +212,14 @@ public class PropSpawner : Prop
 
         int monsterSpriteId = 0;
         // Finds the prefab among the first three entries, stopping at 3 if none match. Subtracting
-        // 1 and wrapping by 2 sets the roulette start. A match at 2 gives start 1, and the four
-        // frames show 1, 2, 0, 1.
+        // 3 and wrapping by 3 sets the roulette start. A match at 2 gives start 2, and the four
+        // frames show 2, 0, 1, 2.
         while(monsterSpriteId < 3 && monsterData[monsterSpriteId].GetPrefab() != monsterPrefab)
         {
             ++monsterSpriteId;
         } 
-        monsterSpriteId -= (rouletteCount - 3);
-        while(monsterSpriteId < 0){ monsterSpriteId += 2; }
+        monsterSpriteId -= (rouletteCount - 1);
+        while(monsterSpriteId < 0){ monsterSpriteId += 3; }
 
         for(int i = 0; i < rouletteCount; ++i)
         {
@@ -257,7 +257,7 @@ public class PropSpawner : Prop
         m_numSpawnsUsed += 1;
 
         m_states.SetState("Action");
-        this.PlayAnimOnAllCandles("CandleLit", "CandleUse");
+        this.PlayAnimOnRandomCandle("CandleLit", "CandleUse");
 
         // Spawn new monster
         GameObject newPlayerObj = ExtentionsMethodsPool.Spawn(monsterPrefab, pos, Quaternion.identity);
