@@ -575,11 +575,11 @@ public class PropTrap : Prop, IAttacksOwner
 
         // m_actionPossible lasts one tick: shown while some player can enter this frame, then
         // reset.
-        if (m_actionPossible && !m_actionableIndicator.activeSelf)
+        if (m_actionableIndicator != null && m_actionPossible && !m_actionableIndicator.activeSelf)
         {
             m_actionableIndicator.SetActive(true);
         }
-        else if (!m_actionPossible && m_actionableIndicator.activeSelf)
+        else if (m_actionableIndicator != null && !m_actionPossible && m_actionableIndicator.activeSelf)
         {
             m_actionableIndicator.SetActive(false);
         }
