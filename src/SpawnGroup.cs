@@ -67,7 +67,11 @@ public class SpawnGroup : MonoBehaviour
             // Uses the count rolled by UpdateChances just above, so the rolling must come first.
             for(int i = 0; i < (int)m_numToSpawn; i++)
             {
-                SpawnInternal(GetSpawnItemInternal());
+                SpawnItem item = GetSpawnItemInternal();
+                if (item != null)
+                {
+                    SpawnInternal(item);
+                }
             }
         }
     }
@@ -128,7 +132,8 @@ public class SpawnGroup : MonoBehaviour
         {
             for (int i = 0; i < (int)m_numToSpawn; i++)
             {
-                var instance = InstaniateGroupInternal(GetSpawnItemInternal(), position, rotation, container ? container.transform : null);
+                SpawnItem item = GetSpawnItemInternal();
+                var instance = item != null ? InstaniateGroupInternal(item, position, rotation, container ? container.transform : null) : null;
 
                 if (container == null)
                 {// theres only one, so return it, don't make a continaer...
