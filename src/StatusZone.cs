@@ -101,6 +101,7 @@ public class StatusZone : MonoBehaviour
             player.RemoveStatus(m_sourceName);
         }
         m_playersInZoneCached.Clear();
+        m_playersInZone.Clear();
     }
 
     void OnDisable()
