@@ -1008,8 +1008,11 @@ public class SystemPlayers : Singleton<SystemPlayers>, ISaveable
                     }
                     else if (Network.isServer)
                     {
-                        int newPlayer = SystemPlayers.m_instance.FindUnassignedPlayer();
-                        networkView.RPC("RpcAssign", RPCMode.All, newPlayer, newToAssign, Network.player);
+                        if (!IsControllerAssignedTo(newToAssign, Network.player))
+                        {
+                            int newPlayer = SystemPlayers.m_instance.FindUnassignedPlayer();
+                            networkView.RPC("RpcAssign", RPCMode.All, newPlayer, newToAssign, Network.player);
+                        }
                     }
                     else
                     {
@@ -1167,6 +1170,18 @@ public class SystemPlayers : Singleton<SystemPlayers>, ISaveable
         // Clearing pending requests on any unassign stops a queued press from being applied to a
         // layout that has just changed.
         m_toAssign.Clear();
+    }
+
+    private bool IsControllerAssignedTo(eController controllerId, NetworkPlayer networkPlayer)
+    {
+        for (int i = 0; i < m_maxPlayers; ++i)
+        {
+            if (m_players[i].ControllerId == controllerId && m_players[i].NetworkPlayer == networkPlayer)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     private int m_numActivePlayers = -1;
