@@ -179,12 +179,12 @@ public class WeaponData: IPurchasable
 
     public DamageEffectData GetMagicTagResult(string tag)
     {
-        // Both checks here are strict, while IsMagic uses >= for the level. A weapon exactly at
-        // the required level counts as magic but never triggers.
-        if (m_magic && m_magicLevel > m_magic.GetLevelRequired() && m_magicChance >= Random.value)
+        // The level checks use >= like IsMagic, so a weapon exactly at the required level
+        // can trigger.
+        if (m_magic && m_magicLevel >= m_magic.GetLevelRequired() && m_magicChance >= Random.value)
         {
 			WeaponMagicEffectData result = m_magic.GetEffect(tag);
-			if(result != null && m_magicLevel > result.m_magicLevelRequired)
+			if(result != null && m_magicLevel >= result.m_magicLevelRequired)
 			{
 				return result;
 			}
