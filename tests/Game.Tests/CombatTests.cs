@@ -383,6 +383,10 @@ public class CombatTests : GameTest
 	{
 		PlayerData heroData, ghostData;
 		GameObject monsterPrefab = BitingMonster(out heroData, out ghostData);
+		// Its bite has an angle clip and no front one.
+		AttackData bite = ((List<AttackData>)SceneGame.Get(monsterPrefab.GetComponent<Player>(), "m_attacks"))[0];
+		bite.m_animAngles.Add(new AnimAngle() { m_animation = bite.m_animationFront, m_angleRange = new MinMaxRange(-360f, 360f) });
+		bite.m_animationFront = null;
 		GameObject ghost = ghostData.GameObject;
 		Room room = SystemLevel.GetCurrentRoom();
 		PropMonsterStatue statue = null;
@@ -410,6 +414,11 @@ public class CombatTests : GameTest
 		Assert.Equal(room.transform.position.x, ghostData.GameObject.transform.position.x);
 
 		Engine.Run(40);
+		Input.SetKey(KeyCode.X, true);
+		Engine.Step();
+		Input.SetKey(KeyCode.X, false);
+		Assert.Equal(Player.ePlayerState.Attack, ghostData.GameObject.GetComponent<Player>().GetState());
+		AssertNoScriptErrors();
 		DamageEffect sword = null;
 		Engine.Build(() => { sword = Hitbox("Sword", heroData.GameObject.transform.position, null); });
 		Program.SetField(sword, "m_damage", 100f);
