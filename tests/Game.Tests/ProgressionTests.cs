@@ -510,6 +510,13 @@ public class ProgressionTests : GameTest
 		Assert.True(SceneGame.HeroData.GameObject.transform.position.x < 9000f);
 		Assert.Equal(1, SystemPlayers.GetTotalBossAttempts());
 		Assert.Equal("SceneGame", Application.loadedLevelName);
+
+		SceneGame.Level.OnEnterPortal(portal.gameObject);	// a later attempt that kills the boss still wins
+		Assert.True(SceneGame.RunUntil(() => SceneGame.HeroData.GameObject.transform.position.x > 9000f && HeroBody().GetState() == Player.ePlayerState.Idle, 1800));
+		Health eye = ((Boss)Object.FindObjectOfType(typeof(Boss))).GetComponentInChildren<Health>();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		eye.Damage(new DamageInfo(1000f, 0f, 0f, Vector2.right, new DamageSource(hero, hero, null)) { m_victim = eye.gameObject });
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuWin", 1200));
 		AssertNoScriptErrors();
 	}
 
