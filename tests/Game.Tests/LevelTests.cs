@@ -37,10 +37,27 @@ public class LevelTests : GameTest
 
 	// ---- J17: level start and map generation ----
 
-	[Fact]
-	public void LoadingTheLevelBuildsAFloorOfLinkedRoomsWithStairsAndSpawnsTheHeroInTheRoot()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void LoadingTheLevelBuildsAFloorOfLinkedRoomsWithStairsAndSpawnsTheHeroInTheRoot(bool noUpDoors)
 	{
-		SceneGame.Start(1, 1);
+		if (noUpDoors)
+		{
+			// No room prefab has an Up door, so free Down doors find no room and stay unused.
+			Boot();
+			SceneGame.Register();
+			SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+			SystemPlayers.Get.AssignBot(1);
+			Room room = null;
+			Engine.Build(() => room = SceneGame.MakeRoom("RoomNoUp", 40f, 30f, DoorData.eDirection.Left, DoorData.eDirection.Right, DoorData.eDirection.Down));
+			Balance(b => b.m_rooms = new Room[] { SceneGame.RoomCorridor, room });
+			Assert.NotNull(SceneGame.Load());
+		}
+		else
+		{
+			SceneGame.Start(1, 1);
+		}
 
 		Room[] rooms = Rooms();
 		Assert.True(SceneGame.Level.GetMapBuildingComplete());

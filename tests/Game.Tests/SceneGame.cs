@@ -342,7 +342,7 @@ public static class SceneGame
 	/// A room of half size w x h centred on its position, with a doorway in the middle of each
 	/// wall asked for, and its "RoomBounds" child.
 	/// </summary>
-	static Room MakeRoom(string name, float w, float h, params DoorData.eDirection[] directions)
+	internal static Room MakeRoom(string name, float w, float h, params DoorData.eDirection[] directions)
 	{
 		GameObject go = Make(name, typeof(Room), typeof(exSprite));
 		Room room = go.GetComponent<Room>();
