@@ -26,7 +26,7 @@ public class MetaTests : GameTest
 
 	static int Demons(int player)
 	{
-		return SystemPlayers.GetPlayer(player).GameData.GetMonsterData().Count(m => m.GetPrefab() == s_demon.gameObject);
+		return SystemPlayers.GetPlayer(player).GameData.GetMonsterData().Count(m => m != null && m.GetPrefab() == s_demon.gameObject);
 	}
 
 	static void GainLevels(int player, int levels)
@@ -100,9 +100,11 @@ public class MetaTests : GameTest
 		SystemPlayers.Get.AssignBot(1);
 		SystemPlayers.Get.OnLevelStart();
 		GainLevels(1, 1);
+		SystemPlayers.GetPlayer(0).GameData.GetMonsterData()[2] = null;	// an empty third slot
 		MenuLevelResults screen = StartLevelResults();
 		MenuLevelResultsPlayer panel = screen.GetComponentsInChildren<MenuLevelResultsPlayer>(true)[0];
 		SceneGame.RunUntil(() => panel.GetStateName() == "SelectMonster");
+		AssertNoScriptErrors();
 
 		FrontEndScene.Press(KeyCode.Space);	// the first imp
 		Assert.Equal("SelectUpgrade", panel.GetStateName());
