@@ -21,6 +21,10 @@ public class FrontEndTests : GameTest
 		Press(KeyCode.Return);
 		Engine.Run(20);
 		Assert.Equal("Outro", TitleStates.GetStateName());
+		// A first state skipped when entered backwards has none before it, so it is entered.
+		TitleStates.m_states[0].m_backTransitionInstant = true;
+		TitleStates.SetState(0);
+		Assert.Equal("Splash", TitleStates.GetStateName());
 		AssertNoScriptErrors();
 	}
 
