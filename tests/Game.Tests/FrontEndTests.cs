@@ -50,6 +50,13 @@ public class FrontEndTests : GameTest
 			Assert.Equal("TitleLoop", TitleStates.GetStateName());
 			Engine.Step();
 		}
+		// With disabled items hidden, the selection stays on its item as others go and come back.
+		Program.SetField(TitleMenu, "m_hideDisabledItems", true);
+		TitleMenu.SetItemEnabled(0, false);
+		Assert.Equal("Credits", TitleMenu.GetSelectedString());
+		TitleMenu.SetItemEnabled(3, false);
+		TitleMenu.SetItemEnabled(3, true);
+		TitleMenu.SetItemEnabled(0, true);
 		Press(KeyCode.DownArrow);
 		Press(KeyCode.DownArrow);
 		Assert.Equal(3, TitleMenu.GetSelectedId());
