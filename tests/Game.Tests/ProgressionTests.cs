@@ -251,6 +251,7 @@ public class ProgressionTests : GameTest
 		Program.SetField(first.GetComponent<PickupPowerup>(), "m_favourRequired", 8f);
 		Program.SetField(second.GetComponent<PickupPowerup>(), "m_favourRequired", 8f);
 		Engine.Run(130);	// a new pickup can't be touched for 2 s
+		Assert.Equal("f16", first.GetComponentInChildren<TextMesh>().text);	// the label shows the scaled price
 
 		hero.SendMessage("OnTriggerEnter", first.collider);
 		Engine.Step();
