@@ -432,6 +432,26 @@ public class CombatTests : GameTest
 		Assert.Equal("Spawn", SceneGame.Get(newGhost.GetComponent<Player>(), "m_state").ToString());
 		Engine.Run(100);
 		Assert.Equal("Idle", SceneGame.Get(newGhost.GetComponent<Player>(), "m_state").ToString());
+
+		// Killed each time, the ghost comes back at an altar as each of its deity's monsters in turn.
+		HashSet<PlayerMonsterData> taken = new HashSet<PlayerMonsterData>();
+		for (int i = 0; i < 3; i++)
+		{
+			GameObject altar = null;
+			Engine.Build(() => { altar = (GameObject)Object.Instantiate(SceneGame.PropSpawner, room.transform.position, Quaternion.identity); altar.transform.parent = room.transform; });
+			altar.GetComponent<PropSpawner>().Initialise(1);
+			altar.AddComponent<BoxCollider>();
+			altar.AddComponent<Stay>().m_player = ghostData.GameObject;
+			Input.SetKey(KeyCode.X, true);
+			Engine.Step();
+			Input.SetKey(KeyCode.X, false);
+			Engine.Run(40);
+			AssertNoScriptErrors();
+			Assert.True(ghostData.IsAlive);
+			Assert.True(taken.Add(ghostData.GameData.GetMonsterDataCurrent()));
+			ghostData.GameObject.GetComponent<Health>().Suicide();
+			Assert.True(SceneGame.RunUntil(() => ghostData.GameObject.GetComponent<Player>().GetState() == Player.ePlayerState.Idle, 600));
+		}
 		AssertNoScriptErrors();
 	}
 }
