@@ -276,6 +276,8 @@ public class CombatTests : GameTest
 			Status held = new GameObject("Held").AddComponent<Status>();
 			held.m_duration = 2f;
 			held.m_preventMove = true;
+			held.m_damage = 1f;
+			held.m_damageRate = 0.5f;
 			Program.SetField(effect, "m_status", Engine.Prefab(held.gameObject).GetComponent<Status>());
 			effect.m_contactData.Add(new ContactData());
 			Program.SetField(hitbox.AddComponent<Effect>(), "m_destroyAfterTime", 0.2f);
@@ -323,6 +325,10 @@ public class CombatTests : GameTest
 		Assert.True(hero.rigidbody.velocity.x > 0f);
 		Assert.Equal(4f, monsterData.StatsLife.GetStat(PlayerStats.eStat.FavourEarned));
 		Assert.Equal(1f, monsterData.StatsLife.GetStat(PlayerStats.eStat.HitsHero));
+		// Paused, the hold's damage does not tick.
+		Time.timeScale = 0f;
+		Engine.Run(10);
+		Assert.Equal(11f, hero.GetComponent<Health>().GetHealthCurrent());
 		AssertNoScriptErrors();
 	}
 
