@@ -642,7 +642,7 @@ public class ProgressionTests : GameTest
 
 	// The tentacle blob: its states, mouth, eye and tentacles (traps), weak point and head; it
 	// throws a plain bomber every second.
-	static GameObject TentacleBlob()
+	static GameObject TentacleBlob(bool actionableIndicator = true)
 	{
 		GameObject boss = null;
 		Engine.Build(() =>
@@ -655,7 +655,7 @@ public class ProgressionTests : GameTest
 			Program.SetField(blob, "m_spawnBombTime", new MinMaxRange(1f, 1f));
 			Program.SetField(blob, "m_mouthCollision", MetaScene.Child(boss, "Mouth").AddComponent<TriggerCallback>());
 			PropTrapData shared = Engine.Prefab(new GameObject("TrapData", typeof(PropTrapData))).GetComponent<PropTrapData>();
-			shared.m_actionableIndicator = Engine.Prefab(new GameObject("Actionable"));
+			if (actionableIndicator) shared.m_actionableIndicator = Engine.Prefab(new GameObject("Actionable"));
 			foreach (string part in new[] { "m_eye", "m_tentacleL", "m_tentacleR" })
 			{
 				GameObject trap = MetaScene.Child(boss, part);
@@ -675,11 +675,13 @@ public class ProgressionTests : GameTest
 		return boss;
 	}
 
-	[Fact]
-	public void TentacleBlobWakesForTheHeroThrowsBombsOpensUpToOneInItsMouthAndWinsWhenTheHeroDies()
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]	// trap data without an actionable indicator
+	public void TentacleBlobWakesForTheHeroThrowsBombsOpensUpToOneInItsMouthAndWinsWhenTheHeroDies(bool actionableIndicator)
 	{
 		GameObject critical;
-		EnterBossEncounter(0, out critical, null, TentacleBlob());
+		EnterBossEncounter(0, out critical, null, TentacleBlob(actionableIndicator));
 		BossTentacleBlob blob = (BossTentacleBlob)Object.FindObjectOfType(typeof(BossTentacleBlob));
 		MenuStateMachine states = blob.GetComponent<MenuStateMachine>();
 		Room room = blob.transform.parent.GetComponent<Room>();
