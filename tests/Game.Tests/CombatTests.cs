@@ -276,6 +276,8 @@ public class CombatTests : GameTest
 			Status held = new GameObject("Held").AddComponent<Status>();
 			held.m_duration = 2f;
 			held.m_preventMove = true;
+			held.m_damage = 1f;
+			held.m_damageRate = 0.5f;
 			Program.SetField(effect, "m_status", Engine.Prefab(held.gameObject).GetComponent<Status>());
 			effect.m_contactData.Add(new ContactData());
 			Program.SetField(hitbox.AddComponent<Effect>(), "m_destroyAfterTime", 0.2f);
@@ -323,6 +325,10 @@ public class CombatTests : GameTest
 		Assert.True(hero.rigidbody.velocity.x > 0f);
 		Assert.Equal(4f, monsterData.StatsLife.GetStat(PlayerStats.eStat.FavourEarned));
 		Assert.Equal(1f, monsterData.StatsLife.GetStat(PlayerStats.eStat.HitsHero));
+		// Paused, the hold's damage does not tick.
+		Time.timeScale = 0f;
+		Engine.Run(10);
+		Assert.Equal(11f, hero.GetComponent<Health>().GetHealthCurrent());
 		AssertNoScriptErrors();
 	}
 
@@ -383,6 +389,10 @@ public class CombatTests : GameTest
 	{
 		PlayerData heroData, ghostData;
 		GameObject monsterPrefab = BitingMonster(out heroData, out ghostData);
+		// Its bite has an angle clip and no front one.
+		AttackData bite = ((List<AttackData>)SceneGame.Get(monsterPrefab.GetComponent<Player>(), "m_attacks"))[0];
+		bite.m_animAngles.Add(new AnimAngle() { m_animation = bite.m_animationFront, m_angleRange = new MinMaxRange(-360f, 360f) });
+		bite.m_animationFront = null;
 		GameObject ghost = ghostData.GameObject;
 		Room room = SystemLevel.GetCurrentRoom();
 		PropMonsterStatue statue = null;
@@ -410,6 +420,11 @@ public class CombatTests : GameTest
 		Assert.Equal(room.transform.position.x, ghostData.GameObject.transform.position.x);
 
 		Engine.Run(40);
+		Input.SetKey(KeyCode.X, true);
+		Engine.Step();
+		Input.SetKey(KeyCode.X, false);
+		Assert.Equal(Player.ePlayerState.Attack, ghostData.GameObject.GetComponent<Player>().GetState());
+		AssertNoScriptErrors();
 		DamageEffect sword = null;
 		Engine.Build(() => { sword = Hitbox("Sword", heroData.GameObject.transform.position, null); });
 		Program.SetField(sword, "m_damage", 100f);
@@ -423,6 +438,26 @@ public class CombatTests : GameTest
 		Assert.Equal("Spawn", SceneGame.Get(newGhost.GetComponent<Player>(), "m_state").ToString());
 		Engine.Run(100);
 		Assert.Equal("Idle", SceneGame.Get(newGhost.GetComponent<Player>(), "m_state").ToString());
+
+		// Killed each time, the ghost comes back at an altar as each of its deity's monsters in turn.
+		HashSet<PlayerMonsterData> taken = new HashSet<PlayerMonsterData>();
+		for (int i = 0; i < 3; i++)
+		{
+			GameObject altar = null;
+			Engine.Build(() => { altar = (GameObject)Object.Instantiate(SceneGame.PropSpawner, room.transform.position, Quaternion.identity); altar.transform.parent = room.transform; });
+			altar.GetComponent<PropSpawner>().Initialise(1);
+			altar.AddComponent<BoxCollider>();
+			altar.AddComponent<Stay>().m_player = ghostData.GameObject;
+			Input.SetKey(KeyCode.X, true);
+			Engine.Step();
+			Input.SetKey(KeyCode.X, false);
+			Engine.Run(40);
+			AssertNoScriptErrors();
+			Assert.True(ghostData.IsAlive);
+			Assert.True(taken.Add(ghostData.GameData.GetMonsterDataCurrent()));
+			ghostData.GameObject.GetComponent<Health>().Suicide();
+			Assert.True(SceneGame.RunUntil(() => ghostData.GameObject.GetComponent<Player>().GetState() == Player.ePlayerState.Idle, 600));
+		}
 		AssertNoScriptErrors();
 	}
 }

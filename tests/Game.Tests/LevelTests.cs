@@ -37,10 +37,27 @@ public class LevelTests : GameTest
 
 	// ---- J17: level start and map generation ----
 
-	[Fact]
-	public void LoadingTheLevelBuildsAFloorOfLinkedRoomsWithStairsAndSpawnsTheHeroInTheRoot()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void LoadingTheLevelBuildsAFloorOfLinkedRoomsWithStairsAndSpawnsTheHeroInTheRoot(bool noUpDoors)
 	{
-		SceneGame.Start(1, 1);
+		if (noUpDoors)
+		{
+			// No room prefab has an Up door, so free Down doors find no room and stay unused.
+			Boot();
+			SceneGame.Register();
+			SystemPlayers.Get.AssignPlayer(0, eController.Keyboard1);
+			SystemPlayers.Get.AssignBot(1);
+			Room room = null;
+			Engine.Build(() => room = SceneGame.MakeRoom("RoomNoUp", 40f, 30f, DoorData.eDirection.Left, DoorData.eDirection.Right, DoorData.eDirection.Down));
+			Balance(b => b.m_rooms = new Room[] { SceneGame.RoomCorridor, room });
+			Assert.NotNull(SceneGame.Load());
+		}
+		else
+		{
+			SceneGame.Start(1, 1);
+		}
 
 		Room[] rooms = Rooms();
 		Assert.True(SceneGame.Level.GetMapBuildingComplete());
@@ -146,6 +163,8 @@ public class LevelTests : GameTest
 			b.m_roomsBetweenTraps = new MinMaxRange(-1); b.m_trapsPerRoom = new MinMaxRange(1);
 			b.m_roomsBetweenLocks = new MinMaxRange(-1); b.m_locksPerRoom = new MinMaxRange(1);
 		});
+		// A floor whose root has a plain neighbour with room for its lock.
+		UnityEngine.Random.seed = 4;
 		SceneGame.Start(1, 1);
 		Room room = PlainNeighbour(Root);
 		Door door = Root.m_doors.First(d => d.m_room == room).m_doorObject;
@@ -170,6 +189,8 @@ public class LevelTests : GameTest
 	[Fact]
 	public void EnemiesAliveKeepTheDoorsShutAndArrowsPointToUnseenRoomsAndFoundStairs()
 	{
+		Boot();
+		NoFights();
 		SceneGame.Start(1, 1);
 		// Only doors to unseen rooms get an arrow once the new-room delay has passed.
 		Engine.Run(30);
@@ -470,16 +491,17 @@ public class LevelTests : GameTest
 	{
 		SceneGame.Start(humans, bots);
 		int appeared = 0;
-		bool present = false;
+		GameObject present = null;
 		for (int round = 0; round < 3; round++)
 		{
 			SceneGame.HeroData.OnSpawnXP(20);
 			for (int frame = 0; frame < 180; frame++)
 			{
 				Engine.Step();
-				bool now = GameObject.Find("ToolTipXP(Clone)") != null;
-				Assert.False(now && round == 0 && frame < 60);	// the missed XP must hold first
-				if (now && !present) appeared++;
+				GameObject now = GameObject.Find("ToolTipXP(Clone)");
+				Assert.False(now != null && round == 0 && frame < 60);	// the missed XP must hold first
+				// A tip hidden while the XP is still missed is followed by the next in the same frame.
+				if (now != null && now != present) appeared++;
 				present = now;
 			}
 		}

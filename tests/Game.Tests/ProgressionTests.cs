@@ -251,6 +251,7 @@ public class ProgressionTests : GameTest
 		Program.SetField(first.GetComponent<PickupPowerup>(), "m_favourRequired", 8f);
 		Program.SetField(second.GetComponent<PickupPowerup>(), "m_favourRequired", 8f);
 		Engine.Run(130);	// a new pickup can't be touched for 2 s
+		Assert.Equal("f16", first.GetComponentInChildren<TextMesh>().text);	// the label shows the scaled price
 
 		hero.SendMessage("OnTriggerEnter", first.collider);
 		Engine.Step();
@@ -510,6 +511,13 @@ public class ProgressionTests : GameTest
 		Assert.True(SceneGame.HeroData.GameObject.transform.position.x < 9000f);
 		Assert.Equal(1, SystemPlayers.GetTotalBossAttempts());
 		Assert.Equal("SceneGame", Application.loadedLevelName);
+
+		SceneGame.Level.OnEnterPortal(portal.gameObject);	// a later attempt that kills the boss still wins
+		Assert.True(SceneGame.RunUntil(() => SceneGame.HeroData.GameObject.transform.position.x > 9000f && HeroBody().GetState() == Player.ePlayerState.Idle, 1800));
+		Health eye = ((Boss)Object.FindObjectOfType(typeof(Boss))).GetComponentInChildren<Health>();
+		GameObject hero = SceneGame.HeroData.GameObject;
+		eye.Damage(new DamageInfo(1000f, 0f, 0f, Vector2.right, new DamageSource(hero, hero, null)) { m_victim = eye.gameObject });
+		Assert.True(SceneGame.RunUntil(() => Application.loadedLevelName == "SceneMenuWin", 1200));
 		AssertNoScriptErrors();
 	}
 
@@ -634,7 +642,7 @@ public class ProgressionTests : GameTest
 
 	// The tentacle blob: its states, mouth, eye and tentacles (traps), weak point and head; it
 	// throws a plain bomber every second.
-	static GameObject TentacleBlob()
+	static GameObject TentacleBlob(bool actionableIndicator = true)
 	{
 		GameObject boss = null;
 		Engine.Build(() =>
@@ -647,7 +655,7 @@ public class ProgressionTests : GameTest
 			Program.SetField(blob, "m_spawnBombTime", new MinMaxRange(1f, 1f));
 			Program.SetField(blob, "m_mouthCollision", MetaScene.Child(boss, "Mouth").AddComponent<TriggerCallback>());
 			PropTrapData shared = Engine.Prefab(new GameObject("TrapData", typeof(PropTrapData))).GetComponent<PropTrapData>();
-			shared.m_actionableIndicator = Engine.Prefab(new GameObject("Actionable"));
+			if (actionableIndicator) shared.m_actionableIndicator = Engine.Prefab(new GameObject("Actionable"));
 			foreach (string part in new[] { "m_eye", "m_tentacleL", "m_tentacleR" })
 			{
 				GameObject trap = MetaScene.Child(boss, part);
@@ -667,11 +675,13 @@ public class ProgressionTests : GameTest
 		return boss;
 	}
 
-	[Fact]
-	public void TentacleBlobWakesForTheHeroThrowsBombsOpensUpToOneInItsMouthAndWinsWhenTheHeroDies()
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]	// trap data without an actionable indicator
+	public void TentacleBlobWakesForTheHeroThrowsBombsOpensUpToOneInItsMouthAndWinsWhenTheHeroDies(bool actionableIndicator)
 	{
 		GameObject critical;
-		EnterBossEncounter(0, out critical, null, TentacleBlob());
+		EnterBossEncounter(0, out critical, null, TentacleBlob(actionableIndicator));
 		BossTentacleBlob blob = (BossTentacleBlob)Object.FindObjectOfType(typeof(BossTentacleBlob));
 		MenuStateMachine states = blob.GetComponent<MenuStateMachine>();
 		Room room = blob.transform.parent.GetComponent<Room>();
