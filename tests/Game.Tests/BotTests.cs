@@ -20,7 +20,7 @@ public class BotTests : GameTest
 		return SystemPlayers.GetPlayer(0);
 	}
 
-	// J29: a bot hero paths round a pillar in its room to a breakable lock and swings at it (the
+	// a bot hero paths round a pillar in its room to a breakable lock and swings at it (the
 	// test moves the body by its velocity, as physics would).
 	[Fact]
 	public void BotHeroWalksTheRoomPathToALockAndAttacksIt()
@@ -57,7 +57,7 @@ public class BotTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J29: in a fight the bot hero takes the nearest monster as its target, closes in on it and
+	// in a fight the bot hero takes the nearest monster as its target, closes in on it and
 	// swings once it is in reach.
 	[Fact]
 	public void BotHeroGoesForTheNearestMonster()
@@ -95,7 +95,7 @@ public class BotTests : GameTest
 		}
 	}
 
-	// J29: a bot ghost makes for a monster statue in its room and takes it: it walks on as that
+	// a bot ghost makes for a monster statue in its room and takes it: it walks on as that
 	// monster, its bot switched on in the monster's body.
 	[Fact]
 	public void BotGhostTakesAMonsterStatue()
@@ -135,7 +135,7 @@ public class BotTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J22: a ghost with ectoplasm for a fodder presses its special: a fodder monster, driven by AI
+	// a ghost with ectoplasm for a fodder presses its special: a fodder monster, driven by AI
 	// for that ghost's player, comes out at one of its indicators and the ectoplasm is spent.
 	[Fact]
 	public void GhostSpendsEctoplasmOnAFodder()
@@ -167,7 +167,7 @@ public class BotTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J31: CameraTags' animation events drive the level camera: a zoom on the hero eases it to the
+	// CameraTags' animation events drive the level camera: a zoom on the hero eases it to the
 	// offset and size asked for until the zoom ends; a shake jolts it by up to its strength for
 	// the time given, then it settles.
 	[Fact]

@@ -17,7 +17,7 @@ public class CombatTests : GameTest
 		return cue;
 	}
 
-	// J31: an effect of a prefab the pool lists despawns itself into the pool at the end of its
+	// an effect of a prefab the pool lists despawns itself into the pool at the end of its
 	// life; spawning its prefab again reuses it, and OnSpawn starts it afresh (offset applied from
 	// the new position, life restarted).
 	[Fact]
@@ -52,7 +52,7 @@ public class CombatTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J31: slow motion from animation events is keyed by the object that started it; the slowest
+	// slow motion from animation events is keyed by the object that started it; the slowest
 	// wins, and a timed pause stops time for its real seconds.
 	[Fact]
 	public void SlowMotionIsKeyedBySourceAndTimedPausesStopTime()
@@ -84,7 +84,7 @@ public class CombatTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J31: the title music starts at boot and keeps playing when asked for again; the game music
+	// the title music starts at boot and keeps playing when asked for again; the game music
 	// replaces it, fading it out; a sound takes a free source and reuses one that has finished.
 	[Fact]
 	public void MusicAndSoundsPlayThroughSystemAudio()
@@ -153,7 +153,7 @@ public class CombatTests : GameTest
 		effect.SendMessage("OnTriggerEnter", target.GetComponentInChildren<Collider>());
 	}
 
-	// J20: a hitbox queues what it touches and deals its damage in the next physics step, once per
+	// a hitbox queues what it touches and deals its damage in the next physics step, once per
 	// activation; between players that are not the hero the balance's friendly multiplier scales it,
 	// and a contact that may not hit friends passes them by; the owner is never hit.
 	[Fact]
@@ -200,7 +200,7 @@ public class CombatTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J20: a nullifier between a projectile and its target blocks it: the target behind is spared,
+	// a nullifier between a projectile and its target blocks it: the target behind is spared,
 	// one in front is still hit, the blocker spawns its hit effect, and the projectile is gone. A
 	// blocker of the same player blocks only if it may nullify its own effects.
 	[Fact]
@@ -309,7 +309,7 @@ public class CombatTests : GameTest
 		Engine.Step();
 	}
 
-	// J20: a monster's bite takes the hero's health, holds the hero with its status, knocks the hero
+	// a monster's bite takes the hero's health, holds the hero with its status, knocks the hero
 	// away and credits the biter with favour and a hit.
 	[Fact]
 	public void MonsterBiteHurtsHoldsAndPushesTheHeroAndEarnsFavour()
@@ -332,7 +332,7 @@ public class CombatTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J21: the monster that kills the hero gets the kill and its XP, then, in slow motion and
+	// the monster that kills the hero gets the kill and its XP, then, in slow motion and
 	// invincible, becomes the hero with the ascend effect on it; the old hero becomes a ghost, who
 	// wins the next change the same way from a statue's monster body.
 	[Fact]
@@ -382,7 +382,7 @@ public class CombatTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J22: a ghost over a monster statue in the room takes it with the action button and walks as
+	// a ghost over a monster statue in the room takes it with the action button and walks as
 	// that monster; killed by the hero, the player's ghost comes back.
 	[Fact]
 	public void GhostTakesAStatueAndReturnsAsAGhostWhenKilled()

@@ -5,7 +5,7 @@ using static FrontEndScene;
 
 public class FrontEndTests : GameTest
 {
-	// J2: the boot loads the title; state 0 is entered at Start, the splash times out, Action in
+	// the boot loads the title; state 0 is entered at Start, the splash times out, Action in
 	// TitleIntro shows the loop, and the Start item plays the Outro.
 	[Fact]
 	public void TitleRunsFromSplashToOutro()
@@ -28,7 +28,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J2: Up/Down move the selection and stop at the ends; each item's message reaches the owner:
+	// Up/Down move the selection and stop at the ends; each item's message reaches the owner:
 	// Options and Credits go back to the loop on Alt, Quit quits.
 	[Fact]
 	public void MenuItemsNavigateAndSendTheirMessages()
@@ -67,7 +67,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J2: Alt also leaves TitleIntro, to "MenuIntro" where the scene has no "TitleLoop"; once the
+	// Alt also leaves TitleIntro, to "MenuIntro" where the scene has no "TitleLoop"; once the
 	// splash screens were seen, the title starts at "Cyleria".
 	[Fact]
 	public void TitleIntroFindsMenuIntroAndSeenSplashIsSkipped()
@@ -113,7 +113,7 @@ public class FrontEndTests : GameTest
 		return down;
 	}
 
-	// J3: a second keyboard is bound in the options by holding each input in turn; it then reads
+	// a second keyboard is bound in the options by holding each input in turn; it then reads
 	// its own keys, and the bindings come back from the save at the next start.
 	[Fact]
 	public void SecondKeyboardBoundInOptionsReadsItsKeysAfterASave()
@@ -140,7 +140,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J3: Escape, arrows (while the first keyboard has no binding), another keyboard's keys and
+	// Escape, arrows (while the first keyboard has no binding), another keyboard's keys and
 	// a short hold bind nothing; ResetBindings forgets every binding and the shared keyboard.
 	[Fact]
 	public void BindingRefusesReservedKeysAndResets()
@@ -179,7 +179,7 @@ public class FrontEndTests : GameTest
 		return changed;
 	}
 
-	// J4: pressing on a keyboard at the join screen assigns it to the first free player.
+	// pressing on a keyboard at the join screen assigns it to the first free player.
 	[Fact]
 	public void KeyboardPressJoinsAPlayer()
 	{
@@ -192,7 +192,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J4/J19: a second press of a joined keyboard changes nothing; bots cycle through the seats left
+	// a second press of a joined keyboard changes nothing; bots cycle through the seats left
 	// and are cut back when a human takes a bot's seat; the balance set follows the player count
 	// and its base modifiers replace the last set's; the bot difficulty cycles down and wraps.
 	[Fact]
@@ -235,7 +235,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J4: confirmed players are saved as profiles of their controller (bots are not) and are
+	// confirmed players are saved as profiles of their controller (bots are not) and are
 	// offered again after the next start.
 	[Fact]
 	public void ConfirmedPlayersBecomeProfilesOfTheirController()
@@ -255,7 +255,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J5: an assigned player gets the deity's monsters, weapon, powerups, modifiers and gold.
+	// an assigned player gets the deity's monsters, weapon, powerups, modifiers and gold.
 	[Fact]
 	public void AssignedPlayerGetsItsDeitysLoadout()
 	{
@@ -275,7 +275,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J5: without a deity weapon the first weapon is given; a new assignment resets gold and does
+	// without a deity weapon the first weapon is given; a new assignment resets gold and does
 	// not stack powerups or modifiers; a live hero keeps its weapon.
 	[Fact]
 	public void DeityLoadoutFallsBackResetsAndSparesTheHerosWeapon()
@@ -317,7 +317,7 @@ public class FrontEndTests : GameTest
 		return monsters;
 	}
 
-	// J6: three unlocked starting monsters are picked in turn and given to every active player,
+	// three unlocked starting monsters are picked in turn and given to every active player,
 	// then the game scene loads.
 	[Fact]
 	public void MonsterSelectGivesPlayersThreeUnlockedMonstersAndStartsTheGame()
@@ -336,7 +336,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J6: a player pushing the stick early in a pick draws the pointer to the monster on that
+	// a player pushing the stick early in a pick draws the pointer to the monster on that
 	// side.
 	[Fact]
 	public void PlayerPushDrawsThePointerToItsSide()
@@ -356,7 +356,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J7: Escape during play shows the pause menu, owned by SystemMenu, and pauses: a held direction
+	// Escape during play shows the pause menu, owned by SystemMenu, and pauses: a held direction
 	// gives the hero no speed under it; a second Escape while paused is refused; resumed, it runs.
 	[Fact]
 	public void EscapeInPlayPausesTheGame()
@@ -383,7 +383,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J7: Escape is refused on the attract floor.
+	// Escape is refused on the attract floor.
 	[Fact]
 	public void PauseIsRefusedInAttractMode()
 	{
@@ -399,7 +399,7 @@ public class FrontEndTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J7: a sign in the hero's room wakes while the hero stands at it; the action button then shows
+	// a sign in the hero's room wakes while the hero stands at it; the action button then shows
 	// the hero's tips, which pause until resumed. Alt does not read it, nor a sign still waking.
 	[Fact]
 	public void AHeroActioningASignGetsTheTipsWhichPause()

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The level jobs (J17-J19, J27, J28, J30) on the objects SceneGame holds.
+/// The level tests on the objects SceneGame holds.
 /// </summary>
 public class LevelTests : GameTest
 {
@@ -35,7 +35,7 @@ public class LevelTests : GameTest
 		((Stairs)Object.FindObjectOfType(typeof(Stairs))).SendMessage("OnTriggerEnter", HeroObject.collider);
 	}
 
-	// ---- J17: level start and map generation ----
+	// ---- level start and map generation ----
 
 	[Theory]
 	[InlineData(false)]
@@ -111,7 +111,7 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// ---- J27: level exit by the stairs ----
+	// ---- level exit by the stairs ----
 
 	[Fact]
 	public void TheHeroOnOpenStairsEndsTheFloorAndGoesToTheResultsAfterTheExitTime()
@@ -150,7 +150,7 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// ---- J18: rooms, camera, doors and locks ----
+	// ---- rooms, camera, doors and locks ----
 
 	[Fact]
 	public void AHeroInsideALockedRoomBlocksItsDoorsAndTheCameraFollowsUntilTheLockBreaks()
@@ -288,7 +288,7 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// ---- J19: room content and balance by player count ----
+	// ---- room content and balance by player count ----
 
 	[Fact]
 	public void RoomsGetEnemySpawnersOnFirstEntrySpacedByTheBalanceRange()
@@ -326,7 +326,7 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// ---- J28: HUD ----
+	// ---- HUD ----
 
 	// The flicker's spawn clip ends with its event, which shows the HUD.
 	static void ShowHud()
@@ -482,7 +482,7 @@ public class LevelTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// ---- J30: tutorial tool-tips ----
+	// ---- tutorial tool-tips ----
 
 	[Theory]
 	[InlineData(1, 0, 2)]

@@ -3,7 +3,7 @@ using System.Reflection;
 using UnityEngine;
 
 /// <summary>
-/// The menu scenes of the meta jobs (level results, win/lose, boss, unlock, title, debug menu),
+/// The menu scenes (level results, win/lose, boss, unlock, title, debug menu),
 /// built with the plainest data their scripts read. Call the builders inside Engine.Build or a
 /// registered scene.
 /// </summary>

@@ -36,7 +36,7 @@ public class MetaTests : GameTest
 		while (data.Level < to) data.OnCollectXP(1);
 	}
 
-	// J9: the level results screen counts up, shares vitae, bots evolve, Finished loads the next floor.
+	// the level results screen counts up, shares vitae, bots evolve, Finished loads the next floor.
 	[Fact]
 	public void LevelResultsCountLevelsShareVitaeLetBotsEvolveAndLoadTheNextFloor()
 	{
@@ -69,7 +69,7 @@ public class MetaTests : GameTest
 		return screen;
 	}
 
-	// J9: each level gained is shared among the others, weighted toward the lower levels.
+	// each level gained is shared among the others, weighted toward the lower levels.
 	[Fact]
 	public void VitaeForALevelGoesToTheOthersRubberBandedTowardTheLowerLevel()
 	{
@@ -91,7 +91,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J9: a human picks a monster, buys its evolution, is refused one it can't afford, goes back and readies.
+	// a human picks a monster, buys its evolution, is refused one it can't afford, goes back and readies.
 	[Fact]
 	public void HumanBuysAnEvolutionIsRefusedTheNextAndReadiesThroughTheMenus()
 	{
@@ -167,7 +167,7 @@ public class MetaTests : GameTest
 		return Text(win, "Score" + slot + "/m_textName") + " " + Text(win, "Score" + slot + "/m_textNumber") + Text(win, "Score" + slot + "/m_textNumberExt");
 	}
 
-	// J10: a won game reaches the win screen; a lost one the boss cutscene, then the lose screen.
+	// a won game reaches the win screen; a lost one the boss cutscene, then the lose screen.
 	[Fact]
 	public void WonGameReachesTheWinScreenAndALostOneTheBossThenTheLoseScreen()
 	{
@@ -189,7 +189,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J10: the hero comes first, the rest by XP; a losing hero places last, the ghosts of the top two play.
+	// the hero comes first, the rest by XP; a losing hero places last, the ghosts of the top two play.
 	[Fact]
 	public void EndScreensRankTheHeroFirstThenByXPAndShowTheLosersGhosts()
 	{
@@ -218,7 +218,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J10/J8: a lost game deletes the hero's profile and saves, so it is gone after a restart.
+	// a lost game deletes the hero's profile and saves, so it is gone after a restart.
 	[Fact]
 	public void LosingDeletesTheHerosProfileAndSavesIt()
 	{
@@ -251,7 +251,7 @@ public class MetaTests : GameTest
 		return deities;
 	}
 
-	// J11: a finished game unlocks the next entry and saves it; the unlock screen shows it; a new game starts.
+	// a finished game unlocks the next entry and saves it; the unlock screen shows it; a new game starts.
 	[Fact]
 	public void FinishedGameUnlocksSavesShowsTheUnlockAndStartsANewGameAtTheTitle()
 	{
@@ -288,7 +288,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J11: the unlock screen captions each unlock in turn: description, type, name, new monster, evolution.
+	// the unlock screen captions each unlock in turn: description, type, name, new monster, evolution.
 	[Fact]
 	public void UnlockScreenCaptionsEachUnlockInTurn()
 	{
@@ -317,7 +317,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J11: one unlock a game, in list order; with none left the win screen goes straight to a new game.
+	// one unlock a game, in list order; with none left the win screen goes straight to a new game.
 	[Fact]
 	public void GamesUnlockOneEntryEachInOrderAndWithNoneLeftWinGoesStraightToTheTitle()
 	{
@@ -363,7 +363,7 @@ public class MetaTests : GameTest
 		return m_title.GetComponent<MenuStateMachine>().GetStateName();
 	}
 
-	// J12: idle at the title past the delay, four bots play a level; ending it goes back to the title.
+	// idle at the title past the delay, four bots play a level; ending it goes back to the title.
 	[Fact]
 	public void IdleTitleStartsAttractModeWithFourBotsAndEndingItReturnsToTheTitle()
 	{
@@ -395,7 +395,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J12: called every frame past the delay, attract mode starts once and keeps its bots.
+	// called every frame past the delay, attract mode starts once and keeps its bots.
 	[Fact]
 	public void StartingAttractModeAgainChangesNothing()
 	{
@@ -442,7 +442,7 @@ public class MetaTests : GameTest
 		return popup ? popup.GetComponent<MenuTextMenu>() : null;
 	}
 
-	// J14: the Tab-held sequence enables debugging, Tab+` pauses under the debug menu, RESUME closes it.
+	// the Tab-held sequence enables debugging, Tab+` pauses under the debug menu, RESUME closes it.
 	[Fact]
 	public void DebugSequenceEnablesTheMenuWhichPausesAndResumes()
 	{
@@ -460,7 +460,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J14: a wrong key keeps the stage, releasing Tab starts again, and nothing opens before the sequence.
+	// a wrong key keeps the stage, releasing Tab starts again, and nothing opens before the sequence.
 	[Fact]
 	public void DebugSequenceSurvivesAWrongKeyButNotReleasingTab()
 	{
@@ -483,7 +483,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J14: once enabled, Tab+1..4 seat keyboard 1, Tab+7..0 seat bots, Tab+, and Tab+. step the bot difficulty.
+	// once enabled, Tab+1..4 seat keyboard 1, Tab+7..0 seat bots, Tab+, and Tab+. step the bot difficulty.
 	[Fact]
 	public void DebugKeysSeatPlayersAndBotsAndStepTheBotDifficultyOnlyWhenEnabled()
 	{
@@ -508,7 +508,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J13: the debug menu's Soak Test makes the title start games and the end screen move on by itself.
+	// the debug menu's Soak Test makes the title start games and the end screen move on by itself.
 	[Fact]
 	public void SoakTestStartsGamesFromTheTitleAndLeavesTheEndScreenByItself()
 	{
@@ -544,7 +544,7 @@ public class MetaTests : GameTest
 		Engine.Step();
 	}
 
-	// J14: on a floor started with debugging on, the menu holds the level's items: "Open Doors"
+	// on a floor started with debugging on, the menu holds the level's items: "Open Doors"
 	// kills the monster that kept the doors shut, "Win Game" ends the game; the items go with the floor.
 	[Fact]
 	public void LevelDebugItemsOpenTheDoorsAndWinTheGameAndLeaveWithTheFloor()
@@ -574,7 +574,7 @@ public class MetaTests : GameTest
 		AssertNoScriptErrors();
 	}
 
-	// J14: on a floor, Tab+F, G and X give every player favour, gold and XP once debugging is on;
+	// on a floor, Tab+F, G and X give every player favour, gold and XP once debugging is on;
 	// Tab+S takes the hero to the shop and Tab+R reloads the floor.
 	[Fact]
 	public void LevelDebugKeysGiveFavourGoldAndXPTakeTheHeroToTheShopAndReload()
@@ -602,7 +602,7 @@ public class MetaTests : GameTest
 		Assert.False(SystemLevel.GetCurrentRoom().m_isPowerupRoom);
 		AssertNoScriptErrors();
 	}
-	// J30 (OverlayText): the win screen's hero name, drawn in a back and a front layer, shows the
+	// OverlayText: the win screen's hero name, drawn in a back and a front layer, shows the
 	// hero's name in both and takes the colours of the hero's player number from its score slot.
 	[Fact]
 	public void WinScreenHeroNameShowsInBothLayersInTheHerosColours()

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// J23-J26: XP and god statues, favour/gold and the store, pickups and powerups, portal and boss.
+/// XP and god statues, favour/gold and the store, pickups and powerups, portal and boss.
 /// </summary>
 public class ProgressionTests : GameTest
 {
