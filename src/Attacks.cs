@@ -610,7 +610,7 @@ public class Attacks
 
         if( effectData.m_rotateOffsetX )
         {
-            offset += (Vector2)(m_owner.GetFaceRotation( effectId ) * (Vector2)new Vector2(effectData.m_offsetX.GetRandom(), 0.0f));
+            offset += (Vector2)(m_owner.GetFaceRotation( effectId ) * new Vector2(effectData.m_offsetX.GetRandom(), 0.0f));
            
         }
         else

@@ -475,7 +475,7 @@ public class MapGenerator
 		Transform trans = GetCurrentNewRoom().transform.FindChild("RoomBounds");
 		CollisionShape2D newRoomCollider = null;
 		if(trans){
-			newRoomCollider = (CollisionShape2D)trans.GetComponent<CollisionShape2D>();
+			newRoomCollider = trans.GetComponent<CollisionShape2D>();
 		}
 
 		if(newRoomCollider!=null && newRoomCollider.m_collisionMesh!=null)

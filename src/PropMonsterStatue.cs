@@ -90,7 +90,7 @@ public class PropMonsterStatue : Prop
         {            
             // The monster is chosen once at Start, so the statue's sprite and the monster later
             // spawned come from the same object.
-            GameObject prefabMonsterObject = (GameObject)m_prefabMonsterGroup.GetObject();
+            GameObject prefabMonsterObject = m_prefabMonsterGroup.GetObject();
 			if( prefabMonsterObject )
 			{
 				m_prefabMonster = prefabMonsterObject.GetComponent<Player>();

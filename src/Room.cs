@@ -173,7 +173,7 @@ public class Room : MonoBehaviour
                 // deep.
                 GameObject doorWall = new GameObject("Wall", typeof(BoxCollider));
                 doorWall.layer = door.m_direction == DoorData.eDirection.Up ? 24 : 9;
-                doorWall.transform.localPosition = (Vector3)((Vector2)transform.position + (door.m_position + door.GetDirectionVector() * DOOR_WIDTH * 0.5f));
+                doorWall.transform.localPosition = (Vector3)((Vector2)transform.position + (door.m_position + door.GetDirectionVector() * DOOR_WIDTH_HALF));
                 
                 doorWall.transform.localScale = new Vector3(
                     (Mathf.Abs(door.GetDirectionVector().x) > 0.5f) ? DOOR_WIDTH : 12f,
@@ -192,7 +192,7 @@ public class Room : MonoBehaviour
                     // container. That container is active only while the player is inside.
                     GameObject doorWall2 = new GameObject("Wall", typeof(BoxCollider));
                     doorWall2.layer = 9;
-                    doorWall2.transform.localPosition = (Vector3)((Vector2)transform.position + (door.m_position + door.GetDirectionVector() * DOOR_WIDTH * 0.5f + Constants.TOP_WALL_OFFSET));
+                    doorWall2.transform.localPosition = (Vector3)((Vector2)transform.position + (door.m_position + door.GetDirectionVector() * DOOR_WIDTH_HALF + Constants.TOP_WALL_OFFSET));
                     
                     doorWall2.transform.localScale = new Vector3(
                         (Mathf.Abs(door.GetDirectionVector().x) > 0.5f) ? DOOR_WIDTH : 12f,

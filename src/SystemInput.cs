@@ -745,7 +745,7 @@ public class SystemInput : Singleton<SystemInput>, ISaveable
 			// check all possible inputs
 			for (int j = 0; j < 72; j++)
 			{
-				int deviceIndex = (int)j;
+				int deviceIndex = j;
 				if (ExtentionMethods.IsIndexValid(device.Controls, deviceIndex) == true)
 				{
 					float value = device.GetControl((InputControlType)deviceIndex).Value;
@@ -1164,7 +1164,7 @@ public class SystemInput : Singleton<SystemInput>, ISaveable
 		for (int i = 0; i < (int)eController.MAX; i++)
 		{
 			eController j = (eController)i;
-			ControllerInput cInput = m_controllerInput[(int)i];
+			ControllerInput cInput = m_controllerInput[i];
 			
 			// update the keyboard input handler
 			if (IsKeyboard((eController)i) == true)
@@ -1209,12 +1209,12 @@ public class SystemInput : Singleton<SystemInput>, ISaveable
 			else
 			{
 				// Controllers in the ignored mask are skipped and keep last frame's state.
-				if (m_ignoredControllers.IsSet((int)i) == true)
+				if (m_ignoredControllers.IsSet(i) == true)
 				{
 					continue; // disabled global control
 				}
 				
-				int deviceId = (int)i;
+				int deviceId = i;
 				if (ExtentionMethods.IsIndexValid(InputManager.Devices, deviceId) == true)
 				{
 					// poll controller status
@@ -1247,7 +1247,7 @@ public class SystemInput : Singleton<SystemInput>, ISaveable
 						{
 							for (int mapIdx = 0; mapIdx < 72; mapIdx++)
 							{
-								int inputIdx = (int)mapIdx;
+								int inputIdx = mapIdx;
 								if (ExtentionMethods.IsIndexValid(device.Controls, inputIdx) == true)
 								{
 									if (device.Controls[inputIdx] == null)

@@ -1355,8 +1355,7 @@ public class SystemLevel : Singleton<SystemLevel>
 		{
 			Vector3 pos = (Vector3)((Vector2)m_currentRoom.transform.position + doorData.m_position + doorData.GetDirectionVector() * -10.0f);
 			Quaternion rotation = Utils.GetDirectionRotation(doorData.GetDirectionVector());
-			GameObject arrow = ExtentionsMethodsPool.Spawn(prefabArrow, pos, rotation);
-			return arrow;
+			return ExtentionsMethodsPool.Spawn(prefabArrow, pos, rotation);
 		}
 
 		return null;

@@ -151,7 +151,7 @@ public class WeaponData: IPurchasable
 	        {
                 // Bit i of the combo mask selects attack i. The default of -1 has every bit set
                 // and keeps all attacks. Only the first 32 attacks can be selected.
-                includeInWeaponAttack = (((int)1 << i) & m_combo.m_attacks) != 0;
+                includeInWeaponAttack = ((1 << i) & m_combo.m_attacks) != 0;
 			}
 
             if (includeInWeaponAttack)
