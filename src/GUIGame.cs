@@ -197,7 +197,7 @@ public class GUIGame : MonoBehaviour
         if (m_prefabGUIPlayer != null)
         {
             // Always spawns four panels, one per player slot, whether or not that slot is active.
-            for (int i = 0; i < 4; ++i)
+            for (int i = 0; i < Constants.MAX_PLAYERS; ++i)
             {
                 GameObject newPlayer = ExtentionsMethodsPool.Spawn(m_prefabGUIPlayer.gameObject);
                 
@@ -264,7 +264,7 @@ public class GUIGame : MonoBehaviour
                     plrOffset = m_plrOffset4;
                 }
 
-                for(int i = 0; i < 4; ++i)
+                for(int i = 0; i < Constants.MAX_PLAYERS; ++i)
                 {
                     PlayerData plr = SystemPlayers.GetPlayer(i);
 

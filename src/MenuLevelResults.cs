@@ -148,13 +148,13 @@ public class MenuLevelResults : MonoBehaviour
 			// Skips inactive players (except in debug mode) and players whose panel has finished.
 			// Only a skip starts the next player's NameFlash, so a player already in progress is
 			// not restarted.
-			while(m_playerInProgess < 4 && (SystemPlayers.GetPlayer(m_playerInProgess).IsActive == false && m_debug == false || m_playerMenues[m_playerInProgess].GetStateName() == "LevelDone"))
+			while(m_playerInProgess < Constants.MAX_PLAYERS && (SystemPlayers.GetPlayer(m_playerInProgess).IsActive == false && m_debug == false || m_playerMenues[m_playerInProgess].GetStateName() == "LevelDone"))
 			{
 				m_playerInProgess++;
 				started = true;
 			}
 			// The limit of four matches the four panels and names used here.
-			if (m_playerInProgess < 4)
+			if (m_playerInProgess < Constants.MAX_PLAYERS)
 			{
 				if (started == true)
 				{

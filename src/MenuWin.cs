@@ -135,7 +135,7 @@ public class MenuWin : MonoBehaviour
 		//setup scores
 		int playerMappingIndex = 0;
 		//set options
-		for (int i=0 ; i<4 ; i++)
+		for (int i=0 ; i<Constants.MAX_PLAYERS ; i++)
 		{
 			//no more player data available
 			if (playerMappingIndex >= players.Count || playerIndexMapping[i] == -1)

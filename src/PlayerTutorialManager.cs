@@ -194,7 +194,7 @@ public class PlayerTuteManager
 				// IMMORTAL
 				case eTuteToolTip.ExitBoss:
 				{
-					if( SystemPlayers.GetActivePlayers() < 4
+					if( SystemPlayers.GetActivePlayers() < Constants.MAX_PLAYERS
 						&& SystemLevel.GetBossEncounterActive() == true 
 						&& m_data.IsAlive == false 
 						&& m_data.GameObject != null 

@@ -150,7 +150,7 @@ public class PowerupRoomManager
 			}
 			// Scans all four player slots and keeps the lowest minimum and highest maximum, so the
 			// window covers every active player.
-			for(int p = 0; p < 4; p++)
+			for(int p = 0; p < Constants.MAX_PLAYERS; p++)
 			{
 				PlayerData playerData = SystemPlayers.GetPlayer(p);
 				if(playerData.IsActive)
