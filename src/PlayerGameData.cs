@@ -23,6 +23,14 @@ public class PlayerGameData
         for (int i = 0; i < 30; ++i)
             m_modifiers[i] = new ValueModifierStack();
         // create shuffled monster ids.
+        CreateShuffledMonsterIds();
+    }
+
+    /// <summary>
+    /// One id per monster, walked from the start by FindMonsterToSpawn.
+    /// </summary>
+    private void CreateShuffledMonsterIds()
+    {
         m_shuffledMonsterIdList = new int[m_numPlayerMonsters];
         for (int i=0; i<m_numPlayerMonsters; ++i)
         {
@@ -30,6 +38,7 @@ public class PlayerGameData
         }
         // Shuffle once up front so the first spawns don't always go 0, 1, 2.
         m_shuffledMonsterIdList.Shuffle();
+        m_currMonsterShuffleId = 0;
     }
  
 
@@ -114,15 +123,12 @@ public class PlayerGameData
     {
         m_numPlayerMonsters = monsters.Length;
         m_monsterData = new PlayerMonsterData[m_numPlayerMonsters];
-        m_shuffledMonsterIdList = new int[m_numPlayerMonsters];
-        m_currMonsterShuffleId = 0;
         for (int i = 0; i < m_numPlayerMonsters; ++i)
         {
             m_monsterData[i] = new PlayerMonsterData();
             m_monsterData[i].Initialise(monsters[i]);
-            m_shuffledMonsterIdList[i] = i;
         }
-        m_shuffledMonsterIdList.Shuffle();
+        CreateShuffledMonsterIds();
     }
 
     //===================================
