@@ -68,10 +68,7 @@ public class PlayerShadow : MonoBehaviour
 		
 		if( m_specialEffect != null )
 		{
-			CoroutineSpecialEffectSpawnCleanup( null, null );
-			m_specialEffectNormalAlpha = -1f;
-			ExtentionsMethodsPool.Despawn( m_specialEffect );
-			m_specialEffect = null;
+			DespawnSpecialEffect();
 		}
 		
 		// Resetting both flags means the first Update after ShowEffects sees a change and
@@ -155,10 +152,7 @@ public class PlayerShadow : MonoBehaviour
 		{
 			if( m_specialEffect != null )
 			{
-				CoroutineSpecialEffectSpawnCleanup( null, null );
-				m_specialEffectNormalAlpha = -1f;
-				ExtentionsMethodsPool.Despawn( m_specialEffect );
-				m_specialEffect = null;
+				DespawnSpecialEffect();
 				
 				if( m_anim.IsPlaying( m_animDefault.name ) == false )
 				{
@@ -186,10 +180,7 @@ public class PlayerShadow : MonoBehaviour
 						// Remove special effect
 						if( m_specialEffect != null )
 						{
-							CoroutineSpecialEffectSpawnCleanup( null, null );
-							m_specialEffectNormalAlpha = -1f;
-							ExtentionsMethodsPool.Despawn( m_specialEffect );
-							m_specialEffect = null;
+							DespawnSpecialEffect();
 						}
 					}
 					else if( m_special && ( prevSpecial == false ) )
@@ -258,6 +249,15 @@ public class PlayerShadow : MonoBehaviour
 			m_specialEffectNormalAlpha = -1f;
 		}
 	}
+	// Ends a running fade-in first, so the pooled effect keeps its own tint and alpha.
+	private void DespawnSpecialEffect()
+	{
+		CoroutineSpecialEffectSpawnCleanup( null, null );
+		m_specialEffectNormalAlpha = -1f;
+		ExtentionsMethodsPool.Despawn( m_specialEffect );
+		m_specialEffect = null;
+	}
+	
 	private void CoroutineSpecialEffectSpawnCleanup( ColorTinter tinter, exSprite sprite )
 	{
 		// Operation already cleaned up
