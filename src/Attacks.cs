@@ -597,10 +597,10 @@ public class Attacks
         m_attackEffectSpawned = true;
         
         Vector2 offset = (effectData.m_spawnPoint == DamageEffectData.eSpawnPoint.Node ? m_owner.GetAttackSpawnNode(effectId) : Vector2.zero);
-        if (m_owner.GetFlipped( effectId ))
+        if (m_owner.GetFlipped( effectId ) && effectData.m_rotateOffsetX)
         {
-            // This first mirror flips only the node offset. The random X offset is added after it,
-            // and the second flip mirrors that added part.
+            // A rotated X offset already faces the right way, so only the node offset is mirrored
+            // here. Otherwise the mirror below flips the node and the X offset together.
             offset.x = -offset.x;
         }
 

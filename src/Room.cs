@@ -291,7 +291,7 @@ public class Room : MonoBehaviour
         foreach (var col in colliders)
         {
             // The door-filling walls are skipped, so doorways stay walkable in the path data.
-            if (col.transform.parent == m_wallContainer.transform || col.transform.parent == m_topWallContainer.transform)
+            if ((m_wallContainer != null && col.transform.parent == m_wallContainer.transform) || (m_topWallContainer != null && col.transform.parent == m_topWallContainer.transform))
                 continue;
 
             if (col.gameObject.layer != 22 &&

@@ -21,13 +21,20 @@ public class BotTests : GameTest
 	}
 
 	// a bot hero paths round a pillar in its room to a breakable lock and swings at it (the
-	// test moves the body by its velocity, as physics would).
-	[Fact]
-	public void BotHeroWalksTheRoomPathToALockAndAttacksIt()
+	// test moves the body by its velocity, as physics would), in a room with or without top walls.
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void BotHeroWalksTheRoomPathToALockAndAttacksIt(bool topWalls)
 	{
 		PlayerData heroData = BotHeroFloor();
 		GameObject hero = heroData.GameObject;
 		Room room = SystemLevel.GetCurrentRoom();
+		if (!topWalls)
+		{
+			Object.Destroy(room.m_topWallContainer);
+			room.m_topWallContainer = null;
+		}
 		Vector3 centre = room.transform.position;
 		Rect pillar = new Rect(centre.x + 4, centre.y - 4, 4, 8);
 		foreach (Pickup pickup in room.GetComponentsInChildren<Pickup>()) Object.Destroy(pickup.gameObject);

@@ -329,6 +329,14 @@ public class CombatTests : GameTest
 		Time.timeScale = 0f;
 		Engine.Run(10);
 		Assert.Equal(11f, hero.GetComponent<Health>().GetHealthCurrent());
+		Time.timeScale = 1f;
+		Assert.True(GameObject.Find("Bite(Clone)").transform.position.x > monster.transform.position.x);
+		// Turned to the left, the monster bites on its left.
+		Input.SetKey(KeyCode.LeftArrow, true);
+		Engine.Run(60);
+		Input.SetKey(KeyCode.LeftArrow, false);
+		Bite(monster, hero);
+		Assert.True(GameObject.Find("Bite(Clone)").transform.position.x < monster.transform.position.x);
 		AssertNoScriptErrors();
 	}
 
